@@ -1,0 +1,23 @@
+namespace FTM.Export
+{
+    /// <summary>
+    /// Provides enumeration for error type in export process.
+    /// </summary>
+    public enum ExportErrorType
+    {
+        /// <summary>
+        /// No exception
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// Unknown error
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// Not enough disk space during data export.
+        /// </summary>
+        NotEnoughDiskSpace
+    }
+}

@@ -1,0 +1,481 @@
+using System;
+using System.Collections.Generic;
+
+using FTM.Data.DB;
+using FTM.Data.NextDB;
+using FTM.Shared;
+using TaldaTor.Shared.Interfaces;
+using FTM.Manager;
+
+namespace FTM.Import
+{
+    internal class GedcomFactTypes
+    {
+        IFtmDatabaseNext _dataProvider;
+        GedcomImportProvider _importProvider;
+        private Dictionary<string, ImportFactType> taggedInd = new Dictionary<string, ImportFactType>(StringComparer.InvariantCulture);
+        private Dictionary<string, ImportFactType> customInd = new Dictionary<string, ImportFactType>(StringComparer.CurrentCultureIgnoreCase);
+        private Dictionary<string, ImportFactType> taggedMrg = new Dictionary<string, ImportFactType>(StringComparer.InvariantCulture);
+        private Dictionary<string, ImportFactType> customMrg = new Dictionary<string, ImportFactType>(StringComparer.CurrentCultureIgnoreCase);
+
+        // Added these to track CUST prefix fact tags with unique tags (could be any case sensitivity)
+        public static Dictionary<string, string> preCustomInd = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        public static Dictionary<string, string> preCustomMrg = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        public GedcomFactTypes(IFtmDatabaseNext db, GedcomImportProvider provider)
+        {
+            this._dataProvider = db;
+            this._importProvider = provider;
+            IList<IDbFactType> factTypes = this._dataProvider.DbFactTypeManager.GetAll();
+            if ((factTypes != null) && (factTypes.Count > 0))
+            {
+                foreach (IDbFactType factType in factTypes)
+                {
+                    // Exclude defaults and other known bad fact types
+                    // 46 = Nickname, 49 = Address, 53 = Reference
+                    if ((factType.ID == 1) || (factType.ID == 48) || (factType.ID == 53) || ((factType.ID == 46) && this._importProvider.IsGedcomVer55x) || ((factType.ID == 49) && ((this._importProvider.ImportSource == ImportSource.FtmOhana) && (this._importProvider.ImportSource == ImportSource.AncestryDotComTrees))))
+                    {
+                        continue;
+                    }
+                    ImportFactType importFactType = new ImportFactType(factType);
+                    if (importFactType.IsForInd)
+                    {
+                        taggedInd.Add(factType.Tag, importFactType);
+                    }
+                    if (importFactType.IsForMrg)
+                    {
+                        taggedMrg.Add(factType.Tag, importFactType);
+                    }
+                    switch (factType.ID)
+                    {
+                        case 2:
+                            taggedInd.Add("BIRTH", importFactType);
+                            break;
+                        case 3:
+                            taggedInd.Add("DEATH", importFactType);
+                            break;
+                        case 4:
+                            taggedMrg.Add("MARRIAGE", importFactType);
+                            break;
+                        case 5:
+                            taggedInd.Add("ADOPTION", importFactType);
+                            break;
+                        case 6:
+                            taggedMrg.Add("ANNULMENT", importFactType);
+                            break;
+                        case 7:
+                            taggedInd.Add("BAPTISM", importFactType);
+                            break;
+                        case 8:
+                            taggedInd.Add("BAPTISM-LDS", importFactType);
+                            break;
+                        case 9:
+                            taggedInd.Add("BAR_MITZVAH", importFactType);
+                            break;
+                        case 11:
+                            taggedInd.Add("BAS_MITZVAH", importFactType);
+                            taggedInd.Add("BAT_MITZVAH", importFactType);
+                            break;
+                        case 12:
+                            taggedInd.Add("BLESSING", importFactType);
+                            break;
+                        case 13:
+                            taggedInd.Add("BURIAL", importFactType);
+                            break;
+                        case 14:
+                            taggedInd.Add("CASTE", importFactType);
+                            break;
+                        case 15:
+                            taggedInd.Add("CENSUS", importFactType);
+                            break;
+                        case 16:
+                            taggedInd.Add("CHRISTENING", importFactType);
+                            break;
+                        case 18:
+                            taggedInd.Add("CONFIRMATION", importFactType);
+                            break;
+                        case 19:
+                            taggedInd.Add("CONFIRMATION_L", importFactType);
+                            taggedInd.Add("CONFIRMATION_LDS", importFactType);
+                            break;
+                        case 20:
+                            taggedInd.Add("CREMATION", importFactType);
+                            break;
+                        case 21:
+                            taggedInd.Add("_DEGREE", importFactType);
+                            break;
+                        case 22:
+                            taggedMrg.Add("DIVORCE", importFactType);
+                            break;
+                        case 23:
+                            taggedInd.Add("EDUCATION", importFactType);
+                            break;
+                        case 24:
+                            taggedInd.Add("_ELECTED", importFactType);
+                            break;
+                        case 25:
+                            taggedInd.Add("EMIGRATION", importFactType);
+                            break;
+                        case 27:
+                            taggedInd.Add("ENDOWMENT", importFactType);
+                            break;
+                        case 28:
+                            taggedMrg.Add("ENGAGEMENT", importFactType);
+                            break;
+                        case 29:
+                            taggedInd.Add("excommunicated", importFactType);
+                            taggedInd.Add("_EXCOMMUNICATED", importFactType);
+                            break;
+                        case 30:
+                            taggedInd.Add("FIRST_COMMUNION", importFactType);
+                            break;
+                        case 32:
+                            taggedInd.Add("GRADUATION", importFactType);
+                            break;
+                        case 33:
+                            taggedInd.Add("IMMIGRATION", importFactType);
+                            break;
+                        case 34:
+                            taggedInd.Add("_MILITARY_SERVICE", importFactType);
+                            break;
+                        case 35:
+                            if (provider.ImportSource == ImportSource.PAF)
+                            {
+                                taggedInd.Add("mission", importFactType);
+                            }
+                            taggedInd.Add("_MISSION_(LDS)", importFactType);
+                            break;
+                        case 38:
+                            taggedInd.Add("NATURALIZATION", importFactType);
+                            break;
+                        case 39:
+                            taggedInd.Add("ORDINATION", importFactType);
+                            break;
+                        case 40:
+                            taggedInd.Add("PROBATE", importFactType);
+                            break;
+                        case 41:
+                            taggedInd.Add("PROPERTY", importFactType);
+                            break;
+                        case 42:
+                            taggedInd.Add("RETIREMENT", importFactType);
+                            break;
+                        case 43:
+                            taggedInd.Add("SEALING_CHILD", importFactType);
+                            break;
+                        case 44:
+                            taggedMrg.Add("_SEPARATED", importFactType);
+                            break;
+                        case 47:
+                            taggedInd.Add("TITLE", importFactType);
+                            break;
+                        case 49:
+                            taggedInd.Add("ADDRESS", importFactType);
+                            break;
+                        case 50:
+                            taggedInd.Add("_EMAIL", importFactType);
+                            break;
+                        case 51:
+                            taggedInd.Add("WEB", importFactType);
+                            break;
+                        case 52:
+                            taggedInd.Add("PHONE", importFactType);
+                            break;
+                        case 53:
+                            taggedInd.Add("REFERENCE", importFactType);
+                            break;
+                        case 55:
+                            taggedInd.Add("_HEIGHT", importFactType);
+                            break;
+                        case 56:
+                            taggedInd.Add("_WEIGHT", importFactType);
+                            break;
+                        case 58:
+                            taggedInd.Add("_MEDICAL", importFactType);
+                            break;
+                        case 60:
+                            taggedInd.Add("NATIONALITY", importFactType);
+                            taggedInd.Add("CITN", importFactType);
+                            break;
+                        case 61:
+                            taggedInd.Add("OCCUPATION", importFactType);
+                            break;
+                        case 62:
+                            taggedInd.Add("RELIGION", importFactType);
+                            break;
+                        case 64:
+                            taggedMrg.Add("REFERENCE", importFactType);
+                            break;
+                        case 66:
+                            taggedInd.Add("ADULT_CHRISTENING", importFactType);
+                            break;
+                        case 46:  // We also need to add nickname tags 
+                            taggedInd.Add("NICK", importFactType);
+                            taggedInd.Add("NICKNAME", importFactType);
+                            taggedInd.Add("AKA", importFactType);
+                            break;
+                        case 67:
+                            taggedInd.Add("RESIDENCE", importFactType);
+                            break;
+                        case 74:
+                            taggedMrg.Add("SEALING_SPOUSE", importFactType);
+                            break;
+                        case 75:
+                            taggedMrg.Add("MARRIAGE_LICENSE", importFactType);
+                            break;
+                        case 76:
+                            taggedMrg.Add("MARRAIGE_CONTRACT", importFactType);
+                            break;
+                        case 77:
+                            taggedMrg.Add("MARRIAGE_BANN", importFactType);
+                            break;
+                        case 78:
+                            taggedMrg.Add("MARR_SETTLEMENT", importFactType);
+                            break;
+                        case 81:
+                            taggedMrg.Add("DIVORCE_FILED", importFactType);
+                            break;
+                        case 82:  // We also need to add SSN tags 
+                            taggedInd.Add("ssn", importFactType);
+                            taggedInd.Add("SOC_SEC_NUMBER", importFactType);
+                            break;
+                        case 65:
+                            taggedInd.Add("_NAMESAKE", importFactType);
+                            break;
+                        default:
+                            break;
+                    }
+                    if (!string.IsNullOrEmpty(factType.Name))
+                    {
+                        string factTag = factType.Name.ToLower();
+                        if ((importFactType.IsForInd) && (!taggedInd.ContainsKey(factTag)))
+                        {
+                            taggedInd.Add(factTag, importFactType);
+                        }
+                        if ((importFactType.IsForMrg) && (!taggedMrg.ContainsKey(factTag)))
+                        {
+                            taggedMrg.Add(factTag, importFactType);
+                        }
+                    }
+                }
+            }
+        }
+        // Standard Tagged Individual fact type
+        public ImportFactType GetTaggedInd(string tag)
+        {
+            ImportFactType ft = null;
+            if (!taggedInd.TryGetValue(tag, out ft))
+            {
+                return null;
+            }
+            return ft;
+        }
+
+        // Standard Tagged Marriage fact type
+        public ImportFactType GetTaggedMrg(string tag)
+        {
+            ImportFactType ft = null;
+            if (!taggedMrg.TryGetValue(tag, out ft))
+            {
+                return null;
+            }
+            return ft;
+        }
+
+        // Standard Tagged (both) fact type
+        private ImportFactType GetTagged(string tag)
+        {
+            ImportFactType importFactType = GetTaggedInd(tag);
+            if (importFactType != null)
+            {
+                return importFactType;
+            }
+            return GetTaggedMrg(tag);
+        }
+
+        public ImportFactType GetCustomInd(string name)
+        {
+            if (name == "Ancestral File Number")
+            {
+                return GetTaggedInd("AFN");
+            }
+            string cid = Utils.SafeSubstring(name, 0, 100);
+            string nameLower = cid.ToLower();
+            ImportFactType importFactType;
+            if (taggedInd.TryGetValue(nameLower, out importFactType))
+            {
+                return importFactType;
+            }
+            else if (this.customInd.TryGetValue(cid, out importFactType))
+            {
+                return importFactType;
+            }
+            else if (this.customInd.TryGetValue(cid + " (custom)", out importFactType))
+            {
+                return importFactType;
+            }
+            // Must have been a CUST* prefix fact for some unique tag
+            else if (GedcomFactTypes.preCustomInd.ContainsKey(name))
+            {
+                cid = Utils.SafeSubstring(GedcomFactTypes.preCustomInd[name], 0, 100);
+                importFactType = new ImportFactType(name, cid, true, false);
+                importFactType = this.Put(importFactType);
+                GedcomFactTypes.preCustomInd.Remove(name);
+            }
+            else
+            {
+                ImportFactType tagMrg = GetTaggedMrg(nameLower);
+                if (tagMrg != null)
+                {
+                    cid += " (custom)";
+                }
+                importFactType = new ImportFactType("EVEN", cid, true, false);
+                importFactType = this.Put(importFactType);
+            }
+            return importFactType;
+        }
+
+        public ImportFactType GetCustomMrg(string name)
+        {
+            string cid = Utils.SafeSubstring(name, 0, 100);
+            string nameLower = cid.ToLower();
+            ImportFactType importFactType;
+            if (taggedMrg.TryGetValue(nameLower, out importFactType))
+            {
+                return importFactType;
+            }
+            else if (this.customMrg.TryGetValue(cid, out importFactType))
+            {
+                return importFactType;
+            }
+            else if (this.customMrg.TryGetValue(cid + " (custom)", out importFactType))
+            {
+                return importFactType;
+            }
+            else if (GedcomFactTypes.preCustomMrg.ContainsKey(name))
+            {
+                cid = Utils.SafeSubstring(GedcomFactTypes.preCustomMrg[name], 0, 100);
+                importFactType = new ImportFactType(name, cid, false, true);
+                importFactType = this.Put(importFactType);
+                GedcomFactTypes.preCustomMrg.Remove(name);
+            }
+            else
+            {
+                ImportFactType tagInd = GetTaggedInd(nameLower);
+                if (tagInd != null)
+                {
+                    cid += " (custom)";
+                }
+                importFactType = new ImportFactType("EVEN", cid, false, true);
+                importFactType = this.Put(importFactType);
+            }
+            return importFactType;
+        }
+
+        public ImportFactType GetCustom(string name, bool forInd)
+        {
+            if (!forInd)
+            {
+                return GetCustomMrg(name);
+            }
+            return GetCustomInd(name);
+        }
+
+        public ImportFactType GetCustom(string name)
+        {
+            ImportFactType importFactType;
+            if (this.customInd.TryGetValue(name, out importFactType))
+            {
+                return importFactType;
+            }
+            else if (this.customMrg.TryGetValue(name, out importFactType))
+            {
+                return importFactType;
+            }
+            return null;
+        }
+
+        public ImportFactType Get(string tag)
+        {
+            string cid = Utils.SafeSubstring(tag, 0, 100);
+            ImportFactType importFactType = GetTagged(cid);
+            if (importFactType == null)
+            {
+                importFactType = GetTagged(cid.ToLower());
+            }
+            if (importFactType == null)
+            {
+                importFactType = GetCustom(cid);
+                if (importFactType == null)
+                {
+                    importFactType = new ImportFactType(tag, cid, true, true);
+                    this.Put(importFactType);
+                }
+            }
+            return importFactType;
+        }
+
+        public ImportFactType Put(ImportFactType factType)
+        {
+            if ((factType.FactTypeId == 0) && (!string.IsNullOrEmpty(factType.Name)))
+            {
+                IDbFactType dbFactType = this._dataProvider.DbFactTypeManager.CreateFactType();
+                factType._factTypeId = (FactTypeID)dbFactType.ID;
+                dbFactType.Tag = factType.Tag;
+                dbFactType.Name = factType.Name;
+                dbFactType.ShortName = factType.ShortName;
+                dbFactType.Abbreviation = factType.AbbreviatedName;
+                FactTypeInfo factClass = FactTypeInfo.Event | FactTypeInfo.Standard | FactTypeInfo.CustomNamed;
+                if (factType.IsForInd)
+                {
+                    factClass |= FactTypeInfo.Individual;
+                }
+
+                if (factType.IsForMrg)
+                {
+                    factClass |= FactTypeInfo.Marriage;
+                }
+                dbFactType.FactClass = (int)factClass;
+                this._dataProvider.DbFactTypeManager.SaveObject(dbFactType);
+                factType = new ImportFactType(dbFactType);
+                if (factType.IsForInd)
+                {
+                    if (!this.customInd.ContainsKey(factType.Name))
+                    {
+                        this.customInd.Add(factType.Name, factType);
+                    }
+                }
+                if (factType.IsForMrg)
+                {
+                    if (!this.customMrg.ContainsKey(factType.Name))
+                    {
+                        this.customMrg.Add(factType.Name, factType);
+                    }
+                }
+            }
+            else if (factType.FactTypeId > 0)
+            {
+                IDbFactType dbFactType = this._dataProvider.DbFactTypeManager.Get(factType.FactTypeId);
+                if (dbFactType != null)
+                {
+                    dbFactType.Tag = factType.Tag;
+                    dbFactType.Name = factType.Name;
+                    dbFactType.ShortName = factType.ShortName;
+                    dbFactType.Abbreviation = factType.AbbreviatedName;
+                    FactTypeInfo factClass = FactTypeInfo.Event | FactTypeInfo.Standard | FactTypeInfo.CustomNamed;
+                    if (factType.IsForInd)
+                    {
+                        factClass |= FactTypeInfo.Individual;
+                    }
+
+                    if (factType.IsForMrg)
+                    {
+                        factClass |= FactTypeInfo.Marriage;
+                    }
+                    dbFactType.FactClass = (int)factClass;
+                    this._dataProvider.DbFactTypeManager.SaveObject(dbFactType);
+                }
+            }
+            return factType;
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using FTM.Data.DB;
+using TaldaTor.Shared;
+
+namespace FTM.Import
+{
+	internal class GedcomPlace
+	{
+		/// <summary>
+		/// Process a place
+		/// </summary>
+		/// <param name="line">Gedcom line to process</param>
+		/// <param name="provider">Data provider</param>
+		internal static void ProcessPlace(IDbFact fact, GedcomLine line, GedcomImportProvider provider)
+		{
+			GedcomLine mapLine = null;
+
+			if (line.NumLines > 0)
+			{
+				mapLine = line.Lines.Find(l => l.Tag.ToUpper() == "MAP");
+			}
+
+			if (mapLine == null)
+			{
+				provider.DbWrapper.CreateOrGetPlace(fact, line.Text, null, true);
+				return;
+			}
+
+			float lati = 0;
+			float longi = 0;
+
+			for (int i = 0; i < mapLine.NumLines; i++)
+			{
+				if (string.IsNullOrEmpty(mapLine.Lines[i].Text))
+				{
+					continue;
+				}
+
+				if (mapLine.Lines[i].Tag == "LATI")
+				{
+					float.TryParse(mapLine.Lines[i].Text.Substring(1), out lati);
+					if (mapLine.Lines[i].Text[0] == 'S') 
+					{
+						lati *= -1;
+					}
+				}
+				else if (mapLine.Lines[i].Tag == "LONG")
+				{
+					float.TryParse(mapLine.Lines[i].Text.Substring(1), out longi);
+					if (mapLine.Lines[i].Text[0] == 'W')
+					{
+						longi *= -1;
+					}
+				}
+			}
+
+			var name = new PlaceName(line.Text, null, (float?)((lati * System.Math.PI) / 180.0d), (float?)((longi * System.Math.PI) / 180.0d));
+			provider.DbWrapper.CreateOrGetPlace(fact, line.Text, name, true);
+		}
+	}
+}
