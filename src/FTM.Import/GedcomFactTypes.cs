@@ -5,7 +5,6 @@ using FTM.Data.DB;
 using FTM.Data.NextDB;
 using FTM.Shared;
 using TaldaTor.Shared.Interfaces;
-using FTM.Manager;
 
 namespace FTM.Import
 {
@@ -37,11 +36,12 @@ namespace FTM.Import
                         continue;
                     }
                     ImportFactType importFactType = new ImportFactType(factType);
-                    if (importFactType.IsForInd)
+                    // Custom fact types written as EVEN are found by their names below.
+                    if (importFactType.IsForInd && factType.Tag != "EVEN")
                     {
                         taggedInd.Add(factType.Tag, importFactType);
                     }
-                    if (importFactType.IsForMrg)
+                    if (importFactType.IsForMrg && factType.Tag != "EVEN")
                     {
                         taggedMrg.Add(factType.Tag, importFactType);
                     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using FTM.Data.DB;
+using MyFamily.Shared;
 using TaldaTor.Shared;
 
 namespace FTM.Import

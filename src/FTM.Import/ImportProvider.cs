@@ -9,6 +9,7 @@ using FTM.Shared;
 using FTM.Shared.Controls;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared.Interfaces;
 
 namespace FTM.Import
 {
@@ -151,7 +152,7 @@ namespace FTM.Import
                 else
                     FtmDatabase.Importing = false;
 
-                if ((NumInds == 0) & isSuccess && string.IsNullOrEmpty(CriticalError) && !(this is FTWImportBooksProvider))       // don't check books for no people
+                if ((NumInds == 0) & isSuccess && string.IsNullOrEmpty(CriticalError) && GetType().Name != "FTWImportBooksProvider")       // don't check books for no people
                 {
                     isSuccess = false;  // failure if nothing imported
                     CriticalError = ImportStrings.ImportFileHasNoDataError;

@@ -322,7 +322,7 @@ namespace FTM.Import
                 case "IDENT_NUMBER":
                 case "IDNO":
                     if (!string.IsNullOrEmpty(line.Text) && 
-                        line.NumLines > 1 && 
+                        line.NumLines > 0 && 
                         line.Lines[0].Tag == "TYPE" &&
                         !string.IsNullOrEmpty(line.Lines[0].Text))
                     {

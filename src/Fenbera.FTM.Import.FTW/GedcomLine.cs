@@ -345,11 +345,10 @@ namespace FTM.Import
                     if (Lines == null)
                         Lines = new List<GedcomLine>();
                     Lines.Add(line);
+                    if (line.Tag == "DATE" && Dates.Count < 50)
+                        Dates.Add(line.Text);
                     line = line.Read(provider);
                 }
-
-                if (line != null && line.Tag == "DATE" && Dates.Count < 50)
-                    Dates.Add(line.Text);
 
                 _text = builder.ToString();
                 builder = null;

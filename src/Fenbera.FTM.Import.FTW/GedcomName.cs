@@ -1,5 +1,6 @@
 using System;
 using FTM.Data.DB;
+using MyFamily.Shared;
 using TaldaTor.Shared;
 using TaldaTor.Shared.Interfaces;
 

@@ -11,7 +11,6 @@ using FTM.Data.DB;
 using FTM.Data.Errors;
 using FTM.Data.NextDB;
 using FTM.Import.Protocols;
-using FTM.Import.FTW;
 using FTM.Shared;
 using TaldaTor.Shared;
 
@@ -183,13 +182,13 @@ namespace FTM.Import
                     DateTime date = (DateTime) _headerRecord.created;
                     WriteLog(string.Format(ImportStrings.ImportSummaryCreatedOn, date.ToString("D")));
                 }
+            }
                 if (_headerErrors != null)
                 {
                     foreach (string err in _headerErrors)
                         WriteLogError(err);
                     _headerErrors = null;
                 }
-            }
 
             using (new CommandDescriptionBehaviorScope(CommandDescriptionBehavior.DisableConstraints |
                                                        CommandDescriptionBehavior.WriteNotesTable |
@@ -653,8 +652,13 @@ namespace FTM.Import
                 WriteLogError(err);
         }
 
+        private readonly HashSet<string> _loggedErrors = new HashSet<string>();
+
         private void WriteLogError(string errStr)
         {
+            // The file is read more than once; each error is logged once.
+            if (!_loggedErrors.Add(errStr))
+                return;
             if (IsLogOpen)
             {
                 if (NumErrors == 0)

@@ -100,7 +100,7 @@ namespace FTM.Import
         private bool IsFactEmpty(GedcomLine line, ImportFactType ft)
         {
             // Check for empty birth, death or burial facts
-            switch (ft._factTypeId)
+            switch (ft.FactTypeId)
             {
                 case FT.BIRTH:
                 case FT.DEATH:
@@ -152,6 +152,7 @@ namespace FTM.Import
 								// Last parse attempt: keep the supplied text as the date so the import goes on.
 								if (parseTry == maxParseTries - 1) {
 									fact.Date = line.Text.Trim();
+									provider.LogError(line.LineNum, GedcomErrCode.InvalidDate.ToString(), String.Format(ImportStrings.ErrorInvalidDate, fact.FactType.Name, line.Text));
 								}
 							}
 						} catch (Exception) {
@@ -179,7 +180,7 @@ namespace FTM.Import
 
             case "_PRIM":
                 if (line.Text.ToLower().Trim() == "y")
-                    _person.SetFactPreferred(fact);
+                    _person?.SetFactPreferred(fact);
                 break;
 
             case "PLACE":

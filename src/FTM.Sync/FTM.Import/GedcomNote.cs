@@ -35,57 +35,50 @@ namespace FTM.Import
 				noteType = "1";
 			}
 
-			NoteID id;
-			if (!provider._noteXRefs.TryGetValue(xref, out id))
+			// A NOTE record's text goes into the notes of the records that point to it.
+			if (DbObject == null)
+			{
+				return;
+			}
+
+			note = provider.FtmDatabase.DbNoteManager.GetFirstNoteWithCategory(
+						DbObject,
+						noteType,
+						true);
+			if (note == null)
 			{
 				note =
-					DbObject != null
-						? provider.FtmDatabase.DbNoteManager.GetFirstNoteWithCategory(
-							DbObject,
-							noteType,
-							true)
-						: null;
-				if (note == null)
-				{
-					note =
-						provider.FtmDatabase.DbNoteManager.CreateNote(
-							DbObject,
-							noteType.Equals("1") ? "1" : "0");
-				}
-				else
-				{
-					if (noteType.Equals("1"))
-					{
-						note.Category = "1";
-					}
-					else
-					{
-						note.Category = "0";
-					}
-
-				    note.Save();
-				}
-
-				if (note != null)
-				{
-					provider._noteXRefs[xref] = (NoteID) note.ID;
-				}
+					provider.FtmDatabase.DbNoteManager.CreateNote(
+						DbObject,
+						noteType.Equals("1") ? "1" : "0");
 			}
 			else
 			{
-				note = provider.FtmDatabase.DbNoteManager.Get((int)id);
-				if (!string.IsNullOrEmpty(note.Text))
+				if (noteType.Equals("1"))
 				{
-					note.Text = note.Text.TrimEnd(new char[] { }) + "\r\n\r\n" + line.Text;
-                }
-                else
+					note.Category = "1";
+				}
+				else
 				{
-					note.Text = line.Text;
+					note.Category = "0";
 				}
 
-				ProcessLines(line, provider);
-				provider.FtmDatabase.DbNoteManager.SaveObject(note);
+			    note.Save();
 			}
+
+			string text;
+			provider._noteTexts.TryGetValue(xref, out text);
+			if (!string.IsNullOrEmpty(note.Text))
+			{
+				note.Text = note.Text.TrimEnd(new char[] { }) + "\r\n\r\n" + text;
+            }
+            else
+			{
+				note.Text = text;
+			}
+
+			ProcessLines(line, provider);
+			provider.FtmDatabase.DbNoteManager.SaveObject(note);
 		}
 
 		/// <summary>
@@ -125,6 +118,7 @@ namespace FTM.Import
 					note.Text = note.Text + "\n\n" + line.Text;
 				}
 
+				this.note = note;
 				ProcessLines(line, provider);
 				provider.FtmDatabase.DbNoteManager.SaveObject(note);
 			}

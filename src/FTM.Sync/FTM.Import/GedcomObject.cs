@@ -214,7 +214,7 @@ namespace FTM.Import
 						{
 							// try media directory relative to selected gedcom file
 							var fi = new FileInfo(provider.FileToImport);
-							string fileReference = string.Format("{0}\\{1}", fi.DirectoryName, _fileReference);
+							string fileReference = Path.Combine(fi.DirectoryName, _fileReference);
 							if (File.Exists(fileReference))
 							{
 								_fileReference = fileReference;

@@ -4,7 +4,9 @@ namespace FTM.Import {
   using System.Linq;
   using FTM.Data;
   using FTM.Data.DB;
+  using FTM.Shared;
   using MyFamily.Shared.Interfaces;
+  using TaldaTor.Shared.Interfaces;
 
   internal class GedcomFamily : GedcomRecord {
     GedcomFact unionFact = null;
@@ -147,9 +149,9 @@ namespace FTM.Import {
         }
       }
       if (factType != null) {
-        if ((FactTypeID)factType.FactTypeId == FactTypeID.Marriage)
+        if ((FactTypeID)factType.FactTypeId == FactTypeID.Divorce)
           unionRelationship.Status = (int)RelationshipStatus.Dissolution;
-        else if ((FactTypeID)factType.FactTypeId == FactTypeID.Divorce)
+        else if ((FactTypeID)factType.FactTypeId == FactTypeID.Separation)
           unionRelationship.Status = (int)RelationshipStatus.Separation;
         else if ((FactTypeID)factType.FactTypeId == FactTypeID.Annulment)
           unionRelationship.Status = (int)RelationshipStatus.Annulled;

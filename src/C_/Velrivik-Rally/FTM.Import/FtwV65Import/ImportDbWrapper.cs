@@ -4,6 +4,7 @@ using FTM.Data.NextDB.Objects;
 using InstallerLib;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -65,7 +65,7 @@ namespace FTM.Import
             _isTransaction = isTransaction;
 
             bool success = false;
-            if (_importProvider.InitImport(ImportMode.New, _dbProvider, new FTM.Data.DataManager(_dbProvider), false))
+            if (_importProvider.InitImport(ImportMode.New, _dbProvider, new FTM.Data.DataManager(_dbProvider), true))
             {
                 // Get preview info
                 ImportPreviewInfo? previewInfo = _importProvider.GetImportPreviewInfo();

@@ -1,7 +1,6 @@
 using System;
 using FTM.Data;
 using FTM.Data.DF;
-using Ancestry;
 
 namespace FTM.Import
 {
@@ -165,7 +164,22 @@ namespace FTM.Import
     /// A catch-all value for formats that do not have any special detail
     /// and do not have a valid value in the Priority property
     /// </summary>
-    Other = 12
+    Other = 12,
+
+    /// <summary>
+    /// A GEDCOM file
+    /// </summary>
+    Gedcom = 13,
+
+    /// <summary>
+    /// A file whose program is not known
+    /// </summary>
+    Unknown = 14,
+
+    /// <summary>
+    /// World Family Tree format
+    /// </summary>
+    WFT = 15
   }
 
   public enum ImportExceptionType

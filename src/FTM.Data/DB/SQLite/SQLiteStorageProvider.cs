@@ -1,0 +1,58 @@
+using System.Data.SQLite;
+using System.Linq;
+using MyFamily.Shared;
+
+namespace FTM.Data.DB.SQLite
+{
+    /// <summary>A tree stored in an SQLite file, or in memory for the file name ":memory:".</summary>
+    public class SQLiteStorageProvider : IFtmFileDatabase
+    {
+        public SQLiteStorageProvider(string fileName)
+        {
+            FileName = fileName;
+            Connection = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = fileName }.ConnectionString);
+        }
+
+        public string FileName { get; }
+        public SQLiteConnection Connection { get; }
+
+        public void Open() => Connection.Open();
+
+        /// <summary>Opens a new tree file and makes its tables, with the built-in fact types.</summary>
+        public void Create()
+        {
+            Open();
+            foreach (TableInfo table in Schema.All)
+            {
+                Execute($"CREATE TABLE {table.TableName} (ID INTEGER PRIMARY KEY, {string.Join(", ", table.Columns.Skip(1))})");
+            }
+
+            foreach (FactTypeFormatInfo.Entry type in FactTypeFormatInfo.Default.FactTypes)
+            {
+                Execute("INSERT INTO FactType VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    type.ID, type.Tag, type.Name, type.ShortName, type.Abbreviation, (int)type.FactClass);
+            }
+        }
+
+        public void IndexTables()
+        {
+            foreach (TableInfo table in Schema.All)
+            {
+                foreach (string column in table.Columns.Where(c => c != "ID" && c.EndsWith("ID")))
+                    Execute($"CREATE INDEX IF NOT EXISTS {table.TableName}_{column} ON {table.TableName} ({column})");
+            }
+        }
+
+        public void Close() => Connection.Close();
+
+        private void Execute(string sql, params object[] args)
+        {
+            using (var command = new SQLiteCommand(sql, Connection))
+            {
+                for (int i = 0; i < args.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, args[i]);
+                command.ExecuteNonQuery();
+            }
+        }
+    }
+}

@@ -1,0 +1,289 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using FTM.Data.DB;
+using FTM.Data.DF.Utils;
+using FTM.Data.NextDB.Managers;
+using FTM.Data.NextDB.Objects;
+
+namespace FTM.Data.NextDB
+{
+    /// <summary>A tree: its records, reached through the managers.</summary>
+    public interface IFtmDatabaseNext
+    {
+        string FileName { get; }
+        /// <summary>The folder the tree's media files are kept in.</summary>
+        string MediaDirectory { get; }
+        bool Importing { get; set; }
+        SyncVersionManager SyncVersionManager { get; }
+        DbPersonManager DbPersonManager { get; }
+        DbFactManager DbFactManager { get; }
+        DbFactTypeManager DbFactTypeManager { get; }
+        DbRelationshipManager DbRelationshipManager { get; }
+        DbChildRelationshipManager DbChildRelationshipManager { get; }
+        DbNoteManager DbNoteManager { get; }
+        DbMediaFileManager DbMediaFileManager { get; }
+        DbMediaLinkManager DbMediaLinkManager { get; }
+        DbRepositoryManager DbRepositoryManager { get; }
+        DbMasterSourceManager DbMasterSourceManager { get; }
+        DbCitationManager DbCitationManager { get; }
+        DbCitationLinkManager DbCitationLinkManager { get; }
+        DbPlaceManager DbPlaceManager { get; }
+        DbTaskManager DbTaskManager { get; }
+        DbTagManager DbTagManager { get; }
+        DbTagLinkManager DbTagLinkManager { get; }
+        DbSettingsManager DbSettingsManager { get; }
+        IDQTransaction BeginTransaction(bool immediate);
+        /// <summary>Gathers the writes that follow into one transaction, until SaveAllChanges.</summary>
+        void SuspendUpdateOperations();
+        void ResumeUpdateOperations();
+        /// <summary>Commits what was written since SuspendUpdateOperations.</summary>
+        void SaveAllChanges();
+        /// <summary>Undoes what was written since SuspendUpdateOperations.</summary>
+        void CancelImport();
+    }
+
+    public class FtmDatabaseNext : IFtmDatabaseNext
+    {
+        private readonly IFtmFileDatabase _storage;
+        private readonly Dictionary<TableInfo, Dictionary<int, NextDbRecord>> _loaded = new Dictionary<TableInfo, Dictionary<int, NextDbRecord>>();
+        private SQLiteTransaction _transaction;
+        private int _transactionDepth;
+        private IDQTransaction _updateBatch;
+
+        internal FtmDatabaseNext(IFtmFileDatabase storage)
+        {
+            _storage = storage;
+            SyncVersionManager = new SyncVersionManager(this);
+            DbPersonManager = new DbPersonManager(this);
+            DbFactManager = new DbFactManager(this);
+            DbFactTypeManager = new DbFactTypeManager(this);
+            DbRelationshipManager = new DbRelationshipManager(this);
+            DbChildRelationshipManager = new DbChildRelationshipManager(this);
+            DbNoteManager = new DbNoteManager(this);
+            DbMediaFileManager = new DbMediaFileManager(this);
+            DbMediaLinkManager = new DbMediaLinkManager(this);
+            DbRepositoryManager = new DbRepositoryManager(this);
+            DbMasterSourceManager = new DbMasterSourceManager(this);
+            DbCitationManager = new DbCitationManager(this);
+            DbCitationLinkManager = new DbCitationLinkManager(this);
+            DbPlaceManager = new DbPlaceManager(this);
+            DbTaskManager = new DbTaskManager(this);
+            DbTagManager = new DbTagManager(this);
+            DbTagLinkManager = new DbTagLinkManager(this);
+            DbSettingsManager = new DbSettingsManager(this);
+        }
+
+        public string FileName => _storage.FileName;
+        public string MediaDirectory =>
+            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(FileName)), Path.GetFileNameWithoutExtension(FileName) + " Media");
+        public bool Importing { get; set; }
+        public SyncVersionManager SyncVersionManager { get; }
+        public DbPersonManager DbPersonManager { get; }
+        public DbFactManager DbFactManager { get; }
+        public DbFactTypeManager DbFactTypeManager { get; }
+        public DbRelationshipManager DbRelationshipManager { get; }
+        public DbChildRelationshipManager DbChildRelationshipManager { get; }
+        public DbNoteManager DbNoteManager { get; }
+        public DbMediaFileManager DbMediaFileManager { get; }
+        public DbMediaLinkManager DbMediaLinkManager { get; }
+        public DbRepositoryManager DbRepositoryManager { get; }
+        public DbMasterSourceManager DbMasterSourceManager { get; }
+        public DbCitationManager DbCitationManager { get; }
+        public DbCitationLinkManager DbCitationLinkManager { get; }
+        public DbPlaceManager DbPlaceManager { get; }
+        public DbTaskManager DbTaskManager { get; }
+        public DbTagManager DbTagManager { get; }
+        public DbTagLinkManager DbTagLinkManager { get; }
+        public DbSettingsManager DbSettingsManager { get; }
+
+        public IDQTransaction BeginTransaction(bool immediate)
+        {
+            if (_transactionDepth++ == 0)
+                _transaction = _storage.Connection.BeginTransaction(immediate ? System.Data.IsolationLevel.Serializable : System.Data.IsolationLevel.ReadCommitted);
+            return new Transaction(this);
+        }
+
+        public void SuspendUpdateOperations()
+        {
+            if (_updateBatch == null)
+                _updateBatch = BeginTransaction(true);
+        }
+
+        public void ResumeUpdateOperations() => SaveAllChanges();
+
+        public void SaveAllChanges()
+        {
+            _updateBatch?.Commit();
+            _updateBatch = null;
+        }
+
+        public void CancelImport()
+        {
+            _updateBatch?.Dispose();
+            _updateBatch = null;
+        }
+
+        private class Transaction : IDQTransaction
+        {
+            private FtmDatabaseNext _db;
+
+            public Transaction(FtmDatabaseNext db)
+            {
+                _db = db;
+            }
+
+            public void Commit()
+            {
+                if (_db != null && --_db._transactionDepth == 0)
+                {
+                    _db._transaction.Commit();
+                    _db._transaction = null;
+                }
+                _db = null;
+            }
+
+            public void Dispose()
+            {
+                if (_db == null || _db._transaction == null)
+                    return;
+                _db._transaction.Rollback();
+                _db._transaction = null;
+                _db._transactionDepth = 0;
+                _db._loaded.Clear();
+                _db = null;
+            }
+        }
+
+        internal SQLiteCommand Command(string sql, params object[] args)
+        {
+            var command = new SQLiteCommand(sql, _storage.Connection, _transaction);
+            for (int i = 0; i < args.Length; i++)
+                command.Parameters.AddWithValue("@p" + i, args[i]);
+            return command;
+        }
+
+        internal object Scalar(string sql, params object[] args)
+        {
+            using (SQLiteCommand command = Command(sql, args))
+            {
+                object value = command.ExecuteScalar();
+                return value is DBNull ? null : value;
+            }
+        }
+
+        internal void Execute(string sql, params object[] args)
+        {
+            using (SQLiteCommand command = Command(sql, args))
+                command.ExecuteNonQuery();
+        }
+
+        /// <summary>The records of the table that match the condition, in ID order.</summary>
+        internal List<NextDbRecord> Select(TableInfo table, string condition, params object[] args)
+        {
+            var records = new List<NextDbRecord>();
+            string sql = $"SELECT * FROM {table.TableName}" + (condition == null ? "" : " WHERE " + condition) + " ORDER BY ID";
+            using (SQLiteCommand command = Command(sql, args))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    int id = Convert.ToInt32(reader.GetValue(0));
+                    if (!Loaded(table).TryGetValue(id, out NextDbRecord record))
+                    {
+                        var data = new object[table.Columns.Length];
+                        for (int i = 0; i < data.Length; i++)
+                            data[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        record = NewRecord(table, data);
+                        Loaded(table)[id] = record;
+                    }
+                    records.Add(record);
+                }
+            }
+            return records;
+        }
+
+        internal NextDbRecord Load(TableInfo table, int id)
+        {
+            if (id <= 0)
+                return null;
+            return Loaded(table).TryGetValue(id, out NextDbRecord record) ? record : Select(table, "ID = @p0", id).FirstOrDefault();
+        }
+
+        /// <summary>Writes a new row; a row without an ID gets the next one.</summary>
+        internal NextDbRecord Insert(TableInfo table, object[] data)
+        {
+            if (data[0] != null && Convert.ToInt32(data[0]) == 0)
+                data[0] = null;
+            string columns = string.Join(", ", table.Columns);
+            string values = string.Join(", ", table.Columns.Select((c, i) => "@p" + i));
+            Execute($"INSERT INTO {table.TableName} ({columns}) VALUES ({values})", data.Select(v => v is bool b ? (b ? 1 : 0) : v).ToArray());
+            if (data[0] == null)
+                data[0] = (int)_storage.Connection.LastInsertRowId;
+            NextDbRecord record = NewRecord(table, data);
+            Loaded(table)[record.ID] = record;
+            return record;
+        }
+
+        internal void Update(NextDbRecord record)
+        {
+            TableInfo table = record.RecordTable;
+            string assignments = string.Join(", ", table.Columns.Skip(1).Select((c, i) => $"{c} = @p{i + 1}"));
+            Execute($"UPDATE {table.TableName} SET {assignments} WHERE ID = @p0", record.Data);
+            record.Modified = false;
+        }
+
+        internal void Delete(NextDbRecord record)
+        {
+            Execute($"DELETE FROM {record.RecordTable.TableName} WHERE ID = @p0", record.ID);
+            Loaded(record.RecordTable).Remove(record.ID);
+        }
+
+        private Dictionary<int, NextDbRecord> Loaded(TableInfo table)
+        {
+            if (!_loaded.TryGetValue(table, out Dictionary<int, NextDbRecord> records))
+                _loaded[table] = records = new Dictionary<int, NextDbRecord>();
+            return records;
+        }
+
+        private NextDbRecord NewRecord(TableInfo table, object[] data)
+        {
+            switch (table.TableName)
+            {
+                case "Person": return new DbPerson(this, data);
+                case "Fact": return new DbFact(this, data);
+                case "FactType": return new DbFactType(this, data);
+                case "Relationship": return new DbRelationship(this, data);
+                case "ChildRelationship": return new DbChildRelationship(this, data);
+                case "Note": return new DbNote(this, data);
+                case "MediaFile": return new DbMediaFile(this, data);
+                case "Repository": return new DbRepository(this, data);
+                case "MasterSource": return new DbMasterSource(this, data);
+                case "Source": return new DbSource(this, data);
+                case "SourceLink": return new DbSourceLink(this, data);
+                case "Place": return new DbPlace(this, data);
+                case "Task": return new DbTask(this, data);
+                case "Tag": return new DbTag(this, data);
+                default: return new DbLink(this, table, data);
+            }
+        }
+    }
+
+    /// <summary>Makes the storage of a tree file and the data provider over it.</summary>
+    public class DbProviderFactory
+    {
+        public static DbProviderFactory Default { get; } = new DbProviderFactory();
+
+        public IFtmFileDatabase CreateStorageProvider(string fileName) => new DB.SQLite.SQLiteStorageProvider(fileName);
+
+        /// <summary>The data provider of a storage; with indexTables the storage's indexes are made first.</summary>
+        public IFtmDatabaseNext CreateDataProvider(IFtmFileDatabase storage, bool indexTables)
+        {
+            if (indexTables)
+                storage.IndexTables();
+            return new FtmDatabaseNext(storage);
+        }
+    }
+}

@@ -1,0 +1,337 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using FTM.Data.DB;
+using FTM.Data.NextDB.Managers.Extended;
+using FTM.Data.NextDB.Objects;
+using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared.Interfaces;
+
+namespace FTM.Data.NextDB.Managers
+{
+    /// <summary>Gets, makes, writes and removes the records of one table.</summary>
+    public abstract class DbObjectManager<T> where T : class, IDbDataObject
+    {
+        protected DbObjectManager(FtmDatabaseNext db, TableInfo table)
+        {
+            Db = db;
+            Table = table;
+        }
+
+        protected FtmDatabaseNext Db { get; }
+        protected TableInfo Table { get; }
+
+        public int ObjectsCount => Convert.ToInt32(Db.Scalar($"SELECT COUNT(*) FROM {Table.TableName}"));
+
+        public T Get(int id) => Db.Load(Table, id) as T;
+
+        public void SaveObject(T item) => item.Save();
+
+        public void RemoveObject(T item) => Db.Delete((NextDbRecord)(object)item);
+
+        /// <summary>Writes a new row; its ID, column 0, is given when the row has none.</summary>
+        protected internal T Create(params object[] data) => (T)(object)Db.Insert(Table, data);
+
+        protected List<T> Where(string condition, params object[] args) => Db.Select(Table, condition, args).Cast<T>().ToList();
+
+        protected static int LinkId(IDbDataObject owner) => owner?.ID ?? 0;
+
+        protected static int LinkTableId(IDbDataObject owner) => (owner as NextDbRecord)?.RecordTable.LinkTableID ?? 0;
+
+        protected List<T> Linked(IDbDataObject owner) => Where("LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner));
+    }
+
+    public class DbPersonManager : DbObjectManager<IDbPerson>
+    {
+        public DbPersonManager(FtmDatabaseNext db) : base(db, Schema.Person) { }
+
+        /// <summary>A new person; an id of 0 takes the next free one.</summary>
+        public IDbPerson CreatePerson(int id, Guid guid)
+        {
+            var data = new object[Table.Columns.Length];
+            data[0] = id;
+            data[1] = (guid == Guid.Empty ? Guid.NewGuid() : guid).ToString();
+            data[3] = (int)PersonGender.Unknown;
+            return Create(data);
+        }
+
+        /// <summary>The first of the given people that is in the tree, else the person with the lowest ID.</summary>
+        public IDbPerson GetFirstPerson(int[] ids)
+        {
+            return ids.Select(Get).FirstOrDefault(p => p != null) ?? Where("ID = (SELECT MIN(ID) FROM Person)").FirstOrDefault();
+        }
+    }
+
+    public class DbFactManager : DbObjectManager<IDbFact>
+    {
+        public DbFactManager(FtmDatabaseNext db) : base(db, Schema.Fact) { }
+
+        /// <summary>A new fact of the person or relationship, at the place with placeId (0: none).</summary>
+        public IDbFact CreateFact(IDbDataObject owner, int placeId, int factTypeId) =>
+            Create(null, LinkId(owner), LinkTableId(owner), factTypeId, 0, 0, null, placeId, null);
+
+        /// <summary>
+        /// The owner's preferred fact of the type: with reuseExisting the one it has already (as a person
+        /// named in a family before its own record has), else a new fact made the preferred one.
+        /// </summary>
+        public IDbFact CreateFactPreferred(IDbDataObject owner, int factTypeId, bool reuseExisting)
+        {
+            IDbFact fact = reuseExisting
+                ? Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2 AND Preferred = 1", LinkId(owner), LinkTableId(owner), factTypeId).FirstOrDefault()
+                : null;
+            if (fact != null)
+                return fact;
+            fact = CreateFact(owner, 0, factTypeId);
+            if (owner is IDbPerson person)
+                person.SetFactPreferred(fact);
+            else
+                MakePreferred((DbFact)fact);
+            return fact;
+        }
+
+        /// <summary>Marks the fact as preferred, and the owner's other facts of its type as not.</summary>
+        internal void MakePreferred(DbFact fact)
+        {
+            foreach (DbFact other in Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2", fact.LinkID, fact.LinkTableID, fact.FactTypeId).Cast<DbFact>())
+            {
+                if (other.IsPreferred != (other.ID == fact.ID))
+                {
+                    other.IsPreferred = other.ID == fact.ID;
+                    other.Save();
+                }
+            }
+        }
+    }
+
+    public class DbFactTypeManager : DbObjectManager<IDbFactType>
+    {
+        public DbFactTypeManager(FtmDatabaseNext db) : base(db, Schema.FactType) { }
+
+        public IList<IDbFactType> GetAll() => Where(null);
+
+        /// <summary>A new custom fact type; custom types have IDs from 1000 on.</summary>
+        public IDbFactType CreateFactType()
+        {
+            int id = Math.Max(999, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
+            return Create(id, null, null, null, null, 0);
+        }
+    }
+
+    public class DbRelationshipManager : DbObjectManager<IDbRelationship>
+    {
+        public DbRelationshipManager(FtmDatabaseNext db) : base(db, Schema.Relationship) { }
+
+        /// <summary>A new couple relationship; either person may be missing.</summary>
+        public IDbRelationship CreateRelationship(IDbPerson person1, IDbPerson person2) =>
+            Create(null, LinkId(person1), LinkId(person2), (int)RelationshipNature.Meeting, 0, 0, 0, 0);
+
+        /// <summary>Removes the relationships left with neither a partner nor a child.</summary>
+        public void FixRelationShips()
+        {
+            Db.Execute("DELETE FROM Relationship WHERE Person1ID = 0 AND Person2ID = 0 AND ID NOT IN (SELECT RelationshipID FROM ChildRelationship)");
+        }
+    }
+
+    public class DbChildRelationshipManager : DbObjectManager<IDbChildRelationship>, IExtendedDbChildRelationshipManager
+    {
+        public DbChildRelationshipManager(FtmDatabaseNext db) : base(db, Schema.ChildRelationship) { }
+
+        public void SetPreferredChildRelationshipIfAbsent(IDbPerson child, IDbChildRelationship childRelationship)
+        {
+            if (child.PreferredChildRelationshipId == 0)
+                child.PreferredChildRelationship = childRelationship;
+        }
+    }
+
+    public class DbNoteManager : DbObjectManager<IDbNote>
+    {
+        public DbNoteManager(FtmDatabaseNext db) : base(db, Schema.Note) { }
+
+        /// <summary>A new note of the record (or of none), in category "0", the general notes.</summary>
+        public IDbNote CreateNote(IDbDataObject owner) => CreateNote(owner, "0");
+
+        public IDbNote CreateNote(IDbDataObject owner, string category) =>
+            Create(null, LinkId(owner), LinkTableId(owner), null, category, 0);
+
+        public IList<IDbNote> GetNotes(IDbDataObject owner) => Linked(owner);
+
+        /// <summary>The record's first note of the category; private notes only with includePrivate.</summary>
+        public IDbNote GetFirstNoteWithCategory(IDbDataObject owner, string category, bool includePrivate) =>
+            Linked(owner).FirstOrDefault(n => n.Category == category && (includePrivate || !n.Private));
+    }
+
+    public class DbMediaFileManager : DbObjectManager<IDbMediaFile>
+    {
+        public DbMediaFileManager(FtmDatabaseNext db) : base(db, Schema.MediaFile) { }
+
+        public IDbMediaFile CreateMediaFile() => Create(new object[Table.Columns.Length]);
+
+        /// <summary>A new media file linked to the record at the place order in its media (-1: last).</summary>
+        public IDbMediaFile CreateMediaFile(IDbDataObject owner, int order)
+        {
+            IDbMediaFile mediaFile = CreateMediaFile();
+            Db.DbMediaLinkManager.AddMediaFile(owner, mediaFile, order);
+            return mediaFile;
+        }
+
+        /// <summary>Removes the media file and its links.</summary>
+        public new void RemoveObject(IDbMediaFile mediaFile)
+        {
+            Db.Execute("DELETE FROM MediaLink WHERE MediaFileID = @p0", mediaFile.ID);
+            base.RemoveObject(mediaFile);
+        }
+    }
+
+    public class DbMediaLinkManager : DbObjectManager<DbLink>
+    {
+        public DbMediaLinkManager(FtmDatabaseNext db) : base(db, Schema.MediaLink) { }
+
+        /// <summary>Links the media file to the record at the place order in its media (-1: last).</summary>
+        public void AddMediaFile(IDbDataObject owner, IDbMediaFile mediaFile, int order)
+        {
+            if (order < 0)
+                order = Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM MediaLink WHERE LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner)));
+            Create(null, mediaFile.ID, LinkId(owner), LinkTableId(owner), order);
+        }
+    }
+
+    public class DbRepositoryManager : DbObjectManager<IDbRepository>
+    {
+        public DbRepositoryManager(FtmDatabaseNext db) : base(db, Schema.Repository) { }
+
+        public IDbRepository CreateRepository() => Create(new object[Table.Columns.Length]);
+    }
+
+    public class DbMasterSourceManager : DbObjectManager<IDbMasterSource>
+    {
+        public DbMasterSourceManager(FtmDatabaseNext db) : base(db, Schema.MasterSource) { }
+
+        public IDbMasterSource CreateMasterSource() => Create(new object[Table.Columns.Length]);
+    }
+
+    public class DbCitationManager : DbObjectManager<IDbSource>
+    {
+        public DbCitationManager(FtmDatabaseNext db) : base(db, Schema.Source) { }
+
+        /// <summary>The number of citations in the tree.</summary>
+        public int SourceCount => ObjectsCount;
+
+        public IDbSource CreateSource() => Create(new object[Table.Columns.Length]);
+    }
+
+    public class DbCitationLinkManager : DbObjectManager<IDbSourceLink>
+    {
+        public DbCitationLinkManager(FtmDatabaseNext db) : base(db, Schema.SourceLink) { }
+
+        /// <summary>Links the citation to the fact or record it supports.</summary>
+        public IDbSourceLink AddSource(IDbDataObject owner, IDbSource source) =>
+            Create(null, source.ID, LinkId(owner), LinkTableId(owner));
+    }
+
+    public class DbPlaceManager : DbObjectManager<IDbPlace>
+    {
+        public DbPlaceManager(FtmDatabaseNext db) : base(db, Schema.Place) { }
+
+        /// <summary>The place with the encoded name; made when the tree has none yet.</summary>
+        public IDbPlace CreatePlace(string name) => Where("Name = @p0", name).FirstOrDefault() ?? Create(null, name);
+    }
+
+    public class DbTaskManager : DbObjectManager<IDbTask>
+    {
+        public DbTaskManager(FtmDatabaseNext db) : base(db, Schema.Task) { }
+
+        public IDbTask CreateTask() => CreateTask(null);
+
+        /// <summary>A new research task about the record.</summary>
+        public IDbTask CreateTask(IDbDataObject owner) => Create(null, LinkId(owner), LinkTableId(owner), null, 0);
+    }
+
+    public class DbTagManager : DbObjectManager<IDbTag>
+    {
+        public DbTagManager(FtmDatabaseNext db) : base(db, Schema.Tag) { }
+
+        public IDbTag GetTag(string name, int type) => Where("Name = @p0 AND Type = @p1", name, type).FirstOrDefault();
+
+        /// <summary>A new tag (or category) for the records of the table linkTableId.</summary>
+        public IDbTag CreateTag(int parentId, string name, bool isCategory, string color, bool hidden, int linkTableId) =>
+            Create(null, parentId, name, isCategory ? 1 : NextDbUtil.Tag, color, hidden ? 1 : 0, linkTableId);
+    }
+
+    public class DbTagLinkManager : DbObjectManager<DbLink>
+    {
+        public DbTagLinkManager(FtmDatabaseNext db) : base(db, Schema.TagLink) { }
+
+        public void AttachTag(IDbDataObject item, IDbTag tag) => Create(null, tag.ID, LinkId(item), LinkTableId(item));
+    }
+
+    /// <summary>The tree's settings, kept by name.</summary>
+    public class DbSettingsManager
+    {
+        private readonly FtmDatabaseNext _db;
+
+        public DbSettingsManager(FtmDatabaseNext db)
+        {
+            _db = db;
+        }
+
+        public int HomePerson
+        {
+            get => Convert.ToInt32(Get("HomePerson") ?? 0);
+            set => Set("HomePerson", value);
+        }
+
+        public string HomePersonName
+        {
+            get => Get("HomePersonName") as string;
+            set => Set("HomePersonName", value);
+        }
+
+        public Sex HomePersonSex
+        {
+            get => (Sex)Convert.ToInt32(Get("HomePersonSex") ?? (int)Sex.Unknown);
+            set => Set("HomePersonSex", (int)value);
+        }
+
+        public Image HomePersonPicture
+        {
+            get => Get("HomePersonPicture") is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
+            set
+            {
+                if (value == null)
+                {
+                    Set("HomePersonPicture", null);
+                    return;
+                }
+                using (var stream = new MemoryStream())
+                {
+                    value.Save(stream, ImageFormat.Png);
+                    Set("HomePersonPicture", stream.ToArray());
+                }
+            }
+        }
+
+        private object Get(string name) => _db.Scalar("SELECT Value FROM Setting WHERE Name = @p0", name);
+
+        private void Set(string name, object value)
+        {
+            _db.Execute("DELETE FROM Setting WHERE Name = @p0", name);
+            _db.Execute("INSERT INTO Setting (Name, Value) VALUES (@p0, @p1)", name, value);
+        }
+    }
+
+    /// <summary>The version number the next synchronized change of the tree gets.</summary>
+    public class SyncVersionManager
+    {
+        private readonly FtmDatabaseNext _db;
+
+        public SyncVersionManager(FtmDatabaseNext db)
+        {
+            _db = db;
+        }
+
+        public long Version => Convert.ToInt64(_db.Scalar("SELECT Value FROM Setting WHERE Name = 'SyncVersion'") ?? 0L);
+    }
+}

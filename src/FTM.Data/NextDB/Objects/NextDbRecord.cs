@@ -1,0 +1,49 @@
+using System;
+using FTM.Data.DB;
+
+namespace FTM.Data.NextDB.Objects
+{
+    /// <summary>A record of the tree: its row, read and written by column.</summary>
+    public abstract class NextDbRecord : IDbDataObject
+    {
+        protected NextDbRecord(FtmDatabaseNext db, object[] data)
+        {
+            Db = db;
+            Data = data;
+        }
+
+        internal FtmDatabaseNext Db { get; }
+        public object[] Data { get; }
+        /// <summary>The table the record is a row of.</summary>
+        public abstract TableInfo RecordTable { get; }
+        public int ID => GetInt(0);
+        public bool Modified { get; internal set; }
+
+        public void Save() => Db.Update(this);
+
+        protected int GetInt(int column) => Data[column] == null ? 0 : Convert.ToInt32(Data[column]);
+
+        protected bool GetBool(int column) => GetInt(column) != 0;
+
+        protected string GetString(int column) => Data[column] as string;
+
+        protected void Set(int column, object value)
+        {
+            if (value is bool flag)
+                value = flag ? 1 : 0;
+            Data[column] = value;
+            Modified = true;
+        }
+    }
+
+    public static class NextDbUtil
+    {
+        /// <summary>The type of a tag that is a plain tag, not a category.</summary>
+        public const int Tag = 0;
+    }
+
+    public static class NextDbTaskMetaData
+    {
+        public static TableInfo Table => Schema.Task;
+    }
+}

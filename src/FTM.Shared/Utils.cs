@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using MyFamily.Shared.Interfaces;
+
+namespace FTM.Shared
+{
+    public static class Utils
+    {
+        /// <summary>The sex a sex fact's number stands for (0 male, 1 female, else unknown).</summary>
+        public static Sex TranslateSex(this int sex)
+        {
+            switch (sex)
+            {
+                case 0:
+                    return Sex.Male;
+                case 1:
+                    return Sex.Female;
+                default:
+                    return Sex.Unknown;
+            }
+        }
+
+        /// <summary>Substring that stops at the end of the string instead of throwing; null stays null.</summary>
+        public static string SafeSubstring(string text, int start, int length)
+        {
+            if (text == null || start >= text.Length)
+                return text == null ? null : string.Empty;
+            return text.Substring(start, Math.Min(length, text.Length - start));
+        }
+
+        /// <summary>The text without its white space, cut to maxLength.</summary>
+        public static string RemoveWhitespaceMaxLen(string text, int maxLength)
+        {
+            if (text == null)
+                return null;
+            return SafeSubstring(new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray()), 0, maxLength);
+        }
+    }
+
+    /// <summary>Holds back the cleanup of weak event listeners while a long operation runs.</summary>
+    public static class WeakEventManagerHelper
+    {
+        public static bool IsCleanupDisabled { get; private set; }
+
+        public static void DisableCleanup(bool disable)
+        {
+            IsCleanupDisabled = disable;
+        }
+    }
+}

@@ -1,0 +1,139 @@
+namespace TaldaTor.Shared.Interfaces
+{
+    /// <summary>
+    /// IDs of the built-in fact types. Custom fact types get IDs from 1000 on.
+    /// Names that callers use for the same fact type share one value.
+    /// </summary>
+    public enum FactTypeID
+    {
+        Unknown = -1,
+        None = 0,
+        PersonName = 1,
+        Name = PersonName,
+        Birth = 2,
+        Death = 3,
+        Marriage = 4,
+        Adoption = 5,
+        Annulment = 6,
+        Baptism = 7,
+        BaptismLDS = 8,
+        BarMitzvah = 9,
+        BatMitzvah = 11,
+        Blessing = 12,
+        Burial = 13,
+        Caste = 14,
+        Census = 15,
+        Christening = 16,
+        Circumcision = 17,
+        Confirmation = 18,
+        ConfirmationLDS = 19,
+        Cremation = 20,
+        Degree = 21,
+        Divorce = 22,
+        Education = 23,
+        Elected = 24,
+        Emigration = 25,
+        EndowmentLDS = 27,
+        Engagement = 28,
+        Excommunication = 29,
+        FirstCommunion = 30,
+        Graduation = 32,
+        Immigration = 33,
+        MilitaryService = 34,
+        MissionLDS = 35,
+        Naturalization = 38,
+        Ordination = 39,
+        Probate = 40,
+        Property = 41,
+        Retirement = 42,
+        SealedToParentsLDS = 43,
+        Separation = 44,
+        Will = 45,
+        PersonNameAlias = 46,
+        Nickname = PersonNameAlias,
+        Title = 47,
+        PersonGenderDeclared = 48,
+        Sex = PersonGenderDeclared,
+        Address = 49,
+        AddressPreferred = Address,
+        Email = 50,
+        Web = 51,
+        Telephone = 52,
+        ReferenceId = 53,
+        Description = 54,
+        Height = 55,
+        Weight = 56,
+        PersonCauseOfDeathDeclared = 57,
+        CauseOfDeath = PersonCauseOfDeathDeclared,
+        Medical = 58,
+        PersonNamePrefix = 59,
+        Prefix = PersonNamePrefix,
+        Nationality = 60,
+        Occupation = 61,
+        Religion = 62,
+        FamilyReferenceId = 64,
+        Namesake = 65,
+        AdultChristening = 66,
+        Residence = 67,
+        SealedToSpouseLDS = 74,
+        MarriageLicense = 75,
+        MarriageContract = 76,
+        MarriageBann = 77,
+        MarriageSettlement = 78,
+        DivorceFiled = 81,
+        SocialSecurityNumber = 82,
+        AFN = 83,
+        FamilySearchID = 85,
+        Arrival = 86,
+        Departure = 87,
+    }
+
+    /// <summary>What a fact type is for and which parts its facts carry.</summary>
+    [System.Flags]
+    public enum FactTypeInfo
+    {
+        None = 0,
+        SystemIndividualFact = 0x01,
+        Individual = SystemIndividualFact,
+        SystemMarriageFact = 0x02,
+        Marriage = SystemMarriageFact,
+        Event = 0x04,
+        Standard = 0x08,
+        CustomNamed = 0x10,
+        PureRoleSystemFact = 0x20,
+        NonPreferredPureRoleSystemFact = 0x40,
+        PlaceSystemFact = 0x80,
+    }
+
+    public enum RelationshipStatus
+    {
+        NotSpecified = 0,
+        Ongoing = 1,
+        Separation = 2,
+        Dissolution = 3,
+        Annulled = 4,
+        DissolutionWithDeathOfOneSpouse = 5,
+    }
+
+    /// <summary>The sex stored in a person's sex fact, as its number.</summary>
+    public enum PersonGender
+    {
+        Male = 0,
+        Female = 1,
+        Unknown = 2,
+    }
+}
+
+namespace TaldaTor.Shared.Interfaces
+{
+    /// <summary>The IDs of the fact types the import treats apart, as numbers.</summary>
+    public static class FT
+    {
+        public const int NAME = (int)FactTypeID.PersonName;
+        public const int BIRTH = (int)FactTypeID.Birth;
+        public const int DEATH = (int)FactTypeID.Death;
+        public const int BURIAL = (int)FactTypeID.Burial;
+        public const int RESIDENCE = (int)FactTypeID.Residence;
+        public const int OTHER = (int)FactTypeID.Address;
+    }
+}

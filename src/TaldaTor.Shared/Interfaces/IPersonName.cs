@@ -1,0 +1,11 @@
+namespace TaldaTor.Shared.Interfaces
+{
+    public interface IPersonName
+    {
+        string GivenName { get; }
+        string FamilyName { get; }
+        string NameSuffix { get; }
+        /// <summary>The name as stored: given/family/suffix.</summary>
+        string Text { get; }
+    }
+}
