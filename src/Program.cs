@@ -1,16 +1,22 @@
 using System;
 using System.IO;
+using System.Linq;
 using FTM.Data;
 using FTM.Data.DB;
 using FTM.Data.NextDB;
+using FTM.Export;
 using FTM.Import;
+using FTM.Shared;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace FTM
 {
-    /// <summary>The command line of the import and export: ftm import &lt;tree.ftm&gt; &lt;file&gt;.</summary>
+    /// <summary>The command line of the import and export.</summary>
     public static class Program
     {
-        private const string Usage = "usage: ftm import <tree.ftm> <file.ged>";
+        private const string Usage =
+            "usage: ftm import <tree.ftm> <file.ged|file.gedz>\n" +
+            "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]";
 
         public static int Main(string[] args)
         {
@@ -18,6 +24,8 @@ namespace FTM
             {
                 if (args.Length == 3 && args[0] == "import")
                     return Import(args[1], args[2]);
+                if (args.Length >= 3 && args[0] == "export")
+                    return Export(args[1], args[2], args.Skip(3).ToArray());
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
@@ -33,6 +41,8 @@ namespace FTM
         {
             if (!File.Exists(importFile))
                 throw new FileNotFoundException("The file to import does not exist: " + importFile);
+            if (Path.GetExtension(importFile).ToLowerInvariant() == ".gedz")
+                return ImportGedz(treeFile, importFile);
 
             ImportProvider provider;
             bool success = false;
@@ -76,14 +86,87 @@ namespace FTM
                 return 1;
             }
 
-            ImportSummaryInfo summary = provider.GetImportSummaryInfo();
+            PrintSummary(provider.GetImportSummaryInfo());
+            Console.WriteLine("Log: " + provider.LogFilename);
+            return 0;
+        }
+
+        /// <summary>Imports a GEDCOM file zipped with its media: the media go into the tree's media folder.</summary>
+        private static int ImportGedz(string treeFile, string gedzFile)
+        {
+            // GedcomImportProvider knows an unpacked .gedz by its folder's name.
+            string folder = Path.Combine(Path.GetTempPath(), "FTM_gedz_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                new FastZip().ExtractZip(gedzFile, folder, null);
+                string gedcom = Directory.GetFiles(folder, "*.ged").FirstOrDefault()
+                                ?? throw new InvalidDataException("The .gedz file holds no GEDCOM file: " + gedzFile);
+                return Import(treeFile, gedcom);
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>Writes the tree as GEDCOM (.ged), or as GEDCOM zipped with its media (.gedz).</summary>
+        public static int Export(string treeFile, string outputFile, string[] options)
+        {
+            if (!File.Exists(treeFile))
+                throw new FileNotFoundException("The tree does not exist: " + treeFile);
+
+            var provider = new GedcomExportProvider { IsGedzExport = Path.GetExtension(outputFile).ToLowerInvariant() == ".gedz" };
+            for (int i = 0; i + 1 < options.Length; i += 2)
+            {
+                if (options[i] == "--charset")
+                    provider.GedcomCharSet = (GedcomCharSet)Enum.Parse(typeof(GedcomCharSet), options[i + 1].Replace("-", ""), true);
+                else if (options[i] == "--version" && options[i + 1] == "5.5.1")
+                    provider.GedcomVersion = GedcomVer.v551;
+                else if (options[i] != "--version" || options[i + 1] != "5.5.5")
+                    throw new ArgumentException(Usage);
+            }
+
+            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
+            storage.Open();
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                provider.SubmitterInfo = database.DbSettingsManager.Submitter;
+                ImportSummaryInfo summary = null;
+                provider.ExportWorkFinished += (sender, e) => summary = e.Value;
+                bool success;
+                try
+                {
+                    success = provider.InitExport(new DataManager(database), Path.GetFullPath(outputFile), provider.IsGedzExport) && provider.RunExport();
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(provider.ExportError + ": " + e.Message);
+                    return 1;
+                }
+                if (!success)
+                {
+                    Console.Error.WriteLine(provider.ExportError);
+                    return 1;
+                }
+                PrintSummary(summary);
+                return 0;
+            }
+            finally
+            {
+                storage.Close();
+            }
+        }
+
+        private static void PrintSummary(ImportSummaryInfo summary)
+        {
             Console.WriteLine("People: " + summary.NumIndividuals);
             Console.WriteLine("Families: " + summary.NumFamilies);
             Console.WriteLine("Sources: " + summary.NumSources);
             Console.WriteLine("Media: " + summary.NumMedia);
+            Console.WriteLine("Records: " + summary.NumRecords);
             Console.WriteLine("Errors: " + summary.NumErrors);
-            Console.WriteLine("Log: " + summary.LogFilename);
-            return 0;
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.IO;
+using FTM.Data.DB;
+using FTM.Data.DB.SQLite;
 using FTM.Data.NextDB;
 using MyFamily.Shared.Interfaces;
 
@@ -12,5 +15,22 @@ namespace FTM.Data
         }
 
         public IFtmDatabaseNext NextDB { get; }
+
+        public int HomePerson => NextDB.DbSettingsManager.HomePerson;
+
+        public string MediaDirectory => NextDB.MediaDirectory;
+
+        /// <summary>
+        /// The tree opened again, read-only on a connection of its own, for a reader on one thread;
+        /// null for a tree that is not in a file.
+        /// </summary>
+        public IFtmDatabaseNext GetSingleThreadReadonlyFastNextDB()
+        {
+            if (!File.Exists(NextDB.FileName))
+                return null;
+            IFtmFileDatabase storage = new SQLiteStorageProvider(NextDB.FileName, true);
+            storage.Open();
+            return DbProviderFactory.Default.CreateDataProvider(storage, false);
+        }
     }
 }

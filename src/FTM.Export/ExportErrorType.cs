@@ -11,6 +11,11 @@ namespace FTM.Export
         None = 0,
 
         /// <summary>
+        /// No exception
+        /// </summary>
+        NoError = None,
+
+        /// <summary>
         /// Unknown error
         /// </summary>
         Unknown,

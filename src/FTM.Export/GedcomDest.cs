@@ -38,6 +38,21 @@ namespace FTM.Export
         /// <summary>
         /// Ftm 2014
         /// </summary>
-        Ftm2014
+        Ftm2014,
+
+        /// <summary>
+        /// Ancestral Quest
+        /// </summary>
+        Ancestral,
+
+        /// <summary>
+        /// Descendant programs that read note and media records
+        /// </summary>
+        Descendants,
+
+        /// <summary>
+        /// Direct transfer to a program that reads every extension
+        /// </summary>
+        Direct
     }
 }

@@ -11,6 +11,11 @@ namespace FTM.Export
         Standard,
 
         /// <summary>
+        /// GEDCOM 5.5.5 Gedcom Reservation
+        /// </summary>
+        GedStandard = Standard,
+
+        /// <summary>
         /// FTW -> FTM 2012 Gedcome Upgrade
         /// </summary>
         FTW

@@ -160,6 +160,8 @@ namespace FTM.Import
                 else
                 {
                     SetHomePerson(FtmDatabase);
+                    if (SubmitterInfo != null)
+                        FtmDatabase.DbSettingsManager.Submitter = SubmitterInfo;
                 }
 
                 FtmDatabase.SaveAllChanges();

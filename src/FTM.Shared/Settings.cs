@@ -7,15 +7,24 @@ namespace FTM.Shared
 
         /// <summary>Whether imported place names are matched to their standard form.</summary>
         public bool UsePlaceAuthority { get; set; } = true;
+
+        /// <summary>Whether people without a reference number are given one made from their ID (RINFormatInfo).</summary>
+        public bool AutoRINPersonEnabled { get; set; }
     }
 
-    /// <summary>Who submitted a file: the GEDCOM SUBM record.</summary>
+    /// <summary>Who submitted a file: the GEDCOM SUBM record. Parts not given are empty.</summary>
     public class SubmitterInfo
     {
-        public string FirstName { get; set; }
-        public string LastName { get; set; }
-        public string Address { get; set; }
-        public string Email { get; set; }
-        public string Telephone { get; set; }
+        public string FirstName { get; set; } = string.Empty;
+        public string MiddleName { get; set; } = string.Empty;
+        public string LastName { get; set; } = string.Empty;
+        public string Address { get; set; } = string.Empty;
+        public string AddressLine2 { get; set; } = string.Empty;
+        public string City { get; set; } = string.Empty;
+        public string State { get; set; } = string.Empty;
+        public string PostalCode { get; set; } = string.Empty;
+        public string Country { get; set; } = string.Empty;
+        public string Email { get; set; } = string.Empty;
+        public string Telephone { get; set; } = string.Empty;
     }
 }

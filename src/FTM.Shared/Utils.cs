@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using MyFamily.Shared.Interfaces;
 
@@ -6,18 +7,29 @@ namespace FTM.Shared
 {
     public static class Utils
     {
-        /// <summary>The sex a sex fact's number stands for (0 male, 1 female, else unknown).</summary>
-        public static Sex TranslateSex(this int sex)
+        /// <summary>The sex a person's stored sex stands for ("0" or "m" male, "1" or "f" female, else unknown).</summary>
+        public static Sex TranslateSex(this string sex)
         {
-            switch (sex)
+            switch (sex?.ToLower())
             {
-                case 0:
+                case "0":
+                case "m":
+                case "male":
                     return Sex.Male;
-                case 1:
+                case "1":
+                case "f":
+                case "female":
                     return Sex.Female;
                 default:
                     return Sex.Unknown;
             }
+        }
+
+        /// <summary>The free bytes on the drive that holds the path.</summary>
+        public static ulong AvailableDiskSpace(string path)
+        {
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            return (ulong)new DriveInfo(Path.GetPathRoot(folder)).AvailableFreeSpace;
         }
 
         /// <summary>Substring that stops at the end of the string instead of throwing; null stays null.</summary>

@@ -11,12 +11,15 @@ using FTM.Shared;
 using FTM.Shared.Utility;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared;
+using TaldaTor.Shared.Interfaces;
 
 
 using FTM.Data.DB;
 using FTM.Data.NextDB.Managers;
 
 using FTM.Import.Import.Gedcom;      // gedcom extension methods.
+using FTM.Import.Protocols;
 
 using DateRange=MyFamily.Shared.DateRange;
 using RtfFormatInfo=MyFamily.Shared.Data.RtfFormatInfo;
@@ -196,7 +199,7 @@ namespace FTM.Export
             else
             {
                 charSetString = "ANSI";
-                _encoding = Encoding.Default;
+                _encoding = Encoding.GetEncoding(1252); // the Windows ANSI code page, which Encoding.Default is only on Windows
             }
 
             _outWriter = new StreamWriter(_out, _encoding);
@@ -941,9 +944,9 @@ namespace FTM.Export
             foreach (var fact in akaExtraList.OrderByDescending(f => f.IsPreferred))
             {
                 if (_gedTarget == GedcomTarget.GedStandard)
-                    WriteFactStandard(1, fact, MyFamily.Shared.Interfaces.FactTypeInfo.Default, false);
+                    WriteFactStandard(1, fact, FactTypeInfo.Default, false);
                 else
-                    WriteFactFTW(1, fact, MyFamily.Shared.Interfaces.FactTypeInfo.Default, false);
+                    WriteFactFTW(1, fact, FactTypeInfo.Default, false);
             }
         }
 
@@ -1456,7 +1459,8 @@ namespace FTM.Export
             try
             {
                 _rtb.Clear();
-                _rtb.Rtf = note.Text;
+                // Windows' RichTextBox refuses text that is not RTF; Mono's takes it and loses its line breaks.
+                _rtb.Rtf = note.Text.StartsWith(@"{\rtf") ? note.Text : throw new ArgumentException("The note is not RTF.");
                 noteLines = _rtb.Lines;
             }
             catch (Exception)
@@ -2011,7 +2015,7 @@ namespace FTM.Export
 
                 var line = text.Substring(pos, len);
 
-                sb.AppendLine(string.Format(@"{0}{1} ADDR{2} {3}", indent, level + 1, i + 1, line.Trim()));
+                sb.AppendLine(string.Format(@"{0}{1} ADR{2} {3}", indent, level + 1, i + 1, line.Trim()));
             }
 
             return sb.ToString();

@@ -8,6 +8,7 @@ namespace MyFamily.Shared
 {
     public enum NameParseErrorType
     {
+        EmptyName,
         UnbalancedSlashes,
         MultipleTitles,
         MultipleNicknames,
@@ -40,7 +41,7 @@ namespace MyFamily.Shared
     }
 
     /// <summary>
-    /// Reads a name with its surname between slashes ("John /Smith/ Jr.", or as stored "John/Smith/Jr.");
+    /// Reads a name with its surname between slashes ("John /Smith/ Jr.");
     /// a name without slashes takes its last word as the surname.
     /// </summary>
     public class NameAuthority
@@ -91,7 +92,10 @@ namespace MyFamily.Shared
                 Fail(NameParseErrorType.MultipleTitles, string.Join(" ", titles), null);
             }
 
-            return new PersonName(string.Join(" ", words), string.Join(" ", Words(family)), string.Join(" ", Words(suffix)));
+            var name = new PersonName(string.Join(" ", words), string.Join(" ", Words(family)), string.Join(" ", Words(suffix)));
+            if (name.GivenName.Length == 0 && name.FamilyName.Length == 0)
+                Fail(NameParseErrorType.EmptyName, null, null);
+            return name;
         }
 
         private static List<string> Words(string text) =>

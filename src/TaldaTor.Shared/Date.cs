@@ -1,48 +1,14 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Text;
+using MyFamily.Shared;
+using MyFamily.Shared.Interfaces;
 
 namespace TaldaTor.Shared
 {
-    /// <summary>Qualifiers a date value carries.</summary>
-    [Flags]
-    public enum DateModifier
-    {
-        None = 0,
-        About = 0x01,
-        Estimated = 0x02,
-        Calculated = 0x04,
-        Before = 0x08,
-        After = 0x10,
-        Between = 0x20,
-        From = 0x40,
-        To = 0x80,
-    }
-
-    /// <summary>
-    /// A date value packed into a number: day in bits 0-4, month in bits 5-8, year in bits 9-22,
-    /// the modifiers from bit 23. Packed values of plain dates sort in date order.
-    /// </summary>
-    public static class SDNDate
-    {
-        private const int MonthShift = 5, YearShift = 9, ModifierShift = 23;
-
-        public static uint Encode(int? year, int? month, int? day, DateModifier modifier)
-        {
-            return (uint)(day ?? 0) | ((uint)(month ?? 0) << MonthShift) | ((uint)(year ?? 0) << YearShift)
-                   | ((uint)modifier << ModifierShift);
-        }
-
-        internal static int? Day(uint sdn) => NullIfZero((int)(sdn & 0x1F));
-        internal static int? Month(uint sdn) => NullIfZero((int)((sdn >> MonthShift) & 0xF));
-        internal static int? Year(uint sdn) => NullIfZero((int)((sdn >> YearShift) & 0x3FFF));
-        internal static DateModifier Modifier(uint sdn) => (DateModifier)(sdn >> ModifierShift);
-
-        private static int? NullIfZero(int value) => value == 0 ? (int?)null : value;
-    }
-
     /// <summary>One date, possibly qualified (ABT, BEF, ...), made from packed values.</summary>
-    public class Date
+    public class Date : IDate, IFormattableEx, IComparable<Date>
     {
         internal static readonly string[] MonthAbbreviations =
             { "JAN", "FEB", "MAR", "APR", "MAY", "JUN", "JUL", "AUG", "SEP", "OCT", "NOV", "DEC" };
@@ -53,6 +19,9 @@ namespace TaldaTor.Shared
         {
             _value = value;
         }
+
+        /// <summary>The format ToString() writes dates in.</summary>
+        public static DateFormatInfo DefaultFormatter { get; set; } = DateFormatInfo.Default;
 
         public int? Year => SDNDate.Year(_value);
         public int? Month => SDNDate.Month(_value);
@@ -69,45 +38,63 @@ namespace TaldaTor.Shared
             return new DateRange(new Date(low.Value), new Date(high.Value));
         }
 
+        public static Date CreateInstance(uint value) => new Date(value);
+
+        /// <summary>The date stored in a fact; text that is no date gives a date without a value.</summary>
+        public static Date CreateInstance(string encoded)
+        {
+            try
+            {
+                new DateAuthority().ParseDate(encoded, out uint? low, out uint? high);
+                return CreateInstance(low, high);
+            }
+            catch (FTM.Data.Errors.DateParseException)
+            {
+                return new Date(0);
+            }
+        }
+
         /// <summary>The date in the form it is stored in a fact, which DateAuthority reads back.</summary>
         public virtual string EncodeDate()
         {
-            var text = new StringBuilder();
-            DateModifier modifier = Modifier;
-            if ((modifier & DateModifier.About) != 0) text.Append("ABT ");
-            if ((modifier & DateModifier.Estimated) != 0) text.Append("EST ");
-            if ((modifier & DateModifier.Calculated) != 0) text.Append("CAL ");
-            if ((modifier & DateModifier.Before) != 0) text.Append("BEF ");
-            if ((modifier & DateModifier.After) != 0) text.Append("AFT ");
-            if ((modifier & DateModifier.Between) != 0) text.Append("BET ");
-            if ((modifier & DateModifier.From) != 0) text.Append("FROM ");
-            if ((modifier & DateModifier.To) != 0) text.Append("TO ");
+            var text = new StringBuilder(Qualifiers(Modifier, "ABT ", "EST ", "CAL ", "BEF ", "AFT ", "FROM ", "TO "));
             if (Day != null) text.Append(Day.Value.ToString(CultureInfo.InvariantCulture)).Append(' ');
             if (Month != null) text.Append(MonthAbbreviations[Month.Value - 1]).Append(' ');
             if (Year != null) text.Append(Year.Value.ToString(CultureInfo.InvariantCulture));
             return text.ToString().TrimEnd();
         }
 
-        public override string ToString() => EncodeDate();
-    }
-
-    /// <summary>A date range: BET .. AND .., FROM .. TO ...</summary>
-    public class DateRange : Date
-    {
-        public DateRange(Date begin, Date end)
-            : base(SDNDate.Encode(begin.Year, begin.Month, begin.Day, begin.Modifier))
+        /// <summary>The date as the format writes it, e.g. "Abt. 12 Jan 1900".</summary>
+        public virtual string ToString(IFormatProvider formatProvider)
         {
-            Begin = begin;
-            End = end;
+            var format = formatProvider as DateFormatInfo ?? DefaultFormatter;
+            var text = new StringBuilder(Qualifiers(Modifier, format.FuzzinessText + " ", "Est. ", "Cal. ", "Bef. ", "Aft. ", "From ", "To "));
+            string month = Month == null ? null : format.Culture.DateTimeFormat.GetAbbreviatedMonthName(Month.Value);
+            string day = Day?.ToString(CultureInfo.InvariantCulture);
+            string year = Year == null ? null : Year.Value.ToString(CultureInfo.InvariantCulture) + (Year < format.ADCutoffYear ? " AD" : "");
+            string[] parts = format.DefaultFormat == "dMY"
+                ? new[] { day, month, year }
+                : new[] { month, day == null ? null : day + (year == null ? "" : ","), year };
+            return text.Append(string.Join(" ", parts.Where(part => part != null))).ToString().Trim();
         }
 
-        public Date Begin { get; }
-        public Date End { get; }
+        public override string ToString() => ToString(DefaultFormatter);
 
-        public override string EncodeDate()
+        /// <summary>Orders dates by year, month and day; a date without a value comes first.</summary>
+        public int CompareTo(Date other) => (_value & SDNDate.ValueMask).CompareTo(other._value & SDNDate.ValueMask);
+
+        private static string Qualifiers(DateModifier modifier, string about, string estimated, string calculated,
+            string before, string after, string from, string till)
         {
-            string joint = (Begin.Modifier & DateModifier.Between) != 0 ? " AND " : " ";
-            return Begin.EncodeDate() + joint + End.EncodeDate();
+            var text = new StringBuilder();
+            if ((modifier & DateModifier.About) != 0) text.Append(about);
+            if ((modifier & DateModifier.Estimated) != 0) text.Append(estimated);
+            if ((modifier & DateModifier.Calculated) != 0) text.Append(calculated);
+            if ((modifier & DateModifier.Before) != 0) text.Append(before);
+            if ((modifier & DateModifier.After) != 0) text.Append(after);
+            if ((modifier & DateModifier.From) != 0) text.Append(from);
+            if ((modifier & DateModifier.Till) != 0) text.Append(till);
+            return text.ToString();
         }
     }
 }

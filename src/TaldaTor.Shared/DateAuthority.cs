@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using FTM.Data.Errors;
+using MyFamily.Shared;
 
 namespace TaldaTor.Shared
 {
@@ -104,13 +105,12 @@ namespace TaldaTor.Shared
                 words.RemoveAt(0);
             }
 
-            DateModifier first = DateModifier.None, second = DateModifier.None;
+            DateModifier first = DateModifier.None;
             int split = -1;
             switch (words.Count > 0 ? words[0] : string.Empty)
             {
                 case "BET":
                 case "BETWEEN":
-                    first = DateModifier.Between;
                     split = Math.Max(words.IndexOf("AND"), words.IndexOf("-"));
                     if (split < 0)
                         return new DateParseErrorInfo(DateParseErrorType.Unrecognized, text);
@@ -118,20 +118,18 @@ namespace TaldaTor.Shared
                     split--;
                     break;
                 case "FROM":
-                    first = DateModifier.From;
                     words.RemoveAt(0);
                     split = words.IndexOf("TO");
-                    if (split >= 0)
-                        second = DateModifier.To;
+                    first = split < 0 ? DateModifier.From : DateModifier.To;
                     break;
             }
 
             if (split >= 0)
             {
-                DateParseErrorInfo error = ParseValue(words.GetRange(0, split), first, text, out uint begin);
-                uint end = 0;
+                uint begin = 0;
+                DateParseErrorInfo error = ParseValue(words.GetRange(split + 1, words.Count - split - 1), DateModifier.None, text, out uint end);
                 if (error == null)
-                    error = ParseValue(words.GetRange(split + 1, words.Count - split - 1), second, text, out end);
+                    error = ParseValue(words.GetRange(0, split), first, text, out begin, end);
                 if (error != null)
                     return error;
                 low = begin;
@@ -145,7 +143,7 @@ namespace TaldaTor.Shared
             return result;
         }
 
-        private static DateParseErrorInfo ParseValue(List<string> words, DateModifier modifier, string text, out uint value)
+        private static DateParseErrorInfo ParseValue(List<string> words, DateModifier modifier, string text, out uint value, uint? rangeEnd = null)
         {
             value = 0;
             int index = 0;
@@ -183,6 +181,15 @@ namespace TaldaTor.Shared
                     else
                         return new DateParseErrorInfo(DateParseErrorType.Unrecognized, text);
                 }
+            }
+
+            // The first date of "BET 3 AND 5 JAN 1900" takes what it leaves out from the second.
+            if (rangeEnd != null && year == null && (day != null || month != null))
+            {
+                Date end = Date.CreateInstance(rangeEnd.Value);
+                year = end.Year;
+                month = month ?? (day != null ? end.Month : null);
+                modifier |= DateModifier.Through;
             }
 
             if (year == null)
@@ -259,8 +266,10 @@ namespace TaldaTor.Shared
                 case "AFT.":
                 case "AFTER":
                     return DateModifier.After;
+                case "FROM":
+                    return DateModifier.From;
                 case "TO":
-                    return DateModifier.To;
+                    return DateModifier.Till;
                 default:
                     return DateModifier.None;
             }

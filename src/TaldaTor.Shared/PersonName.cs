@@ -3,7 +3,7 @@ using TaldaTor.Shared.Interfaces;
 
 namespace TaldaTor.Shared
 {
-    /// <summary>A person's name in its parts; stored as "given/family/suffix".</summary>
+    /// <summary>A person's name in its parts; stored as GEDCOM writes it: "John /Smith/ Jr.".</summary>
     public class PersonName : IPersonName
     {
         public PersonName(string givenName, string familyName, string nameSuffix)
@@ -18,7 +18,8 @@ namespace TaldaTor.Shared
         public string NameSuffix { get; }
         public string Text => Encode();
 
-        public string Encode() => GivenName + "/" + FamilyName + "/" + NameSuffix;
+        public string Encode() =>
+            (GivenName.Length > 0 ? GivenName + " " : "") + "/" + FamilyName + "/" + (NameSuffix.Length > 0 ? " " + NameSuffix : "");
 
         /// <summary>The name as it is read: "John Smith Jr.".</summary>
         public override string ToString() =>

@@ -23,7 +23,7 @@ namespace FTM.Tests
 
                 Assert.Equal(0, tree.Import(Path.Combine(tree.Folder, "family.ged")));
 
-                Assert.Equal(new[] { "John/Smith/Jr.", "Mary/Jones/", "Robert/Smith/", "William/Smith/", "Sarah/Brown/" },
+                Assert.Equal(new[] { "John /Smith/ Jr.", "Mary /Jones/", "Robert /Smith/", "William /Smith/", "Sarah /Brown/" },
                     tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1 ORDER BY LinkID"));
                 Assert.Equal(new[] { "1|0", "2|1", "3|0", "4|0", "5|1" }, tree.Rows("SELECT ID, Sex FROM Person"));
                 Assert.Equal(new[] { "1|2|1", "4|5|1" }, tree.Rows("SELECT Person1ID, Person2ID, 1 FROM Relationship"));
@@ -55,8 +55,8 @@ namespace FTM.Tests
                 Assert.Equal(0, tree.Import(file));
 
                 Assert.Equal(new[] { "2" }, tree.Rows("SELECT COUNT(*) FROM Person"));
-                Assert.Equal(new[] { "1000|_DNA", "1001|_HOBBY", "1002|Trip" }, tree.Rows("SELECT ID, Name FROM FactType WHERE ID >= 1000"));
-                Assert.Equal(new[] { "1002|Paris", "1002|Paris" }, tree.Rows("SELECT FactTypeID, Text FROM Fact WHERE FactTypeID = 1002"));
+                Assert.Equal(new[] { "1001|_DNA", "1002|_HOBBY", "1003|Trip" }, tree.Rows("SELECT ID, Name FROM FactType WHERE ID >= 1000"));
+                Assert.Equal(new[] { "1003|Paris", "1003|Paris" }, tree.Rows("SELECT FactTypeID, Text FROM Fact WHERE FactTypeID = 1003"));
             }
         }
 
@@ -74,7 +74,7 @@ namespace FTM.Tests
                 Assert.Equal(0, tree.Import(utf8));
                 Assert.Equal(0, tree.Import(anselFile));
 
-                Assert.Equal(new[] { "José/García/", "José/García/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1"));
+                Assert.Equal(new[] { "José /García/", "José /García/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1"));
                 Assert.Equal(new[] { "Łódź, Ærø", "Łódź, Ærø" }, tree.Rows("SELECT Text FROM Note"));
             }
         }
@@ -96,7 +96,7 @@ namespace FTM.Tests
 
                 Assert.Equal(0, tree.Import(file));
 
-                Assert.Equal(new[] { "Al/Ek/", "Bea/Ek/", "Cy/Ek/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1 ORDER BY LinkID"));
+                Assert.Equal(new[] { "Al /Ek/", "Bea /Ek/", "Cy /Ek/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1 ORDER BY LinkID"));
                 Assert.Equal(new[] { "1|2|3" }, tree.Rows("SELECT Person1ID, Person2ID, Status FROM Relationship"));
                 Assert.Equal(new[] { "3|4|4" }, tree.Rows("SELECT PersonID, Nature1, Nature2 FROM ChildRelationship"));
                 Assert.Equal(new[] { "1|First part\rSecond" }, tree.Rows("SELECT LinkID, Text FROM Note"));
@@ -141,7 +141,7 @@ namespace FTM.Tests
 
                 Assert.Equal(0, tree.Import(file));
 
-                Assert.Equal(new[] { "Ann/Lee/", "Bob/Lee/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1"));
+                Assert.Equal(new[] { "Ann /Lee/", "Bob /Lee/" }, tree.Rows("SELECT Text FROM Fact WHERE FactTypeID = 1"));
                 Assert.Equal(new[] { "45 FOO 1900" }, tree.Rows("SELECT Date FROM Fact WHERE FactTypeID = 2"));
                 string[] errors = System.IO.File.ReadAllLines(tree.Log).Where(l => l.StartsWith("Line ")).ToArray();
                 Assert.Equal(2, errors.Length);

@@ -74,7 +74,7 @@ namespace FTM.Tests
         {
             IPersonName name = new NameAuthority().ParseName("John  Henry /Smith/ Jr.");
             Assert.Equal(("John Henry", "Smith", "Jr."), (name.GivenName, name.FamilyName, name.NameSuffix));
-            Assert.Equal("John Henry/Smith/Jr.", name.Text);
+            Assert.Equal("John Henry /Smith/ Jr.", name.Text);
             Assert.Equal("John Henry Smith Jr.", name.ToString());
             Assert.Equal("Smith", new NameAuthority().ParseName("Ann Smith").FamilyName);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -34,6 +35,12 @@ namespace FTM.Tests
 
         /// <summary>Runs "ftm import tree.ftm file" and returns its exit code.</summary>
         public int Import(string file) => Program.Main(new[] { "import", Tree, file });
+
+        /// <summary>Runs "ftm export tree.ftm file [options]" and returns its exit code.</summary>
+        public int Export(string file, params string[] options) => Program.Main(new[] { "export", Tree, file }.Concat(options).ToArray());
+
+        /// <summary>Runs a statement on the tree.</summary>
+        public void Execute(string sql) => Rows(sql);
 
         /// <summary>The rows of a query on the tree, each as its columns joined with "|".</summary>
         public List<string> Rows(string sql)

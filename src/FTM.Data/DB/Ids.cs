@@ -25,7 +25,24 @@ namespace FTM.Data.DB
 
     public enum MasterSourceID { }
 
-    public enum SourceID { }
+    /// <summary>The ID of a source or citation: a record's number, or the persistent ID of an online source.</summary>
+    public struct SourceID
+    {
+        private readonly string _value;
+
+        private SourceID(string value)
+        {
+            _value = value;
+        }
+
+        public static explicit operator SourceID(int id) => new SourceID(id.ToString());
+
+        public static explicit operator SourceID(string pid) => new SourceID(pid);
+
+        public static explicit operator int(SourceID id) => int.Parse(id._value);
+
+        public override string ToString() => _value;
+    }
 
     public enum RepositoryID { }
 }

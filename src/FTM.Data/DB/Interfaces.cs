@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Drawing;
 
@@ -25,13 +27,34 @@ namespace FTM.Data.DB
         void Save();
     }
 
-    public interface IDbPerson : IDbDataObject
+    /// <summary>A record's table.</summary>
+    public interface IDbDataObjectMetaData
     {
+        TableInfo Table { get; }
+    }
+
+    /// <summary>A record that media files are linked to.</summary>
+    public interface IDbMediaOwner
+    {
+        /// <summary>The IDs of the media files linked to the record, in their order; private ones only with includePrivate.</summary>
+        IList<long> MediaFilesIds(bool includePrivate);
+    }
+
+    public interface IDbPerson : IDbDataObject, IDbMediaOwner
+    {
+        Guid Guid { get; }
         bool Private { get; set; }
-        /// <summary>The number of the person's sex (0 male, 1 female, 2 unknown), from the preferred sex fact.</summary>
-        int Sex { get; }
+        /// <summary>The person's sex as its preferred sex fact holds it ("0" male, "1" female, "2" unknown).</summary>
+        string Sex { get; }
+        /// <summary>The preferred name as GEDCOM writes it: "John /Smith/ Jr.".</summary>
+        string Name { get; }
+        /// <summary>The date of the preferred birth fact.</summary>
+        string BirthDate { get; }
         int NameFactId { get; }
         int SexFactId { get; }
+        int PreferredRelationshipId { get; }
+        IList<IDbRelationship> Relationships { get; }
+        IList<IDbChildRelationship> ChildRelationships { get; }
         int PreferredMediaFileId { get; set; }
         IDbMediaFile PreferredMediaFile { get; }
         /// <summary>The part of the preferred picture shown for the person (a CropRect), or null.</summary>
@@ -41,11 +64,20 @@ namespace FTM.Data.DB
         /// <summary>Makes the fact the person's preferred one of its type.</summary>
         void SetFactPreferred(IDbFact fact);
         void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact);
+        IDbFact GetFactPreferred(int factTypeId);
+        IList<IDbFact> GetFacts(int factTypeId);
+        /// <summary>
+        /// Whether the person may be living: no death, burial or cremation fact, and, with byBirthDate,
+        /// not born more than 100 years ago.
+        /// </summary>
+        bool IsLiving(bool byBirthDate);
     }
 
-    public interface IDbFact : IDbDataObject
+    public interface IDbFact : IDbDataObject, IDbMediaOwner
     {
         int FactTypeId { get; }
+        bool IsPreferred { get; }
+        IList<IDbNote> Notes { get; }
         IDbFactType FactType { get; }
         string Text { get; set; }
         /// <summary>The date as DateAuthority reads it, or the text given when it could not be read.</summary>
@@ -68,8 +100,11 @@ namespace FTM.Data.DB
         int FactClass { get; set; }
     }
 
-    public interface IDbRelationship : IDbDataObject
+    public interface IDbRelationship : IDbDataObject, IDbMediaOwner
     {
+        int Person1ID { get; }
+        int Person2ID { get; }
+        IList<IDbChildRelationship> ChildRelationships { get; }
         int Order1 { get; set; }
         int Order2 { get; set; }
         /// <summary>A RelationshipNature.</summary>
@@ -83,6 +118,13 @@ namespace FTM.Data.DB
 
     public interface IDbChildRelationship : IDbDataObject
     {
+        int PersonId { get; }
+        int RelationshipId { get; }
+        IDbRelationship Relationship { get; }
+        /// <summary>The RelationshipNature of the child to person 1 of the relationship.</summary>
+        int Nature1 { get; }
+        /// <summary>The RelationshipNature of the child to person 2 of the relationship.</summary>
+        int Nature2 { get; }
     }
 
     public interface IDbNote : IDbDataObject
@@ -100,6 +142,8 @@ namespace FTM.Data.DB
         string FileDate { get; set; }
         bool IsPrivate { get; set; }
         Image Thumbnail { get; }
+        Guid Guid { get; }
+        long? WatermarkId { get; set; }
     }
 
     public interface IDbRepository : IDbDataObject
@@ -111,8 +155,14 @@ namespace FTM.Data.DB
     }
 
     /// <summary>A source: the book, record or web site cited.</summary>
-    public interface IDbMasterSource : IDbDataObject
+    public interface IDbMasterSource : IDbDataObject, IDbMediaOwner
     {
+        /// <summary>The persistent ID of an online source, or null.</summary>
+        string PID { get; }
+        /// <summary>The source template; 0 for none.</summary>
+        int SourceType { get; }
+        /// <summary>The values of the template fields (an object[]), or null.</summary>
+        object TemplateData { get; }
         string Title { get; set; }
         string Author { get; set; }
         string PublisherName { get; set; }
@@ -124,17 +174,35 @@ namespace FTM.Data.DB
     }
 
     /// <summary>A citation: where in a source a fact is found.</summary>
-    public interface IDbSource : IDbDataObject
+    public interface IDbSource : IDbDataObject, IDbMediaOwner
     {
         int MasterSourceID { get; set; }
+        IDbMasterSource MasterSource { get; }
         string PageNumber { get; set; }
         string Comment { get; set; }
+        /// <summary>The footnote as written; empty when there is none.</summary>
         string Footnote { get; set; }
+        /// <summary>The short footnote; empty when there is none.</summary>
+        string Abbreviated { get; }
+        /// <summary>The persistent ID of an online citation, or null.</summary>
+        string PID { get; }
+        IList<IDbWebLink> WebLinks { get; }
     }
 
     /// <summary>The link of a citation to the fact or record it supports.</summary>
     public interface IDbSourceLink : IDbDataObject
     {
+        int SourceID { get; }
+        /// <summary>The ID of the fact the citation supports.</summary>
+        int AssociatedFactID { get; }
+        string Justification { get; }
+        /// <summary>How much the citation is trusted, 0 to 4.</summary>
+        int Stars { get; }
+    }
+
+    public interface IDbWebLink : IDbDataObject
+    {
+        string Url { get; }
     }
 
     public interface IDbPlace : IDbDataObject

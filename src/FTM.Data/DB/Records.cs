@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -16,11 +17,17 @@ namespace FTM.Data.DB
         public static TableInfo Table => Schema.Person;
         public override TableInfo RecordTable => Table;
 
+        public Guid Guid => new Guid(GetString(1));
         public bool Private { get => GetBool(2); set => Set(2, value); }
-        public int Sex => GetInt(3);
+        public string Sex => Data[3]?.ToString();
+        public string Name => Db.DbFactManager.Get(NameFactId)?.Text ?? "//";
+        public string BirthDate => Db.DbFactManager.Get(GetInt(6))?.Date;
         public int NameFactId => GetInt(4);
         public int SexFactId => GetInt(5);
+        public int PreferredRelationshipId => GetInt(9);
         public int PreferredChildRelationshipId => GetInt(10);
+        public IList<IDbRelationship> Relationships => Db.DbRelationshipManager.GetRelationships(this);
+        public IList<IDbChildRelationship> ChildRelationships => Db.DbChildRelationshipManager.GetChildRelationships(this);
         public int PreferredMediaFileId { get => GetInt(19); set => Set(19, value); }
         public IDbMediaFile PreferredMediaFile => Db.DbMediaFileManager.Get(PreferredMediaFileId);
 
@@ -48,7 +55,7 @@ namespace FTM.Data.DB
                     break;
                 case FactTypeID.Sex:
                     Set(5, fact.ID);
-                    Set(3, int.TryParse(fact.Text, out int sex) ? sex : (int)PersonGender.Unknown);
+                    Set(3, fact.Text);
                     break;
                 case FactTypeID.Birth:
                     Set(6, fact.ID);
@@ -69,6 +76,30 @@ namespace FTM.Data.DB
             if (marriageFact != null)
                 Set(8, marriageFact.ID);
         }
+
+        public IDbFact GetFactPreferred(int factTypeId)
+        {
+            int column = Array.IndexOf(PreferredColumns, factTypeId);
+            if (column >= 0)
+                return Db.DbFactManager.Get(GetInt(column + 4));
+            return GetFacts(factTypeId).FirstOrDefault(f => f.IsPreferred);
+        }
+
+        public IList<IDbFact> GetFacts(int factTypeId) => Db.DbFactManager.GetFacts(this).Where(f => f.FactTypeId == factTypeId).ToList();
+
+        public bool IsLiving(bool byBirthDate)
+        {
+            if (Db.DbFactManager.GetFacts(this).Any(f => f.FactTypeId == (int)FactTypeID.Death || f.FactTypeId == (int)FactTypeID.Burial || f.FactTypeId == (int)FactTypeID.Cremation))
+                return false;
+            int? born = BirthDate == null ? null : TaldaTor.Shared.Date.CreateInstance(BirthDate).Year;
+            return !byBirthDate || born == null || born > DateTime.Now.Year - 100;
+        }
+
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+
+        /// <summary>The fact types whose preferred fact the person row holds, from column 4 on.</summary>
+        private static readonly int[] PreferredColumns =
+            { (int)FactTypeID.PersonName, (int)FactTypeID.Sex, (int)FactTypeID.Birth, (int)FactTypeID.Death, (int)FactTypeID.Marriage };
     }
 
     public class DbFact : NextDbRecord, IDbFact
@@ -95,6 +126,10 @@ namespace FTM.Data.DB
         }
 
         public IDbNote CreateNote() => Db.DbNoteManager.CreateNote(this);
+
+        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
+
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
     }
 
     public class DbFactType : NextDbRecord, IDbFactType
@@ -120,6 +155,7 @@ namespace FTM.Data.DB
 
         public int Person1ID => GetInt(1);
         public int Person2ID => GetInt(2);
+        public IList<IDbChildRelationship> ChildRelationships => Db.DbChildRelationshipManager.GetChildRelationships(this);
         public int Nature { get => GetInt(3); set => Set(3, value); }
         public int Status { get => GetInt(4); set => Set(4, value); }
         public bool Private { get => GetBool(5); set => Set(5, value); }
@@ -132,6 +168,8 @@ namespace FTM.Data.DB
             return Db.DbChildRelationshipManager.Create(new object[]
                 { null, child.ID, ID, natureToPerson1 ?? natural, natureToPerson2 ?? natural, isPrivate ? 1 : 0, order });
         }
+
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
     }
 
     public class DbChildRelationship : NextDbRecord, IDbChildRelationship
@@ -140,6 +178,12 @@ namespace FTM.Data.DB
 
         public static TableInfo Table => Schema.ChildRelationship;
         public override TableInfo RecordTable => Table;
+
+        public int PersonId => GetInt(1);
+        public int RelationshipId => GetInt(2);
+        public IDbRelationship Relationship => Db.DbRelationshipManager.Get(RelationshipId);
+        public int Nature1 => GetInt(3);
+        public int Nature2 => GetInt(4);
     }
 
     public class DbNote : NextDbRecord, IDbNote
@@ -168,6 +212,13 @@ namespace FTM.Data.DB
         public bool IsPrivate { get => GetBool(6); set => Set(6, value); }
 
         public Image Thumbnail => Data[7] is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
+        public Guid Guid => Data[8] == null ? Guid.Empty : new Guid(GetString(8));
+
+        public long? WatermarkId
+        {
+            get => Data[9] == null ? (long?)null : Convert.ToInt64(Data[9]);
+            set => Set(9, value);
+        }
     }
 
     public class DbRepository : NextDbRecord, IDbRepository
@@ -198,6 +249,14 @@ namespace FTM.Data.DB
         public string CallNumber { get => GetString(6); set => Set(6, value); }
         public string Comments { get => GetString(7); set => Set(7, value); }
         public int RepositoryID { get => GetInt(8); set => Set(8, value); }
+        public string PID => GetString(9);
+        public int SourceType => GetInt(10);
+        public object TemplateData => GetString(11)?.Split(FieldSeparator).Cast<object>().ToArray();
+
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+
+        /// <summary>Separates the template field values in the TemplateData column.</summary>
+        private const char FieldSeparator = '\u001F';
     }
 
     public class DbSource : NextDbRecord, IDbSource
@@ -210,7 +269,13 @@ namespace FTM.Data.DB
         public int MasterSourceID { get => GetInt(1); set => Set(1, value); }
         public string PageNumber { get => GetString(2); set => Set(2, value); }
         public string Comment { get => GetString(3); set => Set(3, value); }
-        public string Footnote { get => GetString(4); set => Set(4, value); }
+        public string Footnote { get => GetString(4) ?? string.Empty; set => Set(4, value); }
+        public string Abbreviated => GetString(5) ?? string.Empty;
+        public string PID => GetString(6);
+        public IDbMasterSource MasterSource => Db.DbMasterSourceManager.Get(MasterSourceID);
+        public IList<IDbWebLink> WebLinks => Db.DbWebLinkManager.GetWebLinks(this);
+
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
     }
 
     public class DbSourceLink : NextDbRecord, IDbSourceLink
@@ -219,6 +284,21 @@ namespace FTM.Data.DB
 
         public static TableInfo Table => Schema.SourceLink;
         public override TableInfo RecordTable => Table;
+
+        public int SourceID => GetInt(1);
+        public int AssociatedFactID => GetInt(3) == Schema.Fact.LinkTableID ? GetInt(2) : 0;
+        public string Justification => GetString(4);
+        public int Stars => GetInt(5);
+    }
+
+    public class DbWebLink : NextDbRecord, IDbWebLink
+    {
+        public DbWebLink(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.WebLink;
+        public override TableInfo RecordTable => Table;
+
+        public string Url => GetString(3);
     }
 
     public class DbPlace : NextDbRecord, IDbPlace

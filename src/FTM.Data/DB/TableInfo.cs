@@ -29,11 +29,12 @@ namespace FTM.Data.DB
         public static readonly TableInfo Note = new TableInfo("Note", 4,
             "ID", "LinkID", "LinkTableID", "Text", "Category", "Private");
         public static readonly TableInfo MediaFile = new TableInfo("MediaFile", 5,
-            "ID", "FileName", "Caption", "Description", "FileDate", "OriginalMediaID", "Private", "Thumbnail");
+            "ID", "FileName", "Caption", "Description", "FileDate", "OriginalMediaID", "Private", "Thumbnail", "Guid", "WatermarkID");
         public static readonly TableInfo MasterSource = new TableInfo("MasterSource", 6,
-            "ID", "Title", "Author", "PublisherName", "PublisherLocation", "PublishDate", "CallNumber", "Comments", "RepositoryID");
+            "ID", "Title", "Author", "PublisherName", "PublisherLocation", "PublishDate", "CallNumber", "Comments", "RepositoryID",
+            "PID", "SourceType", "TemplateData");
         public static readonly TableInfo Source = new TableInfo("Source", 7,
-            "ID", "MasterSourceID", "PageNumber", "Comment", "Footnote");
+            "ID", "MasterSourceID", "PageNumber", "Comment", "Footnote", "Abbreviated", "PID");
         public static readonly TableInfo Repository = new TableInfo("Repository", 8,
             "ID", "Name", "Address", "Phone", "Email");
         public static readonly TableInfo Task = new TableInfo("Task", 9,
@@ -42,17 +43,19 @@ namespace FTM.Data.DB
         public static readonly TableInfo Tag = new TableInfo("Tag", 11, "ID", "ParentID", "Name", "Type", "Color", "Hidden", "LinkTableID");
         public static readonly TableInfo TagLink = new TableInfo("TagLink", 12, "ID", "TagID", "LinkID", "LinkTableID");
         public static readonly TableInfo MediaLink = new TableInfo("MediaLink", 13, "ID", "MediaFileID", "LinkID", "LinkTableID", "SortOrder");
-        public static readonly TableInfo SourceLink = new TableInfo("SourceLink", 14, "ID", "SourceID", "LinkID", "LinkTableID");
+        public static readonly TableInfo SourceLink = new TableInfo("SourceLink", 14, "ID", "SourceID", "LinkID", "LinkTableID", "Justification", "Stars");
         public static readonly TableInfo ChildRelationship = new TableInfo("ChildRelationship", 15,
             "ID", "PersonID", "RelationshipID", "Nature1", "Nature2", "Private", "ChildOrder");
         public static readonly TableInfo FactType = new TableInfo("FactType", 16,
             "ID", "Tag", "Name", "ShortName", "Abbreviation", "FactClass");
         public static readonly TableInfo Setting = new TableInfo("Setting", 17, "ID", "Name", "Value");
+        public static readonly TableInfo WebLink = new TableInfo("WebLink", 18, "ID", "LinkID", "LinkTableID", "Url");
+        public static readonly TableInfo Watermark = new TableInfo("Watermark", 19, "ID", "Text");
 
         public static readonly TableInfo[] All =
         {
             Person, Relationship, Fact, Note, MediaFile, MasterSource, Source, Repository, Task, Place, Tag, TagLink,
-            MediaLink, SourceLink, ChildRelationship, FactType, Setting
+            MediaLink, SourceLink, ChildRelationship, FactType, Setting, WebLink, Watermark
         };
     }
 }

@@ -35,6 +35,8 @@ namespace FTM.Data.NextDB
         DbTagManager DbTagManager { get; }
         DbTagLinkManager DbTagLinkManager { get; }
         DbSettingsManager DbSettingsManager { get; }
+        DbWebLinkManager DbWebLinkManager { get; }
+        DbWatermarkManager DbWatermarkManager { get; }
         IDQTransaction BeginTransaction(bool immediate);
         /// <summary>Gathers the writes that follow into one transaction, until SaveAllChanges.</summary>
         void SuspendUpdateOperations();
@@ -43,6 +45,8 @@ namespace FTM.Data.NextDB
         void SaveAllChanges();
         /// <summary>Undoes what was written since SuspendUpdateOperations.</summary>
         void CancelImport();
+        /// <summary>Closes the tree's file.</summary>
+        void Close();
     }
 
     public class FtmDatabaseNext : IFtmDatabaseNext
@@ -74,6 +78,8 @@ namespace FTM.Data.NextDB
             DbTagManager = new DbTagManager(this);
             DbTagLinkManager = new DbTagLinkManager(this);
             DbSettingsManager = new DbSettingsManager(this);
+            DbWebLinkManager = new DbWebLinkManager(this);
+            DbWatermarkManager = new DbWatermarkManager(this);
         }
 
         public string FileName => _storage.FileName;
@@ -98,6 +104,10 @@ namespace FTM.Data.NextDB
         public DbTagManager DbTagManager { get; }
         public DbTagLinkManager DbTagLinkManager { get; }
         public DbSettingsManager DbSettingsManager { get; }
+        public DbWebLinkManager DbWebLinkManager { get; }
+        public DbWatermarkManager DbWatermarkManager { get; }
+
+        public void Close() => _storage.Close();
 
         public IDQTransaction BeginTransaction(bool immediate)
         {
@@ -266,6 +276,7 @@ namespace FTM.Data.NextDB
                 case "Place": return new DbPlace(this, data);
                 case "Task": return new DbTask(this, data);
                 case "Tag": return new DbTag(this, data);
+                case "WebLink": return new DbWebLink(this, data);
                 default: return new DbLink(this, table, data);
             }
         }

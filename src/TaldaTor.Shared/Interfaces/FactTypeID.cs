@@ -93,6 +93,7 @@ namespace TaldaTor.Shared.Interfaces
     public enum FactTypeInfo
     {
         None = 0,
+        Default = None,
         SystemIndividualFact = 0x01,
         Individual = SystemIndividualFact,
         SystemMarriageFact = 0x02,

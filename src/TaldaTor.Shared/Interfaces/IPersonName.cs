@@ -5,7 +5,7 @@ namespace TaldaTor.Shared.Interfaces
         string GivenName { get; }
         string FamilyName { get; }
         string NameSuffix { get; }
-        /// <summary>The name as stored: given/family/suffix.</summary>
+        /// <summary>The name as stored: "John /Smith/ Jr.".</summary>
         string Text { get; }
     }
 }

@@ -7,10 +7,10 @@ namespace FTM.Data.DB.SQLite
     /// <summary>A tree stored in an SQLite file, or in memory for the file name ":memory:".</summary>
     public class SQLiteStorageProvider : IFtmFileDatabase
     {
-        public SQLiteStorageProvider(string fileName)
+        public SQLiteStorageProvider(string fileName, bool readOnly = false)
         {
             FileName = fileName;
-            Connection = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = fileName }.ConnectionString);
+            Connection = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = fileName, ReadOnly = readOnly }.ConnectionString);
         }
 
         public string FileName { get; }

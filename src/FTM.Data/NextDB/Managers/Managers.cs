@@ -28,6 +28,8 @@ namespace FTM.Data.NextDB.Managers
 
         public T Get(int id) => Db.Load(Table, id) as T;
 
+        public IEnumerable<T> EnumerateAllObjects() => Where(null);
+
         public void SaveObject(T item) => item.Save();
 
         public void RemoveObject(T item) => Db.Delete((NextDbRecord)(object)item);
@@ -68,6 +70,9 @@ namespace FTM.Data.NextDB.Managers
     public class DbFactManager : DbObjectManager<IDbFact>
     {
         public DbFactManager(FtmDatabaseNext db) : base(db, Schema.Fact) { }
+
+        /// <summary>The facts of the person or relationship.</summary>
+        public IList<IDbFact> GetFacts(IDbDataObject owner) => Linked(owner);
 
         /// <summary>A new fact of the person or relationship, at the place with placeId (0: none).</summary>
         public IDbFact CreateFact(IDbDataObject owner, int placeId, int factTypeId) =>
@@ -112,10 +117,10 @@ namespace FTM.Data.NextDB.Managers
 
         public IList<IDbFactType> GetAll() => Where(null);
 
-        /// <summary>A new custom fact type; custom types have IDs from 1000 on.</summary>
+        /// <summary>A new custom fact type; custom types have IDs above 1000.</summary>
         public IDbFactType CreateFactType()
         {
-            int id = Math.Max(999, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
+            int id = Math.Max(1000, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
             return Create(id, null, null, null, null, 0);
         }
     }
@@ -128,6 +133,9 @@ namespace FTM.Data.NextDB.Managers
         public IDbRelationship CreateRelationship(IDbPerson person1, IDbPerson person2) =>
             Create(null, LinkId(person1), LinkId(person2), (int)RelationshipNature.Meeting, 0, 0, 0, 0);
 
+        /// <summary>The couple relationships the person is one of.</summary>
+        public IList<IDbRelationship> GetRelationships(IDbPerson person) => Where("Person1ID = @p0 OR Person2ID = @p0", person.ID);
+
         /// <summary>Removes the relationships left with neither a partner nor a child.</summary>
         public void FixRelationShips()
         {
@@ -138,6 +146,13 @@ namespace FTM.Data.NextDB.Managers
     public class DbChildRelationshipManager : DbObjectManager<IDbChildRelationship>, IExtendedDbChildRelationshipManager
     {
         public DbChildRelationshipManager(FtmDatabaseNext db) : base(db, Schema.ChildRelationship) { }
+
+        /// <summary>The person's links to their parents' relationships.</summary>
+        public IList<IDbChildRelationship> GetChildRelationships(IDbPerson person) => Where("PersonID = @p0", person.ID);
+
+        /// <summary>The children of the relationship, in their order.</summary>
+        public IList<IDbChildRelationship> GetChildRelationships(IDbRelationship relationship) =>
+            Where("RelationshipID = @p0", relationship.ID).OrderBy(c => c.Data[6] == null ? 0 : Convert.ToInt32(c.Data[6])).ToList();
 
         public void SetPreferredChildRelationshipIfAbsent(IDbPerson child, IDbChildRelationship childRelationship)
         {
@@ -196,6 +211,11 @@ namespace FTM.Data.NextDB.Managers
                 order = Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM MediaLink WHERE LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner)));
             Create(null, mediaFile.ID, LinkId(owner), LinkTableId(owner), order);
         }
+
+        /// <summary>The IDs of the media files linked to the record, in their order.</summary>
+        public IList<long> MediaFilesIds(IDbDataObject owner, bool includePrivate) =>
+            Linked(owner).OrderBy(link => Convert.ToInt32(link.Data[4])).Select(link => Convert.ToInt64(link.Data[1]))
+                .Where(id => includePrivate || Db.DbMediaFileManager.Get((int)id)?.IsPrivate == false).ToList();
     }
 
     public class DbRepositoryManager : DbObjectManager<IDbRepository>
@@ -228,7 +248,13 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>Links the citation to the fact or record it supports.</summary>
         public IDbSourceLink AddSource(IDbDataObject owner, IDbSource source) =>
-            Create(null, source.ID, LinkId(owner), LinkTableId(owner));
+            Create(null, source.ID, LinkId(owner), LinkTableId(owner), null, 0);
+
+        /// <summary>The citations linked to the fact.</summary>
+        public IList<IDbSource> GetSources(IDbFact fact) =>
+            Linked(fact).Select(link => Db.DbCitationManager.Get(link.SourceID)).Where(source => source != null).ToList();
+
+        public IDbSourceLink GetSourceLink(IDbSource source, IDbFact fact) => Linked(fact).FirstOrDefault(link => link.SourceID == source.ID);
     }
 
     public class DbPlaceManager : DbObjectManager<IDbPlace>
@@ -265,6 +291,25 @@ namespace FTM.Data.NextDB.Managers
         public DbTagLinkManager(FtmDatabaseNext db) : base(db, Schema.TagLink) { }
 
         public void AttachTag(IDbDataObject item, IDbTag tag) => Create(null, tag.ID, LinkId(item), LinkTableId(item));
+    }
+
+    public class DbWebLinkManager : DbObjectManager<IDbWebLink>
+    {
+        public DbWebLinkManager(FtmDatabaseNext db) : base(db, Schema.WebLink) { }
+
+        public IList<IDbWebLink> GetWebLinks(IDbDataObject owner) => Linked(owner);
+    }
+
+    /// <summary>The watermarks media files can be exported with.</summary>
+    public class DbWatermarkManager : DbObjectManager<DbLink>
+    {
+        public DbWatermarkManager(FtmDatabaseNext db) : base(db, Schema.Watermark) { }
+
+        public FTM.Shared.Controls.ImageProcessing.WatermarkOptions GetWatermarkOptionsById(long? id)
+        {
+            DbLink watermark = id == null ? null : Get((int)id.Value);
+            return watermark == null ? null : new FTM.Shared.Controls.ImageProcessing.WatermarkOptions { Text = watermark.Data[1] as string };
+        }
     }
 
     /// <summary>The tree's settings, kept by name.</summary>
@@ -313,7 +358,30 @@ namespace FTM.Data.NextDB.Managers
             }
         }
 
+        /// <summary>Who submitted the file the tree was imported from.</summary>
+        public FTM.Shared.SubmitterInfo Submitter
+        {
+            get => Get("SubmitterFirstName") == null && Get("SubmitterLastName") == null ? null : new FTM.Shared.SubmitterInfo
+            {
+                FirstName = Text("SubmitterFirstName"),
+                LastName = Text("SubmitterLastName"),
+                Address = Text("SubmitterAddress"),
+                Email = Text("SubmitterEmail"),
+                Telephone = Text("SubmitterTelephone"),
+            };
+            set
+            {
+                Set("SubmitterFirstName", value.FirstName);
+                Set("SubmitterLastName", value.LastName);
+                Set("SubmitterAddress", value.Address);
+                Set("SubmitterEmail", value.Email);
+                Set("SubmitterTelephone", value.Telephone);
+            }
+        }
+
         private object Get(string name) => _db.Scalar("SELECT Value FROM Setting WHERE Name = @p0", name);
+
+        private string Text(string name) => Get(name) as string ?? string.Empty;
 
         private void Set(string name, object value)
         {

@@ -4,7 +4,7 @@ using FTM.Data.DB;
 namespace FTM.Data.NextDB.Objects
 {
     /// <summary>A record of the tree: its row, read and written by column.</summary>
-    public abstract class NextDbRecord : IDbDataObject
+    public abstract class NextDbRecord : IDbDataObject, IDbDataObjectMetaData
     {
         protected NextDbRecord(FtmDatabaseNext db, object[] data)
         {
@@ -16,6 +16,7 @@ namespace FTM.Data.NextDB.Objects
         public object[] Data { get; }
         /// <summary>The table the record is a row of.</summary>
         public abstract TableInfo RecordTable { get; }
+        TableInfo IDbDataObjectMetaData.Table => RecordTable;
         public int ID => GetInt(0);
         public bool Modified { get; internal set; }
 

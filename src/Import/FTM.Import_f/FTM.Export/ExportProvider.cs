@@ -315,7 +315,7 @@ namespace FTM.Export
                 ImportSummaryInfo info = new ImportSummaryInfo
                 (
                     null, null, null,
-                    _numInds, _numFamilies, _numMedia, _numSources, _numOther, _numErrs,
+                    _numInds, _numFamilies, _numMedia, _numSources, _numRecords, _numErrs,
                     0,
                     new TimeSpan()
                 );
@@ -753,21 +753,21 @@ namespace FTM.Export
                     ImageUtils.Save(jpegImage != null ? (Bitmap)jpegImage : bmp, ImageFormat.Jpeg, compressLevel, _tempImagePath);
                     break;
                 case ".gif":
-                    bmp.Save(_tempImagePath, ImageFormat.Gif);
+                    (jpegImage ?? bmp).Save(_tempImagePath, ImageFormat.Gif);
                     break;
                 case ".tiff":
                 case ".tif":
-                    bmp.Save(_tempImagePath, ImageFormat.Tiff);
+                    (jpegImage ?? bmp).Save(_tempImagePath, ImageFormat.Tiff);
                     break;
                 case ".bmp":
-                    bmp.Save(_tempImagePath, ImageFormat.Bmp);
+                    (jpegImage ?? bmp).Save(_tempImagePath, ImageFormat.Bmp);
                     break;
                 case ".ping":
                 case ".png":
-                    bmp.Save(_tempImagePath, ImageFormat.Png);
+                    (jpegImage ?? bmp).Save(_tempImagePath, ImageFormat.Png);
                     break;
                 default:
-                    bmp.Save(_tempImagePath);
+                    (jpegImage ?? bmp).Save(_tempImagePath);
                     break;
             }
 

@@ -4,6 +4,7 @@ using FTM.Data.NextDB;
 using FTM.Data.NextDB.Converters;
 using FTM.Import;
 using FTM.Shared;
+using MyFamily.Shared.Interfaces;
 using TaldaTor.Shared.Interfaces;
 
 using System.Collections.Generic;
@@ -195,7 +196,7 @@ namespace FTM.Export
         public bool IsCancelling
         {
             get { return _isCancelling; }
-            set { _isCancelling = true; }
+            set { _isCancelling = value; }
         }
         public int NumItems => _numItems;
 

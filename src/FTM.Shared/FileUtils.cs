@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+namespace FTM.Shared
+{
+    public static class FileUtils
+    {
+        /// <summary>A new folder under the system's temporary folder; made at once when create is set.</summary>
+        public static string GetNextTempDir(bool create)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "FTM_" + Guid.NewGuid().ToString("N"));
+            if (create)
+                Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace MyFamily.Shared.Interfaces
+{
+    /// <summary>A stored date: a date, a range of dates, or text.</summary>
+    public interface IDate
+    {
+    }
+
+    /// <summary>A value written in the way a format provider says.</summary>
+    public interface IFormattableEx
+    {
+        string ToString(IFormatProvider formatProvider);
+    }
+
+    public enum NoteType
+    {
+        PersonNote = 0,
+        ResearchNote = 1,
+    }
+}
