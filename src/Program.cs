@@ -16,7 +16,10 @@ namespace FTM
     {
         private const string Usage =
             "usage: ftm import <tree.ftm> <file.ged|file.gedz>\n" +
-            "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]";
+            "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]\n" +
+            "       ftm export <tree.ftm> <copy.ftm|copy.ftmb> [--people ID,ID...] [--no-living] [--no-private-facts]\n" +
+            "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
+            "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]";
 
         public static int Main(string[] args)
         {
@@ -110,35 +113,31 @@ namespace FTM
             }
         }
 
-        /// <summary>Writes the tree as GEDCOM (.ged), or as GEDCOM zipped with its media (.gedz).</summary>
+        /// <summary>
+        /// Writes the tree as GEDCOM (.ged), GEDCOM zipped with its media (.gedz), another tree (.ftm) or another tree
+        /// zipped with its media (.ftmb).
+        /// </summary>
         public static int Export(string treeFile, string outputFile, string[] options)
         {
             if (!File.Exists(treeFile))
                 throw new FileNotFoundException("The tree does not exist: " + treeFile);
-
-            var provider = new GedcomExportProvider { IsGedzExport = Path.GetExtension(outputFile).ToLowerInvariant() == ".gedz" };
-            for (int i = 0; i + 1 < options.Length; i += 2)
-            {
-                if (options[i] == "--charset")
-                    provider.GedcomCharSet = (GedcomCharSet)Enum.Parse(typeof(GedcomCharSet), options[i + 1].Replace("-", ""), true);
-                else if (options[i] == "--version" && options[i + 1] == "5.5.1")
-                    provider.GedcomVersion = GedcomVer.v551;
-                else if (options[i] != "--version" || options[i + 1] != "5.5.5")
-                    throw new ArgumentException(Usage);
-            }
 
             IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
             storage.Open();
             try
             {
                 IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
-                provider.SubmitterInfo = database.DbSettingsManager.Submitter;
+                string extension = Path.GetExtension(outputFile).ToLowerInvariant();
+                bool createZip = extension == ".gedz" || extension == ".ftmb";
+                ExportProvider provider = extension == ".ftm" || extension == ".ftmb"
+                    ? TreeExport(database, options)
+                    : GedcomExport(database, createZip, options);
                 ImportSummaryInfo summary = null;
                 provider.ExportWorkFinished += (sender, e) => summary = e.Value;
                 bool success;
                 try
                 {
-                    success = provider.InitExport(new DataManager(database), Path.GetFullPath(outputFile), provider.IsGedzExport) && provider.RunExport();
+                    success = provider.InitExport(new DataManager(database), Path.GetFullPath(outputFile), createZip) && provider.RunExport();
                 }
                 catch (Exception e)
                 {
@@ -157,6 +156,65 @@ namespace FTM
             {
                 storage.Close();
             }
+        }
+
+        private static GedcomExportProvider GedcomExport(IFtmDatabaseNext database, bool gedz, string[] options)
+        {
+            var provider = new GedcomExportProvider { IsGedzExport = gedz, SubmitterInfo = database.DbSettingsManager.Submitter };
+            for (int i = 0; i + 1 < options.Length; i += 2)
+            {
+                if (options[i] == "--charset")
+                    provider.GedcomCharSet = (GedcomCharSet)Enum.Parse(typeof(GedcomCharSet), options[i + 1].Replace("-", ""), true);
+                else if (options[i] == "--version" && options[i + 1] == "5.5.1")
+                    provider.GedcomVersion = GedcomVer.v551;
+                else if (options[i] != "--version" || options[i + 1] != "5.5.5")
+                    throw new ArgumentException(Usage);
+            }
+            return provider;
+        }
+
+        private static FTMExportProvider TreeExport(IFtmDatabaseNext database, string[] options)
+        {
+            var provider = new FTMExportProvider { IncludeOnlySelectedItems = false, Include2017Features = true, Include2019Features = true };
+            for (int i = 0; i < options.Length; i++)
+            {
+                string value = i + 1 < options.Length ? options[i + 1] : null;
+                switch (options[i])
+                {
+                    case "--people":
+                        provider.SelectedPeople = value.Split(',').Select(id => (MyFamily.Shared.Interfaces.IPerson)database.DbPersonManager.Get(int.Parse(id))).ToList();
+                        provider.IncludeOnlySelectedItems = true;
+                        i++;
+                        break;
+                    case "--no-living": provider.IncludeLivingPeople = false; break;
+                    case "--no-private-facts": provider.IncludePrivateFacts = false; break;
+                    case "--no-private-notes": provider.IncludePrivateNotes = false; break;
+                    case "--no-media": provider.IncludeMedia = false; break;
+                    case "--no-private-media": provider.IncludePrivateMedia = false; break;
+                    case "--no-tasks": provider.IncludeTasks = false; break;
+                    case "--no-publications": provider.IncludePublications = false; break;
+                    case "--no-sticky-notes": provider.IncludeStickyNotes = false; break;
+                    case "--version":
+                        int version = int.Parse(value);
+                        provider.FileConverter = new FTM.Data.NextDB.Converters.FileConverter(version);
+                        provider.Include2017Features = version == 20170505 || version >= 20170913;
+                        provider.Include2019Features = version >= 20190614;
+                        i++;
+                        break;
+                    case "--password":
+                        provider.ZipPassword = value;
+                        i++;
+                        break;
+                    case "--pack":
+                        provider.PackToZip = true;
+                        provider.FileExt = value;
+                        i++;
+                        break;
+                    default:
+                        throw new ArgumentException(Usage);
+                }
+            }
+            return provider;
         }
 
         private static void PrintSummary(ImportSummaryInfo summary)

@@ -12,11 +12,14 @@ namespace FTM.Data
         public DataManager(IFtmDatabaseNext nextDb)
         {
             NextDB = nextDb;
+            PersonProfilesUtil.MediaDirectory = nextDb.MediaDirectory;
         }
 
         public IFtmDatabaseNext NextDB { get; }
 
         public int HomePerson => NextDB.DbSettingsManager.HomePerson;
+
+        public string FileName => NextDB.FileName;
 
         public string MediaDirectory => NextDB.MediaDirectory;
 

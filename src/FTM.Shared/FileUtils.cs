@@ -5,6 +5,9 @@ namespace FTM.Shared
 {
     public static class FileUtils
     {
+        /// <summary>The file name of a path written with '/' or '\' (tree media paths are "~\name").</summary>
+        public static string GetFileName(string path) => path?.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+
         /// <summary>A new folder under the system's temporary folder; made at once when create is set.</summary>
         public static string GetNextTempDir(bool create)
         {

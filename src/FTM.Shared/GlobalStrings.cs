@@ -2,6 +2,7 @@ namespace FTM.Shared
 {
     public static class GlobalStrings
     {
+        public const string LivingGivenName = "Living";
         public const string Address = "Address: ";
         public const string Address1WithColon = "Address 1: ";
         public const string Address2WithColon = "Address 2: ";

@@ -26,6 +26,13 @@ namespace FTM.Shared
                 return Resize(image, new Rectangle(crop.X, crop.Y, crop.Width, crop.Height), ThumbnailSize);
         }
 
+        /// <summary>A person's picture: the cropped part of the image file, no larger than 96 pixels either way.</summary>
+        public static Image GetProfileBitmap(string fileName, Rectangle crop)
+        {
+            using (var image = Image.FromFile(fileName))
+                return Resize(image, crop, ThumbnailSize);
+        }
+
         /// <summary>The image of the file, read into memory (the file is not kept open).</summary>
         public static Bitmap GdiImageFromFile(string fileName)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MyFamily.Shared.Interfaces;
@@ -23,6 +24,19 @@ namespace FTM.Shared
                 default:
                     return Sex.Unknown;
             }
+        }
+
+        /// <summary>
+        /// A zip entry name for the file in the folder, under name (or the file's own name), made unique among the
+        /// entries taken by adding "-1", "-2", ... before the extension.
+        /// </summary>
+        public static string CreateUniqueZipEntryPath(string folder, string filePath, string name, ICollection<string> taken)
+        {
+            name = name ?? FileUtils.GetFileName(filePath);
+            string entry = folder + "\\" + name;
+            for (int i = 1; taken.Contains(entry); i++)
+                entry = folder + "\\" + Path.GetFileNameWithoutExtension(name) + "-" + i + Path.GetExtension(name);
+            return entry;
         }
 
         /// <summary>The free bytes on the drive that holds the path.</summary>

@@ -1810,7 +1810,7 @@ namespace FTM.Export
 
                 mediaPath = ((object[])mediaFile.Data)[1] as string;
                 if (mediaPath.IndexOf(@"~\").Equals(0))
-                    mediaPath = _origMediaDirectory + mediaPath.Substring(1);
+                    mediaPath = Path.Combine(_origMediaDirectory, mediaPath.Substring(2));
 
                 file = Path.GetFileName(mediaPath);
                 if (_createZipFile && File.Exists(mediaPath))

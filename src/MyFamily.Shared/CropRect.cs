@@ -1,7 +1,7 @@
 namespace MyFamily.Shared
 {
     /// <summary>The part of an image shown as a person's picture.</summary>
-    public class CropRect
+    public class CropRect : TaldaTor.Shared.ICropShape
     {
         public CropRect()
         {

@@ -13,6 +13,8 @@ namespace FTM.Data.DB
         void Open();
         /// <summary>Opens a new tree file and makes its tables.</summary>
         void Create();
+        /// <summary>Opens a new tree file and makes its tables with the optional parts the flags name.</summary>
+        void Create(bool changeLog, bool syncTables, bool factTypes, bool journal, bool indexes);
         /// <summary>Makes the indexes of the tables.</summary>
         void IndexTables();
         void Close();
@@ -33,6 +35,13 @@ namespace FTM.Data.DB
         TableInfo Table { get; }
     }
 
+    /// <summary>A record that belongs to another one: LinkId is that record's ID, TableId its table's LinkTableID.</summary>
+    public interface IDbLinkedObject : IDbDataObject
+    {
+        int LinkId { get; }
+        int TableId { get; }
+    }
+
     /// <summary>A record that media files are linked to.</summary>
     public interface IDbMediaOwner
     {
@@ -42,6 +51,11 @@ namespace FTM.Data.DB
 
     public interface IDbPerson : IDbDataObject, IDbMediaOwner
     {
+        int BirthFactId { get; }
+        int DeathFactId { get; }
+        int MarriageFactId { get; }
+        IList<IDbFact> Facts { get; }
+        IList<IDbNote> Notes { get; }
         Guid Guid { get; }
         bool Private { get; set; }
         /// <summary>The person's sex as its preferred sex fact holds it ("0" male, "1" female, "2" unknown).</summary>
@@ -52,19 +66,21 @@ namespace FTM.Data.DB
         string BirthDate { get; }
         int NameFactId { get; }
         int SexFactId { get; }
-        int PreferredRelationshipId { get; }
+        int PreferredRelationshipId { get; set; }
         IList<IDbRelationship> Relationships { get; }
         IList<IDbChildRelationship> ChildRelationships { get; }
         int PreferredMediaFileId { get; set; }
         IDbMediaFile PreferredMediaFile { get; }
-        /// <summary>The part of the preferred picture shown for the person (a CropRect), or null.</summary>
-        object PreferredMediaFileCrop { get; }
-        int PreferredChildRelationshipId { get; }
+        /// <summary>The part of the preferred picture shown for the person, or null.</summary>
+        TaldaTor.Shared.ICropShape PreferredMediaFileCrop { get; }
+        int PreferredChildRelationshipId { get; set; }
         IDbChildRelationship PreferredChildRelationship { get; set; }
         /// <summary>Makes the fact the person's preferred one of its type.</summary>
         void SetFactPreferred(IDbFact fact);
         void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact);
         IDbFact GetFactPreferred(int factTypeId);
+        /// <summary>Leaves the person without a preferred fact of the type.</summary>
+        void ClearFactPreferred(int factTypeId);
         IList<IDbFact> GetFacts(int factTypeId);
         /// <summary>
         /// Whether the person may be living: no death, burial or cremation fact, and, with byBirthDate,
@@ -73,10 +89,12 @@ namespace FTM.Data.DB
         bool IsLiving(bool byBirthDate);
     }
 
-    public interface IDbFact : IDbDataObject, IDbMediaOwner
+    public interface IDbFact : IDbLinkedObject, IDbMediaOwner
     {
         int FactTypeId { get; }
-        bool IsPreferred { get; }
+        bool IsPreferred { get; set; }
+        /// <summary>The person or relationship the fact belongs to.</summary>
+        IDbDataObject LinkedDataObject { get; }
         IList<IDbNote> Notes { get; }
         IDbFactType FactType { get; }
         string Text { get; set; }
@@ -102,9 +120,11 @@ namespace FTM.Data.DB
 
     public interface IDbRelationship : IDbDataObject, IDbMediaOwner
     {
-        int Person1ID { get; }
-        int Person2ID { get; }
+        int Person1ID { get; set; }
+        int Person2ID { get; set; }
         IList<IDbChildRelationship> ChildRelationships { get; }
+        IList<IDbFact> Facts { get; }
+        IList<IDbFact> GetFacts(int factTypeId);
         int Order1 { get; set; }
         int Order2 { get; set; }
         /// <summary>A RelationshipNature.</summary>
@@ -187,10 +207,11 @@ namespace FTM.Data.DB
         /// <summary>The persistent ID of an online citation, or null.</summary>
         string PID { get; }
         IList<IDbWebLink> WebLinks { get; }
+        IList<IDbNote> Notes { get; }
     }
 
     /// <summary>The link of a citation to the fact or record it supports.</summary>
-    public interface IDbSourceLink : IDbDataObject
+    public interface IDbSourceLink : IDbLinkedObject
     {
         int SourceID { get; }
         /// <summary>The ID of the fact the citation supports.</summary>
@@ -200,9 +221,41 @@ namespace FTM.Data.DB
         int Stars { get; }
     }
 
-    public interface IDbWebLink : IDbDataObject
+    public interface IDbWebLink : IDbLinkedObject
     {
         string Url { get; }
+    }
+
+    public interface IDbMediaLink : IDbLinkedObject
+    {
+        int MediaFileID { get; }
+    }
+
+    public interface IDbTagLink : IDbLinkedObject
+    {
+    }
+
+    /// <summary>A note stuck on a person in the program's views.</summary>
+    public interface IDbStickyNote : IDbDataObject
+    {
+        long PersonID { get; }
+    }
+
+    /// <summary>A report, chart or book kept in the tree.</summary>
+    public interface IDbPublication : IDbDataObject
+    {
+    }
+
+    /// <summary>A saved filter of people.</summary>
+    public interface IDbDynamicFilter : IDbDataObject
+    {
+        DF.DataObjectProvider.DynamicFilterType Type { get; }
+    }
+
+    /// <summary>A condition of a filter of people.</summary>
+    public interface IDbDynamicFilterItem : IDbDataObject
+    {
+        string FilterItemSQL { get; }
     }
 
     public interface IDbPlace : IDbDataObject

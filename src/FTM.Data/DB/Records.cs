@@ -10,7 +10,7 @@ using TaldaTor.Shared.Interfaces;
 
 namespace FTM.Data.DB
 {
-    public class DbPerson : NextDbRecord, IDbPerson
+    public class DbPerson : NextDbRecord, IDbPerson, MyFamily.Shared.Interfaces.IPerson
     {
         public DbPerson(FtmDatabaseNext db, object[] data) : base(db, data) { }
 
@@ -18,20 +18,26 @@ namespace FTM.Data.DB
         public override TableInfo RecordTable => Table;
 
         public Guid Guid => new Guid(GetString(1));
+        MyFamily.Shared.Interfaces.PersonID MyFamily.Shared.Interfaces.IPerson.ID => (MyFamily.Shared.Interfaces.PersonID)ID;
         public bool Private { get => GetBool(2); set => Set(2, value); }
         public string Sex => Data[3]?.ToString();
         public string Name => Db.DbFactManager.Get(NameFactId)?.Text ?? "//";
         public string BirthDate => Db.DbFactManager.Get(GetInt(6))?.Date;
         public int NameFactId => GetInt(4);
         public int SexFactId => GetInt(5);
-        public int PreferredRelationshipId => GetInt(9);
-        public int PreferredChildRelationshipId => GetInt(10);
+        public int BirthFactId => GetInt(6);
+        public int DeathFactId => GetInt(7);
+        public int MarriageFactId => GetInt(8);
+        public IList<IDbFact> Facts => Db.DbFactManager.GetFacts(this);
+        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
+        public int PreferredRelationshipId { get => GetInt(9); set => Set(9, value); }
+        public int PreferredChildRelationshipId { get => GetInt(10); set => Set(10, value); }
         public IList<IDbRelationship> Relationships => Db.DbRelationshipManager.GetRelationships(this);
         public IList<IDbChildRelationship> ChildRelationships => Db.DbChildRelationshipManager.GetChildRelationships(this);
         public int PreferredMediaFileId { get => GetInt(19); set => Set(19, value); }
         public IDbMediaFile PreferredMediaFile => Db.DbMediaFileManager.Get(PreferredMediaFileId);
 
-        public object PreferredMediaFileCrop => Data[13] == null
+        public TaldaTor.Shared.ICropShape PreferredMediaFileCrop => Data[13] == null
             ? null
             : new CropRect(GetInt(11), GetInt(12), GetInt(13), GetInt(14), GetInt(15), GetInt(16), GetString(17), GetString(18));
 
@@ -46,7 +52,7 @@ namespace FTM.Data.DB
             if (fact == null)
                 return;
             var dbFact = (DbFact)fact;
-            if (dbFact.LinkTableID == Table.LinkTableID && dbFact.LinkID == ID)
+            if (dbFact.TableId == Table.LinkTableID && dbFact.LinkId == ID)
                 Db.DbFactManager.MakePreferred(dbFact);
             switch ((FactTypeID)fact.FactTypeId)
             {
@@ -85,7 +91,20 @@ namespace FTM.Data.DB
             return GetFacts(factTypeId).FirstOrDefault(f => f.IsPreferred);
         }
 
-        public IList<IDbFact> GetFacts(int factTypeId) => Db.DbFactManager.GetFacts(this).Where(f => f.FactTypeId == factTypeId).ToList();
+        public IList<IDbFact> GetFacts(int factTypeId) => Db.DbFactManager.GetFacts(this, factTypeId);
+
+        public void ClearFactPreferred(int factTypeId)
+        {
+            int column = Array.IndexOf(PreferredColumns, factTypeId);
+            if (column >= 0)
+                Set(column + 4, 0);
+            foreach (IDbFact fact in GetFacts(factTypeId).Where(f => f.IsPreferred))
+            {
+                fact.IsPreferred = false;
+                fact.Save();
+            }
+            Save();
+        }
 
         public bool IsLiving(bool byBirthDate)
         {
@@ -96,6 +115,14 @@ namespace FTM.Data.DB
         }
 
         public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+
+        /// <summary>Adds to the media count, bits 0-15 of the MediaCount column; bits 16-30 are flags kept with it.</summary>
+        internal void CountMedia(int change)
+        {
+            int value = GetInt(20);
+            Set(20, (value & 0x7FFF0000) | (((value & 0xFFFF) + change) & 0xFFFF));
+            Save();
+        }
 
         /// <summary>The fact types whose preferred fact the person row holds, from column 4 on.</summary>
         private static readonly int[] PreferredColumns =
@@ -109,8 +136,9 @@ namespace FTM.Data.DB
         public static TableInfo Table => Schema.Fact;
         public override TableInfo RecordTable => Table;
 
-        public int LinkID => GetInt(1);
-        public int LinkTableID => GetInt(2);
+        public IDbDataObject LinkedDataObject => TableId == Schema.Person.LinkTableID
+            ? (IDbDataObject)Db.DbPersonManager.Get(LinkId)
+            : Db.DbRelationshipManager.Get(LinkId);
         public int FactTypeId => GetInt(3);
         public IDbFactType FactType => Db.DbFactTypeManager.Get(FactTypeId);
         public bool IsPreferred { get => GetBool(4); set => Set(4, value); }
@@ -153,9 +181,12 @@ namespace FTM.Data.DB
         public static TableInfo Table => Schema.Relationship;
         public override TableInfo RecordTable => Table;
 
-        public int Person1ID => GetInt(1);
-        public int Person2ID => GetInt(2);
+        public int Person1ID { get => GetInt(1); set => Set(1, value); }
+        public int Person2ID { get => GetInt(2); set => Set(2, value); }
         public IList<IDbChildRelationship> ChildRelationships => Db.DbChildRelationshipManager.GetChildRelationships(this);
+        public IList<IDbFact> Facts => Db.DbFactManager.GetFacts(this);
+
+        public IList<IDbFact> GetFacts(int factTypeId) => Db.DbFactManager.GetFacts(this, factTypeId);
         public int Nature { get => GetInt(3); set => Set(3, value); }
         public int Status { get => GetInt(4); set => Set(4, value); }
         public bool Private { get => GetBool(5); set => Set(5, value); }
@@ -274,6 +305,7 @@ namespace FTM.Data.DB
         public string PID => GetString(6);
         public IDbMasterSource MasterSource => Db.DbMasterSourceManager.Get(MasterSourceID);
         public IList<IDbWebLink> WebLinks => Db.DbWebLinkManager.GetWebLinks(this);
+        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
 
         public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
     }
@@ -330,7 +362,71 @@ namespace FTM.Data.DB
         public override TableInfo RecordTable => Table;
     }
 
-    /// <summary>Rows of the link tables and of the settings, which callers only make.</summary>
+    public class DbMediaLink : NextDbRecord, IDbMediaLink
+    {
+        public DbMediaLink(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.MediaLink;
+        public override TableInfo RecordTable => Table;
+
+        public int MediaFileID => GetInt(1);
+    }
+
+    public class DbTagLink : NextDbRecord, IDbTagLink
+    {
+        public DbTagLink(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.TagLink;
+        public override TableInfo RecordTable => Table;
+    }
+
+    public class DbStickyNote : NextDbRecord, IDbStickyNote
+    {
+        public DbStickyNote(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.StickyNote;
+        public override TableInfo RecordTable => Table;
+
+        public long PersonID => GetInt(1);
+    }
+
+    public class DbPublication : NextDbRecord, IDbPublication
+    {
+        public DbPublication(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.Publication;
+        public override TableInfo RecordTable => Table;
+    }
+
+    public class DbDynamicFilter : NextDbRecord, IDbDynamicFilter
+    {
+        public DbDynamicFilter(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.DynamicFilter;
+        public override TableInfo RecordTable => Table;
+
+        public DF.DataObjectProvider.DynamicFilterType Type => (DF.DataObjectProvider.DynamicFilterType)GetInt(2);
+    }
+
+    public class DbDynamicFilterItem : NextDbRecord, IDbDynamicFilterItem
+    {
+        public DbDynamicFilterItem(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.DynamicFilterItem;
+        public override TableInfo RecordTable => Table;
+
+        public string FilterItemSQL => GetString(2);
+    }
+
+    public class DbSetting : NextDbRecord
+    {
+        public DbSetting(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        public static TableInfo Table => Schema.Setting;
+        public override TableInfo RecordTable => Table;
+    }
+
+    /// <summary>Rows of the tables that callers only copy or make.</summary>
     public class DbLink : NextDbRecord
     {
         private readonly TableInfo _table;

@@ -21,7 +21,7 @@ namespace FTM.Data.DB
         public static readonly TableInfo Person = new TableInfo("Person", 1,
             "ID", "Guid", "Private", "Sex", "NameFactID", "SexFactID", "BirthFactID", "DeathFactID", "MarriageFactID",
             "PreferredRelationshipID", "PreferredChildRelationshipID", "CropX", "CropY", "CropWidth", "CropHeight",
-            "CropImageWidth", "CropImageHeight", "CropHash", "CropName", "PreferredMediaFileID", "Thumbnail");
+            "CropImageWidth", "CropImageHeight", "CropHash", "CropName", "PreferredMediaFileID", "MediaCount");
         public static readonly TableInfo Relationship = new TableInfo("Relationship", 2,
             "ID", "Person1ID", "Person2ID", "Nature", "Status", "Private", "Order1", "Order2");
         public static readonly TableInfo Fact = new TableInfo("Fact", 3,
@@ -51,11 +51,25 @@ namespace FTM.Data.DB
         public static readonly TableInfo Setting = new TableInfo("Setting", 17, "ID", "Name", "Value");
         public static readonly TableInfo WebLink = new TableInfo("WebLink", 18, "ID", "LinkID", "LinkTableID", "Url");
         public static readonly TableInfo Watermark = new TableInfo("Watermark", 19, "ID", "Text");
+        public static readonly TableInfo Publication = new TableInfo("Publication", 20, "ID", "Name", "Category", "Type", "Attributes", "Xml");
+        public static readonly TableInfo StickyNote = new TableInfo("StickyNote", 21, "ID", "PersonID", "Text");
+        public static readonly TableInfo DynamicFilter = new TableInfo("DynamicFilter", 22, "ID", "Name", "Type", "ResultSetIsReady");
+        public static readonly TableInfo DynamicFilterItem = new TableInfo("DynamicFilterItem", 23, "ID", "FilterID", "FilterItemSQL", "TableDependencyMask");
+        public static readonly TableInfo DynamicFilterResultSet = new TableInfo("DynamicFilterResultSet", 24, "ID", "DynamicFilterID", "PersonID");
+        public static readonly TableInfo MediaFileOriginal = new TableInfo("MediaFileOriginal", 25, "ID", "MediaFileID", "FileName");
+
+        /// <summary>The change log, the sync tables and the journal, which an export to another tree leaves out.</summary>
+        public static readonly TableInfo[] ChangeLog =
+            { new TableInfo("ChangeCommand", 0, "ID", "Text"), new TableInfo("ChangeMacroCommand", 0, "ID", "Text") };
+        public static readonly TableInfo[] SyncTables = { new TableInfo("sync_person", 0, "ID", "PersonID", "SyncID") };
+        public static readonly TableInfo[] Journal =
+            { new TableInfo("Journal", 0, "ID", "Version", "TableName", "RowID"), new TableInfo("Versions", 0, "ID", "Version") };
 
         public static readonly TableInfo[] All =
         {
             Person, Relationship, Fact, Note, MediaFile, MasterSource, Source, Repository, Task, Place, Tag, TagLink,
-            MediaLink, SourceLink, ChildRelationship, FactType, Setting, WebLink, Watermark
+            MediaLink, SourceLink, ChildRelationship, FactType, Setting, WebLink, Watermark, Publication, StickyNote,
+            DynamicFilter, DynamicFilterItem, DynamicFilterResultSet, MediaFileOriginal
         };
     }
 }

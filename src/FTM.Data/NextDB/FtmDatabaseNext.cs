@@ -37,7 +37,14 @@ namespace FTM.Data.NextDB
         DbSettingsManager DbSettingsManager { get; }
         DbWebLinkManager DbWebLinkManager { get; }
         DbWatermarkManager DbWatermarkManager { get; }
+        DbPublicationManager DbPublicationManager { get; }
+        DbStickyNoteManager DbStickyNoteManager { get; }
+        DbDynamicFilterManager DbDynamicFilterManager { get; }
+        DbDynamicFilterItemManager DbDynamicFilterItemManager { get; }
+        DbMediaFileOriginalManager DbMediaFileOriginalManager { get; }
         IDQTransaction BeginTransaction(bool immediate);
+        /// <summary>Copies the whole tree to the file and opens the copy.</summary>
+        IFtmDatabaseNext FullBackupTo(string fileName);
         /// <summary>Gathers the writes that follow into one transaction, until SaveAllChanges.</summary>
         void SuspendUpdateOperations();
         void ResumeUpdateOperations();
@@ -56,6 +63,8 @@ namespace FTM.Data.NextDB
         private SQLiteTransaction _transaction;
         private int _transactionDepth;
         private IDQTransaction _updateBatch;
+        /// <summary>Writers on several threads (the export inserts facts in parallel) take turns.</summary>
+        private readonly object _sync = new object();
 
         internal FtmDatabaseNext(IFtmFileDatabase storage)
         {
@@ -80,6 +89,11 @@ namespace FTM.Data.NextDB
             DbSettingsManager = new DbSettingsManager(this);
             DbWebLinkManager = new DbWebLinkManager(this);
             DbWatermarkManager = new DbWatermarkManager(this);
+            DbPublicationManager = new DbPublicationManager(this);
+            DbStickyNoteManager = new DbStickyNoteManager(this);
+            DbDynamicFilterManager = new DbDynamicFilterManager(this);
+            DbDynamicFilterItemManager = new DbDynamicFilterItemManager(this);
+            DbMediaFileOriginalManager = new DbMediaFileOriginalManager(this);
         }
 
         public string FileName => _storage.FileName;
@@ -106,8 +120,22 @@ namespace FTM.Data.NextDB
         public DbSettingsManager DbSettingsManager { get; }
         public DbWebLinkManager DbWebLinkManager { get; }
         public DbWatermarkManager DbWatermarkManager { get; }
+        public DbPublicationManager DbPublicationManager { get; }
+        public DbStickyNoteManager DbStickyNoteManager { get; }
+        public DbDynamicFilterManager DbDynamicFilterManager { get; }
+        public DbDynamicFilterItemManager DbDynamicFilterItemManager { get; }
+        public DbMediaFileOriginalManager DbMediaFileOriginalManager { get; }
 
         public void Close() => _storage.Close();
+
+        public IFtmDatabaseNext FullBackupTo(string fileName)
+        {
+            IFtmFileDatabase copy = new DB.SQLite.SQLiteStorageProvider(fileName);
+            copy.Open();
+            lock (_sync)
+                _storage.Connection.BackupDatabase(copy.Connection, "main", "main", -1, null, 0);
+            return new FtmDatabaseNext(copy);
+        }
 
         public IDQTransaction BeginTransaction(bool immediate)
         {
@@ -177,6 +205,7 @@ namespace FTM.Data.NextDB
 
         internal object Scalar(string sql, params object[] args)
         {
+            lock (_sync)
             using (SQLiteCommand command = Command(sql, args))
             {
                 object value = command.ExecuteScalar();
@@ -186,6 +215,7 @@ namespace FTM.Data.NextDB
 
         internal void Execute(string sql, params object[] args)
         {
+            lock (_sync)
             using (SQLiteCommand command = Command(sql, args))
                 command.ExecuteNonQuery();
         }
@@ -195,6 +225,7 @@ namespace FTM.Data.NextDB
         {
             var records = new List<NextDbRecord>();
             string sql = $"SELECT * FROM {table.TableName}" + (condition == null ? "" : " WHERE " + condition) + " ORDER BY ID";
+            lock (_sync)
             using (SQLiteCommand command = Command(sql, args))
             using (SQLiteDataReader reader = command.ExecuteReader())
             {
@@ -205,7 +236,11 @@ namespace FTM.Data.NextDB
                     {
                         var data = new object[table.Columns.Length];
                         for (int i = 0; i < data.Length; i++)
-                            data[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        {
+                            // Integers come back as long; those that fit are kept as int, as the callers read them.
+                            object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                            data[i] = value is long number && number >= int.MinValue && number <= int.MaxValue ? (int)number : value;
+                        }
                         record = NewRecord(table, data);
                         Loaded(table)[id] = record;
                     }
@@ -219,7 +254,8 @@ namespace FTM.Data.NextDB
         {
             if (id <= 0)
                 return null;
-            return Loaded(table).TryGetValue(id, out NextDbRecord record) ? record : Select(table, "ID = @p0", id).FirstOrDefault();
+            lock (_sync)
+                return Loaded(table).TryGetValue(id, out NextDbRecord record) ? record : Select(table, "ID = @p0", id).FirstOrDefault();
         }
 
         /// <summary>Writes a new row; a row without an ID gets the next one.</summary>
@@ -229,12 +265,15 @@ namespace FTM.Data.NextDB
                 data[0] = null;
             string columns = string.Join(", ", table.Columns);
             string values = string.Join(", ", table.Columns.Select((c, i) => "@p" + i));
-            Execute($"INSERT INTO {table.TableName} ({columns}) VALUES ({values})", data.Select(v => v is bool b ? (b ? 1 : 0) : v).ToArray());
-            if (data[0] == null)
-                data[0] = (int)_storage.Connection.LastInsertRowId;
-            NextDbRecord record = NewRecord(table, data);
-            Loaded(table)[record.ID] = record;
-            return record;
+            lock (_sync)
+            {
+                Execute($"INSERT INTO {table.TableName} ({columns}) VALUES ({values})", data.Select(v => v is bool b ? (b ? 1 : 0) : v).ToArray());
+                if (data[0] == null)
+                    data[0] = (int)_storage.Connection.LastInsertRowId;
+                NextDbRecord record = NewRecord(table, data);
+                Loaded(table)[record.ID] = record;
+                return record;
+            }
         }
 
         internal void Update(NextDbRecord record)
@@ -247,8 +286,11 @@ namespace FTM.Data.NextDB
 
         internal void Delete(NextDbRecord record)
         {
-            Execute($"DELETE FROM {record.RecordTable.TableName} WHERE ID = @p0", record.ID);
-            Loaded(record.RecordTable).Remove(record.ID);
+            lock (_sync)
+            {
+                Execute($"DELETE FROM {record.RecordTable.TableName} WHERE ID = @p0", record.ID);
+                Loaded(record.RecordTable).Remove(record.ID);
+            }
         }
 
         private Dictionary<int, NextDbRecord> Loaded(TableInfo table)
@@ -277,6 +319,13 @@ namespace FTM.Data.NextDB
                 case "Task": return new DbTask(this, data);
                 case "Tag": return new DbTag(this, data);
                 case "WebLink": return new DbWebLink(this, data);
+                case "MediaLink": return new DbMediaLink(this, data);
+                case "TagLink": return new DbTagLink(this, data);
+                case "StickyNote": return new DbStickyNote(this, data);
+                case "Publication": return new DbPublication(this, data);
+                case "DynamicFilter": return new DbDynamicFilter(this, data);
+                case "DynamicFilterItem": return new DbDynamicFilterItem(this, data);
+                case "Setting": return new DbSetting(this, data);
                 default: return new DbLink(this, table, data);
             }
         }

@@ -1,12 +1,12 @@
 using FTM.Data;
 using FTM.Data.DB;
-using FTM.Data.DF.DataModel;
 using FTM.Data.NextDB.Objects;
-using FTM.Services.Contracts;
 using FTM.Shared;
 using FTM.Shared.Controls.ImageProcessing;
+using MyFamily.Shared;
 using TaldaTor.Shared;
 using TaldaTor.Shared.Interfaces;
+using FactClass = TaldaTor.Shared.Interfaces.FactTypeInfo;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -219,6 +219,7 @@ namespace FTM.Export
             NotifyIncrementedFamilies();
             NotifyIncrementedSources();
             NotifyIncrementedMedia();
+            NotifyExportWorkFinished();
 
             CloseDB();
 
@@ -340,7 +341,7 @@ namespace FTM.Export
 
             System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo(newDirectory);
             _exporter.MakeMediaRelative(_origMediaDirectory, dirInfo.Name, FileConverter?.Target, ref _mediaFilesToZip, IsExportToFTM2019AndHigher);
-            if (!UseWatermarkForMedia)
+            if (UseWatermarkForMedia)
             {
                 _exporter.RemoveWatermarkIdsFromMedia();
             }
@@ -427,6 +428,7 @@ namespace FTM.Export
             _dbStorage.IndexTables();
             _dbStorage.Close();
             _dbStorage = null;
+            NotifyExportWorkFinished();
             return true;
         }
 
@@ -971,7 +973,7 @@ namespace FTM.Export
             IDbPerson p;
             IDbFact factParent = null;
             IPersonName PN = null;
-            TaldaTor.Shared.NameAuthority na = new TaldaTor.Shared.NameAuthority();
+            NameAuthority na = new NameAuthority();
             na.ParseFailure += (object sender, NameParseEventArgs e) =>
             {
                 // do nothing, keep errors quiet.
@@ -1067,7 +1069,6 @@ namespace FTM.Export
                     const int thumbnailIndex = 20;
                     int media = (int)data[thumbnailIndex];
                     media &= 0x7FFF0000;
-                    media &= 0x0000FFFF;
                     data[thumbnailIndex] = media;
                 }
 
@@ -1335,7 +1336,8 @@ namespace FTM.Export
                 {
                     foreach (var note in citation.Notes)
                     {
-                        _dbOutput.DbNoteManager.InsertObject(note.Data);
+                        if (!_dbOutput.DbNoteManager.ContainsObject(note.ID))
+                            _dbOutput.DbNoteManager.InsertObject(note.Data);
                     }
                 }
             }
@@ -1501,7 +1503,7 @@ namespace FTM.Export
                 string origPath = ((object[])media.Data)[1] as string;
                 if (origPath.IndexOf("~\\").Equals(0))
                 {
-                    origPath = _origMediaDirectory + origPath.Substring(1);
+                    origPath = Path.Combine(_origMediaDirectory, origPath.Substring(2));
                 }
 
                 string mediaFileName = Path.GetFileName(origPath);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
 using MyFamily.Shared;
@@ -18,20 +19,38 @@ namespace FTM.Data.DB.SQLite
 
         public void Open() => Connection.Open();
 
-        /// <summary>Opens a new tree file and makes its tables, with the built-in fact types.</summary>
-        public void Create()
+        /// <summary>Opens a new tree file and makes all its tables, with the built-in fact types.</summary>
+        public void Create() => Create(true, true, true, true, false);
+
+        /// <summary>Opens a new tree file and makes its tables; the flags say which optional parts it gets.</summary>
+        public void Create(bool changeLog, bool syncTables, bool factTypes, bool journal, bool indexes)
         {
             Open();
-            foreach (TableInfo table in Schema.All)
+            IEnumerable<TableInfo> tables = Schema.All;
+            if (changeLog)
+                tables = tables.Concat(Schema.ChangeLog);
+            if (syncTables)
+                tables = tables.Concat(Schema.SyncTables);
+            if (journal)
+                tables = tables.Concat(Schema.Journal);
+            foreach (TableInfo table in tables)
             {
                 Execute($"CREATE TABLE {table.TableName} (ID INTEGER PRIMARY KEY, {string.Join(", ", table.Columns.Skip(1))})");
             }
+            if (journal)
+                Execute("CREATE INDEX IX_Journal_VERSION_TBLNAME_ID ON Journal (Version, TableName, RowID)");
 
-            foreach (FactTypeFormatInfo.Entry type in FactTypeFormatInfo.Default.FactTypes)
+            if (factTypes)
             {
-                Execute("INSERT INTO FactType VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
-                    type.ID, type.Tag, type.Name, type.ShortName, type.Abbreviation, (int)type.FactClass);
+                foreach (FactTypeFormatInfo.Entry type in FactTypeFormatInfo.Default.FactTypes)
+                {
+                    Execute("INSERT INTO FactType VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                        type.ID, type.Tag, type.Name, type.ShortName, type.Abbreviation, (int)type.FactClass);
+                }
             }
+
+            if (indexes)
+                IndexTables();
         }
 
         public void IndexTables()

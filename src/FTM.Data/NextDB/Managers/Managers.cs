@@ -30,6 +30,17 @@ namespace FTM.Data.NextDB.Managers
 
         public IEnumerable<T> EnumerateAllObjects() => Where(null);
 
+        public bool ContainsObject(int id) => Get(id) != null;
+
+        /// <summary>Writes a copy of a row of another tree, with its ID.</summary>
+        public T InsertObject(object[] data) => (T)(object)Db.Insert(Table, (object[])data.Clone());
+
+        public void InsertDataObject(object[] data) => InsertObject(data);
+
+        /// <summary>Writes a copy of a row of another tree given by column name, with its ID.</summary>
+        public void InsertDataObject(IDictionary<string, object> data) =>
+            InsertObject(Table.Columns.Select(column => data.TryGetValue(column, out object value) ? value : null).ToArray());
+
         public void SaveObject(T item) => item.Save();
 
         public void RemoveObject(T item) => Db.Delete((NextDbRecord)(object)item);
@@ -56,9 +67,13 @@ namespace FTM.Data.NextDB.Managers
             var data = new object[Table.Columns.Length];
             data[0] = id;
             data[1] = (guid == Guid.Empty ? Guid.NewGuid() : guid).ToString();
-            data[3] = (int)PersonGender.Unknown;
+            data[3] = ((int)PersonGender.Unknown).ToString();
+            data[20] = 0;
             return Create(data);
         }
+
+        /// <summary>The people whose preferred picture is cropped.</summary>
+        public IEnumerable<int> GetPersonIdsWithCroppedProfiles() => Where("CropWidth IS NOT NULL").Select(p => p.ID);
 
         /// <summary>The first of the given people that is in the tree, else the person with the lowest ID.</summary>
         public IDbPerson GetFirstPerson(int[] ids)
@@ -73,6 +88,15 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>The facts of the person or relationship.</summary>
         public IList<IDbFact> GetFacts(IDbDataObject owner) => Linked(owner);
+
+        public IList<IDbFact> GetFacts(IDbDataObject owner, int factTypeId) =>
+            Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2", LinkId(owner), LinkTableId(owner), factTypeId);
+
+        public IList<int> GetFactIDs(IDbDataObject owner) => GetFacts(owner).Select(f => f.ID).ToList();
+
+        /// <summary>How many facts the people have.</summary>
+        public int GetFactCountAssociatedWithPersons(List<int> personIds) =>
+            Where("LinkTableID = @p0", Schema.Person.LinkTableID).Count(f => personIds.Contains(((DbFact)f).LinkId));
 
         /// <summary>A new fact of the person or relationship, at the place with placeId (0: none).</summary>
         public IDbFact CreateFact(IDbDataObject owner, int placeId, int factTypeId) =>
@@ -100,7 +124,7 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>Marks the fact as preferred, and the owner's other facts of its type as not.</summary>
         internal void MakePreferred(DbFact fact)
         {
-            foreach (DbFact other in Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2", fact.LinkID, fact.LinkTableID, fact.FactTypeId).Cast<DbFact>())
+            foreach (DbFact other in Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2", fact.LinkId, fact.TableId, fact.FactTypeId).Cast<DbFact>())
             {
                 if (other.IsPreferred != (other.ID == fact.ID))
                 {
@@ -195,12 +219,17 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>Removes the media file and its links.</summary>
         public new void RemoveObject(IDbMediaFile mediaFile)
         {
-            Db.Execute("DELETE FROM MediaLink WHERE MediaFileID = @p0", mediaFile.ID);
+            foreach (IDbMediaLink link in Db.DbMediaLinkManager.EnumerateAllObjects().Where(l => l.MediaFileID == mediaFile.ID).ToList())
+            {
+                if (link.TableId == Schema.Person.LinkTableID)
+                    ((DbPerson)Db.DbPersonManager.Get(link.LinkId))?.CountMedia(-1);
+                Db.DbMediaLinkManager.RemoveObject(link);
+            }
             base.RemoveObject(mediaFile);
         }
     }
 
-    public class DbMediaLinkManager : DbObjectManager<DbLink>
+    public class DbMediaLinkManager : DbObjectManager<IDbMediaLink>
     {
         public DbMediaLinkManager(FtmDatabaseNext db) : base(db, Schema.MediaLink) { }
 
@@ -210,6 +239,8 @@ namespace FTM.Data.NextDB.Managers
             if (order < 0)
                 order = Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM MediaLink WHERE LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner)));
             Create(null, mediaFile.ID, LinkId(owner), LinkTableId(owner), order);
+            if (owner is DbPerson person)
+                person.CountMedia(1);
         }
 
         /// <summary>The IDs of the media files linked to the record, in their order.</summary>
@@ -269,6 +300,12 @@ namespace FTM.Data.NextDB.Managers
     {
         public DbTaskManager(FtmDatabaseNext db) : base(db, Schema.Task) { }
 
+        /// <summary>The tasks about the person.</summary>
+        public IList<IDbTask> GetTasks(IDbPerson person) => Linked(person);
+
+        /// <summary>The tasks about no record.</summary>
+        public IList<IDbTask> GetUnlinkedTasks() => Where("LinkID = 0");
+
         public IDbTask CreateTask() => CreateTask(null);
 
         /// <summary>A new research task about the record.</summary>
@@ -286,11 +323,60 @@ namespace FTM.Data.NextDB.Managers
             Create(null, parentId, name, isCategory ? 1 : NextDbUtil.Tag, color, hidden ? 1 : 0, linkTableId);
     }
 
-    public class DbTagLinkManager : DbObjectManager<DbLink>
+    public class DbTagLinkManager : DbObjectManager<IDbTagLink>
     {
         public DbTagLinkManager(FtmDatabaseNext db) : base(db, Schema.TagLink) { }
 
         public void AttachTag(IDbDataObject item, IDbTag tag) => Create(null, tag.ID, LinkId(item), LinkTableId(item));
+    }
+
+    public class DbPublicationManager : DbObjectManager<IDbPublication>
+    {
+        public DbPublicationManager(FtmDatabaseNext db) : base(db, Schema.Publication) { }
+    }
+
+    public class DbStickyNoteManager : DbObjectManager<IDbStickyNote>
+    {
+        public DbStickyNoteManager(FtmDatabaseNext db) : base(db, Schema.StickyNote) { }
+    }
+
+    public class DbDynamicFilterManager : DbObjectManager<IDbDynamicFilter>, IExtendedDbDynamicFilterManager
+    {
+        public DbDynamicFilterManager(FtmDatabaseNext db) : base(db, Schema.DynamicFilter) { }
+
+        /// <summary>The IDs of the people a filter holds.</summary>
+        public IList<int> GetFilterPersons(int filterId) =>
+            Db.Select(Schema.DynamicFilterResultSet, "DynamicFilterID = @p0", filterId).Select(r => Convert.ToInt32(r.Data[2])).ToList();
+
+        /// <summary>Sets the people a filter holds, and whether that set is ready to use.</summary>
+        public void SetFilterPersons(int filterId, bool resultSetIsReady, IList<int> personIds)
+        {
+            Db.Execute("DELETE FROM DynamicFilterResultSet WHERE DynamicFilterID = @p0", filterId);
+            foreach (int personId in personIds)
+                Db.Insert(Schema.DynamicFilterResultSet, new object[] { null, filterId, personId });
+            Db.Execute("UPDATE DynamicFilter SET ResultSetIsReady = @p0 WHERE ID = @p1", resultSetIsReady ? 1 : 0, filterId);
+        }
+    }
+
+    public class DbDynamicFilterItemManager : DbObjectManager<IDbDynamicFilterItem>
+    {
+        public DbDynamicFilterItemManager(FtmDatabaseNext db) : base(db, Schema.DynamicFilterItem) { }
+
+        public IList<IDbDynamicFilterItem> GetAllItemsForFilter(int filterId) => Where("FilterID = @p0", filterId);
+    }
+
+    /// <summary>The original files of media files that were edited.</summary>
+    public interface IDbMediaFileOriginalManager
+    {
+        /// <summary>The file name of the original of the media file, or null when it has none.</summary>
+        string GetOriginalFileName(int mediaFileId);
+    }
+
+    public class DbMediaFileOriginalManager : DbObjectManager<DbLink>, IDbMediaFileOriginalManager
+    {
+        public DbMediaFileOriginalManager(FtmDatabaseNext db) : base(db, Schema.MediaFileOriginal) { }
+
+        public string GetOriginalFileName(int mediaFileId) => Where("MediaFileID = @p0", mediaFileId).FirstOrDefault()?.Data[2] as string;
     }
 
     public class DbWebLinkManager : DbObjectManager<IDbWebLink>
@@ -342,19 +428,30 @@ namespace FTM.Data.NextDB.Managers
 
         public Image HomePersonPicture
         {
-            get => Get("HomePersonPicture") is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
-            set
+            get => GetImage("HomePersonPicture");
+            set => SetImage("HomePersonPicture", value);
+        }
+
+        /// <summary>The picture behind the tree's views.</summary>
+        public Image Background
+        {
+            get => GetImage("Background");
+            set => SetImage("Background", value);
+        }
+
+        private Image GetImage(string name) => Get(name) is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
+
+        private void SetImage(string name, Image value)
+        {
+            if (value == null)
             {
-                if (value == null)
-                {
-                    Set("HomePersonPicture", null);
-                    return;
-                }
-                using (var stream = new MemoryStream())
-                {
-                    value.Save(stream, ImageFormat.Png);
-                    Set("HomePersonPicture", stream.ToArray());
-                }
+                Set(name, null);
+                return;
+            }
+            using (var stream = new MemoryStream())
+            {
+                value.Save(stream, ImageFormat.Png);
+                Set(name, stream.ToArray());
             }
         }
 

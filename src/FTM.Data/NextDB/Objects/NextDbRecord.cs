@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using FTM.Data.DB;
 
 namespace FTM.Data.NextDB.Objects
@@ -19,6 +21,14 @@ namespace FTM.Data.NextDB.Objects
         TableInfo IDbDataObjectMetaData.Table => RecordTable;
         public int ID => GetInt(0);
         public bool Modified { get; internal set; }
+        /// <summary>For a record that belongs to another: that record's ID.</summary>
+        public int LinkId => GetInt(Array.IndexOf(RecordTable.Columns, "LinkID"));
+        /// <summary>For a record that belongs to another: the LinkTableID of that record's table.</summary>
+        public int TableId => GetInt(Array.IndexOf(RecordTable.Columns, "LinkTableID"));
+
+        /// <summary>The row by column name.</summary>
+        public IDictionary<string, object> AsDictionary() =>
+            RecordTable.Columns.Select((column, i) => (column, i)).ToDictionary(c => c.column, c => Data[c.i]);
 
         public void Save() => Db.Update(this);
 
@@ -46,5 +56,40 @@ namespace FTM.Data.NextDB.Objects
     public static class NextDbTaskMetaData
     {
         public static TableInfo Table => Schema.Task;
+    }
+
+    public static class NextDbPersonMetaData
+    {
+        public static TableInfo Table => Schema.Person;
+    }
+
+    public static class NextDbRelationshipMetaData
+    {
+        public static TableInfo Table => Schema.Relationship;
+    }
+
+    public static class NextDbFactMetaData
+    {
+        public static TableInfo Table => Schema.Fact;
+    }
+
+    public static class NextDbSourceMetaData
+    {
+        public static TableInfo Table => Schema.Source;
+    }
+
+    public static class NextDbMasterSourceMetaData
+    {
+        public static TableInfo Table => Schema.MasterSource;
+    }
+
+    public static class NextDbMediaFileMetaData
+    {
+        public static TableInfo Table => Schema.MediaFile;
+    }
+
+    public static class NextDbStickyNoteMetaData
+    {
+        public static TableInfo Table => Schema.StickyNote;
     }
 }

@@ -603,6 +603,8 @@ namespace FTM.Export
                     {
                         newFilePath = ResizeAndSaveCopyMediaFile(newFilePath);
                     }
+                    if (UseWatermarkForMedia && _mediaFilesToZip[objKey].watermarkId != null)
+                        newFilePath = ApplyWatermarkAndSaveCopyMediaFile(newFilePath, _mediaFilesToZip[objKey].watermarkId);
                     
                     AddFile(zipFile, objKey, newFilePath);
                     if (_tempImagePath != null && newFilePath == _tempImagePath)

@@ -210,11 +210,11 @@ namespace FTM.Export
 
             if (dataFile.IndexOf(".") == -1)
             {
-                return dataFile + " Media\\";
+                return dataFile + " Media" + Path.DirectorySeparatorChar;
             }
             else
             {
-                return dataFile.Substring(0, dataFile.LastIndexOf(".")) + " Media\\";
+                return dataFile.Substring(0, dataFile.LastIndexOf(".")) + " Media" + Path.DirectorySeparatorChar;
             }
         }
         #endregion
