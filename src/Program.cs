@@ -15,7 +15,9 @@ namespace FTM
     public static class Program
     {
         private const string Usage =
-            "usage: ftm import <tree.ftm> <file.ged|file.gedz>\n" +
+            "usage: ftm import <tree.ftm> <file.ged|file.gedz|file.ftw>\n" +
+            "       ftm import-books <tree.ftm> <file.ftw>\n" +
+            "       ftm ftw-info <file.ftw>\n" +
             "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]\n" +
             "       ftm export <tree.ftm> <copy.ftm|copy.ftmb> [--people ID,ID...] [--no-living] [--no-private-facts]\n" +
             "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
@@ -27,10 +29,19 @@ namespace FTM
             {
                 if (args.Length == 3 && args[0] == "import")
                     return Import(args[1], args[2]);
+                if (args.Length == 3 && args[0] == "import-books")
+                    return ImportBooks(args[1], args[2]);
+                if (args.Length == 2 && args[0] == "ftw-info")
+                    return FtwInfo(args[1]);
                 if (args.Length >= 3 && args[0] == "export")
                     return Export(args[1], args[2], args.Skip(3).ToArray());
                 Console.Error.WriteLine(Usage);
                 return 2;
+            }
+            catch (ImportException e)
+            {
+                Console.Error.WriteLine("The file cannot be imported: " + e.Type);
+                return 1;
             }
             catch (Exception e)
             {
@@ -44,8 +55,18 @@ namespace FTM
         {
             if (!File.Exists(importFile))
                 throw new FileNotFoundException("The file to import does not exist: " + importFile);
-            if (Path.GetExtension(importFile).ToLowerInvariant() == ".gedz")
+            string extension = Path.GetExtension(importFile).ToLowerInvariant();
+            if (extension == ".gedz")
                 return ImportGedz(treeFile, importFile);
+            if (extension == ".ftw")
+            {
+                var ftw = new FTWImportProvider(importFile);
+                if (!ftw.IsFileOpened() || !ftw.IsSupportedVersion())
+                    throw new InvalidDataException(ftw.IsFileOpened()
+                        ? "Files of FTW versions before 16 are imported through ImportHelper."
+                        : FTM.Shared.GlobalStrings.WrongFtwFormat);
+                return Import(treeFile, ftw);
+            }
 
             ImportProvider provider;
             bool success = false;
@@ -83,14 +104,99 @@ namespace FTM
                 provider.CloseLog();
             }
 
+            return Finish(provider, success);
+        }
+
+        /// <summary>
+        /// Imports through a provider other than the GEDCOM one: into an existing tree, or into a new tree built in
+        /// memory and then written to the file.
+        /// </summary>
+        private static int Import(string treeFile, ImportProvider provider)
+        {
+            bool isNew = !File.Exists(treeFile);
+            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(isNew ? ":memory:" : treeFile);
+            if (isNew)
+                storage.Create(false, false, true, false, true);
+            else
+                storage.Open();
+            bool success = false;
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                provider.DatabaseFilename = treeFile;
+                string log = Path.ChangeExtension(treeFile, ".import.log");
+                success = provider.InitImport(isNew ? ImportMode.New : ImportMode.Merge, database, new DataManager(database), log)
+                          && provider.DoImport();
+                if (success && isNew)
+                    success = new MemoryToDisk().CopyDataFromMemoryToFile(storage, treeFile);
+            }
+            finally
+            {
+                provider.CloseLog();
+                storage.Close();
+                if (!success && isNew)
+                    File.Delete(treeFile);
+            }
+
+            return Finish(provider, success);
+        }
+
+        /// <summary>Prints the import's error, or its summary and log; gives the exit code.</summary>
+        private static int Finish(ImportProvider provider, bool success)
+        {
             if (!success)
             {
                 Console.Error.WriteLine(provider.CriticalError ?? "The import failed.");
                 return 1;
             }
-
             PrintSummary(provider.GetImportSummaryInfo());
             Console.WriteLine("Log: " + provider.LogFilename);
+            return 0;
+        }
+
+        /// <summary>Imports the books of an FTW file into an existing tree.</summary>
+        public static int ImportBooks(string treeFile, string ftwFile)
+        {
+            if (!File.Exists(treeFile))
+                throw new FileNotFoundException("The tree does not exist: " + treeFile);
+            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
+            storage.Open();
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                var dataManager = new DataManager(database);
+                var provider = new FTWImportBooksProvider(ftwFile, dataManager) { DatabaseFilename = treeFile };
+                bool success = provider.InitImport(ImportMode.Merge, database, dataManager, Path.ChangeExtension(treeFile, ".import.log"))
+                               && provider.DoImport();
+                if (!success)
+                {
+                    Console.Error.WriteLine(provider.CriticalError ?? "The import failed.");
+                    return 1;
+                }
+                ImportSummaryInfo summary = provider.GetImportSummaryInfo();
+                Console.WriteLine("Books: " + summary.NumFamilies);
+                Console.WriteLine("Book items: " + summary.NumIndividuals);
+                Console.WriteLine("Errors: " + summary.NumErrors);
+                return 0;
+            }
+            finally
+            {
+                storage.Close();
+            }
+        }
+
+        /// <summary>Prints how many people an FTW file holds, and its home person.</summary>
+        public static int FtwInfo(string ftwFile)
+        {
+            var reader = new FTM.Import.Import.FTW.FTWStatReader(ftwFile);
+            if (!File.Exists(ftwFile) || !reader.Parse())
+            {
+                Console.Error.WriteLine(FTM.Shared.GlobalStrings.WrongFtwFormat);
+                return 1;
+            }
+            Console.WriteLine("People: " + reader.Peoples);
+            Console.WriteLine("Home person: " + reader.HomePerson);
+            Console.WriteLine("Sex: " + reader.HomePersonSex);
             return 0;
         }
 

@@ -152,7 +152,7 @@ namespace FTM.Import
                 else
                     FtmDatabase.Importing = false;
 
-                if ((NumInds == 0) & isSuccess && string.IsNullOrEmpty(CriticalError) && GetType().Name != "FTWImportBooksProvider")       // don't check books for no people
+                if ((NumInds == 0) & isSuccess && string.IsNullOrEmpty(CriticalError) && !(this is FTWImportBooksProvider))       // don't check books for no people
                 {
                     isSuccess = false;  // failure if nothing imported
                     CriticalError = ImportStrings.ImportFileHasNoDataError;

@@ -4,6 +4,15 @@ namespace FTM.Import
     public static class ImportStrings
     {
         public const string GedcomImportTitle = "GEDCOM Import";
+        public const string FtwImportTitle = "Family Tree Maker for Windows Import";
+        public const string ImportBooksCaption = "Import Books";
+        public const string LabelMedia = "Media";
+        public const string LabelBooks = "Books";
+        public const string LabelBookItems = "Book items";
+        public const string ImportSummaryTitle = "Summary";
+        public const string ImportSummaryFamilies = "Books: {0}";
+        public const string ImportSummaryIndividuals = "Book items: {0}";
+        public const string ImportSummaryErrors = "Errors: {0}";
         public const string MergeTitle = "Merge";
         public const string LabelIndividuals = "Individuals";
         public const string LabelFamilies = "Families";

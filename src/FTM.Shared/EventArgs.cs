@@ -14,6 +14,12 @@ namespace FTM.Shared
         public T Value { get; }
     }
 
+    public static class EventHandlerExtensions
+    {
+        /// <summary>Raises the event, if anything handles it.</summary>
+        public static void Raise<T>(this EventHandler<T> handler, object sender, T args) => handler?.Invoke(sender, args);
+    }
+
     /// <summary>Progress of a processing step: its text, position, maximum and bar style.</summary>
     public class ProcessEventArgs : EventArgs
     {

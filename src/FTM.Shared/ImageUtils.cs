@@ -13,14 +13,14 @@ namespace FTM.Shared
         private const int ThumbnailSize = 96;
 
         /// <summary>A thumbnail of the image file, no larger than 96 pixels either way.</summary>
-        public static object CreateThumbnail(string fileName)
+        public static Image CreateThumbnail(string fileName)
         {
             using (var image = Image.FromFile(fileName))
                 return Resize(image, new Rectangle(0, 0, image.Width, image.Height), ThumbnailSize);
         }
 
         /// <summary>A thumbnail of the cropped part of the image file.</summary>
-        public static object CreateThumbnail(string fileName, CropRect crop)
+        public static Image CreateThumbnail(string fileName, CropRect crop)
         {
             using (var image = Image.FromFile(fileName))
                 return Resize(image, new Rectangle(crop.X, crop.Y, crop.Width, crop.Height), ThumbnailSize);

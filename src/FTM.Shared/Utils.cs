@@ -39,6 +39,22 @@ namespace FTM.Shared
             return entry;
         }
 
+        /// <summary>The text without the characters a file name cannot hold.</summary>
+        public static string CleanFileName(string name) =>
+            new string(name.Where(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0).ToArray()).Trim();
+
+        /// <summary>
+        /// The long form of a path into the buffer, as Windows' GetLongPathName gives it; paths here have no
+        /// short forms, so it is the path itself. Returns the length of the path, or 0 when it does not fit.
+        /// </summary>
+        public static int GetLongPathName(string path, System.Text.StringBuilder longPath, int bufferLength)
+        {
+            if (path.Length >= bufferLength)
+                return 0;
+            longPath.Clear().Append(path);
+            return path.Length;
+        }
+
         /// <summary>The free bytes on the drive that holds the path.</summary>
         public static ulong AvailableDiskSpace(string path)
         {

@@ -105,8 +105,8 @@ namespace MyFamily.Shared
             new Entry(78, "MARS", "Marriage Settlement", "Marriage Settlement", "MARS", M | Ev | D),
             new Entry(81, "DIVF", "Divorce Filed", "Divorce Filed", "DIVF", M | Ev | D),
             new Entry(82, "SSN", "Social Security Number", "Social Security Number", "SSN", I | D),
-            new Entry(83, "AFN", "Ancestral File Number", "Ancestral File Number", "AFN", I | D),
-            new Entry(85, "_FSFTID", "FamilySearch ID", "FamilySearch ID", "FSID", I | D),
+            new Entry(83, "_FSFTID", "FamilySearch ID", "FamilySearch ID", "FSID", I | D),
+            new Entry(85, "AFN", "Ancestral File Number", "Ancestral File Number", "AFN", I | D),
             new Entry(86, "_ARVL", "Arrival", "Arrival", "ARVL", I | Ev | D),
             new Entry(87, "_DPRT", "Departure", "Departure", "DPRT", I | Ev | D),
         };

@@ -9,6 +9,8 @@ namespace MyFamily.Shared
     public enum NameParseErrorType
     {
         EmptyName,
+        /// <summary>The name has no part that can be read.</summary>
+        ReadFailure,
         UnbalancedSlashes,
         MultipleTitles,
         MultipleNicknames,

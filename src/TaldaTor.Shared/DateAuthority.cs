@@ -71,6 +71,13 @@ namespace TaldaTor.Shared
         /// <summary>Raised when a date cannot be read; without a handler ParseDate throws DateParseException.</summary>
         public event EventHandler<DateParseEventArgs> ParseFailure;
 
+        /// <summary>Reads a date; null when it cannot be read.</summary>
+        public Date ParseDate(string text)
+        {
+            ParseDate(text, out uint? low, out uint? high);
+            return Date.CreateInstance(low, high);
+        }
+
         /// <summary>Reads a date; low holds the date (the first one of a range), high the end of a range.</summary>
         public void ParseDate(string text, out uint? low, out uint? high)
         {

@@ -97,6 +97,7 @@ namespace FTM.Import
                     fileDatabase.IndexTables();
 
                     fileDatabase.Close();
+                    success = true;
 
                     // Copy of the database now contains all the data, we can proceed forward with it...
                     // We can now make the dbProvider contain and use this database

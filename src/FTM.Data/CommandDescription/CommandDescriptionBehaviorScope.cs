@@ -12,6 +12,17 @@ namespace FTM.Data.CommandDescription
         WriteFilesTable = 0x04,
         WriteSourcesTable = 0x08,
         LowerTransactionLevel = 0x10,
+        OptOutChangeTracking = 0x20,
+        OptOutSaveChangesApi = 0x40,
+        OptOutUpdateDatabaseApi = 0x80,
+        OptOutObjManagerIncludes = 0x100,
+        OptOutIncludesTransactions = 0x200,
+        NoHistory = 0x400,
+        NoNotify = 0x800,
+        NoLogging = 0x1000,
+        NoCommandPropagation = 0x2000,
+        NoMyFamilyAutoSave = 0x4000,
+        NoAudit = 0x8000,
     }
 
     /// <summary>Sets the behaviours for the code run on this thread until the scope is disposed.</summary>

@@ -14,7 +14,7 @@ namespace FTM.Data.DB
         /// <summary>Opens a new tree file and makes its tables.</summary>
         void Create();
         /// <summary>Opens a new tree file and makes its tables with the optional parts the flags name.</summary>
-        void Create(bool changeLog, bool syncTables, bool factTypes, bool journal, bool indexes);
+        void Create(bool changeLog, bool syncTables, bool indexes, bool journal, bool factTypes);
         /// <summary>Makes the indexes of the tables.</summary>
         void IndexTables();
         void Close();
@@ -47,6 +47,11 @@ namespace FTM.Data.DB
     {
         /// <summary>The IDs of the media files linked to the record, in their order; private ones only with includePrivate.</summary>
         IList<long> MediaFilesIds(bool includePrivate);
+        IList<IDbMediaFile> MediaFiles { get; }
+        /// <summary>A new media file linked to the record.</summary>
+        IDbMediaFile CreateMediaFile();
+        /// <summary>Links the media file to the record at the place order in its media (-1: last).</summary>
+        void AddMediaFile(IDbMediaFile mediaFile, int order = -1);
     }
 
     public interface IDbPerson : IDbDataObject, IDbMediaOwner
@@ -77,7 +82,7 @@ namespace FTM.Data.DB
         IDbChildRelationship PreferredChildRelationship { get; set; }
         /// <summary>Makes the fact the person's preferred one of its type.</summary>
         void SetFactPreferred(IDbFact fact);
-        void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact);
+        void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact = null);
         IDbFact GetFactPreferred(int factTypeId);
         /// <summary>Leaves the person without a preferred fact of the type.</summary>
         void ClearFactPreferred(int factTypeId);
@@ -93,6 +98,8 @@ namespace FTM.Data.DB
     {
         int FactTypeId { get; }
         bool IsPreferred { get; set; }
+        /// <summary>The citations of the fact.</summary>
+        IList<IDbSource> Sources { get; }
         /// <summary>The person or relationship the fact belongs to.</summary>
         IDbDataObject LinkedDataObject { get; }
         IList<IDbNote> Notes { get; }
@@ -134,6 +141,10 @@ namespace FTM.Data.DB
         bool Private { get; set; }
         /// <summary>Adds a child; a nature left null is natural.</summary>
         IDbChildRelationship CreateChildRelationship(IDbPerson child, bool isPrivate, int order, int? natureToPerson1, int? natureToPerson2);
+        /// <summary>Adds a natural child.</summary>
+        IDbChildRelationship CreateChildRelationship(IDbPerson child);
+        /// <summary>Makes the fact the relationship's preferred one of its type.</summary>
+        void SetFactPreferred(IDbFact fact);
     }
 
     public interface IDbChildRelationship : IDbDataObject
@@ -142,9 +153,11 @@ namespace FTM.Data.DB
         int RelationshipId { get; }
         IDbRelationship Relationship { get; }
         /// <summary>The RelationshipNature of the child to person 1 of the relationship.</summary>
-        int Nature1 { get; }
+        int Nature1 { get; set; }
         /// <summary>The RelationshipNature of the child to person 2 of the relationship.</summary>
-        int Nature2 { get; }
+        int Nature2 { get; set; }
+        /// <summary>The child's place among the relationship's children.</summary>
+        int Order { get; set; }
     }
 
     public interface IDbNote : IDbDataObject
@@ -161,8 +174,9 @@ namespace FTM.Data.DB
         string Description { get; set; }
         string FileDate { get; set; }
         bool IsPrivate { get; set; }
-        Image Thumbnail { get; }
+        Image Thumbnail { get; set; }
         Guid Guid { get; }
+        DateTime FileModifiedTime { get; set; }
         long? WatermarkId { get; set; }
     }
 
@@ -205,7 +219,9 @@ namespace FTM.Data.DB
         /// <summary>The short footnote; empty when there is none.</summary>
         string Abbreviated { get; }
         /// <summary>The persistent ID of an online citation, or null.</summary>
-        string PID { get; }
+        string PID { get; set; }
+        /// <summary>Whether the citation's text is shown with it.</summary>
+        bool IncludeComment { get; set; }
         IList<IDbWebLink> WebLinks { get; }
         IList<IDbNote> Notes { get; }
     }
@@ -244,6 +260,15 @@ namespace FTM.Data.DB
     /// <summary>A report, chart or book kept in the tree.</summary>
     public interface IDbPublication : IDbDataObject
     {
+        string Name { get; set; }
+        /// <summary>A PublicationCategory.</summary>
+        int Category { get; set; }
+        /// <summary>The kind of report or chart.</summary>
+        string Type { get; set; }
+        /// <summary>DbPublicationAttribute flags.</summary>
+        int Attributes { get; set; }
+        /// <summary>The publication's options.</summary>
+        string Xml { get; set; }
     }
 
     /// <summary>A saved filter of people.</summary>

@@ -76,7 +76,7 @@ namespace FTM.Data.DB
             Save();
         }
 
-        public void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact)
+        public void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact = null)
         {
             Set(9, relationship?.ID ?? 0);
             if (marriageFact != null)
@@ -113,8 +113,6 @@ namespace FTM.Data.DB
             int? born = BirthDate == null ? null : TaldaTor.Shared.Date.CreateInstance(BirthDate).Year;
             return !byBirthDate || born == null || born > DateTime.Now.Year - 100;
         }
-
-        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
 
         /// <summary>Adds to the media count, bits 0-15 of the MediaCount column; bits 16-30 are flags kept with it.</summary>
         internal void CountMedia(int change)
@@ -155,9 +153,9 @@ namespace FTM.Data.DB
 
         public IDbNote CreateNote() => Db.DbNoteManager.CreateNote(this);
 
-        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
+        public IList<IDbSource> Sources => Db.DbCitationLinkManager.GetSources(this);
 
-        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
     }
 
     public class DbFactType : NextDbRecord, IDbFactType
@@ -200,7 +198,9 @@ namespace FTM.Data.DB
                 { null, child.ID, ID, natureToPerson1 ?? natural, natureToPerson2 ?? natural, isPrivate ? 1 : 0, order });
         }
 
-        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+        public IDbChildRelationship CreateChildRelationship(IDbPerson child) => CreateChildRelationship(child, false, 0, null, null);
+
+        public void SetFactPreferred(IDbFact fact) => Db.DbFactManager.MakePreferred((DbFact)fact);
     }
 
     public class DbChildRelationship : NextDbRecord, IDbChildRelationship
@@ -213,8 +213,9 @@ namespace FTM.Data.DB
         public int PersonId => GetInt(1);
         public int RelationshipId => GetInt(2);
         public IDbRelationship Relationship => Db.DbRelationshipManager.Get(RelationshipId);
-        public int Nature1 => GetInt(3);
-        public int Nature2 => GetInt(4);
+        public int Nature1 { get => GetInt(3); set => Set(3, value); }
+        public int Nature2 { get => GetInt(4); set => Set(4, value); }
+        public int Order { get => GetInt(6); set => Set(6, value); }
     }
 
     public class DbNote : NextDbRecord, IDbNote
@@ -242,7 +243,17 @@ namespace FTM.Data.DB
         public string FileDate { get => GetString(4); set => Set(4, value); }
         public bool IsPrivate { get => GetBool(6); set => Set(6, value); }
 
-        public Image Thumbnail => Data[7] is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
+        public Image Thumbnail
+        {
+            get => Data[7] is byte[] bytes ? Image.FromStream(new MemoryStream(bytes)) : null;
+            set => Set(7, value == null ? null : PngBytes(value));
+        }
+
+        public DateTime FileModifiedTime
+        {
+            get => Data[10] == null ? DateTime.MinValue : DateTime.Parse(GetString(10), null, System.Globalization.DateTimeStyles.RoundtripKind);
+            set => Set(10, value.ToString("o"));
+        }
         public Guid Guid => Data[8] == null ? Guid.Empty : new Guid(GetString(8));
 
         public long? WatermarkId
@@ -284,8 +295,6 @@ namespace FTM.Data.DB
         public int SourceType => GetInt(10);
         public object TemplateData => GetString(11)?.Split(FieldSeparator).Cast<object>().ToArray();
 
-        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
-
         /// <summary>Separates the template field values in the TemplateData column.</summary>
         private const char FieldSeparator = '\u001F';
     }
@@ -302,12 +311,11 @@ namespace FTM.Data.DB
         public string Comment { get => GetString(3); set => Set(3, value); }
         public string Footnote { get => GetString(4) ?? string.Empty; set => Set(4, value); }
         public string Abbreviated => GetString(5) ?? string.Empty;
-        public string PID => GetString(6);
+        public string PID { get => GetString(6); set => Set(6, value); }
+        public bool IncludeComment { get => GetBool(7); set => Set(7, value); }
         public IDbMasterSource MasterSource => Db.DbMasterSourceManager.Get(MasterSourceID);
         public IList<IDbWebLink> WebLinks => Db.DbWebLinkManager.GetWebLinks(this);
         public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
-
-        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
     }
 
     public class DbSourceLink : NextDbRecord, IDbSourceLink
@@ -396,6 +404,12 @@ namespace FTM.Data.DB
 
         public static TableInfo Table => Schema.Publication;
         public override TableInfo RecordTable => Table;
+
+        public string Name { get => GetString(1); set => Set(1, value); }
+        public int Category { get => GetInt(2); set => Set(2, value); }
+        public string Type { get => GetString(3); set => Set(3, value); }
+        public int Attributes { get => GetInt(4); set => Set(4, value); }
+        public string Xml { get => GetString(5); set => Set(5, value); }
     }
 
     public class DbDynamicFilter : NextDbRecord, IDbDynamicFilter

@@ -29,12 +29,12 @@ namespace FTM.Data.DB
         public static readonly TableInfo Note = new TableInfo("Note", 4,
             "ID", "LinkID", "LinkTableID", "Text", "Category", "Private");
         public static readonly TableInfo MediaFile = new TableInfo("MediaFile", 5,
-            "ID", "FileName", "Caption", "Description", "FileDate", "OriginalMediaID", "Private", "Thumbnail", "Guid", "WatermarkID");
+            "ID", "FileName", "Caption", "Description", "FileDate", "OriginalMediaID", "Private", "Thumbnail", "Guid", "WatermarkID", "FileModifiedTime");
         public static readonly TableInfo MasterSource = new TableInfo("MasterSource", 6,
             "ID", "Title", "Author", "PublisherName", "PublisherLocation", "PublishDate", "CallNumber", "Comments", "RepositoryID",
             "PID", "SourceType", "TemplateData");
         public static readonly TableInfo Source = new TableInfo("Source", 7,
-            "ID", "MasterSourceID", "PageNumber", "Comment", "Footnote", "Abbreviated", "PID");
+            "ID", "MasterSourceID", "PageNumber", "Comment", "Footnote", "Abbreviated", "PID", "IncludeComment");
         public static readonly TableInfo Repository = new TableInfo("Repository", 8,
             "ID", "Name", "Address", "Phone", "Email");
         public static readonly TableInfo Task = new TableInfo("Task", 9,

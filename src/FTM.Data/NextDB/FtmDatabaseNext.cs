@@ -48,7 +48,7 @@ namespace FTM.Data.NextDB
         /// <summary>Gathers the writes that follow into one transaction, until SaveAllChanges.</summary>
         void SuspendUpdateOperations();
         void ResumeUpdateOperations();
-        /// <summary>Commits what was written since SuspendUpdateOperations.</summary>
+        /// <summary>Writes the records changed but not yet saved, and commits what was written since SuspendUpdateOperations.</summary>
         void SaveAllChanges();
         /// <summary>Undoes what was written since SuspendUpdateOperations.</summary>
         void CancelImport();
@@ -154,6 +154,8 @@ namespace FTM.Data.NextDB
 
         public void SaveAllChanges()
         {
+            foreach (NextDbRecord record in _loaded.Values.SelectMany(records => records.Values).Where(r => r.Modified).ToList())
+                Update(record);
             _updateBatch?.Commit();
             _updateBatch = null;
         }

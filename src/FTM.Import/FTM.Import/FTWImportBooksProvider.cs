@@ -5,25 +5,17 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
 using System.Xml;
-using FTM.Charting.Shared.Interfaces;
 using FTM.Charting.Shared.Models;
 using FTM.Data;
 using FTM.Data.DB;
 using FTM.Data.NextDB;
-using FTM.Import.ATM;
 using FTM.Import.FTW;
 using FTM.Import.FTW.CompoundFile;
 using FTM.Import.FTW.CompoundFile.Storage;
 using FTM.Shared;
-using FTM.Shared.ImportExport;
-using FTM.Shared.Interfaces;
-using FTM.Shared.Interfaces.Database;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
-using MyFamily.Shared.MyFamilyData;
-using MyFamily.Shared.ProgressMeter;
-using PuM;
-using PuM.Events;
+using TaldaTor.Shared.Interfaces;
 using FTM.Data.CommandDescription;
 
 namespace FTM.Import
@@ -216,7 +208,7 @@ namespace FTM.Import
                     FTWtoFTMindDictionary = new Dictionary<uint, PersonID>(1000);
 
                     FTWBooksHelper ftwFactory = new FTWBooksHelper(this.FtmDatabase, true);
-                    PersonID homePerson = this._dataManager.HomePerson;
+                    PersonID homePerson = (PersonID)this._dataManager.HomePerson;
 
                     foreach (FtwBook book in bookReader.books.Values)
                     {

@@ -12,6 +12,7 @@ namespace MyFamily.Shared.Interfaces
     {
         NotSpecified = 0,
         Natural = 1,
+        Birth = Natural,
         Adopted = 2,
         Step = 3,
         Foster = 4,
@@ -22,10 +23,14 @@ namespace MyFamily.Shared.Interfaces
         FamMembership = 9,
         Unknown = 10,
         Meeting = 11,
+        Spouse = Meeting,
         Partnership = 12,
+        Partner = Partnership,
         Cohabitation = 13,
+        Friend = Cohabitation,
         Other = 14,
         PromiscuousMarriage = 15,
+        Single = PromiscuousMarriage,
     }
 
     /// <summary>Person IDs with a meaning of their own.</summary>

@@ -11,7 +11,9 @@ namespace TaldaTor.Shared.Interfaces
         PersonName = 1,
         Name = PersonName,
         Birth = 2,
+        Born = Birth,
         Death = 3,
+        Died = Death,
         Marriage = 4,
         Adoption = 5,
         Annulment = 6,
@@ -36,6 +38,7 @@ namespace TaldaTor.Shared.Interfaces
         EndowmentLDS = 27,
         Engagement = 28,
         Excommunication = 29,
+        Excommunicated = Excommunication,
         FirstCommunion = 30,
         Graduation = 32,
         Immigration = 33,
@@ -51,6 +54,7 @@ namespace TaldaTor.Shared.Interfaces
         Will = 45,
         PersonNameAlias = 46,
         Nickname = PersonNameAlias,
+        OtherName = PersonNameAlias,
         Title = 47,
         PersonGenderDeclared = 48,
         Sex = PersonGenderDeclared,
@@ -82,10 +86,13 @@ namespace TaldaTor.Shared.Interfaces
         MarriageSettlement = 78,
         DivorceFiled = 81,
         SocialSecurityNumber = 82,
-        AFN = 83,
-        FamilySearchID = 85,
+        FamilySearchID = 83,
+        AFN = 85,
+        AncestralFile = AFN,
         Arrival = 86,
         Departure = 87,
+        /// <summary>The fields locked against editing in an FTW file; no fact type of the tree holds them.</summary>
+        LockedFields = 88,
     }
 
     /// <summary>What a fact type is for and which parts its facts carry.</summary>
@@ -96,24 +103,35 @@ namespace TaldaTor.Shared.Interfaces
         Default = None,
         SystemIndividualFact = 0x01,
         Individual = SystemIndividualFact,
+        CREATE_IND = SystemIndividualFact,
         SystemMarriageFact = 0x02,
         Marriage = SystemMarriageFact,
+        CREATE_RELATIONSHIP = SystemMarriageFact,
         Event = 0x04,
         Standard = 0x08,
         CustomNamed = 0x10,
         PureRoleSystemFact = 0x20,
         NonPreferredPureRoleSystemFact = 0x40,
         PlaceSystemFact = 0x80,
+        Place = PlaceSystemFact,
     }
 
     public enum RelationshipStatus
     {
         NotSpecified = 0,
+        None = NotSpecified,
+        Unknown = NotSpecified,
         Ongoing = 1,
+        Married = Ongoing,
         Separation = 2,
+        Separated = Separation,
         Dissolution = 3,
+        Divorced = Dissolution,
         Annulled = 4,
         DissolutionWithDeathOfOneSpouse = 5,
+        Widowed = DissolutionWithDeathOfOneSpouse,
+        Engaged = 6,
+        Single = 7,
     }
 
     /// <summary>The sex stored in a person's sex fact, as its number.</summary>

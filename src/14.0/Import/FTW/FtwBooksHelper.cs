@@ -10,6 +10,7 @@ using FTM.UI.PublishModule.Models.PersistableReports;
 using FTM.UI.PublishModule.Models.ReportOptions;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared.Interfaces;
 
 namespace FTM.Import
 {
@@ -476,7 +477,10 @@ namespace FTM.Import
                 chartOpts.Layout = ChartLayoutTypes.Classic;
             }
             chartOpts.ChartTitle = fbItem.title;
-            chartOpts.ChartState.PersonID = (PersonID)person.ID;
+            if (person != null)
+            {
+                chartOpts.ChartState.PersonID = (PersonID)person.ID;
+            }
             BaseChartOptions.PrepareChartForBookBuilding(chartOpts, startingPageNumber);
             if (chartType == ChartReportType.HourGlass)
             {

@@ -17,6 +17,9 @@ using FTM.Import.FTW.CompoundFile.Storage;
 using FTM.Shared;
 using FTM.Shared.Controls.ImageProcessing;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared;
+using MyFamily.Shared.Interfaces;
+using FactClass = TaldaTor.Shared.Interfaces.FactTypeInfo;
 using SharedFTMSecure;
 
 
@@ -111,7 +114,7 @@ namespace FTM.Import
 		{
 			PerformsPreProcessing = true;
 			FileToImport = filename;
-			regionInfo = new RegionInfo(Thread.CurrentThread.CurrentCulture.Name);
+			regionInfo = RegionInfo.CurrentRegion; // the region of the current culture; also under the invariant culture, which has no region name
 		}
 
 		public bool IsFileOpened()
@@ -423,7 +426,7 @@ namespace FTM.Import
 			mrglist = new List<uint>(numInds / 2);
 
 			// Create an authority to parse and create names in a manner consistent with GEDCOM import
-			TaldaTor.Shared.NameAuthority nameAuth = new TaldaTor.Shared.NameAuthority();
+			NameAuthority nameAuth = new NameAuthority();
 			nameAuth.ParseFailure += nameAuth_ParseFailure;
 
 			// For the import we assume that dates are parsed in "month before day" order
@@ -548,7 +551,7 @@ namespace FTM.Import
 							string custom_label;
 							if (indMap.TryGetValue(f.fc, out custom_label))
 							{
-								ImportFactType newIFactType = new ImportFactType(custom_label, custom_label, isCustom: true);
+								ImportFactType newIFactType = new ImportFactType(custom_label, custom_label, true, false);
 								ftype = ImportFactType.CreateDbFactType(FtmDatabase, newIFactType);
 								if (ftype is not null)
 									indFactTypeDictionary.Add(f.fc, ftype);
@@ -607,7 +610,7 @@ namespace FTM.Import
 						_dateParseFailed = false;
 						_dateAuth.ParseDate(f.FactDate, out low, out high);
 						if (!_dateParseFailed)
-							dbFact.Date = DateExtensions.EncodeDate(TaldaTor.Shared.Date.CreateInstance(low, high));
+							dbFact.Date = TaldaTor.Shared.Date.CreateInstance(low, high).EncodeDate();
 						else
 							dbFact.Date = f.FactDate;
 					}
@@ -873,7 +876,7 @@ namespace FTM.Import
 				{
 					if ((mrgFactTypeDictionary == null || !mrgFactTypeDictionary.TryGetValue(f.fc, out mrgFttype)) && mrgMap.TryGetValue(f.fc, out var custom_label))
 					{
-						ImportFactType newIFactType = new ImportFactType(custom_label, custom_label, isCustom: false, isRelationship: true);
+						ImportFactType newIFactType = new ImportFactType(custom_label, custom_label, false, true);
 						mrgFttype = ImportFactType.CreateDbFactType(FtmDatabase, newIFactType);
 						if (mrgFttype is not null)
 							mrgFactTypeDictionary.Add(f.fc, mrgFttype);						
@@ -894,7 +897,7 @@ namespace FTM.Import
 							_dateParseFailed = false;
 							_dateAuth.ParseDate(f.FactDate, out low, out high);
 							if (!_dateParseFailed)
-								dbFact.Date = DateExtensions.EncodeDate(TaldaTor.Shared.Date.CreateInstance(low, high));
+								dbFact.Date = TaldaTor.Shared.Date.CreateInstance(low, high).EncodeDate();
 							else
 								dbFact.Date = f.FactDate;
 						}
@@ -1381,14 +1384,14 @@ namespace FTM.Import
 
 				try
 				{
-					String imageDir = Path.GetDirectoryName(DatabaseFilename) + "\\" + Path.GetFileNameWithoutExtension(DatabaseFilename) + " Media";
+					String imageDir = Path.Combine(Path.GetDirectoryName(DatabaseFilename), Path.GetFileNameWithoutExtension(DatabaseFilename) + " Media");
 					if (!Directory.Exists(imageDir))
 						Directory.CreateDirectory(imageDir);
 					if (!String.IsNullOrEmpty(filename))
 					{
-						filepath = string.Format("{0}\\" + filename + ".jpg", imageDir);
+						filepath = Path.Combine(imageDir, filename + ".jpg");
 						if (File.Exists(filepath))
-							filepath = string.Format("{0}\\" + filename + "{1:000}.jpg", imageDir, ++MediaCount);
+							filepath = Path.Combine(imageDir, filename + string.Format("{0:000}.jpg", ++MediaCount));
 					}
 					else
 					{
@@ -1407,7 +1410,7 @@ namespace FTM.Import
 						}
 						if (string.IsNullOrEmpty(title))
 							title = "Media";
-						filepath = string.Format("{0}\\{2}_{1:0000}.jpg", imageDir, ++MediaCount, title);
+						filepath = Path.Combine(imageDir, string.Format("{1}_{0:0000}.jpg", ++MediaCount, title));
 					}
 
 					if (File.Exists(filepath))
@@ -1443,7 +1446,7 @@ namespace FTM.Import
 				string filetemp = String.Empty;
 				try
 				{
-					filetemp = Path.GetDirectoryName(filepath) + "\\" + Path.GetFileNameWithoutExtension(filepath) + ".img";
+					filetemp = Path.Combine(Path.GetDirectoryName(filepath), Path.GetFileNameWithoutExtension(filepath) + ".img");
 				}
 				catch
 				{
@@ -1566,12 +1569,12 @@ namespace FTM.Import
 			{
 				try
 				{
-					string imageDir = Path.GetDirectoryName(DatabaseFilename) + "\\" + Path.GetFileNameWithoutExtension(DatabaseFilename) + " Media";
+					string imageDir = Path.Combine(Path.GetDirectoryName(DatabaseFilename), Path.GetFileNameWithoutExtension(DatabaseFilename) + " Media");
 
 					if (!Directory.Exists(imageDir))
 						Directory.CreateDirectory(imageDir);
 
-					string filepath = string.Format("{0}\\Media{1:0000}.j2k", imageDir, ++MediaCount);
+					string filepath = Path.Combine(imageDir, string.Format("Media{0:0000}.j2k", ++MediaCount));
 
 					if (File.Exists(filepath))
 					{
@@ -1642,7 +1645,7 @@ namespace FTM.Import
 			}
 		}
 
-		private void nameAuth_ParseFailure(object sender, TaldaTor.Shared.NameParseEventArgs e)
+		private void nameAuth_ParseFailure(object sender, NameParseEventArgs e)
 		{
 
 		}

@@ -20,10 +20,13 @@ namespace FTM.Data.DB.SQLite
         public void Open() => Connection.Open();
 
         /// <summary>Opens a new tree file and makes all its tables, with the built-in fact types.</summary>
-        public void Create() => Create(true, true, true, true, false);
+        public void Create() => Create(true, true, true, true, true);
 
-        /// <summary>Opens a new tree file and makes its tables; the flags say which optional parts it gets.</summary>
-        public void Create(bool changeLog, bool syncTables, bool factTypes, bool journal, bool indexes)
+        /// <summary>
+        /// Opens a new tree file and makes its tables; the flags say which optional parts it gets: the change log,
+        /// the sync tables, the indexes, the journal, and the built-in fact types.
+        /// </summary>
+        public void Create(bool changeLog, bool syncTables, bool indexes, bool journal, bool factTypes)
         {
             Open();
             IEnumerable<TableInfo> tables = Schema.All;

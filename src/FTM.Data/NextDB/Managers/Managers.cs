@@ -48,7 +48,7 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>Writes a new row; its ID, column 0, is given when the row has none.</summary>
         protected internal T Create(params object[] data) => (T)(object)Db.Insert(Table, data);
 
-        protected List<T> Where(string condition, params object[] args) => Db.Select(Table, condition, args).Cast<T>().ToList();
+        protected internal List<T> Where(string condition, params object[] args) => Db.Select(Table, condition, args).Cast<T>().ToList();
 
         protected static int LinkId(IDbDataObject owner) => owner?.ID ?? 0;
 
@@ -71,6 +71,11 @@ namespace FTM.Data.NextDB.Managers
             data[20] = 0;
             return Create(data);
         }
+
+        /// <summary>The ID of the first person whose preferred name is the name, or -1.</summary>
+        public int FindPerson(TaldaTor.Shared.Interfaces.IPersonName name) =>
+            Db.DbFactManager.Where("LinkTableID = @p0 AND FactTypeID = @p1 AND Preferred = 1 AND Text = @p2", Schema.Person.LinkTableID, (int)FactTypeID.PersonName, name.Text)
+                .Select(f => ((DbFact)f).LinkId).DefaultIfEmpty(-1).First();
 
         /// <summary>The people whose preferred picture is cropped.</summary>
         public IEnumerable<int> GetPersonIdsWithCroppedProfiles() => Where("CropWidth IS NOT NULL").Select(p => p.ID);
@@ -333,6 +338,11 @@ namespace FTM.Data.NextDB.Managers
     public class DbPublicationManager : DbObjectManager<IDbPublication>
     {
         public DbPublicationManager(FtmDatabaseNext db) : base(db, Schema.Publication) { }
+
+        public IDbPublication CreatePublication() => Create(new object[Table.Columns.Length]);
+
+        /// <summary>The ID of the publication with the name, or null when the tree has none.</summary>
+        public int? GetPublicationWithName(string name) => Where("Name = @p0", name).FirstOrDefault()?.ID;
     }
 
     public class DbStickyNoteManager : DbObjectManager<IDbStickyNote>

@@ -32,6 +32,24 @@ namespace FTM.Data.NextDB.Objects
 
         public void Save() => Db.Update(this);
 
+        public IList<long> MediaFilesIds(bool includePrivate) => Db.DbMediaLinkManager.MediaFilesIds(this, includePrivate);
+
+        public IList<IDbMediaFile> MediaFiles => MediaFilesIds(true).Select(id => Db.DbMediaFileManager.Get((int)id)).ToList();
+
+        public IDbMediaFile CreateMediaFile() => Db.DbMediaFileManager.CreateMediaFile(this, -1);
+
+        public void AddMediaFile(IDbMediaFile mediaFile, int order = -1) => Db.DbMediaLinkManager.AddMediaFile(this, mediaFile, order);
+
+        /// <summary>The image as PNG bytes, the form pictures are stored in.</summary>
+        protected static byte[] PngBytes(System.Drawing.Image image)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return stream.ToArray();
+            }
+        }
+
         protected int GetInt(int column) => Data[column] == null ? 0 : Convert.ToInt32(Data[column]);
 
         protected bool GetBool(int column) => GetInt(column) != 0;

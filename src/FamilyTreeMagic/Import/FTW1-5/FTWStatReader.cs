@@ -1,4 +1,6 @@
+using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared.Interfaces;
 using FTM.Data.DB;
 using FTM.Import.FTW;
 using FTM.Import.FTW.CompoundFile.Storage;
@@ -44,6 +46,8 @@ namespace FTM.Import.Import.FTW
                     return false;
 
                 var isCorrectCurVer = db.IsFTWVersion16() || db.IsFTWVersion2006();
+                if (!isCorrectCurVer)
+                    return false;
 
                 if (!IStor.FindFileObject("IND.DB", db.INDfileobj))
                     return false;

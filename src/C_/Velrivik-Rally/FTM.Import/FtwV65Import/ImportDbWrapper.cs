@@ -95,6 +95,11 @@ namespace FTM.Import
             return fact;
         }
 
+        public IDbFact? CreateFact(IDbRelationship relation, FactTypeID factTypeID, string? val)
+        {
+            return CreateFact(relation, factTypeID, val, false);
+        }
+
         public IDbFact CreatePreferredFact(IDbRelationship relation, FactTypeID factTypeId, string? val)
         {
             IDbFact fact = CreateFact(relation, factTypeId, val, true);
@@ -125,7 +130,7 @@ namespace FTM.Import
             _factTypeCache.Add(ft);
             return ft;
         }
-        public IDbPlace? CreateOrGetPlace(IDbFact? fact, string? placeNameString, IPlaceName? placeName, bool needsToTrimBySlash = true)
+        public IDbPlace? CreateOrGetPlace(IDbFact? fact, string? placeNameString, IPlaceName? placeName = null, bool needsToTrimBySlash = true)
         {
             if (string.IsNullOrEmpty(placeNameString))
             {
