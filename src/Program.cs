@@ -15,7 +15,7 @@ namespace FTM
     public static class Program
     {
         private const string Usage =
-            "usage: ftm import <tree.ftm> <file.ged|file.gedz|file.ftw>\n" +
+            "usage: ftm import <tree.ftm> <file.ged|file.gedz|file.ftw|file.paf|file.leg|file.fdb|file.tmg|file.pjc|file.uds|file.fbk>\n" +
             "       ftm import-books <tree.ftm> <file.ftw>\n" +
             "       ftm ftw-info <file.ftw>\n" +
             "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]\n" +
@@ -23,8 +23,13 @@ namespace FTM
             "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
             "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]";
 
+        /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
+        private static readonly string[] OtherProgramsFiles = { ".fbk", ".leg", ".fdb", ".tmg", ".pjc", ".paf", ".uds" };
+
         public static int Main(string[] args)
         {
+            // as on Windows, a program started by name (ImportHelper.exe) is looked for beside ftm.exe first
+            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             try
             {
                 if (args.Length == 3 && args[0] == "import")
@@ -61,12 +66,10 @@ namespace FTM
             if (extension == ".ftw")
             {
                 var ftw = new FTWImportProvider(importFile);
-                if (!ftw.IsFileOpened() || !ftw.IsSupportedVersion())
-                    throw new InvalidDataException(ftw.IsFileOpened()
-                        ? "Files of FTW versions before 16 are imported through ImportHelper."
-                        : FTM.Shared.GlobalStrings.WrongFtwFormat);
-                return Import(treeFile, ftw);
+                return Import(treeFile, ftw.IsFileOpened() && ftw.IsSupportedVersion() ? ftw : new XMLImportProvider(importFile));
             }
+            if (OtherProgramsFiles.Contains(extension))
+                return Import(treeFile, new XMLImportProvider(importFile));
 
             ImportProvider provider;
             bool success = false;

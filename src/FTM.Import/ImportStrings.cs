@@ -5,6 +5,8 @@ namespace FTM.Import
     {
         public const string GedcomImportTitle = "GEDCOM Import";
         public const string FtwImportTitle = "Family Tree Maker for Windows Import";
+        public const string ImportTitle = "Import";
+        public const string ImportUnknownErrorRestart = "The import failed with an unknown error. Restart the program and try again.";
         public const string ImportBooksCaption = "Import Books";
         public const string LabelMedia = "Media";
         public const string LabelBooks = "Books";

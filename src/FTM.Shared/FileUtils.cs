@@ -8,6 +8,9 @@ namespace FTM.Shared
         /// <summary>The file name of a path written with '/' or '\' (tree media paths are "~\name").</summary>
         public static string GetFileName(string path) => path?.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
 
+        /// <summary>The folder for the program's temporary files.</summary>
+        public static string TempDirectory => Path.GetTempPath();
+
         /// <summary>A new folder under the system's temporary folder; made at once when create is set.</summary>
         public static string GetNextTempDir(bool create)
         {

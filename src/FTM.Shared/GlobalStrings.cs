@@ -27,5 +27,23 @@ namespace FTM.Shared
         public const string W3WithColon = "Web: ";
         public const string ImportErrorWhileImportingFile = "Error while importing the file ";
         public const string FileIsNotACorrectlyFormattedGedcomFile = "The file is not a correctly formatted GEDCOM file.";
+        public const string Friends = "Friends";
+        public const string Partners = "Partners";
+        public const string Single = "Single";
+        public const string PrivateRelationshipType = "Private Relationship";
+        public const string OtherRelationshipType = "Other Relationship";
+        public const string UnknownRelationshipType = "Unknown Relationship";
+        public const string Ongoing = "Ongoing";
+        public const string DeathOfOneSpouse = "Death of One Spouse";
+        public const string PrivateRelationshipStatus = "Private Status";
+        public const string OtherRelationshipStatus = "Other Status";
+        public const string NoneRelationshipStatus = "No Status";
+        public const string UnknownRelationshipStatus = "Unknown Status";
+        public const string DateRecordWasMade = "Date the record was made: {0}";
+        public const string FatalErrorIntGedcomImportExportLibraryWhileExporting = "Fatal error in the GEDCOM import/export library while exporting: {0}";
+        public const string ErrorDuringImportInternalErrorWhileImportingGedcom = "Internal error while importing GEDCOM: {0} {1}";
+        public const string InternalErrorWhileImportingFile = "Internal error while importing the file: {0}";
+        public const string InternalErrorWhileExportingGedcom = "Internal error while exporting GEDCOM: {0}";
+        public const string UnableToInitializeGedcomImportExportLibrary = "Unable to initialize the GEDCOM import/export library: {0}";
     }
 }

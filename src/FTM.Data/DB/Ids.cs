@@ -14,6 +14,8 @@ namespace FTM.Data.DB
 
         public static implicit operator IndID(int id) => new IndID(id);
 
+        public static explicit operator int(IndID id) => id.Val;
+
         public override string ToString() => Val.ToString();
     }
 
@@ -45,4 +47,6 @@ namespace FTM.Data.DB
     }
 
     public enum RepositoryID { }
+
+    public enum RelationshipID { NULL = 0 }
 }

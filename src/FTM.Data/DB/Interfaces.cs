@@ -235,6 +235,7 @@ namespace FTM.Data.DB
         string Justification { get; }
         /// <summary>How much the citation is trusted, 0 to 4.</summary>
         int Stars { get; }
+        bool IsSource { get; set; }
     }
 
     public interface IDbWebLink : IDbLinkedObject

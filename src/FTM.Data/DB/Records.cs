@@ -329,6 +329,8 @@ namespace FTM.Data.DB
         public int AssociatedFactID => GetInt(3) == Schema.Fact.LinkTableID ? GetInt(2) : 0;
         public string Justification => GetString(4);
         public int Stars => GetInt(5);
+        /// <summary>Whether the citation was brought in as the fact's source.</summary>
+        public bool IsSource { get => GetBool(6); set => Set(6, value); }
     }
 
     public class DbWebLink : NextDbRecord, IDbWebLink

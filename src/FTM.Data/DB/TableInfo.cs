@@ -43,7 +43,7 @@ namespace FTM.Data.DB
         public static readonly TableInfo Tag = new TableInfo("Tag", 11, "ID", "ParentID", "Name", "Type", "Color", "Hidden", "LinkTableID");
         public static readonly TableInfo TagLink = new TableInfo("TagLink", 12, "ID", "TagID", "LinkID", "LinkTableID");
         public static readonly TableInfo MediaLink = new TableInfo("MediaLink", 13, "ID", "MediaFileID", "LinkID", "LinkTableID", "SortOrder");
-        public static readonly TableInfo SourceLink = new TableInfo("SourceLink", 14, "ID", "SourceID", "LinkID", "LinkTableID", "Justification", "Stars");
+        public static readonly TableInfo SourceLink = new TableInfo("SourceLink", 14, "ID", "SourceID", "LinkID", "LinkTableID", "Justification", "Stars", "IsSource");
         public static readonly TableInfo ChildRelationship = new TableInfo("ChildRelationship", 15,
             "ID", "PersonID", "RelationshipID", "Nature1", "Nature2", "Private", "ChildOrder");
         public static readonly TableInfo FactType = new TableInfo("FactType", 16,

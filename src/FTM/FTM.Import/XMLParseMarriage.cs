@@ -2,6 +2,8 @@ using System;
 using FTM.Data.DB;
 using FTM.Data.NextDB;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared.Interfaces;
+using SexType = TaldaTor.Shared.Interfaces.PersonGender;
 using SharedFTMSecure;
 
 namespace FTM.Import {

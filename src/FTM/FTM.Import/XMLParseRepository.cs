@@ -41,8 +41,7 @@ namespace FTM.Import {
           if (xNode.Name == "name") {
             _repo.Name = xNode.InnerText;
           } else if (xNode.Name == "note") {
-            var note = new XMLParseNote(xNode);
-            _repo.Email = note.NoteText;
+            new XMLParseNote(_importProvider, _repo, xNode);
           } else if (xNode.Name == "address") {
             XmlNode xChild = xNode.FirstChild;
             StringBuilder sbAddress = new StringBuilder();

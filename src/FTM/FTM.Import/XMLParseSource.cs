@@ -171,7 +171,7 @@ namespace FTM.Import {
 
       if (!_linkedSources.Contains(source)) {
         importProvider.FtmDatabase.DbCitationLinkManager.AddSource(fact, source);
-        var citationLink = importProvider.FtmDatabase.DbCitationLinkManager.Get(source, fact);
+        var citationLink = importProvider.FtmDatabase.DbCitationLinkManager.GetSourceLink(source, fact);
         citationLink.IsSource = true;
         importProvider.FtmDatabase.DbCitationLinkManager.SaveObject(citationLink);
         _linkedSources.Add(source);

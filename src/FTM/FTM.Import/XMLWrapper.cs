@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
-using ImExGED;
+using ImExGEDOld;
 using TaldaTor.Shared.Interfaces;
 using FTM.Data.NextDB;
+using FTM.Data.DB;
+using MyFamily.Shared.Interfaces;
 
 namespace FTM.Import
 {
@@ -70,7 +72,7 @@ namespace FTM.Import
 
     private void NotifyRecordsProcessed() {
       _recordsProcessed++;
-      if (Convert.ToInt32(_recordsProcessed * 100.0 / _recordsToProcess) < 95) { // Slider in ImportWizard resets to zero after OnCompletion event regardless of this value, so keep it at 95 or lower so we have a chance to see it
+      if (_recordsToProcess > 0 && Convert.ToInt32(_recordsProcessed * 100.0 / _recordsToProcess) < 95) { // Slider in ImportWizard resets to zero after OnCompletion event regardless of this value, so keep it at 95 or lower so we have a chance to see it
         _importProvider.NotifyRecordsProcessed(_recordsProcessed);
       }
     }

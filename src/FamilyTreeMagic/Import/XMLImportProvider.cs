@@ -10,6 +10,7 @@ using FTM.Data.DB;
 using FTM.Data.DF;
 using FTM.Data.NextDB;
 using FTM.Shared;
+using TaldaTor.Shared.Interfaces;
 
 namespace FTM.Import
 {
@@ -18,14 +19,14 @@ namespace FTM.Import
 		#region Data
 		public bool _ftwOldVersionSecondTry = false;
 		internal DateTime				_timeStarted = DateTime.Now;
-		private ImExGED.GedCom			_gbApi;				//<-- GedBase API object
+		private ImExGEDOld.GedCom			_gbApi;				//<-- GedBase API object
 		internal XMLWrapper				_gbWrapper;
 
 		internal XMLFactType			_factTypes;				// mapping gedcom facts to db facts
 		internal List<string>			_unionFactsProcessed;	// list of raw hash facts processed 
 		internal List<string>			_unionFactUsed;			// list of facts pertaining to a relationship
 		internal Dictionary<string,MyFamily.Shared.Interfaces.RelationshipNature>	_unionType;				// akin to couple type like marriage
-		internal Dictionary<string,MyFamily.Shared.Interfaces.RelationshipStatus>	_unionStatus;			// like married, divorce
+		internal Dictionary<string,TaldaTor.Shared.Interfaces.RelationshipStatus>	_unionStatus;			// like married, divorce
 		internal Dictionary<int,int>	_unionPreferred;		// preferred couple per person
 		internal Dictionary<string,RelationshipID>	_mrgXRefs;	// map between union hash and db couple id
 		internal Dictionary<int, IndID>	_indXRefs;				// map between gedcom person to db person ids
@@ -213,7 +214,7 @@ namespace FTM.Import
 					this.ReadFromPreProcessedFile(strFileName);
 					//go for Linkage
 					this.ReadFromPreProcessedFile(strLinkageFileName);
-					((ImExGED.IImportGedCom)this._gbWrapper).OnCompletion();
+					((ImExGEDOld.IImportGedCom)this._gbWrapper).OnCompletion();
 				}
 				catch (Exception e)
 				{
@@ -249,10 +250,6 @@ namespace FTM.Import
 					this.CriticalError = ImportStrings.ImportUnknownErrorRestart;
 					return false;
 				}
-			}
-			finally
-			{
-				Cleanup(importComplete);
 			}
 			NotifyImportCompleted(GetImportSummaryInfo());
 			return (importComplete);
@@ -311,7 +308,7 @@ namespace FTM.Import
 				return false;
 			}
 			bool parsingComplete = false;
-			var wrapper = this._gbWrapper as ImExGED.IImportGedCom;
+			var wrapper = this._gbWrapper as ImExGEDOld.IImportGedCom;
 			int bufferSize = 4096; // Read the file with a 4kb chunk size. ReadLine without buffersize parameter reads one character at a time which was considered too slow.
 			using (var sr = new StreamReader(fileToRead, Encoding.Default, true, bufferSize))
 			{

@@ -17,5 +17,7 @@ namespace MyFamily.Shared.Interfaces
     {
         PersonNote = 0,
         ResearchNote = 1,
+        Source = 2,
+        Name = 3,
     }
 }

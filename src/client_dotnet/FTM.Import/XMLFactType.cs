@@ -221,7 +221,7 @@ namespace FTM.Import
                 if (ft == null)
                 {
                     ft = new ImportFactType(ttag, ttag, true, true);
-                    Put(ft);
+                    ft = Put(ft);
                 }
             }
             return ft;

@@ -5,6 +5,8 @@ using System.Xml;
 
 using TaldaTor.Shared;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared.Interfaces;
+using Gender = TaldaTor.Shared.Interfaces.PersonGender;
 using FTM.Data.DB;
 using FTM.Data.NextDB;
 
@@ -172,7 +174,7 @@ namespace FTM.Import
                         pmother.PreferredRelationshipId = relationship.ID;
                         _importProvider.FtmDatabase.DbPersonManager.SaveObject(pmother);
                     }
-                    relationship.Person2ID = mID;
+                    relationship.Person2ID = pmother.ID;
                     _importProvider.FtmDatabase.DbRelationshipManager.SaveObject(relationship);
                 }
                 else if (mID == 0 && fID > 0)
@@ -182,7 +184,7 @@ namespace FTM.Import
                         pfather.PreferredRelationshipId = relationship.ID;
                         _importProvider.FtmDatabase.DbPersonManager.SaveObject(pfather);
                     }
-                    relationship.Person1ID = fID;
+                    relationship.Person1ID = pfather.ID;
                     _importProvider.FtmDatabase.DbRelationshipManager.SaveObject(relationship);
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Linq;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared.Interfaces;
 using TaldaTor.Shared;
 using FTM.Data.DB;
 using FTM.Data.NextDB;

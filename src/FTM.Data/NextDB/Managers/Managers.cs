@@ -284,7 +284,7 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>Links the citation to the fact or record it supports.</summary>
         public IDbSourceLink AddSource(IDbDataObject owner, IDbSource source) =>
-            Create(null, source.ID, LinkId(owner), LinkTableId(owner), null, 0);
+            Create(null, source.ID, LinkId(owner), LinkTableId(owner), null, 0, 0);
 
         /// <summary>The citations linked to the fact.</summary>
         public IList<IDbSource> GetSources(IDbFact fact) =>

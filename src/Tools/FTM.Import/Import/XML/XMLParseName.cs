@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using FTM.Data.DB;
 using TaldaTor.Shared;
+using MyFamily.Shared;
 using TaldaTor.Shared.Interfaces;
 using FTM.Shared;
 

@@ -5,6 +5,7 @@ using System.Xml;
 using FTM.Data;
 using FTM.Data.DB;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared.Interfaces;
 
 namespace FTM.Import
 {

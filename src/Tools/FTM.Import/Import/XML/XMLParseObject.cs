@@ -92,7 +92,7 @@ namespace FTM.Import
 				if(!fileExists && filename.IndexOf(BaseImportProvider.DriveColonChar) == -1) 
 				{
 					// could be a relative path, use the xml file as the origin
-					filename = Path.GetDirectoryName(_importProvider.FileToImport) + BaseImportProvider.BackslashString + filename;
+					filename = Path.Combine(Path.GetDirectoryName(_importProvider.FileToImport), filename);
 					fileExists = File.Exists(filename);
 				}
 			}
@@ -122,8 +122,8 @@ namespace FTM.Import
 					_importProvider._mediaObjectLookup.Add(filename.ToLower(), this._mediaFile.ID);
 
 					// copy the object to the media folder...
-					string destFolder = Path.GetDirectoryName(_importProvider.DatabaseFilename) + BaseImportProvider.BackslashString
-						+ Path.GetFileNameWithoutExtension(_importProvider.DatabaseFilename) + " Media";
+					string destFolder = Path.Combine(Path.GetDirectoryName(_importProvider.DatabaseFilename),
+						Path.GetFileNameWithoutExtension(_importProvider.DatabaseFilename) + " Media");
 					if(!Directory.Exists(destFolder))
 					{
 						Directory.CreateDirectory(destFolder);
@@ -133,12 +133,12 @@ namespace FTM.Import
 					string extension = Path.GetExtension(filename);
 
 					// ensure the destination filename is unique...
-					string destFilename = String.Format(@"{0}\{1}{2}", destFolder, filenameOnly, extension);
+					string destFilename = Path.Combine(destFolder, filenameOnly + extension);
 					bool exists = File.Exists(destFilename);
 					int idx = 0;
 					while(exists)
 					{
-						destFilename = String.Format(@"{0}\{1}_{2:0000}{3}", destFolder, filenameOnly, ++idx, extension);
+						destFilename = Path.Combine(destFolder, String.Format("{0}_{1:0000}{2}", filenameOnly, ++idx, extension));
 						exists = File.Exists(destFilename);
 					}
 

@@ -8,6 +8,8 @@ using TaldaTor.Shared.Interfaces;
 using FTM.Shared;
 using FTM.Data;
 using FTM.Data.DB;
+using MyFamily.Shared.Interfaces;
+using Gender = TaldaTor.Shared.Interfaces.PersonGender;
 
 namespace FTM.Import
 {
