@@ -15,7 +15,7 @@ namespace FTM
     public static class Program
     {
         private const string Usage =
-            "usage: ftm import <tree.ftm> <file.ged|file.gedz|file.ftw|file.paf|file.leg|file.fdb|file.tmg|file.pjc|file.uds|file.fbk>\n" +
+            "usage: ftm import <tree.ftm> <file.ged|file.gedz|file.ftw|file.paf|file.leg|file.fdb|file.tmg|file.pjc|file.uds|file.fbk|file.json>\n" +
             "       ftm import-books <tree.ftm> <file.ftw>\n" +
             "       ftm ftw-info <file.ftw>\n" +
             "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]\n" +
@@ -68,6 +68,8 @@ namespace FTM
                 var ftw = new FTWImportProvider(importFile);
                 return Import(treeFile, ftw.IsFileOpened() && ftw.IsSupportedVersion() ? ftw : new XMLImportProvider(importFile));
             }
+            if (extension == ".json")
+                return Import(treeFile, new FTM.Import.Import.PersonModelImportProvider(importFile));
             if (OtherProgramsFiles.Contains(extension))
                 return Import(treeFile, new XMLImportProvider(importFile));
 

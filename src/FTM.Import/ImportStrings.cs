@@ -18,6 +18,7 @@ namespace FTM.Import
         public const string MergeTitle = "Merge";
         public const string LabelIndividuals = "Individuals";
         public const string LabelFamilies = "Families";
+        public const string LabelSources = "Sources";
         public const string ImportSummaryFile = "File: {0}";
         public const string ImportSummaryCreatedBy = "Created by: {0}";
         public const string ImportSummaryCreatedOn = "Created on: {0}";

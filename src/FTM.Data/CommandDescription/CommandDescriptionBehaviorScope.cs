@@ -23,6 +23,11 @@ namespace FTM.Data.CommandDescription
         NoCommandPropagation = 0x2000,
         NoMyFamilyAutoSave = 0x4000,
         NoAudit = 0x8000,
+        // what an import merges into the records the tree holds, rather than adding them (see PM3toFtmMerge)
+        MergeSimilarPeople = 0x10000,
+        MergeSimilarRelsAndFacts = 0x20000,
+        MergeSimilarReferencedItems = 0x40000,
+        SuppressFactReferences = 0x80000,
     }
 
     /// <summary>Sets the behaviours for the code run on this thread until the scope is disposed.</summary>

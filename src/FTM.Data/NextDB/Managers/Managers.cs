@@ -424,6 +424,8 @@ namespace FTM.Data.NextDB.Managers
             set => Set("HomePerson", value);
         }
 
+        public int CurrentPerson => Convert.ToInt32(Get("CurrentPerson") ?? 0);
+
         public string HomePersonName
         {
             get => Get("HomePersonName") as string;

@@ -23,6 +23,7 @@ namespace FTM.Import.Import
         public PersonModelImportProvider(string fileToImport)
 		{
 			PerformsPreProcessing = true;
+			FileToImport = fileToImport;
 			_container = GetContainerFromFile(fileToImport);
 
             _merger.PersonProcessed += (sender, args2) => NotifyIncrementedIndividuals();
