@@ -94,8 +94,7 @@ namespace FTM
             }
             else
             {
-                IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
-                storage.Open();
+                IFtmFileDatabase storage = OpenTree(treeFile);
                 try
                 {
                     IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
@@ -162,10 +161,7 @@ namespace FTM
         /// <summary>Imports the books of an FTW file into an existing tree.</summary>
         public static int ImportBooks(string treeFile, string ftwFile)
         {
-            if (!File.Exists(treeFile))
-                throw new FileNotFoundException("The tree does not exist: " + treeFile);
-            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
-            storage.Open();
+            IFtmFileDatabase storage = OpenTree(treeFile);
             try
             {
                 IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
@@ -230,11 +226,7 @@ namespace FTM
         /// </summary>
         public static int Export(string treeFile, string outputFile, string[] options)
         {
-            if (!File.Exists(treeFile))
-                throw new FileNotFoundException("The tree does not exist: " + treeFile);
-
-            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
-            storage.Open();
+            IFtmFileDatabase storage = OpenTree(treeFile);
             try
             {
                 IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
@@ -326,6 +318,16 @@ namespace FTM
                 }
             }
             return provider;
+        }
+
+        /// <summary>The storage of a tree file that must exist, opened.</summary>
+        private static IFtmFileDatabase OpenTree(string treeFile)
+        {
+            if (!File.Exists(treeFile))
+                throw new FileNotFoundException("The tree does not exist: " + treeFile);
+            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(treeFile);
+            storage.Open();
+            return storage;
         }
 
         private static void PrintSummary(ImportSummaryInfo summary)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace FTM.Import.FTW
 {
@@ -73,17 +74,15 @@ namespace FTM.Import.FTW
                         bookItemType = (BOOKITEMTYPE)reader.ReadByte(), name = Db.ReadString(reader), title = Db.ReadString(reader),
                         indPrimary = reader.ReadUInt32(), rtf = Db.ReadString(reader),
                     };
-                    totalBookItems++;
                 }
                 books[b] = book;
-                m_BookCount++;
             }
         }
 
         /// <summary>The books by their place in the file; null when the file has none.</summary>
         public Dictionary<int, FtwBook> books;
-        public int m_BookCount;
-        public int totalBookItems;
+        public int m_BookCount => books?.Count ?? 0;
+        public int totalBookItems => books?.Values.Sum(book => book.items.Count) ?? 0;
 
         /// <summary>The item's text with its styles, as RTF.</summary>
         public string GetBookItemStyleRTFString(FtwBookItem item) => item.rtf;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using FTM.Import.FTW.CompoundFile.Storage;
 
@@ -51,10 +52,10 @@ namespace FTM.Import.FTW
         private readonly IBaseStorageWrapper _storage;
         private readonly byte _version;
         private readonly string _indPrefix, _indSuffix, _mrgPrefix, _mrgSuffix;
-        private readonly List<uint> _sourceOrder = new List<uint>();
-        private readonly List<(FIELDCODE code, FACT_CLASS factClass, string label)> _labels = new List<(FIELDCODE, FACT_CLASS, string)>();
-        private readonly List<string> _files = new List<string>();
-        private readonly List<uint> _marriageOffsets = new List<uint>();
+        private readonly List<uint> _sourceOrder;
+        private readonly List<(FIELDCODE code, FACT_CLASS factClass, string label)> _labels;
+        private readonly List<string> _files;
+        private readonly List<uint> _marriageOffsets;
         private Dictionary<uint, Source> _sources;
         private byte[] _aux;
 
@@ -73,14 +74,10 @@ namespace FTM.Import.FTW
             _indSuffix = ReadString(reader);
             _mrgPrefix = ReadString(reader);
             _mrgSuffix = ReadString(reader);
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                _sourceOrder.Add(reader.ReadUInt32());
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                _labels.Add(((FIELDCODE)reader.ReadUInt16(), (FACT_CLASS)reader.ReadByte(), ReadString(reader)));
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                _files.Add(ReadString(reader));
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                _marriageOffsets.Add(reader.ReadUInt32());
+            _sourceOrder = ReadList(reader, r => r.ReadUInt32());
+            _labels = ReadList(reader, r => ((FIELDCODE)r.ReadUInt16(), (FACT_CLASS)r.ReadByte(), ReadString(r)));
+            _files = ReadList(reader, ReadString);
+            _marriageOffsets = ReadList(reader, r => r.ReadUInt32());
         }
 
         public FileObject SRCfileobj { get; } = new FileObject();
@@ -117,9 +114,7 @@ namespace FTM.Import.FTW
             if (_sources == null)
             {
                 _sources = new Dictionary<uint, Source>();
-                var data = new byte[SRCfileobj.Length];
-                SRCfileobj.Seek(0, SeekOrigin.Begin);
-                SRCfileobj.Read(data, 0, data.Length);
+                byte[] data = ReadAll(SRCfileobj);
                 var reader = new BinaryReader(new MemoryStream(data));
                 while (reader.BaseStream.Position < data.Length)
                 {
@@ -145,9 +140,7 @@ namespace FTM.Import.FTW
                 return required ? throw new FileNotFoundException("The FTW file has no stream " + fileName) : (byte[])null;
             try
             {
-                var data = new byte[file.Length];
-                file.Read(data, 0, data.Length);
-                return data;
+                return ReadAll(file);
             }
             finally
             {
@@ -173,11 +166,7 @@ namespace FTM.Import.FTW
         internal BinaryReader Aux(uint offset)
         {
             if (_aux == null)
-            {
-                _aux = new byte[AUXfileobj.Length];
-                AUXfileobj.Seek(0, SeekOrigin.Begin);
-                AUXfileobj.Read(_aux, 0, _aux.Length);
-            }
+                _aux = ReadAll(AUXfileobj);
             var reader = new BinaryReader(new MemoryStream(_aux));
             reader.BaseStream.Position = offset;
             return reader;
@@ -186,6 +175,19 @@ namespace FTM.Import.FTW
         internal uint MarriageOffset(uint mrg) => _marriageOffsets[(int)mrg - 1];
 
         internal static string ReadString(BinaryReader reader) => TextEncoding.GetString(reader.ReadBytes(reader.ReadUInt16()));
+
+        /// <summary>A UInt16 count, and that many items.</summary>
+        internal static List<T> ReadList<T>(BinaryReader reader, Func<BinaryReader, T> readItem) =>
+            Enumerable.Range(0, reader.ReadUInt16()).Select(i => readItem(reader)).ToList();
+
+        /// <summary>The whole stream of the file object.</summary>
+        private static byte[] ReadAll(FileObject file)
+        {
+            var data = new byte[file.Length];
+            file.Seek(0, SeekOrigin.Begin);
+            file.Read(data, 0, data.Length);
+            return data;
+        }
     }
 
     /// <summary>A file of the FTW file: a picture or OLE object stored in the stream of its name.</summary>

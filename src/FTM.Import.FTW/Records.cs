@@ -82,8 +82,7 @@ namespace FTM.Import.FTW
             Medium = Db.ReadString(reader);
             Quality = Db.ReadString(reader);
             Comments = Db.ReadString(reader);
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                Attachments.Add(reader.ReadUInt32());
+            Attachments = Db.ReadList(reader, r => r.ReadUInt32());
         }
 
         public uint SourceIndex { get; }
@@ -98,13 +97,13 @@ namespace FTM.Import.FTW
         public string Comments { get; }
         /// <summary>The key of the source's attached pictures.</summary>
         public uint m_srcchain => SourceIndex;
-        internal List<uint> Attachments { get; } = new List<uint>();
+        internal List<uint> Attachments { get; }
     }
 
     public class Citation
     {
         private readonly Db _db;
-        private readonly List<uint> _attachments = new List<uint>();
+        private readonly List<uint> _attachments;
 
         internal Citation(Db db, BinaryReader reader)
         {
@@ -115,12 +114,11 @@ namespace FTM.Import.FTW
             Annotation = Db.ReadString(reader);
             Pid = Db.ReadString(reader);
             bIncText = reader.ReadByte() != 0;
-            for (int i = reader.ReadUInt16(); i > 0; i--)
-                _attachments.Add(reader.ReadUInt32());
+            _attachments = Db.ReadList(reader, r => r.ReadUInt32());
         }
 
         internal static List<Citation> ReadList(Db db, BinaryReader reader) =>
-            Enumerable.Range(0, reader.ReadUInt16()).Select(i => new Citation(db, reader)).ToList();
+            Db.ReadList(reader, r => new Citation(db, r));
 
         public uint SourceIndex { get; }
         public string Page { get; }
@@ -355,9 +353,9 @@ namespace FTM.Import.FTW
             byte[] data = _db.DBGetBitmapData(_db.DBGetFileID(file).FileIdName(), false);
             if (data == null || string.IsNullOrEmpty(image.fileName))
                 return new ScrapbookImage();
-            string mediaFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(treeFile)), Path.GetFileNameWithoutExtension(treeFile) + " Media");
+            string mediaFolder = FTM.Shared.FileUtils.TreeMediaDirectory(treeFile);
             Directory.CreateDirectory(mediaFolder);
-            string path = Path.Combine(mediaFolder, Path.GetFileName(image.fileName.Replace('\\', '/')));
+            string path = Path.Combine(mediaFolder, Path.GetFileName(image.fileName));
             File.WriteAllBytes(path, data);
             return new ScrapbookImage { fileName = path, caption = image.caption, category = image.category, dateOrigin = image.dateOrigin, description = image.description };
         }

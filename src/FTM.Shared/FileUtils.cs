@@ -8,6 +8,10 @@ namespace FTM.Shared
         /// <summary>The file name of a path written with '/' or '\' (tree media paths are "~\name").</summary>
         public static string GetFileName(string path) => path?.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
 
+        /// <summary>The folder of a tree's media files: "&lt;tree&gt; Media" beside the tree file.</summary>
+        public static string TreeMediaDirectory(string treeFile) =>
+            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(treeFile)), Path.GetFileNameWithoutExtension(treeFile) + " Media");
+
         /// <summary>The folder for the program's temporary files.</summary>
         public static string TempDirectory => Path.GetTempPath();
 

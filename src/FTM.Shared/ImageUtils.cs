@@ -20,11 +20,8 @@ namespace FTM.Shared
         }
 
         /// <summary>A thumbnail of the cropped part of the image file.</summary>
-        public static Image CreateThumbnail(string fileName, CropRect crop)
-        {
-            using (var image = Image.FromFile(fileName))
-                return Resize(image, new Rectangle(crop.X, crop.Y, crop.Width, crop.Height), ThumbnailSize);
-        }
+        public static Image CreateThumbnail(string fileName, CropRect crop) =>
+            GetProfileBitmap(fileName, new Rectangle(crop.X, crop.Y, crop.Width, crop.Height));
 
         /// <summary>A person's picture: the cropped part of the image file, no larger than 96 pixels either way.</summary>
         public static Image GetProfileBitmap(string fileName, Rectangle crop)

@@ -44,24 +44,6 @@ namespace FTM.Tests
             return path;
         }
 
-        private static string Run(Func<int> command, out int exitCode)
-        {
-            var output = new StringWriter();
-            TextWriter stdout = Console.Out, stderr = Console.Error;
-            Console.SetOut(output);
-            Console.SetError(output);
-            try
-            {
-                exitCode = command();
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-                Console.SetError(stderr);
-            }
-            return output.ToString();
-        }
-
         [Fact]
         public void ImportMakesTreeWithTheFileRecordsAndExportWritesThem()
         {
@@ -102,7 +84,7 @@ namespace FTM.Tests
         {
             using (var tree = new TreeFile())
             {
-                string output = Run(() => Program.Main(new[] { "ftw-info", FamilyFtw(tree.Folder) }), out int exitCode);
+                string output = TreeFile.Run(() => Program.Main(new[] { "ftw-info", FamilyFtw(tree.Folder) }), out int exitCode);
 
                 Assert.Equal(0, exitCode);
                 Assert.Equal(new[] { "People: 3", "Home person: John /Smith/", "Sex: Male" }, output.Trim().Split(new[] { Environment.NewLine }, StringSplitOptions.None));
@@ -119,8 +101,8 @@ namespace FTM.Tests
             {
                 string file = FamilyFtw(tree.Folder, version);
 
-                Run(() => Program.Main(new[] { "ftw-info", file }), out int infoExit);
-                Run(() => tree.Import(file), out int importExit);
+                TreeFile.Run(() => Program.Main(new[] { "ftw-info", file }), out int infoExit);
+                TreeFile.Run(() => tree.Import(file), out int importExit);
 
                 Assert.Equal(supported ? 0 : 1, infoExit);
                 Assert.Equal(supported ? 0 : 1, importExit);
@@ -158,12 +140,12 @@ namespace FTM.Tests
                 string text = Path.Combine(tree.Folder, "text.ftw");
                 File.WriteAllText(text, "not a compound file");
 
-                string output = Run(() => tree.Import(noAux), out int exitCode);
+                string output = TreeFile.Run(() => tree.Import(noAux), out int exitCode);
                 Assert.Equal(1, exitCode);
                 Assert.False(File.Exists(tree.Tree));
                 Assert.Contains(FTM.Shared.GlobalStrings.WrongFtwFormat, File.ReadAllText(tree.Log));
 
-                Run(() => Program.Main(new[] { "ftw-info", text }), out exitCode);
+                TreeFile.Run(() => Program.Main(new[] { "ftw-info", text }), out exitCode);
                 Assert.Equal(1, exitCode);
                 Assert.False(new FTWImportProvider(text).IsFileOpened());
             }

@@ -183,19 +183,10 @@ namespace FTM.Tests
             using (var tree = new TreeFile())
             {
                 Assert.Equal(0, tree.Import(tree.Gedcom("a.ged", File("0 @I1@ INDI", "1 NAME Al /Ek/"))));
-                var error = new StringWriter();
-                TextWriter stderr = Console.Error;
-                Console.SetError(error);
-                try
-                {
-                    Assert.Equal(1, tree.Export(Path.Combine(tree.Folder, "missing", "out.ged")));
-                }
-                finally
-                {
-                    Console.SetError(stderr);
-                }
+                string error = TreeFile.Run(() => tree.Export(Path.Combine(tree.Folder, "missing", "out.ged")), out int exitCode);
 
-                Assert.StartsWith(ExportErrorType.Unknown.ToString(), error.ToString());
+                Assert.Equal(1, exitCode);
+                Assert.StartsWith(ExportErrorType.Unknown.ToString(), error);
             }
         }
     }

@@ -177,19 +177,10 @@ namespace FTM.Tests
             using (var tree = new TreeFile())
             {
                 string file = tree.Gedcom("v.ged", "0 HEAD", "1 GEDC", "2 VERS 7.0", "0 @I1@ INDI", "1 NAME Ann /Lee/", "0 TRLR");
-                var error = new StringWriter();
-                System.IO.TextWriter stderr = System.Console.Error;
-                System.Console.SetError(error);
-                try
-                {
-                    Assert.Equal(1, tree.Import(file));
-                }
-                finally
-                {
-                    System.Console.SetError(stderr);
-                }
+                string error = TreeFile.Run(() => tree.Import(file), out int exitCode);
 
-                Assert.Contains(ImportStrings.GedcomErrorWrongVersion, error.ToString());
+                Assert.Equal(1, exitCode);
+                Assert.Contains(ImportStrings.GedcomErrorWrongVersion, error);
                 Assert.False(System.IO.File.Exists(tree.Tree));
             }
         }

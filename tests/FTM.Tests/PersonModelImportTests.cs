@@ -118,16 +118,9 @@ namespace FTM.Tests
             {
                 string file = Path.Combine(tree.Folder, "people.json");
                 File.WriteAllText(file, "{ \"persons\": [ { \"id\": \"p1\", \"names\": [");
-                TextWriter stderr = Console.Error;
-                Console.SetError(TextWriter.Null);
-                try
-                {
-                    Assert.Equal(1, tree.Import(file));
-                }
-                finally
-                {
-                    Console.SetError(stderr);
-                }
+                TreeFile.Run(() => tree.Import(file), out int exitCode);
+
+                Assert.Equal(1, exitCode);
 
                 Assert.False(File.Exists(tree.Tree));
             }

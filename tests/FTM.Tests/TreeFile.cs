@@ -39,6 +39,25 @@ namespace FTM.Tests
         /// <summary>Runs "ftm export tree.ftm file [options]" and returns its exit code.</summary>
         public int Export(string file, params string[] options) => Program.Main(new[] { "export", Tree, file }.Concat(options).ToArray());
 
+        /// <summary>Runs the command with the console's output and errors caught; gives what it wrote.</summary>
+        public static string Run(Func<int> command, out int exitCode)
+        {
+            var output = new StringWriter();
+            TextWriter stdout = Console.Out, stderr = Console.Error;
+            Console.SetOut(output);
+            Console.SetError(output);
+            try
+            {
+                exitCode = command();
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                Console.SetError(stderr);
+            }
+            return output.ToString();
+        }
+
         /// <summary>Runs a statement on the tree.</summary>
         public void Execute(string sql) => Rows(sql);
 

@@ -87,19 +87,10 @@ namespace FTM.Tests
             {
                 string file = Path.Combine(tree.Folder, "family.uds");
                 System.IO.File.WriteAllText(file, "not a family file");
-                var output = new StringWriter();
-                TextWriter stderr = Console.Error;
-                Console.SetError(output);
-                try
-                {
-                    Assert.Equal(1, tree.Import(file));
-                }
-                finally
-                {
-                    Console.SetError(stderr);
-                }
+                string output = TreeFile.Run(() => tree.Import(file), out int exitCode);
 
-                Assert.Contains(ImportStrings.ImportUnknownErrorRestart, output.ToString());
+                Assert.Equal(1, exitCode);
+                Assert.Contains(ImportStrings.ImportUnknownErrorRestart, output);
                 Assert.False(System.IO.File.Exists(tree.Tree));
             }
         }

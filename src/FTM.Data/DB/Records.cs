@@ -54,25 +54,11 @@ namespace FTM.Data.DB
             var dbFact = (DbFact)fact;
             if (dbFact.TableId == Table.LinkTableID && dbFact.LinkId == ID)
                 Db.DbFactManager.MakePreferred(dbFact);
-            switch ((FactTypeID)fact.FactTypeId)
-            {
-                case FactTypeID.PersonName:
-                    Set(4, fact.ID);
-                    break;
-                case FactTypeID.Sex:
-                    Set(5, fact.ID);
-                    Set(3, fact.Text);
-                    break;
-                case FactTypeID.Birth:
-                    Set(6, fact.ID);
-                    break;
-                case FactTypeID.Death:
-                    Set(7, fact.ID);
-                    break;
-                case FactTypeID.Marriage:
-                    Set(8, fact.ID);
-                    break;
-            }
+            int column = Array.IndexOf(PreferredColumns, fact.FactTypeId);
+            if (column >= 0)
+                Set(column + 4, fact.ID);
+            if (fact.FactTypeId == (int)FactTypeID.Sex)
+                Set(3, fact.Text);
             Save();
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using System.IO;
 using System.Linq;
 using FTM.Data.DB;
 using FTM.Data.DF.Utils;
@@ -97,8 +96,7 @@ namespace FTM.Data.NextDB
         }
 
         public string FileName => _storage.FileName;
-        public string MediaDirectory =>
-            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(FileName)), Path.GetFileNameWithoutExtension(FileName) + " Media");
+        public string MediaDirectory => FTM.Shared.FileUtils.TreeMediaDirectory(FileName);
         public bool Importing { get; set; }
         public SyncVersionManager SyncVersionManager { get; }
         public DbPersonManager DbPersonManager { get; }
@@ -197,13 +195,7 @@ namespace FTM.Data.NextDB
             }
         }
 
-        internal SQLiteCommand Command(string sql, params object[] args)
-        {
-            var command = new SQLiteCommand(sql, _storage.Connection, _transaction);
-            for (int i = 0; i < args.Length; i++)
-                command.Parameters.AddWithValue("@p" + i, args[i]);
-            return command;
-        }
+        internal SQLiteCommand Command(string sql, params object[] args) => DB.SQLite.SQLiteCommands.Create(_storage.Connection, sql, args, _transaction);
 
         internal object Scalar(string sql, params object[] args)
         {

@@ -99,22 +99,14 @@ namespace FTM.Data.DB.SQLite
 
         private object Scalar(string sql, params object[] args)
         {
-            using (SQLiteCommand command = Command(sql, args))
+            using (SQLiteCommand command = SQLiteCommands.Create(_connection, sql, args))
                 return command.ExecuteScalar();
         }
 
         private void Execute(string sql, params object[] args)
         {
-            using (SQLiteCommand command = Command(sql, args))
+            using (SQLiteCommand command = SQLiteCommands.Create(_connection, sql, args))
                 command.ExecuteNonQuery();
-        }
-
-        private SQLiteCommand Command(string sql, object[] args)
-        {
-            var command = new SQLiteCommand(sql, _connection);
-            for (int i = 0; i < args.Length; i++)
-                command.Parameters.AddWithValue("@p" + i, args[i]);
-            return command;
         }
     }
 }

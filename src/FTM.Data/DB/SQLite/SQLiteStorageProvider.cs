@@ -69,12 +69,20 @@ namespace FTM.Data.DB.SQLite
 
         private void Execute(string sql, params object[] args)
         {
-            using (var command = new SQLiteCommand(sql, Connection))
-            {
-                for (int i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, args[i]);
+            using (SQLiteCommand command = SQLiteCommands.Create(Connection, sql, args))
                 command.ExecuteNonQuery();
-            }
+        }
+    }
+
+    internal static class SQLiteCommands
+    {
+        /// <summary>A command on the connection whose parameters @p0, @p1, ... are the args.</summary>
+        internal static SQLiteCommand Create(SQLiteConnection connection, string sql, object[] args, SQLiteTransaction transaction = null)
+        {
+            var command = new SQLiteCommand(sql, connection, transaction);
+            for (int i = 0; i < args.Length; i++)
+                command.Parameters.AddWithValue("@p" + i, args[i]);
+            return command;
         }
     }
 }

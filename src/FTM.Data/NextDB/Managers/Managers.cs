@@ -73,9 +73,12 @@ namespace FTM.Data.NextDB.Managers
         }
 
         /// <summary>The ID of the first person whose preferred name is the name, or -1.</summary>
-        public int FindPerson(TaldaTor.Shared.Interfaces.IPersonName name) =>
-            Db.DbFactManager.Where("LinkTableID = @p0 AND FactTypeID = @p1 AND Preferred = 1 AND Text = @p2", Schema.Person.LinkTableID, (int)FactTypeID.PersonName, name.Text)
-                .Select(f => ((DbFact)f).LinkId).DefaultIfEmpty(-1).First();
+        public int FindPerson(TaldaTor.Shared.Interfaces.IPersonName name) => GetPeopleNamed(name.Text).Select(p => p.ID).DefaultIfEmpty(-1).First();
+
+        /// <summary>The people whose preferred name is the text ("John /Smith/").</summary>
+        public IEnumerable<IDbPerson> GetPeopleNamed(string name) =>
+            Db.DbFactManager.Where("LinkTableID = @p0 AND FactTypeID = @p1 AND Preferred = 1 AND Text = @p2", Schema.Person.LinkTableID, (int)FactTypeID.PersonName, name)
+                .Select(f => Get(((DbFact)f).LinkId));
 
         /// <summary>The people whose preferred picture is cropped.</summary>
         public IEnumerable<int> GetPersonIdsWithCroppedProfiles() => Where("CropWidth IS NOT NULL").Select(p => p.ID);

@@ -92,8 +92,7 @@ namespace FTM.Data.NextDB.Merge
             string sex = ((int)person.Gender).ToString();
             string birth = Date(person.Facts.FirstOrDefault(f => BuiltIn(f.Type) == (int)FactTypeID.Birth)?.Date);
             IDbPerson dbPerson = _mergePeople
-                ? _db.DbFactManager.Where("LinkTableID = @p0 AND FactTypeID = @p1 AND Preferred = 1 AND Text = @p2", Schema.Person.LinkTableID, (int)FactTypeID.PersonName, name)
-                    .Select(f => f.LinkedDataObject as IDbPerson).FirstOrDefault(p => p.Sex == sex && (p.BirthDate ?? "") == (birth ?? ""))
+                ? _db.DbPersonManager.GetPeopleNamed(name).FirstOrDefault(p => p.Sex == sex && (p.BirthDate ?? "") == (birth ?? ""))
                 : null;
             dbPerson = dbPerson ?? _db.DbPersonManager.CreatePerson(0, Guid.Empty);
             AddFacts(dbPerson, person.Names.Select(n => new Fact { Type = nameof(FactTypeID.Name), Value = n })
@@ -139,7 +138,6 @@ namespace FTM.Data.NextDB.Merge
                         person.SetFactPreferred(dbFact);
                     else if (sameType.Count == 0)
                         ((IDbRelationship)owner).SetFactPreferred(dbFact);
-                    owner.Save();
                 }
                 foreach (Citation citation in fact.Citations.Where(c => c.Source != null && _sources.ContainsKey(c.Source)))
                     Cite(dbFact, _sources[citation.Source], citation.Page ?? "");
