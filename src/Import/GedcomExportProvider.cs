@@ -1043,13 +1043,13 @@ namespace FTM.Export
                                 if (male)
                                 {
                                     var nature = (RelationshipNature)child.Nature1;
-                                    WriteLine(2, @"_FREL " + nature.ToString());
+                                    WriteLine(2, @"_FREL " + GetGedcomNatureName(nature));
                                 }
 
                                 if (female)
                                 {
                                     var nature = (RelationshipNature)child.Nature2;
-                                    WriteLine(2, @"_MREL " + nature.ToString());
+                                    WriteLine(2, @"_MREL " + GetGedcomNatureName(nature));
                                 }
 
                             }
@@ -2125,6 +2125,18 @@ namespace FTM.Export
             sb.Append(Environment.NewLine);
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The name GedcomChildRel.GetRel reads back for a nature: the first declared of its names
+        /// (ToString may give any of them), and "Unknown" for a family membership.
+        /// </summary>
+        private static string GetGedcomNatureName(RelationshipNature nature)
+        {
+            if (nature == RelationshipNature.FamMembership)
+                return "Unknown";
+            return typeof(RelationshipNature).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+                .First(field => nature.Equals(field.GetValue(null))).Name;
         }
 
         #endregion Methods

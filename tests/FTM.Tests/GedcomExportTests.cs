@@ -33,9 +33,12 @@ namespace FTM.Tests
                 string output = Path.Combine(tree.Folder, "out.ged");
 
                 Assert.Equal(0, tree.Export(output));
-                Assert.Equal(0, copy.Import(output));
+                Assert.Contains("Errors: 0", TreeFile.Run(() => copy.Import(output), out int exitCode));
+                Assert.Equal(0, exitCode);
 
                 Assert.Equal(Counts(tree), Counts(copy));
+                string natures = "SELECT f.Text, c.Nature1, c.Nature2 FROM ChildRelationship c JOIN Person p ON p.ID = c.PersonID JOIN Fact f ON f.ID = p.NameFactID ORDER BY 1";
+                Assert.Equal(tree.Rows(natures), copy.Rows(natures));
                 string facts = "SELECT t.Name, f.Text, f.Date, p.Name FROM Fact f JOIN FactType t ON t.ID = f.FactTypeID LEFT JOIN Place p ON p.ID = f.PlaceID ORDER BY 1, 2, 3";
                 Assert.Equal(tree.Rows(facts), copy.Rows(facts));
                 string notes = "SELECT Text FROM Note ORDER BY LinkID";
