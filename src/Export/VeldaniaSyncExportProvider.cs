@@ -432,7 +432,7 @@ namespace FTM.Export
 								}
 							}
 
-							removeArtifact = WasDeletedOnAmt(this.GetDeletedArtifactHash(mArtifact.AmtId));
+							removeArtifact = WasDeletedOnAmt(GetDeletedArtifactHash(mArtifact.AmtId));
 
 							// check if artifact became private since the last sync
 							if (!removeArtifact && media.IsPrivate)

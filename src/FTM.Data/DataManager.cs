@@ -17,6 +17,10 @@ namespace FTM.Data
 
         public IFtmDatabaseNext NextDB { get; }
 
+        public IPeople People => NextDB.DbPersonManager;
+
+        public IFacts Facts => NextDB.DbFactManager;
+
         public int HomePerson => NextDB.DbSettingsManager.HomePerson;
 
         public string FileName => NextDB.FileName;

@@ -190,7 +190,7 @@ namespace FTM.Export
                             sFase.AmtId = syncManager.GetFactAmtId(sFase.Id);
                             sFase.FactId = dbFact.ID.ToString();
                             sFase.PersonId = dbPerson1IdStr;
-                            sFase.Token = SyncTransforms.Default.GetFactTokenName((MyFamily.Shared.Interfaces.FactTypeID)(dbFact.FactTypeId));
+                            sFase.Token = SyncTransforms.Default.GetFactTokenName((TaldaTor.Shared.Interfaces.FactTypeID)(dbFact.FactTypeId));
 
                             posArtifact.AddFactReference(sFase);
 

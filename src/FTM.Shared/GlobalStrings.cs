@@ -44,6 +44,17 @@ namespace FTM.Shared
         public const string ErrorDuringImportInternalErrorWhileImportingGedcom = "Internal error while importing GEDCOM: {0} {1}";
         public const string InternalErrorWhileImportingFile = "Internal error while importing the file: {0}";
         public const string InternalErrorWhileExportingGedcom = "Internal error while exporting GEDCOM: {0}";
+        public const string ProcessPeopleNoFormatting = "Processing people";
+        public const string ProcessPeopleFormatting = "Processing people: {0} of {1}";
+        public const string ProcessingDataFromAncestry = "Processing the data from the online tree";
+        public const string ProcessRelatedInfoNoFormatting = "Processing citations, media and web links";
+        public const string ProcessRelatedInfoFormatting = "Processing citations, media and web links: {0} of {1}";
+        public const string AnalyzingCitationMedia = "Looking up the images of cited records";
+        public const string AnalyzeCitationMediaFormatting = "Looking up the images of cited records: {0} of {1}";
+        public const string ProcessRelationships = "Processing relationships";
+        public const string PreparingDataToBeUploadedToAncestry = "Preparing the data to upload to the online tree";
+        public const string ProcessRelationshipsCreateSpousalFormatting = "Processing spouses: {0} of {1}";
+        public const string ProcessRelationshipsDetermineParentsFormatting = "Processing parents: {0} of {1}";
         public const string UnableToInitializeGedcomImportExportLibrary = "Unable to initialize the GEDCOM import/export library: {0}";
     }
 }

@@ -11,6 +11,14 @@ namespace FTM.Shared
     public static class ImageUtils
     {
         private const int ThumbnailSize = 96;
+        private static readonly string[] ImageExtensions = { ".bmp", ".gif", ".jpg", ".jpeg", ".png", ".tif", ".tiff", ".j2k", ".jp2", ".ico", ".pcx" };
+        private static readonly string[] VideoExtensions = { ".avi", ".flv", ".m4v", ".mov", ".mp4", ".mpg", ".mpeg", ".rm", ".wmv" };
+
+        /// <summary>Whether the file is a picture, by its extension.</summary>
+        public static bool IsImage(System.IO.FileInfo file) => ImageExtensions.Contains(file.Extension.ToLowerInvariant());
+
+        /// <summary>Whether the file is a video, by its extension.</summary>
+        public static bool IsVideo(System.IO.FileInfo file) => VideoExtensions.Contains(file.Extension.ToLowerInvariant());
 
         /// <summary>A thumbnail of the image file, no larger than 96 pixels either way.</summary>
         public static Image CreateThumbnail(string fileName)

@@ -10,6 +10,19 @@ namespace FTM.Shared
 
         /// <summary>Whether people without a reference number are given one made from their ID (RINFormatInfo).</summary>
         public bool AutoRINPersonEnabled { get; set; }
+
+        /// <summary>
+        /// Whether the online account may download the images of the records its citations cite. Only the online service
+        /// can say so; the program never does.
+        /// </summary>
+        public bool SyncCanDownloadVeldaniaCitationMedia { get; set; }
+
+        /// <summary>Whether a sync downloads the images of the records its citations cite, where the account may.</summary>
+        public bool SyncDownloadVeldaniaCitationMedia { get; set; } = true;
+
+        /// <summary>Where the online record images are (the locator and image-id services answer from it): a folder of this machine.</summary>
+        public System.Uri RecordImagesAddress { get; set; } =
+            new System.Uri(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FTM Record Images") + System.IO.Path.DirectorySeparatorChar);
     }
 
     /// <summary>Who submitted a file: the GEDCOM SUBM record. Parts not given are empty.</summary>

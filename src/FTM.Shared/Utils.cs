@@ -40,8 +40,46 @@ namespace FTM.Shared
         }
 
         /// <summary>The text without the characters a file name cannot hold.</summary>
-        public static string CleanFileName(string name) =>
+        public static string CleanFileName(this string name) =>
             new string(name.Where(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0).ToArray()).Trim();
+
+        public static string FileNameWithoutExtension(string path) => FileUtils.GetFileNameWithoutExtension(path);
+
+        /// <summary>
+        /// The first path "folder\name[separator n]suffix extension" that is neither a file nor among the names taken (n from 1);
+        /// with create, an empty file is made there.
+        /// </summary>
+        public static string FindNextAvailableFileName(string folder, string name, string extension, string separator, string suffix, bool create,
+            ICollection<string> taken)
+        {
+            string path = Path.Combine(folder, name + suffix + extension);
+            for (int n = 1; File.Exists(path) || (taken?.Contains(path) ?? false); n++)
+                path = Path.Combine(folder, name + separator + n + suffix + extension);
+            if (create)
+                File.Create(path).Close();
+            return path;
+        }
+
+        /// <summary>Whether a media file is left out of a sync: it is not there, or (with checkForSize) it is empty.</summary>
+        public static bool IsFileIgnoredForSync(string path, bool checkForSize) =>
+            !File.Exists(path) || (checkForSize && new FileInfo(path).Length == 0);
+
+        public static bool IsRtfPlainText(string text) => MyFamily.Shared.Data.RtfUtils.StringIsRtf(text);
+
+        /// <summary>The text of rich text, with its line breaks.</summary>
+        public static string FastRtfToText(string rtf) => MyFamily.Shared.Data.RtfUtils.RtfToText(rtf, true);
+
+        /// <summary>Whether the text can be a file's name: not empty, without the characters a file name cannot hold.</summary>
+        public static bool IsFileNameValid(this string name) => !string.IsNullOrWhiteSpace(name) && name == CleanFileName(name);
+
+        /// <summary>The traces the program gives of what it does, when instrumentation is on (it is off unless set).</summary>
+        public static class InstrumentationTracer
+        {
+            public static bool InstrumentationOn { get; set; }
+
+            public static void TraceEvent(System.Diagnostics.TraceEventType type, int id, string name, Dictionary<string, string> values) =>
+                System.Diagnostics.Trace.WriteLine($"{type} {id} {name}: " + string.Join(", ", values.Select(v => v.Key + "=" + v.Value)));
+        }
 
         /// <summary>
         /// The long form of a path into the buffer, as Windows' GetLongPathName gives it; paths here have no

@@ -23,6 +23,9 @@ namespace MyFamily.Shared
         To = 0x80,
         /// <summary>On the first date of a range: its year (and month) were given only with the second date.</summary>
         Through = 0x100,
+        /// <summary>Whether a date has its year, and its month (the parts a date value holds are those not 0).</summary>
+        Year = 0x200,
+        Month = 0x400,
     }
 
     /// <summary>
@@ -81,6 +84,13 @@ namespace MyFamily.Shared
         }
 
         public override string ToString() => _text;
+
+        public string ToString(IFormatProvider formatProvider) => _text;
+
+        public int? Year => null;
+        public int? Month => null;
+        public int? Day => null;
+        public DateModifier Modifier => DateModifier.None;
     }
 
     /// <summary>How dates are written.</summary>

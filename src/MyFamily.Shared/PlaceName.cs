@@ -60,6 +60,8 @@ namespace MyFamily.Shared
         }
 
         public IPlaceName Name { get; }
+
+        public override string ToString() => Name.ToString();
     }
 
     /// <summary>Matches place names against the standard form of their parts.</summary>
@@ -71,5 +73,12 @@ namespace MyFamily.Shared
             var placeName = new PlaceName(name);
             return placeName.Country.Length == 0 ? null : new Place(placeName);
         }
+    }
+
+    /// <summary>How place names are written.</summary>
+    public static class PlaceNameFormatInfo
+    {
+        /// <summary>The country the user lives in, which place names there may leave out.</summary>
+        public static string HomeCountry { get; set; }
     }
 }

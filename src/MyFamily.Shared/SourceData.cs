@@ -6,7 +6,7 @@ namespace MyFamily.Shared
     public class MasterSourceData
     {
         public SourceID ID { get; set; }
-        public RepositoryID RepositoryID { get; set; }
+        public RepositoryID? RepositoryID { get; set; }
         public string Title { get; set; }
         public string Author { get; set; }
         public string PublisherName { get; set; }
@@ -40,5 +40,9 @@ namespace MyFamily.Shared
         public SourceData Source { get; }
         public TemplateData Template { get; }
         public MasterSourceData Master { get; }
+        /// <summary>The values of the template fields.</summary>
+        public object[] Data { get; set; }
+        /// <summary>The template of the source; 0 for none.</summary>
+        public int TemplateId { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace SharedFTMSecure
     public enum HashStandard
     {
         Raw,
+        Unicode = Raw,
         Netstandard20,
     }
 

@@ -12,7 +12,6 @@ using FTM.Sync.Shared;
 using MyFamily.Shared.Interfaces;
 using System.Collections.Concurrent;
 using System.Data;
-using FTM.Sync.Shared.Interfaces;
 using MyFamily.Shared;
 using CropRect = FTM.Sync.Data.CropRect;
 
@@ -191,7 +190,7 @@ namespace FTM.Export
                 {
                     Person homePerson = null;
                     bool homeDone = false;
-                    MyFamily.Shared.Interfaces.PersonID home = _dataManager.HomePerson;
+                    MyFamily.Shared.Interfaces.PersonID home = (MyFamily.Shared.Interfaces.PersonID)_dataManager.HomePerson;
                     if ((int)home > 0 && (_doEntireFile || (_changedPeopleIds?.ContainsKey((int)home) ?? false)))
                     {
                         IDbPerson person = _dbFrom.DbPersonManager.Get((int)_dataManager.HomePerson);

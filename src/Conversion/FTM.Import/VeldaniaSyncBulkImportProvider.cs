@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using FTM.Data.NextDB;
 using FTM.Shared.Controls;
-using ImportHelperLib;
-using InLib;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared;
 
 namespace FTM.Import
 {

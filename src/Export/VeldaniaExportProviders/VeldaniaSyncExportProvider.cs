@@ -10,9 +10,9 @@ using FTM.Sync.Shared;
 
 using CachedCitation = FTM.Data.DF.Sync.DataObjects.Citation;
 using CachedCitationReference = FTM.Data.DF.Sync.DataObjects.CitationReference;
-using SourceFormatter = TaldaTor.Shared.Data.Source;
-using TemplatizedSourceFormatInfo = TaldaTor.Shared.Data.TemplatizedSourceFormatInfo;
-using RtfFormatInfo = TaldaTor.Shared.Data.RtfFormatInfo;
+using SourceFormatter = MyFamily.Shared.Data.Source;
+using TemplatizedSourceFormatInfo = MyFamily.Shared.Data.TemplatizedSourceFormatInfo;
+using RtfFormatInfo = MyFamily.Shared.Data.RtfFormatInfo;
 
 namespace FTM.Export
 {

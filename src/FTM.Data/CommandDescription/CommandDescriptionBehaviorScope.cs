@@ -48,3 +48,40 @@ namespace FTM.Data.CommandDescription
         public void Dispose() => _current = _previous;
     }
 }
+
+namespace FTM.Data.CommandDescription
+{
+    /// <summary>The title the changes made while a scope is open are described by ("Add person John Smith").</summary>
+    public static class DefaultCommandOwnerTitleScope
+    {
+        [ThreadStatic] private static string _current;
+
+        /// <summary>The title of the innermost open scope, or null.</summary>
+        public static string Current => _current;
+
+        public static IDisposable OpenPersonScope(string givenName, string familyName, string suffix) =>
+            Open("Add person " + string.Join(" ", new[] { givenName, familyName, suffix }).Trim());
+
+        public static IDisposable OpenCitationScope(Commands.CitationData citation) => Open("Add citation " + citation.Location);
+
+        public static IDisposable OpenRepositoryScope(string name) => Open("Add repository " + name);
+
+        public static IDisposable OpenMasterSourceScope(string title) => Open("Add source " + title);
+
+        public static IDisposable OpenMediaScope(string name) => Open("Add media " + name);
+
+        private static IDisposable Open(string title) => new Scope(title);
+
+        private sealed class Scope : IDisposable
+        {
+            private readonly string _previous = _current;
+
+            public Scope(string title)
+            {
+                _current = title;
+            }
+
+            public void Dispose() => _current = _previous;
+        }
+    }
+}

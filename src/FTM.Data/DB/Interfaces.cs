@@ -21,10 +21,14 @@ namespace FTM.Data.DB
     }
 
     /// <summary>A record of the tree.</summary>
-    public interface IDbDataObject
+    public interface IDbDataObject : IDbDataObjectMetaData
     {
         int ID { get; }
         object[] Data { get; }
+        /// <summary>The sync version the record was last written at, and when it was made and last changed.</summary>
+        long SyncVersion { get; }
+        DateTime CreateDate { get; set; }
+        DateTime UpdateDate { get; set; }
         /// <summary>Writes the record's changes to the tree.</summary>
         void Save();
     }
@@ -52,15 +56,33 @@ namespace FTM.Data.DB
         IDbMediaFile CreateMediaFile();
         /// <summary>Links the media file to the record at the place order in its media (-1: last).</summary>
         void AddMediaFile(IDbMediaFile mediaFile, int order = -1);
+        /// <summary>Unlinks the media file from the record.</summary>
+        void Remove(IDbMediaFile mediaFile);
+        /// <summary>The record's link to the media file, or null.</summary>
+        IDbMediaLink GetMediaLink(int mediaFileId);
     }
 
-    public interface IDbPerson : IDbDataObject, IDbMediaOwner
+    /// <summary>A record that notes belong to.</summary>
+    public interface IDbNoteOwner
+    {
+        IList<IDbNote> Notes { get; }
+        /// <summary>A new note of the record, in category "0", the general notes.</summary>
+        IDbNote CreateNote();
+    }
+
+    /// <summary>A record that web links belong to.</summary>
+    public interface IDbWebLinkOwner
+    {
+        IList<IDbWebLink> WebLinks { get; }
+        IDbWebLink CreateWebLink();
+    }
+
+    public interface IDbPerson : IDbDataObject, IDbMediaOwner, IDbNoteOwner, IDbWebLinkOwner
     {
         int BirthFactId { get; }
         int DeathFactId { get; }
         int MarriageFactId { get; }
         IList<IDbFact> Facts { get; }
-        IList<IDbNote> Notes { get; }
         Guid Guid { get; }
         bool Private { get; set; }
         /// <summary>The person's sex as its preferred sex fact holds it ("0" male, "1" female, "2" unknown).</summary>
@@ -72,12 +94,13 @@ namespace FTM.Data.DB
         int NameFactId { get; }
         int SexFactId { get; }
         int PreferredRelationshipId { get; set; }
+        IDbRelationship PreferredRelationship { get; set; }
         IList<IDbRelationship> Relationships { get; }
         IList<IDbChildRelationship> ChildRelationships { get; }
         int PreferredMediaFileId { get; set; }
         IDbMediaFile PreferredMediaFile { get; }
         /// <summary>The part of the preferred picture shown for the person, or null.</summary>
-        TaldaTor.Shared.ICropShape PreferredMediaFileCrop { get; }
+        TaldaTor.Shared.ICropShape PreferredMediaFileCrop { get; set; }
         int PreferredChildRelationshipId { get; set; }
         IDbChildRelationship PreferredChildRelationship { get; set; }
         /// <summary>Makes the fact the person's preferred one of its type.</summary>
@@ -94,15 +117,16 @@ namespace FTM.Data.DB
         bool IsLiving(bool byBirthDate);
     }
 
-    public interface IDbFact : IDbLinkedObject, IDbMediaOwner
+    public interface IDbFact : IDbLinkedObject, IDbMediaOwner, IDbNoteOwner
     {
-        int FactTypeId { get; }
+        int FactTypeId { get; set; }
         bool IsPreferred { get; set; }
         /// <summary>The citations of the fact.</summary>
         IList<IDbSource> Sources { get; }
         /// <summary>The person or relationship the fact belongs to.</summary>
         IDbDataObject LinkedDataObject { get; }
-        IList<IDbNote> Notes { get; }
+        /// <summary>The relationships the fact is of: for a family fact, its relationship.</summary>
+        IEnumerable<IDbRelationship> AssociatedRelationships { get; }
         IDbFactType FactType { get; }
         string Text { get; set; }
         /// <summary>The date as DateAuthority reads it, or the text given when it could not be read.</summary>
@@ -112,7 +136,10 @@ namespace FTM.Data.DB
         bool Private { get; set; }
         /// <summary>Whether the fact changed since it was last written.</summary>
         bool Modified { get; }
-        IDbNote CreateNote();
+        /// <summary>The fact's link to the citation, or null.</summary>
+        IDbSourceLink GetSourceLink(IDbSource source);
+        /// <summary>Unlinks the citation from the fact.</summary>
+        void Remove(IDbSource source);
     }
 
     public interface IDbFactType : IDbDataObject
@@ -125,7 +152,7 @@ namespace FTM.Data.DB
         int FactClass { get; set; }
     }
 
-    public interface IDbRelationship : IDbDataObject, IDbMediaOwner
+    public interface IDbRelationship : IDbDataObject, IDbMediaOwner, IDbNoteOwner
     {
         int Person1ID { get; set; }
         int Person2ID { get; set; }
@@ -145,6 +172,8 @@ namespace FTM.Data.DB
         IDbChildRelationship CreateChildRelationship(IDbPerson child);
         /// <summary>Makes the fact the relationship's preferred one of its type.</summary>
         void SetFactPreferred(IDbFact fact);
+        /// <summary>Takes the child out of the relationship.</summary>
+        void Remove(IDbChildRelationship childRelationship);
     }
 
     public interface IDbChildRelationship : IDbDataObject
@@ -167,7 +196,7 @@ namespace FTM.Data.DB
         bool Private { get; set; }
     }
 
-    public interface IDbMediaFile : IDbDataObject
+    public interface IDbMediaFile : IDbDataObject, IDbNoteOwner
     {
         string FileName { get; set; }
         string Caption { get; set; }
@@ -178,6 +207,12 @@ namespace FTM.Data.DB
         Guid Guid { get; }
         DateTime FileModifiedTime { get; set; }
         long? WatermarkId { get; set; }
+        /// <summary>The persistent ID of an online image, or null.</summary>
+        string PID { get; set; }
+        /// <summary>The hash of the file's content, once calculated; empty before.</summary>
+        string FileHash { get; }
+        /// <summary>Whether the file is in the tree's media folder.</summary>
+        bool IsInMediaDirectory { get; }
     }
 
     public interface IDbRepository : IDbDataObject
@@ -192,11 +227,11 @@ namespace FTM.Data.DB
     public interface IDbMasterSource : IDbDataObject, IDbMediaOwner
     {
         /// <summary>The persistent ID of an online source, or null.</summary>
-        string PID { get; }
+        string PID { get; set; }
         /// <summary>The source template; 0 for none.</summary>
-        int SourceType { get; }
+        int SourceType { get; set; }
         /// <summary>The values of the template fields (an object[]), or null.</summary>
-        object TemplateData { get; }
+        object TemplateData { get; set; }
         string Title { get; set; }
         string Author { get; set; }
         string PublisherName { get; set; }
@@ -205,10 +240,12 @@ namespace FTM.Data.DB
         string CallNumber { get; set; }
         string Comments { get; set; }
         int RepositoryID { get; set; }
+        /// <summary>The citations of the source.</summary>
+        IList<IDbSource> AssociatedSources { get; }
     }
 
     /// <summary>A citation: where in a source a fact is found.</summary>
-    public interface IDbSource : IDbDataObject, IDbMediaOwner
+    public interface IDbSource : IDbDataObject, IDbMediaOwner, IDbNoteOwner, IDbWebLinkOwner
     {
         int MasterSourceID { get; set; }
         IDbMasterSource MasterSource { get; }
@@ -222,8 +259,10 @@ namespace FTM.Data.DB
         string PID { get; set; }
         /// <summary>Whether the citation's text is shown with it.</summary>
         bool IncludeComment { get; set; }
-        IList<IDbWebLink> WebLinks { get; }
-        IList<IDbNote> Notes { get; }
+        /// <summary>Whether the citation's web link is shown with it.</summary>
+        bool IncludeWebLink { get; set; }
+        /// <summary>Whether the citation is linked to a fact or record.</summary>
+        bool HasSourceLinks { get; }
     }
 
     /// <summary>The link of a citation to the fact or record it supports.</summary>
@@ -236,16 +275,21 @@ namespace FTM.Data.DB
         /// <summary>How much the citation is trusted, 0 to 4.</summary>
         int Stars { get; }
         bool IsSource { get; set; }
+        /// <summary>The online record the link cites, or null.</summary>
+        string ExternalID { get; set; }
     }
 
     public interface IDbWebLink : IDbLinkedObject
     {
-        string Url { get; }
+        string Url { get; set; }
+        string Title { get; set; }
     }
 
     public interface IDbMediaLink : IDbLinkedObject
     {
         int MediaFileID { get; }
+        /// <summary>The record the media file is linked to.</summary>
+        IDbDataObject LinkedDataObject { get; }
     }
 
     public interface IDbTagLink : IDbLinkedObject
@@ -287,6 +331,8 @@ namespace FTM.Data.DB
     public interface IDbPlace : IDbDataObject
     {
         string Name { get; }
+        /// <summary>How many facts are at the place.</summary>
+        int ReferenceCount { get; }
     }
 
     public interface IDbTask : IDbDataObject
@@ -297,5 +343,6 @@ namespace FTM.Data.DB
 
     public interface IDbTag : IDbDataObject
     {
+        string Name { get; }
     }
 }

@@ -6,7 +6,9 @@ using System.Linq;
 using FTM.Data.NextDB;
 using FTM.Data.NextDB.Objects;
 using MyFamily.Shared;
+using MyFamily.Shared.Interfaces;
 using TaldaTor.Shared.Interfaces;
+using FTM.Sync.FileManagement.Hashing.Contracts;
 
 namespace FTM.Data.DB
 {
@@ -19,6 +21,17 @@ namespace FTM.Data.DB
 
         public Guid Guid => new Guid(GetString(1));
         MyFamily.Shared.Interfaces.PersonID MyFamily.Shared.Interfaces.IPerson.ID => (MyFamily.Shared.Interfaces.PersonID)ID;
+        Sex MyFamily.Shared.Interfaces.IPerson.Sex => FTM.Shared.Utils.TranslateSex(Sex);
+
+        IEnumerable<IRelationship> MyFamily.Shared.Interfaces.IPerson.GetRelationships(bool includePrivate) =>
+            Relationships.Where(r => includePrivate || !r.Private).Cast<IRelationship>();
+
+        IRelationship MyFamily.Shared.Interfaces.IPerson.GetPreferredRelationship() => (IRelationship)PreferredRelationship;
+
+        IEnumerable<IRelationship> MyFamily.Shared.Interfaces.IPerson.GetParents() =>
+            ChildRelationships.Select(c => c.Relationship).Where(r => r != null).Cast<IRelationship>();
+
+        IRelationship MyFamily.Shared.Interfaces.IPerson.GetPreferredParents() => (IRelationship)PreferredChildRelationship?.Relationship;
         public bool Private { get => GetBool(2); set => Set(2, value); }
         public string Sex => Data[3]?.ToString();
         public string Name => Db.DbFactManager.Get(NameFactId)?.Text ?? "//";
@@ -29,17 +42,34 @@ namespace FTM.Data.DB
         public int DeathFactId => GetInt(7);
         public int MarriageFactId => GetInt(8);
         public IList<IDbFact> Facts => Db.DbFactManager.GetFacts(this);
-        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
         public int PreferredRelationshipId { get => GetInt(9); set => Set(9, value); }
+
+        public IDbRelationship PreferredRelationship
+        {
+            get => Db.DbRelationshipManager.Get(PreferredRelationshipId);
+            set => PreferredRelationshipId = value?.ID ?? 0;
+        }
         public int PreferredChildRelationshipId { get => GetInt(10); set => Set(10, value); }
         public IList<IDbRelationship> Relationships => Db.DbRelationshipManager.GetRelationships(this);
         public IList<IDbChildRelationship> ChildRelationships => Db.DbChildRelationshipManager.GetChildRelationships(this);
         public int PreferredMediaFileId { get => GetInt(19); set => Set(19, value); }
         public IDbMediaFile PreferredMediaFile => Db.DbMediaFileManager.Get(PreferredMediaFileId);
 
-        public TaldaTor.Shared.ICropShape PreferredMediaFileCrop => Data[13] == null
-            ? null
-            : new CropRect(GetInt(11), GetInt(12), GetInt(13), GetInt(14), GetInt(15), GetInt(16), GetString(17), GetString(18));
+        public TaldaTor.Shared.ICropShape PreferredMediaFileCrop
+        {
+            get => Data[13] == null
+                ? null
+                : new CropRect(GetInt(11), GetInt(12), GetInt(13), GetInt(14), GetInt(15), GetInt(16), GetString(17), GetString(18));
+            set
+            {
+                var crop = value as CropRect;
+                object[] columns = value == null
+                    ? new object[8]
+                    : new object[] { value.X, value.Y, value.Width, value.Height, crop?.ImageWidth, crop?.ImageHeight, crop?.Hash, crop?.Name };
+                for (int i = 0; i < columns.Length; i++)
+                    Set(11 + i, columns[i]);
+            }
+        }
 
         public IDbChildRelationship PreferredChildRelationship
         {
@@ -113,7 +143,7 @@ namespace FTM.Data.DB
             { (int)FactTypeID.PersonName, (int)FactTypeID.Sex, (int)FactTypeID.Birth, (int)FactTypeID.Death, (int)FactTypeID.Marriage };
     }
 
-    public class DbFact : NextDbRecord, IDbFact
+    public class DbFact : NextDbRecord, IDbFact, IFact
     {
         public DbFact(FtmDatabaseNext db, object[] data) : base(db, data) { }
 
@@ -123,7 +153,7 @@ namespace FTM.Data.DB
         public IDbDataObject LinkedDataObject => TableId == Schema.Person.LinkTableID
             ? (IDbDataObject)Db.DbPersonManager.Get(LinkId)
             : Db.DbRelationshipManager.Get(LinkId);
-        public int FactTypeId => GetInt(3);
+        public int FactTypeId { get => GetInt(3); set => Set(3, value); }
         public IDbFactType FactType => Db.DbFactTypeManager.Get(FactTypeId);
         public bool IsPreferred { get => GetBool(4); set => Set(4, value); }
         public bool Private { get => GetBool(5); set => Set(5, value); }
@@ -137,16 +167,26 @@ namespace FTM.Data.DB
             set => PlaceID = value?.ID ?? 0;
         }
 
-        public IDbNote CreateNote() => Db.DbNoteManager.CreateNote(this);
+        IFactType IFact.Type => (IFactType)FactType;
+        IDate IFact.Date => string.IsNullOrEmpty(Date) ? null : TaldaTor.Shared.Date.CreateInstance(Date);
+        IPlace IFact.Place => Place == null ? null : new MyFamily.Shared.Place(new PlaceName(Place.Name));
+
+        public IEnumerable<IDbRelationship> AssociatedRelationships =>
+            LinkedDataObject is IDbRelationship relationship ? new[] { relationship } : new IDbRelationship[0];
 
         public IList<IDbSource> Sources => Db.DbCitationLinkManager.GetSources(this);
 
-        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
+        public IDbSourceLink GetSourceLink(IDbSource source) => Db.DbCitationLinkManager.GetSourceLink(source, this);
+
+        public void Remove(IDbSource source) => Db.DbCitationLinkManager.RemoveSourceForFacts(new HashSet<long> { ID }, source);
     }
 
-    public class DbFactType : NextDbRecord, IDbFactType
+    public class DbFactType : NextDbRecord, IDbFactType, IFactType
     {
         public DbFactType(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        FactTypeID IFactType.ID => (FactTypeID)ID;
+        string IFactType.Label => Name;
 
         public static TableInfo Table => Schema.FactType;
         public override TableInfo RecordTable => Table;
@@ -158,9 +198,13 @@ namespace FTM.Data.DB
         public int FactClass { get => GetInt(5); set => Set(5, value); }
     }
 
-    public class DbRelationship : NextDbRecord, IDbRelationship
+    public class DbRelationship : NextDbRecord, IDbRelationship, IRelationship
     {
         public DbRelationship(FtmDatabaseNext db, object[] data) : base(db, data) { }
+
+        IPerson IRelationship.Primary => (IPerson)Db.DbPersonManager.Get(Person1ID);
+        IPerson IRelationship.Secondary => (IPerson)Db.DbPersonManager.Get(Person2ID);
+        RelationshipNature IRelationship.Nature => (RelationshipNature)Nature;
 
         public static TableInfo Table => Schema.Relationship;
         public override TableInfo RecordTable => Table;
@@ -187,6 +231,8 @@ namespace FTM.Data.DB
         public IDbChildRelationship CreateChildRelationship(IDbPerson child) => CreateChildRelationship(child, false, 0, null, null);
 
         public void SetFactPreferred(IDbFact fact) => Db.DbFactManager.MakePreferred((DbFact)fact);
+
+        public void Remove(IDbChildRelationship childRelationship) => Db.DbChildRelationshipManager.RemoveObject(childRelationship);
     }
 
     public class DbChildRelationship : NextDbRecord, IDbChildRelationship
@@ -216,7 +262,7 @@ namespace FTM.Data.DB
         public bool Private { get => GetBool(5); set => Set(5, value); }
     }
 
-    public class DbMediaFile : NextDbRecord, IDbMediaFile
+    public class DbMediaFile : NextDbRecord, IDbMediaFile, IMediaServiceContainer
     {
         public DbMediaFile(FtmDatabaseNext db, object[] data) : base(db, data) { }
 
@@ -246,6 +292,30 @@ namespace FTM.Data.DB
         {
             get => Data[9] == null ? (long?)null : Convert.ToInt64(Data[9]);
             set => Set(9, value);
+        }
+
+        public string PID { get => GetString(11); set => Set(11, value); }
+        public string FileHash => GetString(12) ?? string.Empty;
+        public bool IsInMediaDirectory => FileName != null && Path.GetFullPath(FileName).StartsWith(Path.GetFullPath(Db.MediaDirectory) + Path.DirectorySeparatorChar);
+
+        public IMediaHashService GetHashService() => new HashService(this);
+
+        private class HashService : IMediaHashService
+        {
+            private readonly DbMediaFile _mediaFile;
+
+            public HashService(DbMediaFile mediaFile)
+            {
+                _mediaFile = mediaFile;
+            }
+
+            public void EnableCalculation()
+            {
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                using (FileStream file = File.OpenRead(_mediaFile.FileName))
+                    _mediaFile.Set(12, BitConverter.ToString(md5.ComputeHash(file)).Replace("-", "").ToLowerInvariant());
+                _mediaFile.Save();
+            }
         }
     }
 
@@ -277,9 +347,29 @@ namespace FTM.Data.DB
         public string CallNumber { get => GetString(6); set => Set(6, value); }
         public string Comments { get => GetString(7); set => Set(7, value); }
         public int RepositoryID { get => GetInt(8); set => Set(8, value); }
-        public string PID => GetString(9);
-        public int SourceType => GetInt(10);
-        public object TemplateData => GetString(11)?.Split(FieldSeparator).Cast<object>().ToArray();
+        public IList<IDbSource> AssociatedSources => Db.DbCitationManager.Where("MasterSourceID = @p0", ID);
+        public string PID { get => GetString(9); set => Set(9, value); }
+        public int SourceType { get => GetInt(10); set => Set(10, value); }
+
+        public object TemplateData
+        {
+            get => GetString(11)?.Split(FieldSeparator).Cast<object>().ToArray();
+            set => Set(11, value == null ? null : string.Join(FieldSeparator.ToString(), (object[])value));
+        }
+
+        /// <summary>Template field values (an object[]) as XML, as a sync project carries them.</summary>
+        public static string SerializeTemplateData(object templateData)
+        {
+            var xml = new StringWriter();
+            TemplateDataSerializer.Serialize(xml, ((object[])templateData ?? new object[0]).Select(v => v?.ToString()).ToArray());
+            return xml.ToString();
+        }
+
+        /// <summary>The template field values (an object[]) that SerializeTemplateData wrote; null for none.</summary>
+        public static object DeserializeTemplateData(string xml) =>
+            string.IsNullOrEmpty(xml) ? null : ((string[])TemplateDataSerializer.Deserialize(new StringReader(xml))).Cast<object>().ToArray();
+
+        private static readonly System.Xml.Serialization.XmlSerializer TemplateDataSerializer = new System.Xml.Serialization.XmlSerializer(typeof(string[]));
 
         /// <summary>Separates the template field values in the TemplateData column.</summary>
         private const char FieldSeparator = '\u001F';
@@ -299,9 +389,9 @@ namespace FTM.Data.DB
         public string Abbreviated => GetString(5) ?? string.Empty;
         public string PID { get => GetString(6); set => Set(6, value); }
         public bool IncludeComment { get => GetBool(7); set => Set(7, value); }
+        public bool IncludeWebLink { get => GetBool(8); set => Set(8, value); }
+        public bool HasSourceLinks => Db.DbCitationLinkManager.GetSourceLinks(ID).Count > 0;
         public IDbMasterSource MasterSource => Db.DbMasterSourceManager.Get(MasterSourceID);
-        public IList<IDbWebLink> WebLinks => Db.DbWebLinkManager.GetWebLinks(this);
-        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
     }
 
     public class DbSourceLink : NextDbRecord, IDbSourceLink
@@ -317,6 +407,7 @@ namespace FTM.Data.DB
         public int Stars => GetInt(5);
         /// <summary>Whether the citation was brought in as the fact's source.</summary>
         public bool IsSource { get => GetBool(6); set => Set(6, value); }
+        public string ExternalID { get => GetString(7); set => Set(7, value); }
     }
 
     public class DbWebLink : NextDbRecord, IDbWebLink
@@ -326,7 +417,8 @@ namespace FTM.Data.DB
         public static TableInfo Table => Schema.WebLink;
         public override TableInfo RecordTable => Table;
 
-        public string Url => GetString(3);
+        public string Url { get => GetString(3); set => Set(3, value); }
+        public string Title { get => GetString(4); set => Set(4, value); }
     }
 
     public class DbPlace : NextDbRecord, IDbPlace
@@ -337,6 +429,7 @@ namespace FTM.Data.DB
         public override TableInfo RecordTable => Table;
 
         public string Name => GetString(1);
+        public int ReferenceCount => Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM Fact WHERE PlaceID = @p0", ID));
     }
 
     public class DbTask : NextDbRecord, IDbTask
@@ -356,6 +449,8 @@ namespace FTM.Data.DB
 
         public static TableInfo Table => Schema.Tag;
         public override TableInfo RecordTable => Table;
+
+        public string Name => GetString(2);
     }
 
     public class DbMediaLink : NextDbRecord, IDbMediaLink
@@ -366,6 +461,7 @@ namespace FTM.Data.DB
         public override TableInfo RecordTable => Table;
 
         public int MediaFileID => GetInt(1);
+        public IDbDataObject LinkedDataObject => Db.Load(Schema.All.First(t => t.LinkTableID == TableId), LinkId);
     }
 
     public class DbTagLink : NextDbRecord, IDbTagLink

@@ -16,7 +16,10 @@ namespace FTM.Data.NextDB
         /// <summary>The folder the tree's media files are kept in.</summary>
         string MediaDirectory { get; }
         bool Importing { get; set; }
+        /// <summary>Whether the tree is being changed by an incremental sync.</summary>
+        bool Syncing { get; set; }
         SyncVersionManager SyncVersionManager { get; }
+        DbDeletedManager DbDeletedManager { get; }
         DbPersonManager DbPersonManager { get; }
         DbFactManager DbFactManager { get; }
         DbFactTypeManager DbFactTypeManager { get; }
@@ -42,6 +45,14 @@ namespace FTM.Data.NextDB
         DbDynamicFilterItemManager DbDynamicFilterItemManager { get; }
         DbMediaFileOriginalManager DbMediaFileOriginalManager { get; }
         IDQTransaction BeginTransaction(bool immediate);
+        /// <summary>
+        /// What changed at the sync versions between fromVersion and toVersion (both left out), from the journal: each
+        /// changed record once (added, updated or deleted); a change of what belongs to a person or relationship (its
+        /// facts, notes, citation, media and web links, a child's link) also as an update of that person or relationship.
+        /// </summary>
+        IList<DataChangeEntry> GetChanges(long fromVersion, long toVersion);
+        /// <summary>The latest sync version the journal has a change at; 0 for none.</summary>
+        long GetLatestVersion();
         /// <summary>Copies the whole tree to the file and opens the copy.</summary>
         IFtmDatabaseNext FullBackupTo(string fileName);
         /// <summary>Gathers the writes that follow into one transaction, until SaveAllChanges.</summary>
@@ -64,11 +75,13 @@ namespace FTM.Data.NextDB
         private IDQTransaction _updateBatch;
         /// <summary>Writers on several threads (the export inserts facts in parallel) take turns.</summary>
         private readonly object _sync = new object();
+        private bool? _hasJournal;
 
         internal FtmDatabaseNext(IFtmFileDatabase storage)
         {
             _storage = storage;
             SyncVersionManager = new SyncVersionManager(this);
+            DbDeletedManager = new DbDeletedManager(this);
             DbPersonManager = new DbPersonManager(this);
             DbFactManager = new DbFactManager(this);
             DbFactTypeManager = new DbFactTypeManager(this);
@@ -98,7 +111,9 @@ namespace FTM.Data.NextDB
         public string FileName => _storage.FileName;
         public string MediaDirectory => FTM.Shared.FileUtils.TreeMediaDirectory(FileName);
         public bool Importing { get; set; }
+        public bool Syncing { get; set; }
         public SyncVersionManager SyncVersionManager { get; }
+        public DbDeletedManager DbDeletedManager { get; }
         public DbPersonManager DbPersonManager { get; }
         public DbFactManager DbFactManager { get; }
         public DbFactTypeManager DbFactTypeManager { get; }
@@ -214,6 +229,24 @@ namespace FTM.Data.NextDB
                 command.ExecuteNonQuery();
         }
 
+        /// <summary>The rows of a query, as their values (tables that hold no records, such as the sync tables).</summary>
+        internal List<object[]> Rows(string sql, params object[] args)
+        {
+            var rows = new List<object[]>();
+            lock (_sync)
+            using (SQLiteCommand command = Command(sql, args))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    var values = new object[reader.FieldCount];
+                    reader.GetValues(values);
+                    rows.Add(values.Select(v => v is DBNull ? null : v).ToArray());
+                }
+            }
+            return rows;
+        }
+
         /// <summary>The records of the table that match the condition, in ID order.</summary>
         internal List<NextDbRecord> Select(TableInfo table, string condition, params object[] args)
         {
@@ -255,8 +288,11 @@ namespace FTM.Data.NextDB
         /// <summary>Writes a new row; a row without an ID gets the next one.</summary>
         internal NextDbRecord Insert(TableInfo table, object[] data)
         {
+            if (data.Length < table.Columns.Length)
+                Array.Resize(ref data, table.Columns.Length);
             if (data[0] != null && Convert.ToInt32(data[0]) == 0)
                 data[0] = null;
+            Stamp(table, data, true);
             string columns = string.Join(", ", table.Columns);
             string values = string.Join(", ", table.Columns.Select((c, i) => "@p" + i));
             lock (_sync)
@@ -266,6 +302,7 @@ namespace FTM.Data.NextDB
                     data[0] = (int)_storage.Connection.LastInsertRowId;
                 NextDbRecord record = NewRecord(table, data);
                 Loaded(table)[record.ID] = record;
+                Journal(record, DataOperation.Add, DateTimeProvider.Instance.UtcNow);
                 return record;
             }
         }
@@ -273,9 +310,11 @@ namespace FTM.Data.NextDB
         internal void Update(NextDbRecord record)
         {
             TableInfo table = record.RecordTable;
+            Stamp(table, record.Data, false);
             string assignments = string.Join(", ", table.Columns.Skip(1).Select((c, i) => $"{c} = @p{i + 1}"));
             Execute($"UPDATE {table.TableName} SET {assignments} WHERE ID = @p0", record.Data);
             record.Modified = false;
+            Journal(record, DataOperation.Update, DateTimeProvider.Instance.UtcNow);
         }
 
         internal void Delete(NextDbRecord record)
@@ -284,6 +323,72 @@ namespace FTM.Data.NextDB
             {
                 Execute($"DELETE FROM {record.RecordTable.TableName} WHERE ID = @p0", record.ID);
                 Loaded(record.RecordTable).Remove(record.ID);
+                Journal(record, DataOperation.Delete, DbDeletedManager.DeleteDate);
+            }
+        }
+
+        public IList<DataChangeEntry> GetChanges(long fromVersion, long toVersion)
+        {
+            var changes = new Dictionary<(TableInfo, int), DataOperation>();
+            foreach (object[] row in JournalRows("Version > @p0 AND Version < @p1", fromVersion, toVersion))
+            {
+                var key = (Schema.All.First(t => t.TableName == (string)row[2]), Convert.ToInt32(row[3]));
+                var operation = (DataOperation)Convert.ToInt32(row[4]);
+                if (!changes.ContainsKey(key) || operation == DataOperation.Delete)
+                    changes[key] = operation;
+                // what the record belongs to: a person or relationship, or a fact of one
+                for (NextDbRecord owner = Owner(row[7], row[6]); owner != null; owner = owner is DbFact fact ? Owner(fact.TableId, fact.LinkId) : null)
+                {
+                    if (!(owner is DbFact) && !changes.ContainsKey((owner.RecordTable, owner.ID)))
+                        changes[(owner.RecordTable, owner.ID)] = DataOperation.Update;
+                }
+            }
+            return changes.Select(c => new DataChangeEntry(RecordType(c.Key.Item1), c.Key.Item2, c.Value)).ToList();
+        }
+
+        public long GetLatestVersion() => HasJournal ? Convert.ToInt64(Scalar("SELECT MAX(Version) FROM Journal") ?? 0L) : 0L;
+
+        /// <summary>The class of the table's records.</summary>
+        internal Type RecordType(TableInfo table) => NewRecord(table, new object[table.Columns.Length]).GetType();
+
+        /// <summary>The journal's rows that match the condition, in order: ID, Version, TableName, RowID, Operation, Date, LinkID, LinkTableID.</summary>
+        internal List<object[]> JournalRows(string condition, params object[] args) =>
+            HasJournal ? Rows("SELECT * FROM Journal WHERE " + condition + " ORDER BY ID", args) : new List<object[]>();
+
+        private NextDbRecord Owner(object linkTableId, object linkId)
+        {
+            TableInfo table = Schema.All.FirstOrDefault(t => t.LinkTableID == Convert.ToInt32(linkTableId ?? 0));
+            return table == null ? null : Load(table, Convert.ToInt32(linkId ?? 0));
+        }
+
+        /// <summary>Whether the tree keeps a journal of its changes (a tree that is being imported in memory does not).</summary>
+        private bool HasJournal => _hasJournal ?? (_hasJournal = Scalar("SELECT name FROM sqlite_master WHERE type = 'table' AND name = 'Journal'") != null).Value;
+
+        /// <summary>Notes in the journal that the record was added, updated or deleted, at the current sync version.</summary>
+        private void Journal(NextDbRecord record, DataOperation operation, DateTime date)
+        {
+            string[] columns = record.RecordTable.Columns;
+            if (!HasJournal || Array.IndexOf(columns, "SyncVersion") < 0)
+                return;
+            bool isChild = record is DbChildRelationship;
+            Execute("INSERT INTO Journal (Version, TableName, RowID, Operation, Date, LinkID, LinkTableID) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                SyncVersionManager.CurrentVersion, record.RecordTable.TableName, record.ID, (int)operation, date.ToString("o"),
+                isChild ? record.Data[1] : Array.IndexOf(columns, "LinkID") < 0 ? null : (object)record.LinkId,
+                isChild ? Schema.Person.LinkTableID : Array.IndexOf(columns, "LinkTableID") < 0 ? null : (object)record.TableId);
+        }
+
+        /// <summary>
+        /// Gives a row the sync version it is written at and the time it is made and changed; a new row keeps the ones it
+        /// has (a copy of another tree's row).
+        /// </summary>
+        private void Stamp(TableInfo table, object[] data, bool isNew)
+        {
+            string now = DateTimeProvider.Instance.UtcNow.ToString("o");
+            foreach (var (column, value) in new[] { ("SyncVersion", (object)SyncVersionManager.CurrentVersion), ("CreateDate", now), ("UpdateDate", now) })
+            {
+                int index = Array.IndexOf(table.Columns, column);
+                if (index >= 0 && (data[index] == null || (!isNew && column != "CreateDate")))
+                    data[index] = value;
             }
         }
 

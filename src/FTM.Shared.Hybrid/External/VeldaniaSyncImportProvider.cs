@@ -2,6 +2,8 @@ using FTM.Data.DB;
 using FTM.Sync.Data;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
+using TaldaTor.Shared;
+using TaldaTor.Shared.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -254,11 +256,11 @@ namespace FTM.Import
 
 					if ((_dateError == null) || (_dateError.Severity == DateParseError.SeverityLevel.None))
 					{
-						fact.Date = MyFamily.Shared.Date.CreateInstance(date1, date2).EncodeDate();
+						fact.Date = TaldaTor.Shared.Date.CreateInstance(date1, date2).EncodeDate();
 					}
 					else
 					{
-						fact.Date = MyFamily.Shared.Date.CreateInstance(pFact.Date.Value).EncodeDate();
+						fact.Date = TaldaTor.Shared.Date.CreateInstance(pFact.Date.Value).EncodeDate();
 					}
 				}
 				else if ((isNew == false) && (string.IsNullOrEmpty(fact.Date) == false))

@@ -7,45 +7,21 @@ using System.Xml.Serialization;
 using TaldaTor.Shared;
 using TaldaTor.Shared.Data;
 using TaldaTor.Shared.Interfaces;
-using Sync.Manager;
-using Sync.Data;
+using MyFamily.Shared;
+using MyFamily.Shared.Interfaces;
 using FTM.Sync.Manager;
 using FTM.Sync.Data;
 using FTM.Data.DB;
-using FTM.Data.DF.Commands;
 using FTM.Shared;
-using FTM.Shared.Commands;
-using FTM.Shared.Parse;
-using FTM.Shared.Extensions;
 using FTM.Data.Commands;
 using FTM.Sync.Composite;
-using TM = FTM.Shared.ThrowHelpers;
 using FTM.Data.DF.Utils;
 using FTM.Export;
-using Sync.Shared;
-using FTM.Shared.IF.Generic;
-using TaldaTor.Shared.Interfaces.Generic;
 using Newtonsoft.Json.Linq;
 using FTM.Data.DB.SQLite;
 using FTM.Services;
-using FamilyTreeLib;
-using FTM.Shared.Models;
-using FTM.Services.Contracts.Models.API3;
-using HelperLib;
-using FTM.Services.Contracts;
-using FTM.Shared.Helpers;
-using FTM.Shared.Diagnostics;
-using static Sync.ATM3.Services.Contexts.ServiceContracts.AmtSyncContext;
-using FTM.Sync.ImportPipeline;
-using FTM.Sync.ImportPipeline.Contexts;
-using FTM.Data.DB.Enums;
-using FTM.Data.DF.DataSource;
 using FTM.Sync.Shared.API3;
-using DataSources;
-using FTM.Data.NextDB.Enums;
-using FTM.Sync.ImportPipeline.Utils;
 using FTM.Sync.FileManagement.Hashing.Contracts;
-using FTM.Sync.FileManagement.Hashing.Contracts.Models;
 using Sync.ATM3.Model;
 using Sync.ATM3;
 using FTM.Sync.Shared;
@@ -767,7 +743,7 @@ namespace FTM.Import
 						}
 
 						var hash = dbPerson.PreferredMediaFile?.FileHash ?? string.Empty;
-						dbPerson.PreferredMediaFileCrop = new TaldaTor.Shared.CropRect(crop.X, crop.Y, crop.Width, crop.Height, crop.ImageWidth, crop.ImageHeight, hash, string.Empty);
+						dbPerson.PreferredMediaFileCrop = new MyFamily.Shared.CropRect(crop.X, crop.Y, crop.Width, crop.Height, crop.ImageWidth, crop.ImageHeight, hash, string.Empty);
 					}
 					dbPerson.Save();
 				}
@@ -798,7 +774,7 @@ namespace FTM.Import
 						int id;
 						if (!string.IsNullOrEmpty(personIdString) && int.TryParse(personIdString, out id))
 						{
-							personId = id;
+							personId = (PersonID)id;
 						}
 					}
 
@@ -809,7 +785,7 @@ namespace FTM.Import
 						Guid pGuid;
 						if (!_indAmtToFtmGuid.TryGetValue(hint.AmtId, out pGuid))
 						{
-							var dbPerson = FtmDatabase.DbPersonManager.Get(personId);
+							var dbPerson = FtmDatabase.DbPersonManager.Get((int)personId);
 							if (dbPerson == null)
 							{
 								continue;

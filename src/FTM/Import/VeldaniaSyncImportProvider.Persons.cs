@@ -4,12 +4,9 @@ using System.Data;
 using System.Linq;
 using FTM.Data;
 using FTM.Data.DB;
-using FTM.Data.DB.FastObjectHandlers;
 using FTM.Data.NextDB;
 using FTM.Export;
 using FTM.Import.FTW;
-using FTM.Localization;
-using FTM.Services.Contracts;
 using FTM.Shared;
 using FTM.Sync.Data;
 using FTM.Sync.Manager;
@@ -17,13 +14,12 @@ using FTM.Sync.Shared;
 using MyFamily.Shared;
 using MyFamily.Shared.Data;
 using MyFamily.Shared.Interfaces;
-using Sync.Data;
+using TaldaTor.Shared.Interfaces;
 using Fact = FTM.Sync.Data.Fact;
-using LogicProxy = FTM.Sync.Manager.LogicProxy;
+using Gender = TaldaTor.Shared.Interfaces.PersonGender;
+using NoteCategory = MyFamily.Shared.Interfaces.NoteType;
 using Person = FTM.Sync.Data.Person;
-using PersonNotFoundException = FTM.Data.PersonNotFoundException;
 using Relationship = FTM.Sync.Data.Relationship;
-using SpouseData = FTM.Sync.Data.SpouseData;
 
 namespace FTM.Import
 {
@@ -337,7 +333,7 @@ namespace FTM.Import
                                 continue;
                             }
 
-                            ProcessFactWrapper(dbPerson, pPerson, fact);
+                            ProcessFactWrapper(dbPerson, pPerson, fact, false);
                         }
                     }
                 }
@@ -493,7 +489,7 @@ namespace FTM.Import
                             continue;
                         }
 
-                        ProcessFactWrapper(dbPerson, pPerson, fact, isCSVExternalId: true);
+                        ProcessFactWrapper(dbPerson, pPerson, fact, isUnion: true);
                     }
                 }                
             }

@@ -1,5 +1,4 @@
 using FTM.Data.DB;
-using FTM.Data.NextDB.DB;
 using FTM.Sync.Data;
 using MyFamily.Shared;
 using MyFamily.Shared.Data;
@@ -12,9 +11,7 @@ using static FTM.Sync.Manager.SyncManager;
 using FTM.Sync.Manager;
 using System.Collections;
 using FTM.Sync.Shared;
-using MyFamily.Shared.Interfaces.ControlModels;
 using System.Runtime.InteropServices;
-using PuM;
 using Identity = FTM.Sync.Data.Identity;
 
 namespace FTM.Export
@@ -420,7 +417,7 @@ namespace FTM.Export
                 fact.Spouse = this.GetStringFromPool(spouseId.ToString());
             if (fact.Token == FTM.Sync.Data.FactTokenName.Name)
             {
-                MyFamily.Shared.Interfaces.IPersonName personName = this._nameAuth.ParseName(dbFact.Text);//name divided
+                TaldaTor.Shared.Interfaces.IPersonName personName = this._nameAuth.ParseName(dbFact.Text);//name divided
                 if (personName != null)
                 {
                     fact.Value = this.GetStringFromPool(personName.ToString());
@@ -490,7 +487,7 @@ namespace FTM.Export
                         }
                     }
                 }
-                MyFamily.Shared.Date resultDate = MyFamily.Shared.Date.CreateInstance(SDNDate.Encode(year,
+                TaldaTor.Shared.Date resultDate = TaldaTor.Shared.Date.CreateInstance(SDNDate.Encode(year,
                                       month, day, modifier));
                 dateStr = String.Format(null, "BET {0} AND {1}", resultDate, dr.End);
             }
@@ -503,9 +500,9 @@ namespace FTM.Export
 
         private MyFamily.Shared.Data.Source CreateMasterSourceFormatter(FTM.Data.DB.IDbMasterSource master)
         {
-            MyFamily.Shared.Interfaces.MasterSourceData mData = new MyFamily.Shared.Interfaces.MasterSourceData();
-            mData.ID = (MyFamily.Shared.Interfaces.SourceID)master.ID;
-            mData.RepositoryID = new Nullable<MyFamily.Shared.Interfaces.RepositoryID>((MyFamily.Shared.Interfaces.RepositoryID)master.RepositoryID);
+            MyFamily.Shared.MasterSourceData mData = new MyFamily.Shared.MasterSourceData();
+            mData.ID = (FTM.Data.DB.SourceID)master.ID;
+            mData.RepositoryID = new Nullable<FTM.Data.DB.RepositoryID>((FTM.Data.DB.RepositoryID)master.RepositoryID);
             mData.Title = master.Title;
             mData.Author = master.Author;
             mData.PublisherName = master.PublisherName;
@@ -513,8 +510,8 @@ namespace FTM.Export
             mData.PublishDate = master.PublishDate;
             mData.CallNumber = master.CallNumber;
             mData.Comment = master.Comments;
-            mData.PID=(MyFamily.Shared.Interfaces.SourceID)master.PID;
-            return new MyFamily.Shared.Data.Source(new MyFamily.Shared.Interfaces.TemplatizedSourceData((MyFamily.Shared.Interfaces.SourceData)null, (MyFamily.Shared.Interfaces.TemplateData)null, mData)
+            mData.PID=(FTM.Data.DB.SourceID)master.PID;
+            return new MyFamily.Shared.Data.Source(new MyFamily.Shared.TemplatizedSourceData((MyFamily.Shared.SourceData)null, (MyFamily.Shared.TemplateData)null, mData)
            {
                Data = (object[])master.TemplateData,
                TemplateId = master.SourceType

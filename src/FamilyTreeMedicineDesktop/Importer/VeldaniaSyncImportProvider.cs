@@ -11,19 +11,12 @@ using FTM.Sync.Shared;
 using FTM.Shared;
 using FTM.Shared.Controls;
 
-using global::Sync.Shared;
-using FTM.Data.TreeModel;
-using FTM.Charting.Shared.TreeModel;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using MyFamily.Shared;
 using MyFamily.Shared.Data;
-using FTM.ViewModels;
 using System.Threading;
-using MyTaskManager;
-using Ancestry.PersonModel;
 using FTMA = Ancestry.PersonModel;
-using WebServices.Providers;
 using Newtonsoft.Json;
 using Sync.ATM3.Model;
 using Sync.ATM3;
@@ -31,7 +24,6 @@ using MyFamily.Shared.LocationConfiguration;
 using System.Web;
 using System.Collections.Concurrent;
 using FTM.Data.DB.SQLite;
-using FTM.Import.FTW;
 using System.Threading.Tasks;
 using FTM.Data.DF;
 
@@ -267,7 +259,7 @@ namespace FTM.Import
         /// <param name="person">person is the target</param>
         /// <param name="relationship">relationship is using for change</param>
         /// <param name="marriageFact">marriageFact is using for decide</param>
-        void SetPreferredRelationship(IDbPerson person, IDbRelationship relationship, IDbFact marriageFact)
+        void SetPreferredRelationship(IDbPerson person, IDbRelationship relationship, IDbFact marriageFact = null)
         {
             if (person == null) return;
 

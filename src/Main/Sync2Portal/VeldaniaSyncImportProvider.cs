@@ -13,6 +13,7 @@ using FTM.Services;
 using FTM.Sync.Composite;
 using FTM.Data.NextDB.Objects;
 using FTM.Export;
+using CommandDescription = FTM.Data.CommandDescription;
 
 namespace FTM.Import
 {       

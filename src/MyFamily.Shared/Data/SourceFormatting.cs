@@ -13,6 +13,8 @@ namespace MyFamily.Shared.Data
             None = 0,
             /// <summary>End the text with a period.</summary>
             Trailing = 0x01,
+            /// <summary>Write the labels of grouped template fields once for the group.</summary>
+            UseGroupsForLabels = 0x02,
         }
 
         public FormatOptions Options { get; set; } = FormatOptions.Trailing;
@@ -39,9 +41,9 @@ namespace MyFamily.Shared.Data
         }
 
         /// <summary>The values of the template fields.</summary>
-        public object[] Data { get; set; }
+        public object[] Data { get => _data.Data; set => _data.Data = value; }
         /// <summary>The template of the source; 0 for none.</summary>
-        public int TemplateId { get; set; }
+        public int TemplateId { get => _data.TemplateId; set => _data.TemplateId = value; }
 
         public string ToString(IFormatProvider formatProvider) => ToString("G", formatProvider);
 
@@ -71,11 +73,31 @@ namespace MyFamily.Shared.Data
 
     public static class RtfUtils
     {
+        public static bool StringIsRtf(this string text) => text != null && text.TrimStart().StartsWith(@"{\rtf");
+
+        /// <summary>Plain text as an RTF document, its lines as paragraphs.</summary>
+        public static string StringToRtf(this string text)
+        {
+            var rtf = new System.Text.StringBuilder(@"{\rtf1\ansi\deff0 ");
+            foreach (char c in text)
+            {
+                if (c == '\\' || c == '{' || c == '}')
+                    rtf.Append('\\').Append(c);
+                else if (c == '\n')
+                    rtf.Append(@"\par ");
+                else if (c > 127)
+                    rtf.Append(@"\u").Append((int)c).Append('?');
+                else if (c != '\r')
+                    rtf.Append(c);
+            }
+            return rtf.Append('}').ToString();
+        }
+
         /// <summary>The plain text of rich text (text that is not RTF is kept); on one line unless keepLineBreaks.</summary>
         public static string RtfToText(string rtf, bool keepLineBreaks)
         {
             string text = rtf;
-            if (rtf != null && rtf.TrimStart().StartsWith(@"{\rtf"))
+            if (rtf.StringIsRtf())
             {
                 using (var box = new RichTextBox())
                 {

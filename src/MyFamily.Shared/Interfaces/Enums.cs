@@ -49,6 +49,16 @@ namespace MyFamily.Shared.Interfaces
     /// <summary>The data service a tree is used through.</summary>
     public interface IDataService
     {
+        /// <summary>The tree's file.</summary>
+        string FileName { get; }
+        IPeople People { get; }
+    }
+
+    /// <summary>The people of a tree.</summary>
+    public interface IPeople
+    {
+        /// <summary>The person with the ID, or null.</summary>
+        IPerson Get(int id);
     }
 
     public interface IPlaceName

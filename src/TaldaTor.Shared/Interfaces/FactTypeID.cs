@@ -108,6 +108,8 @@ namespace TaldaTor.Shared.Interfaces
         Departure = 87,
         /// <summary>The fields locked against editing in an FTW file; no fact type of the tree holds them.</summary>
         LockedFields = 88,
+        /// <summary>Stands for any custom fact type.</summary>
+        Custom = 1000,
     }
 
     /// <summary>What a fact type is for and which parts its facts carry.</summary>
@@ -119,17 +121,21 @@ namespace TaldaTor.Shared.Interfaces
         SystemIndividualFact = 0x01,
         Individual = SystemIndividualFact,
         CREATE_IND = SystemIndividualFact,
-        SystemMarriageFact = 0x02,
+        SystemMarriageFact = 0x200,
         Marriage = SystemMarriageFact,
+        Merge = SystemMarriageFact,
         Relationship = SystemMarriageFact,
         CREATE_RELATIONSHIP = SystemMarriageFact,
         Event = 0x04,
+        Date_Allowed = Event,
         Standard = 0x08,
         CustomNamed = 0x10,
         PureRoleSystemFact = 0x20,
+        Text_Allowed = PureRoleSystemFact,
         NonPreferredPureRoleSystemFact = 0x40,
         PlaceSystemFact = 0x80,
         Place = PlaceSystemFact,
+        Place_Allowed = PlaceSystemFact,
         /// <summary>A fact type an import made for a fact it found no type for.</summary>
         ImportLog = 0x100,
     }

@@ -78,7 +78,7 @@ namespace FTM.Import
                             && !String.IsNullOrEmpty(relationship.Target))
                         {
                             bool foundBothIndividuals = false;
-                            TaldaTor.Shared.Interfaces.PersonID ftmId;
+                            MyFamily.Shared.Interfaces.PersonID ftmId;
                             if (_indAmtToFtmLookup.TryGetValue(relationship.Source, out ftmId))
                             {
                                 relationship.Source = ftmId.ToString();
@@ -759,7 +759,7 @@ namespace FTM.Import
 									{
 										HusbWifeRelationship = parentRel;
 									}
-									else if (_isIncrementalSync && onlyOneAvailableParent && relationships.Count == 1 && !IsObjectNewSinceThisSyncStarted(parentRel.SyncVersion, parentRel.ID))
+									else if (_isIncrementalSync && onlyOneAvailableParent && relationships.Count == 1 && !IsObjectNewSinceThisSyncStarted(parentRel.SyncVersion, parentRel.ID, DbRelationship.Table.LinkTableID))
 									{
 										// this is in case of parent with multiple marriage, where research didn't merge old relationship to one with more children to merge
 										// old relationship that doesn't have this parent as mother or father of child
@@ -806,7 +806,7 @@ namespace FTM.Import
 									{
 										HusbWifeRelationship = parentRel;
 									}
-									else if (_isIncrementalSync && onlyOneAvailableParent && relationships.Count == 1 && !IsObjectNewSinceThisSyncStarted(parentRel.SyncVersion, parentRel.ID))
+									else if (_isIncrementalSync && onlyOneAvailableParent && relationships.Count == 1 && !IsObjectNewSinceThisSyncStarted(parentRel.SyncVersion, parentRel.ID, DbRelationship.Table.LinkTableID))
 									{
 										// this is in case of parent with multiple marriage, where research didn't merge old relationship to one with more children to merge
 										// old relationship that doesn't have this parent as mother or father of child

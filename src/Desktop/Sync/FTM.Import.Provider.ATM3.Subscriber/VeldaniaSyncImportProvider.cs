@@ -5,14 +5,12 @@ using System.Collections.Generic;
 using MyFamily.Shared.Interfaces;
 using MF_Shared = MyFamily.Shared;
 using FTM.Shared;
-using FTM.Shared.Diagnostics;
 using FTM.Shared.Controls;
 using FTM.Data.DB;
 using FTM.Data.DF;
 using FTM.Data.DF.Sync.DataObjects;
 using FTM.Data.NextDB;
 using FTM.Data.DB.SQLite;
-using FTM.Shared.Interfaces;
 using FTM.Sync.Shared;
 
 using VeldaniaSync = FTM.Sync;
@@ -28,7 +26,7 @@ namespace FTM.Import
 
 			foreach (VeldaniaSync.Data.Person pPerson in _project.People)
 			{
-				if (pPerson.Operation != VeldaniaSync.Data.OperationType.Delete && WasDeletedOnFtm(VeldaniaSync.Export.VeldaniaSyncExportProvider.GetDeletedPersonHash(pPerson.AmtId)) == false)
+				if (pPerson.Operation != VeldaniaSync.Data.OperationType.Delete && WasDeletedOnFtm(FTM.Export.VeldaniaSyncExportProvider.GetDeletedPersonHash(pPerson.AmtId)) == false)
 				{
 					IDbPerson dbPerson = this.GetFtmPerson(pPerson);
 					if (dbPerson != null)
@@ -182,7 +180,7 @@ namespace FTM.Import
 			}
 			foreach (VeldaniaSync.Data.Person pPerson in _project.People)
 			{
-				if (pPerson.Operation != VeldaniaSync.Data.OperationType.Delete && WasDeletedOnFtm(VeldaniaSync.Export.VeldaniaSyncExportProvider.GetDeletedPersonHash(pPerson.AmtId)) == false)
+				if (pPerson.Operation != VeldaniaSync.Data.OperationType.Delete && WasDeletedOnFtm(FTM.Export.VeldaniaSyncExportProvider.GetDeletedPersonHash(pPerson.AmtId)) == false)
 				{
 					IDbPerson dbPerson = this.GetFtmPerson(pPerson);
 					if (dbPerson != null)
@@ -380,7 +378,7 @@ namespace FTM.Import
                                                 //fact to be deleted is the preferred fact and other preferred fact exist
                                                 //need to set preferred fact to something else
 
-                                                var factToken = SyncTransforms.Default.GetFactTokenName((MF_Shared.Interfaces.FactTypeID)targetDbFact.FactTypeId);
+                                                var factToken = SyncTransforms.Default.GetFactTokenName((TaldaTor.Shared.Interfaces.FactTypeID)targetDbFact.FactTypeId);
                                                 string token = System.Enum.GetName(typeof(VeldaniaSync.Data.FactTokenName), factToken).ToLower();
                                                 VeldaniaSync.Data.Fact otherPreferred = pPerson.Facts.Where(f => f.IsSelfClosing == false && f.Token == factToken && f.Preferred == true).FirstOrDefault();
                                                 if (otherPreferred == null)

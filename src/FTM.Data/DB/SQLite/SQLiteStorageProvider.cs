@@ -47,7 +47,7 @@ namespace FTM.Data.DB.SQLite
             {
                 foreach (FactTypeFormatInfo.Entry type in FactTypeFormatInfo.Default.FactTypes)
                 {
-                    Execute("INSERT INTO FactType VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    Execute("INSERT INTO FactType (ID, Tag, Name, ShortName, Abbreviation, FactClass) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
                         type.ID, type.Tag, type.Name, type.ShortName, type.Abbreviation, (int)type.FactClass);
                 }
             }

@@ -26,6 +26,8 @@ namespace FTM.Data.NextDB.Managers
 
         public int ObjectsCount => Convert.ToInt32(Db.Scalar($"SELECT COUNT(*) FROM {Table.TableName}"));
 
+        public IList<int> GetAllIDs() => Db.Rows($"SELECT ID FROM {Table.TableName} ORDER BY ID").Select(row => Convert.ToInt32(row[0])).ToList();
+
         public T Get(int id) => Db.Load(Table, id) as T;
 
         public IEnumerable<T> EnumerateAllObjects() => Where(null);
@@ -55,14 +57,51 @@ namespace FTM.Data.NextDB.Managers
         protected static int LinkTableId(IDbDataObject owner) => (owner as NextDbRecord)?.RecordTable.LinkTableID ?? 0;
 
         protected List<T> Linked(IDbDataObject owner) => Where("LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner));
+
+        /// <summary>Removes the notes, web links, media links, citation links and tasks of the record.</summary>
+        protected void RemoveLinked(IDbDataObject owner)
+        {
+            foreach (TableInfo table in new[] { Schema.Note, Schema.WebLink, Schema.MediaLink, Schema.SourceLink, Schema.Task })
+            {
+                foreach (NextDbRecord record in Db.Select(table, "LinkID = @p0 AND LinkTableID = @p1", LinkId(owner), LinkTableId(owner)))
+                    Db.Delete(record);
+            }
+        }
     }
 
-    public class DbPersonManager : DbObjectManager<IDbPerson>
+    public class DbPersonManager : DbObjectManager<IDbPerson>, IPeople
     {
         public DbPersonManager(FtmDatabaseNext db) : base(db, Schema.Person) { }
 
+        IPerson IPeople.Get(int id) => (IPerson)Get(id);
+
+        public int PersonCount => ObjectsCount;
+
+        /// <summary>
+        /// Removes the person with their facts, notes, web links, media links and child links; their relationships
+        /// lose them, and a relationship left with nobody is removed.
+        /// </summary>
+        public void DeletePerson(IDbPerson person)
+        {
+            foreach (IDbFact fact in person.Facts)
+                Db.DbFactManager.RemoveObject(fact);
+            RemoveLinked(person);
+            foreach (IDbChildRelationship childRelationship in person.ChildRelationships)
+                Db.DbChildRelationshipManager.RemoveObject(childRelationship);
+            foreach (IDbRelationship relationship in person.Relationships)
+            {
+                if (relationship.Person1ID == person.ID)
+                    relationship.Person1ID = 0;
+                else
+                    relationship.Person2ID = 0;
+                relationship.Save();
+            }
+            Db.DbRelationshipManager.FixRelationShips();
+            RemoveObject(person);
+        }
+
         /// <summary>A new person; an id of 0 takes the next free one.</summary>
-        public IDbPerson CreatePerson(int id, Guid guid)
+        public IDbPerson CreatePerson(int id = 0, Guid guid = default)
         {
             var data = new object[Table.Columns.Length];
             data[0] = id;
@@ -90,9 +129,21 @@ namespace FTM.Data.NextDB.Managers
         }
     }
 
-    public class DbFactManager : DbObjectManager<IDbFact>
+    public class DbFactManager : DbObjectManager<IDbFact>, IFacts
     {
         public DbFactManager(FtmDatabaseNext db) : base(db, Schema.Fact) { }
+
+        IFact IFacts.Get(FactID id) => (IFact)Get((int)id);
+
+        /// <summary>The person or relationship the fact belongs to.</summary>
+        public IDbDataObject GetAssociatedObject(IDbFact fact) => fact.LinkedDataObject;
+
+        /// <summary>Removes the fact with its notes, citation links and media links.</summary>
+        public new void RemoveObject(IDbFact fact)
+        {
+            RemoveLinked(fact);
+            base.RemoveObject(fact);
+        }
 
         /// <summary>The facts of the person or relationship.</summary>
         public IList<IDbFact> GetFacts(IDbDataObject owner) => Linked(owner);
@@ -101,6 +152,12 @@ namespace FTM.Data.NextDB.Managers
             Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2", LinkId(owner), LinkTableId(owner), factTypeId);
 
         public IList<int> GetFactIDs(IDbDataObject owner) => GetFacts(owner).Select(f => f.ID).ToList();
+
+        public IDbFact GetFactPreferred(IDbPerson person, int factTypeId) => person.GetFactPreferred(factTypeId);
+
+        /// <summary>The IDs of the person's facts and of the facts of the person's relationships.</summary>
+        public ISet<long> GetFactIDsAssociatedWithPerson(IDbPerson person) =>
+            new HashSet<long>(person.Facts.Concat(person.Relationships.SelectMany(r => r.Facts)).Select(f => (long)f.ID));
 
         /// <summary>How many facts the people have.</summary>
         public int GetFactCountAssociatedWithPersons(List<int> personIds) =>
@@ -216,6 +273,8 @@ namespace FTM.Data.NextDB.Managers
 
         public IDbMediaFile CreateMediaFile() => Create(new object[Table.Columns.Length]);
 
+        public int MediaCount => ObjectsCount;
+
         /// <summary>A new media file linked to the record at the place order in its media (-1: last).</summary>
         public IDbMediaFile CreateMediaFile(IDbDataObject owner, int order)
         {
@@ -251,6 +310,23 @@ namespace FTM.Data.NextDB.Managers
                 person.CountMedia(1);
         }
 
+        /// <summary>The links of the media file to records.</summary>
+        public IList<IDbMediaLink> GetMediaLinks(int mediaFileId) => Where("MediaFileID = @p0", mediaFileId);
+
+        /// <summary>The record's link to the media file, or null.</summary>
+        public IDbMediaLink GetMediaLink(int mediaFileId, IDbDataObject owner) => Linked(owner).FirstOrDefault(link => link.MediaFileID == mediaFileId);
+
+        /// <summary>Unlinks the media file from the record.</summary>
+        public void RemoveMediaFile(IDbDataObject owner, IDbMediaFile mediaFile)
+        {
+            IDbMediaLink link = GetMediaLink(mediaFile.ID, owner);
+            if (link == null)
+                return;
+            RemoveObject(link);
+            if (owner is DbPerson person)
+                person.CountMedia(-1);
+        }
+
         /// <summary>The IDs of the media files linked to the record, in their order.</summary>
         public IList<long> MediaFilesIds(IDbDataObject owner, bool includePrivate) =>
             Linked(owner).OrderBy(link => Convert.ToInt32(link.Data[4])).Select(link => Convert.ToInt64(link.Data[1]))
@@ -262,6 +338,8 @@ namespace FTM.Data.NextDB.Managers
         public DbRepositoryManager(FtmDatabaseNext db) : base(db, Schema.Repository) { }
 
         public IDbRepository CreateRepository() => Create(new object[Table.Columns.Length]);
+
+        public int RepositoryCount => ObjectsCount;
     }
 
     public class DbMasterSourceManager : DbObjectManager<IDbMasterSource>
@@ -269,6 +347,8 @@ namespace FTM.Data.NextDB.Managers
         public DbMasterSourceManager(FtmDatabaseNext db) : base(db, Schema.MasterSource) { }
 
         public IDbMasterSource CreateMasterSource() => Create(new object[Table.Columns.Length]);
+
+        public int MasterSourceCount => ObjectsCount;
     }
 
     public class DbCitationManager : DbObjectManager<IDbSource>
@@ -294,6 +374,24 @@ namespace FTM.Data.NextDB.Managers
             Linked(fact).Select(link => Db.DbCitationManager.Get(link.SourceID)).Where(source => source != null).ToList();
 
         public IDbSourceLink GetSourceLink(IDbSource source, IDbFact fact) => Linked(fact).FirstOrDefault(link => link.SourceID == source.ID);
+
+        /// <summary>Links the citation to the fact or record; link is the new link.</summary>
+        public void AddSource(IDbDataObject owner, IDbSource source, ref IDbSourceLink link, string justification = null) =>
+            link = Create(null, source.ID, LinkId(owner), LinkTableId(owner), justification, 0, 0);
+
+        /// <summary>The links of the citation.</summary>
+        public IList<IDbSourceLink> GetSourceLinks(int sourceId) => Where("SourceID = @p0", sourceId);
+
+        /// <summary>The citation links of the person and of their facts and family facts.</summary>
+        public IList<IDbSourceLink> GetAssociatedSourceLinks(IDbPerson person) =>
+            Linked(person).Concat(Db.DbFactManager.GetFactIDsAssociatedWithPerson(person).SelectMany(id => Linked(Db.DbFactManager.Get((int)id)))).ToList();
+
+        /// <summary>Unlinks the citation from the facts.</summary>
+        public void RemoveSourceForFacts(ISet<long> factIds, IDbSource source)
+        {
+            foreach (IDbSourceLink link in GetSourceLinks(source.ID).Where(l => l.TableId == Schema.Fact.LinkTableID && factIds.Contains(l.LinkId)).ToList())
+                RemoveObject(link);
+        }
     }
 
     public class DbPlaceManager : DbObjectManager<IDbPlace>
@@ -326,6 +424,13 @@ namespace FTM.Data.NextDB.Managers
 
         public IDbTag GetTag(string name, int type) => Where("Name = @p0 AND Type = @p1", name, type).FirstOrDefault();
 
+        /// <summary>The tags for the records of the table linkTableId.</summary>
+        public IList<IDbTag> GetAllTags(int linkTableId) => Where("LinkTableID = @p0", linkTableId);
+
+        /// <summary>The tags attached to the media file.</summary>
+        public List<IDbTag> GetTags(IDbMediaFile mediaFile) =>
+            Where("ID IN (SELECT TagID FROM TagLink WHERE LinkID = @p0 AND LinkTableID = @p1)", mediaFile.ID, Schema.MediaFile.LinkTableID);
+
         /// <summary>A new tag (or category) for the records of the table linkTableId.</summary>
         public IDbTag CreateTag(int parentId, string name, bool isCategory, string color, bool hidden, int linkTableId) =>
             Create(null, parentId, name, isCategory ? 1 : NextDbUtil.Tag, color, hidden ? 1 : 0, linkTableId);
@@ -336,6 +441,12 @@ namespace FTM.Data.NextDB.Managers
         public DbTagLinkManager(FtmDatabaseNext db) : base(db, Schema.TagLink) { }
 
         public void AttachTag(IDbDataObject item, IDbTag tag) => Create(null, tag.ID, LinkId(item), LinkTableId(item));
+
+        public void DetachTag(IDbDataObject item, IDbTag tag)
+        {
+            foreach (IDbTagLink link in Where("TagID = @p0 AND LinkID = @p1 AND LinkTableID = @p2", tag.ID, LinkId(item), LinkTableId(item)))
+                RemoveObject(link);
+        }
     }
 
     public class DbPublicationManager : DbObjectManager<IDbPublication>
@@ -360,6 +471,9 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>The IDs of the people a filter holds.</summary>
         public IList<int> GetFilterPersons(int filterId) =>
             Db.Select(Schema.DynamicFilterResultSet, "DynamicFilterID = @p0", filterId).Select(r => Convert.ToInt32(r.Data[2])).ToList();
+
+        /// <summary>Takes the person out of every filter's people.</summary>
+        public void DeletePersonAllGroups(int personId) => Db.Execute("DELETE FROM DynamicFilterResultSet WHERE PersonID = @p0", personId);
 
         /// <summary>Sets the people a filter holds, and whether that set is ready to use.</summary>
         public void SetFilterPersons(int filterId, bool resultSetIsReady, IList<int> personIds)
@@ -397,6 +511,8 @@ namespace FTM.Data.NextDB.Managers
         public DbWebLinkManager(FtmDatabaseNext db) : base(db, Schema.WebLink) { }
 
         public IList<IDbWebLink> GetWebLinks(IDbDataObject owner) => Linked(owner);
+
+        public IDbWebLink CreateWebLink(IDbDataObject owner) => Create(null, LinkId(owner), LinkTableId(owner), null, null);
     }
 
     /// <summary>The watermarks media files can be exported with.</summary>
@@ -419,6 +535,13 @@ namespace FTM.Data.NextDB.Managers
         public DbSettingsManager(FtmDatabaseNext db)
         {
             _db = db;
+        }
+
+        /// <summary>The id of the online tree the tree is synced with.</summary>
+        public string ProjectId
+        {
+            get => Get("ProjectId") as string;
+            set => Set("ProjectId", value);
         }
 
         public int HomePerson
@@ -513,5 +636,35 @@ namespace FTM.Data.NextDB.Managers
         }
 
         public long Version => Convert.ToInt64(_db.Scalar("SELECT Value FROM Setting WHERE Name = 'SyncVersion'") ?? 0L);
+
+        /// <summary>The version written instead of Version while it is set (a sync import writes what came from online as old).</summary>
+        public long? CustomVersion { get; set; }
+
+        internal long CurrentVersion => CustomVersion ?? Version;
+    }
+
+    /// <summary>The log of deleted records (the Deleted table): what was deleted, at which sync version and when.</summary>
+    public class DbDeletedManager
+    {
+        private readonly FtmDatabaseNext _db;
+        private DateTime? _customDeleteDate;
+
+        public DbDeletedManager(FtmDatabaseNext db)
+        {
+            _db = db;
+        }
+
+        /// <summary>The date a deletion is logged with.</summary>
+        internal DateTime DeleteDate => _customDeleteDate ?? DF.Utils.DateTimeProvider.Instance.UtcNow;
+
+        public void SetCustomDefaultDateTimeForDeleteDate(DateTime dateTime) => _customDeleteDate = dateTime;
+
+        public void ResetCustomDefaultDateTimeForDeleteDate() => _customDeleteDate = null;
+
+        /// <summary>The records deleted at the sync versions between fromVersion and toVersion (both left out).</summary>
+        public IList<DataChangeEntry> GetDeletesBetweenSyncVersion(long fromVersion, long toVersion) =>
+            _db.JournalRows("Operation = @p0 AND Version > @p1 AND Version < @p2", (int)DataOperation.Delete, fromVersion, toVersion)
+                .Select(row => new DataChangeEntry(_db.RecordType(Schema.All.First(t => t.TableName == (string)row[2])), Convert.ToInt32(row[3]), DataOperation.Delete))
+                .ToList();
     }
 }

@@ -20,6 +20,9 @@ namespace FTM.Data.NextDB.Objects
         public abstract TableInfo RecordTable { get; }
         TableInfo IDbDataObjectMetaData.Table => RecordTable;
         public int ID => GetInt(0);
+        public long SyncVersion => Convert.ToInt64(Data[Array.IndexOf(RecordTable.Columns, "SyncVersion")] ?? 0L);
+        public DateTime CreateDate { get => GetDate("CreateDate"); set => Set(Array.IndexOf(RecordTable.Columns, "CreateDate"), value.ToString("o")); }
+        public DateTime UpdateDate { get => GetDate("UpdateDate"); set => Set(Array.IndexOf(RecordTable.Columns, "UpdateDate"), value.ToString("o")); }
         public bool Modified { get; internal set; }
         /// <summary>For a record that belongs to another: that record's ID.</summary>
         public int LinkId => GetInt(Array.IndexOf(RecordTable.Columns, "LinkID"));
@@ -40,6 +43,18 @@ namespace FTM.Data.NextDB.Objects
 
         public void AddMediaFile(IDbMediaFile mediaFile, int order = -1) => Db.DbMediaLinkManager.AddMediaFile(this, mediaFile, order);
 
+        public void Remove(IDbMediaFile mediaFile) => Db.DbMediaLinkManager.RemoveMediaFile(this, mediaFile);
+
+        public IDbMediaLink GetMediaLink(int mediaFileId) => Db.DbMediaLinkManager.GetMediaLink(mediaFileId, this);
+
+        public IList<IDbNote> Notes => Db.DbNoteManager.GetNotes(this);
+
+        public IDbNote CreateNote() => Db.DbNoteManager.CreateNote(this);
+
+        public IList<IDbWebLink> WebLinks => Db.DbWebLinkManager.GetWebLinks(this);
+
+        public IDbWebLink CreateWebLink() => Db.DbWebLinkManager.CreateWebLink(this);
+
         /// <summary>The image as PNG bytes, the form pictures are stored in.</summary>
         protected static byte[] PngBytes(System.Drawing.Image image)
         {
@@ -51,6 +66,10 @@ namespace FTM.Data.NextDB.Objects
         }
 
         protected int GetInt(int column) => Data[column] == null ? 0 : Convert.ToInt32(Data[column]);
+
+        private DateTime GetDate(string column) => Data[Array.IndexOf(RecordTable.Columns, column)] is string date
+            ? DateTime.Parse(date, null, System.Globalization.DateTimeStyles.RoundtripKind)
+            : DateTime.MinValue;
 
         protected bool GetBool(int column) => GetInt(column) != 0;
 

@@ -10,20 +10,13 @@ using System.Reflection;
 using System.Runtime;
 using FTM.Data;
 using FTM.Data.DB;
-using FTM.Data.Exceptions;
 using FTM.Shared;
 using MyFamily.Shared;
-using FTM.Shared.Tasks;
-using FTM.Shared.Controls.ViewModels;
-using FTM.Shared.Data;
-using FTM.Shared.HTTP;
 using FTM.Sync.Composite;
 using FTM.Sync.Data;
 using FTM.Sync.Manager;
 using FTM.Sync.Shared;
 using Newtonsoft.Json.Serialization;
-using UplinkProtocol.DataContracts.DataSetObjects;
-using FTM.Timeline.Shared.DataTypes.FTM;
 
 namespace FTM.Export
 {
@@ -167,7 +160,7 @@ namespace FTM.Export
             _dateFormat.DefaultFormat = DateFormatInfo.Default.DefaultFormat;
             _dateFormat.ADCutoffYear = 0;
             _dateFormat.FuzzinessText = _origFuzzinessText;
-            Date.DefaultFormatter = _dateFormat;
+            TaldaTor.Shared.Date.DefaultFormatter = _dateFormat;
         }
 
         protected override bool DoInitExport()
@@ -242,7 +235,7 @@ namespace FTM.Export
                 DateFormatInfo.Default.ADCutoffYear = _origADCutoffYear;
                 DateFormatInfo.Default.FuzzinessText = _origFuzzinessText;
                 DateFormatInfo.Default.Culture = _origCulture;
-                Date.DefaultFormatter = DateFormatInfo.Default;
+                TaldaTor.Shared.Date.DefaultFormatter = DateFormatInfo.Default;
                 _dateFormat = null;
             }
 

@@ -3,20 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using FTM.Data.DB;
-using FTM.Data.DF.Sync.DataObjects;
 using FTM.Data.NextDB.Managers;
 using FTM.Sync.Data;
 using FTM.Sync.Manager;
 using FTM.Sync.Shared;
 using MyFamily.Shared;
-using File = PuM.File;
 using FTM.Shared;
-using FTM.Shared.Controls.Management;
-using FTM.UI;
-using MyFamily.Sync.Client;
 using Newtonsoft.Json;
-using MyFamily.Shared.Media;
-using FTM.Services.Contracts.ServiceUtilities;
 using FTM.Data.NextDB;
 using FTM.Data;
 
@@ -68,7 +61,7 @@ namespace FTM.Export
                     foreach (var relationChange in allRelationshipChanges)
                     {
                         IDbRelationship relationship = _dataManager.NextDB.DbRelationshipManager.Get(relationChange.ItemID);
-                        if (relationship != null && base.HasObjectChanged(relationship.SyncVersion))
+                        if (relationship != null && HasObjectChanged(relationship.SyncVersion))
                         {
                             if (relationship.ChildRelationships != null && relationship.ChildRelationships.Count > 0)
                             {

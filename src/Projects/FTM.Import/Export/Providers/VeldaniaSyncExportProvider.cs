@@ -45,9 +45,9 @@ namespace FTM.Export
                     int personId = 0;
                     if (isRelFact)
                     {
-                        if (rel.Person1ID == _currentPerson.ID && rel.Person2ID > 0)
+                        if (rel.Person1ID == (int)_currentPerson.ID && rel.Person2ID > 0)
                             personId = rel.Person2ID;
-                        else if (rel.Person2ID == _currentPerson.ID && rel.Person1ID > 0)
+                        else if (rel.Person2ID == (int)_currentPerson.ID && rel.Person1ID > 0)
                             personId = rel.Person1ID;
                     }
                     Fact sFact = null;
@@ -100,7 +100,7 @@ namespace FTM.Export
 
             List<string> sFactAmtIds = new List<string>();
 
-            List<Fact> existingFacts = factMappings ?? _syncManager.GetFacts(_currentPerson.ID);
+            List<Fact> existingFacts = factMappings ?? _syncManager.GetFacts((int)_currentPerson.ID);
             if (existingFacts != null && existingFacts.Count > 0)
             {
                 foreach (var sFact in sFacts)
@@ -110,7 +110,7 @@ namespace FTM.Export
                 }
                 foreach (var fact in existingFacts)
                 {
-                    if (!sFactAmtIds.Contains(fact.AmtId) && !WasDeletedOnAmt(GetDeletedFactHash(fact.AmtId, _currentPerson.ID)))
+                    if (!sFactAmtIds.Contains(fact.AmtId) && !WasDeletedOnAmt(GetDeletedFactHash(fact.AmtId, (int)_currentPerson.ID)))
                     {
                         fact.Operation = OperationType.Delete;
                         sFacts.Add(fact);
@@ -118,12 +118,12 @@ namespace FTM.Export
 
                 }
             }
-            var deletedFactAmtIds = deletedAmtFactIds ?? _syncManager.GetFactsDeleted(_currentPerson.ID);
+            var deletedFactAmtIds = deletedAmtFactIds ?? _syncManager.GetFactsDeleted((int)_currentPerson.ID);
             if (deletedFactAmtIds != null && deletedFactAmtIds.Count > 0)
             {
                 foreach (var amtId in deletedFactAmtIds)
                 {
-                    if (!sFactAmtIds.Contains(amtId) && !WasDeletedOnAmt(GetDeletedFactHash(amtId, _currentPerson.ID)))
+                    if (!sFactAmtIds.Contains(amtId) && !WasDeletedOnAmt(GetDeletedFactHash(amtId, (int)_currentPerson.ID)))
                     {
                         var sFact = new Fact();
                         sFact.AmtId = amtId;
@@ -319,7 +319,7 @@ namespace FTM.Export
                 foreach (IDbChildRelationship childRelationship in rel.ChildRelationships)
                 {
 
-                    if (childRelationship.PersonId == iperson.ID)
+                    if (childRelationship.PersonId == (int)iperson.ID)
                     {
                         if (primaryPerson != null)
                         {
@@ -414,7 +414,7 @@ namespace FTM.Export
                             amtIds.Add(relationship.AmtId);
                     }
                 }
-                foreach (Relationship relation in _syncManager.GetRelationships(iperson.ID))
+                foreach (Relationship relation in _syncManager.GetRelationships((int)iperson.ID))
                 {
                     if (relation.Role == FTM.Sync.Data.Role.None) continue;
                     if (!amtIds.Contains(relation.AmtId))

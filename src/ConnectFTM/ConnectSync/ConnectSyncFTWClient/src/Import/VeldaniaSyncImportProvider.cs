@@ -15,6 +15,7 @@ using FTM.Sync.Shared;
 using FTM.Export;
 using MyFamily.Shared.Interfaces;
 using SharedFTMSecure;
+using CommandDescription = FTM.Data.CommandDescription;
 
 namespace FTM.Import
 {

@@ -1,0 +1,72 @@
+using System.Collections;
+using System.Reflection;
+using FTM.Sync.Data;
+using Sync.ATM3.JSON;
+
+namespace FTM.Sync.Shared.API3
+{
+    /// <summary>Tree data to read or write: a project, with the version of the service's data it came as.</summary>
+    public interface IProvideData
+    {
+        Project Project { get; }
+        int Version { get; }
+    }
+
+    public static class ProvideDataCreator
+    {
+        public static IProvideData Create(API3DownloadTreeResponse response) => new ProvidedData(response.Tree, response.Version);
+
+        private class ProvidedData : IProvideData
+        {
+            public ProvidedData(Project project, int version)
+            {
+                Project = project;
+                Version = version;
+            }
+
+            public Project Project { get; }
+            public int Version { get; }
+        }
+    }
+
+    public interface ITreesDataReader
+    {
+        /// <summary>The project of the data; of a whole tree (isWholeTree), every object is one to create.</summary>
+        Project ReadProject(IProvideData data, bool isWholeTree);
+    }
+
+    public class TreesDataReader : ITreesDataReader
+    {
+        public Project ReadProject(IProvideData data, bool isWholeTree)
+        {
+            Project project = data.Project ?? new Project();
+            project.Version = data.Version;
+            if (isWholeTree)
+                MarkNew(project);
+            return project;
+        }
+
+        /// <summary>Gives every sync object under the item that asks for nothing the Create operation.</summary>
+        private static void MarkNew(object item)
+        {
+            if (item is IEnumerable list && !(item is string))
+            {
+                foreach (object element in list)
+                    MarkNew(element);
+                return;
+            }
+            if (item == null || item.GetType().Namespace != typeof(Project).Namespace)
+                return;
+            foreach (PropertyInfo property in item.GetType().GetProperties())
+            {
+                if (property.PropertyType == typeof(OperationType))
+                {
+                    if ((OperationType)property.GetValue(item) == OperationType.None)
+                        property.SetValue(item, OperationType.Create);
+                }
+                else if (property.GetIndexParameters().Length == 0)
+                    MarkNew(property.GetValue(item));
+            }
+        }
+    }
+}
