@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FTM.Data;
@@ -7,7 +8,10 @@ using FTM.Data.NextDB;
 using FTM.Export;
 using FTM.Import;
 using FTM.Shared;
+using FTM.Sync.Manager;
+using FTM.Sync.Shared.API3;
 using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json;
 
 namespace FTM
 {
@@ -21,7 +25,8 @@ namespace FTM
             "       ftm export <tree.ftm> <out.ged|out.gedz> [--charset ANSEL|ASCII|UTF-8|ANSI] [--version 5.5.1|5.5.5]\n" +
             "       ftm export <tree.ftm> <copy.ftm|copy.ftmb> [--people ID,ID...] [--no-living] [--no-private-facts]\n" +
             "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
-            "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]";
+            "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]\n" +
+            "       ftm sync-download <tree.ftm> <download.json>";
 
         /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
         private static readonly string[] OtherProgramsFiles = { ".fbk", ".leg", ".fdb", ".tmg", ".pjc", ".paf", ".uds" };
@@ -40,6 +45,8 @@ namespace FTM
                     return FtwInfo(args[1]);
                 if (args.Length >= 3 && args[0] == "export")
                     return Export(args[1], args[2], args.Skip(3).ToArray());
+                if (args.Length == 3 && args[0] == "sync-download")
+                    return SyncDownload(args[1], args[2]);
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
@@ -318,6 +325,76 @@ namespace FTM
                 }
             }
             return provider;
+        }
+
+        /// <summary>
+        /// Makes a new tree of an online tree's download: built in memory with its sync state (the mappings, the online
+        /// tree's id), written to the file, the home person the online tree's; then the media it names are fetched.
+        /// </summary>
+        public static int SyncDownload(string treeFile, string downloadFile)
+        {
+            if (File.Exists(treeFile))
+                throw new IOException("The tree exists already: " + treeFile);
+            var response = JsonConvert.DeserializeObject<global::Sync.ATM3.JSON.API3DownloadTreeResponse>(File.ReadAllText(downloadFile));
+            IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(":memory:");
+            storage.Create(false, true, true, false, true);
+            bool success = false;
+            VeldaniaSyncImportProvider provider = null;
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                database.MediaDirectory = FileUtils.TreeMediaDirectory(treeFile);
+                var syncManager = new SyncManager(database);
+                provider = new VeldaniaSyncImportProvider(syncManager, Guid.NewGuid(), response, treeFile, new TreesDataReader()) { DatabaseFilename = treeFile };
+                provider.ImportHasBeenCompleted += imported =>
+                {
+                    if (imported && provider.HomePersonId > 0)
+                        database.DbSettingsManager.HomePerson = provider.HomePersonId;
+                };
+                success = provider.InitImport(ImportMode.New, database, new DataManager(database), Path.ChangeExtension(treeFile, ".import.log"))
+                          && provider.DoImport();
+                if (!success && syncManager.Error != null)
+                    Console.Error.WriteLine(syncManager.Error.Message);
+                if (success)
+                    success = new MemoryToDisk().CopyDataFromMemoryToFile(storage, treeFile);
+            }
+            finally
+            {
+                provider?.CloseLog();
+                storage.Close();
+                if (!success)
+                    File.Delete(treeFile);
+            }
+            if (!success)
+                return Finish(provider, false);
+            int fetched = FetchMedia(provider.MediaToDownload?.Values, FileUtils.TreeMediaDirectory(treeFile));
+            Finish(provider, true);
+            Console.WriteLine("Hints: " + (provider.Hints?.Count ?? 0));
+            Console.WriteLine("Media fetched: " + fetched);
+            return 0;
+        }
+
+        /// <summary>Downloads each media file into its file of the media folder; gives how many came (a file that cannot be had is told).</summary>
+        private static int FetchMedia(IEnumerable<FTM.Sync.Composite.MediaDownloadInfo> downloads, string mediaDirectory)
+        {
+            int fetched = 0;
+            using (var client = new System.Net.WebClient())
+            {
+                foreach (FTM.Sync.Composite.MediaDownloadInfo download in downloads ?? Enumerable.Empty<FTM.Sync.Composite.MediaDownloadInfo>())
+                {
+                    try
+                    {
+                        Directory.CreateDirectory(mediaDirectory);
+                        client.DownloadFile(new Uri(download.DownloadUrl), Path.Combine(mediaDirectory, download.LocalFilePath));
+                        fetched++;
+                    }
+                    catch (Exception e) when (e is System.Net.WebException || e is UriFormatException)
+                    {
+                        Console.Error.WriteLine($"The media file {download.DownloadUrl} cannot be fetched: {e.Message}");
+                    }
+                }
+            }
+            return fetched;
         }
 
         /// <summary>The storage of a tree file that must exist, opened.</summary>

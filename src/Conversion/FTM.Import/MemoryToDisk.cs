@@ -25,7 +25,7 @@ namespace FTM.Import
                 File.Delete(filePath);
                 var fileSql = new SQLiteStorageProvider(filePath);
                 IFtmFileDatabase fileDatabase = fileSql;
-                fileDatabase.Create(false, false, true, false, false);
+                fileDatabase.Create(false, true, true, true, false);
                 fileDatabase.Close(); // close the new version, will be overridden by backup
 
                 // Copy data from memory to the (already created) database file

@@ -70,7 +70,7 @@ namespace FTM.Data.DB
         /// <summary>The change log, the sync tables and the journal, which an export to another tree leaves out.</summary>
         public static readonly TableInfo[] ChangeLog =
             { new TableInfo("ChangeCommand", 0, "ID", "Text"), new TableInfo("ChangeMacroCommand", 0, "ID", "Text") };
-        public static readonly TableInfo SyncState = new TableInfo("sync_state", 0, "ID", "ProjectID", "TreeName", "LastSync", "IsTemplate");
+        public static readonly TableInfo SyncState = new TableInfo("sync_state", 0, "ID", "TreeName", "LastSync", "IsTemplate");
         /// <summary>
         /// The sync mappings: of each kind of object, its composite id in the tree (FtmID), its online id (AmtID), its record's
         /// ID (RecordID), the record it belongs to (OwnerID) and, for a citation's link to a fact, the fact (FactID).

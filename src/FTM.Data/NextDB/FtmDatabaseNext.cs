@@ -13,8 +13,8 @@ namespace FTM.Data.NextDB
     public interface IFtmDatabaseNext
     {
         string FileName { get; }
-        /// <summary>The folder the tree's media files are kept in.</summary>
-        string MediaDirectory { get; }
+        /// <summary>The folder the tree's media files are kept in: "&lt;tree&gt; Media" beside its file, unless set (a tree built in memory for a file).</summary>
+        string MediaDirectory { get; set; }
         bool Importing { get; set; }
         /// <summary>Whether the tree is being changed by an incremental sync.</summary>
         bool Syncing { get; set; }
@@ -76,6 +76,7 @@ namespace FTM.Data.NextDB
         /// <summary>Writers on several threads (the export inserts facts in parallel) take turns.</summary>
         private readonly object _sync = new object();
         private bool? _hasJournal;
+        private string _mediaDirectory;
 
         internal FtmDatabaseNext(IFtmFileDatabase storage)
         {
@@ -109,7 +110,11 @@ namespace FTM.Data.NextDB
         }
 
         public string FileName => _storage.FileName;
-        public string MediaDirectory => FTM.Shared.FileUtils.TreeMediaDirectory(FileName);
+        public string MediaDirectory
+        {
+            get => _mediaDirectory ?? FTM.Shared.FileUtils.TreeMediaDirectory(FileName);
+            set => _mediaDirectory = value;
+        }
         public bool Importing { get; set; }
         public bool Syncing { get; set; }
         public SyncVersionManager SyncVersionManager { get; }

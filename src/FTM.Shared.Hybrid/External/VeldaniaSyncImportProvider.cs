@@ -532,7 +532,7 @@ namespace FTM.Import
 			string ret;
 			string date = sFact.Date != null ? sFact.Date.Value : string.Empty;
 			string place = (sFact.Place != null) ? (sFact.Place.Value) : string.Empty;
-			string note = sFact.Value != null && sFact.Value.Length > 25 ? sFact.Value.Substring(25) : sFact.Value;
+			string note = sFact.Value != null && sFact.Value.Length > 25 ? sFact.Value.Substring(0, 25) : sFact.Value;
 			ret = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", rel.ID, sFact.Token.ToString(), date, place, note ?? string.Empty, duplicateCount);
 			return ret;
 		}

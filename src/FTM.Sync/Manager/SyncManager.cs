@@ -69,9 +69,9 @@ namespace FTM.Sync.Manager
         /// </summary>
         public void ImportMappingsBulk(Project project)
         {
+            _db.DbSettingsManager.ProjectId = project.AmtId;
             _db.Execute("DELETE FROM sync_state");
-            _db.Execute("INSERT INTO sync_state (ProjectID, TreeName, LastSync, IsTemplate) VALUES (@p0, @p1, @p2, 1)",
-                project.AmtId, project.Name, DateTime.UtcNow.ToString("o"));
+            _db.Execute("INSERT INTO sync_state (TreeName, LastSync, IsTemplate) VALUES (@p0, @p1, 1)", project.Name, DateTime.UtcNow.ToString("o"));
             foreach (Repository repository in project.Repositories)
                 Map("Repository", repository.ClientId, repository.AmtId, repository.ClientId);
             foreach (Source source in project.Sources)

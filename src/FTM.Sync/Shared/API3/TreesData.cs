@@ -31,7 +31,7 @@ namespace FTM.Sync.Shared.API3
 
     public interface ITreesDataReader
     {
-        /// <summary>The project of the data; of a whole tree (isWholeTree), every object is one to create.</summary>
+        /// <summary>The project of the data; of a whole tree (isWholeTree), every object is to be written into the tree.</summary>
         Project ReadProject(IProvideData data, bool isWholeTree);
     }
 
@@ -42,17 +42,17 @@ namespace FTM.Sync.Shared.API3
             Project project = data.Project ?? new Project();
             project.Version = data.Version;
             if (isWholeTree)
-                MarkNew(project);
+                MarkToWrite(project);
             return project;
         }
 
-        /// <summary>Gives every sync object under the item that asks for nothing the Create operation.</summary>
-        private static void MarkNew(object item)
+        /// <summary>Gives every sync object under the item that asks for nothing the Update operation: its state is to be written.</summary>
+        private static void MarkToWrite(object item)
         {
             if (item is IEnumerable list && !(item is string))
             {
                 foreach (object element in list)
-                    MarkNew(element);
+                    MarkToWrite(element);
                 return;
             }
             if (item == null || item.GetType().Namespace != typeof(Project).Namespace)
@@ -62,10 +62,10 @@ namespace FTM.Sync.Shared.API3
                 if (property.PropertyType == typeof(OperationType))
                 {
                     if ((OperationType)property.GetValue(item) == OperationType.None)
-                        property.SetValue(item, OperationType.Create);
+                        property.SetValue(item, OperationType.Update);
                 }
                 else if (property.GetIndexParameters().Length == 0)
-                    MarkNew(property.GetValue(item));
+                    MarkToWrite(property.GetValue(item));
             }
         }
     }
