@@ -26,7 +26,8 @@ namespace FTM
             "       ftm export <tree.ftm> <copy.ftm|copy.ftmb> [--people ID,ID...] [--no-living] [--no-private-facts]\n" +
             "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
             "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]\n" +
-            "       ftm sync-download <tree.ftm> <download.json>";
+            "       ftm sync-download <tree.ftm> <download.json>\n" +
+            "       ftm sync-export <tree.ftm> <project.xml>";
 
         /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
         private static readonly string[] OtherProgramsFiles = { ".fbk", ".leg", ".fdb", ".tmg", ".pjc", ".paf", ".uds" };
@@ -47,6 +48,8 @@ namespace FTM
                     return Export(args[1], args[2], args.Skip(3).ToArray());
                 if (args.Length == 3 && args[0] == "sync-download")
                     return SyncDownload(args[1], args[2]);
+                if (args.Length == 3 && args[0] == "sync-export")
+                    return SyncExport(args[1], args[2]);
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
@@ -372,6 +375,49 @@ namespace FTM
             Console.WriteLine("Hints: " + (provider.Hints?.Count ?? 0));
             Console.WriteLine("Media fetched: " + fetched);
             return 0;
+        }
+
+        /// <summary>
+        /// Writes the upload project of a tree (all of it before its first sync, what changed since the last one after)
+        /// after the media pre-check, and prints the pre-check's problems, what the project holds and the media to upload.
+        /// </summary>
+        public static int SyncExport(string treeFile, string projectFile)
+        {
+            IFtmFileDatabase storage = OpenTree(treeFile);
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                var dataManager = new DataManager(database);
+                var syncManager = new SyncManager(database);
+                FileUtils.FtmProjectId = database.DbSettingsManager.ProjectId ?? string.Empty;
+                var generator = new FTM.Export.VeldaniaSyncExportGenerator { SyncManager = syncManager };
+                var problems = new System.Collections.Generic.List<FileProblem>();
+                if (generator.InitExport(dataManager, Path.GetFullPath(projectFile), false))
+                    generator.CheckMediaForExport(ref problems);
+                foreach (FileProblem problem in problems)
+                    Console.WriteLine($"Media problem: {problem.Path}: {problem.Exception.Message}");
+                File.Copy(generator.GenerateDataFile(dataManager, syncManager), projectFile, true);
+                PrintProject(generator.Project);
+                foreach (FTM.Sync.Composite.MediaUploadInfo upload in generator.MediaToUpload?.Values ?? Enumerable.Empty<FTM.Sync.Composite.MediaUploadInfo>())
+                    Console.WriteLine("Media to upload: " + upload.LocalFilePath);
+                return 0;
+            }
+            finally
+            {
+                storage.Close();
+            }
+        }
+
+        /// <summary>Prints how many objects of each kind a sync project holds.</summary>
+        private static void PrintProject(FTM.Sync.Data.Project project)
+        {
+            Console.WriteLine("People: " + project.People.Count);
+            Console.WriteLine("Facts: " + project.People.Sum(p => p.Facts.Count));
+            Console.WriteLine("Relationships: " + project.People.Sum(p => p.Relationships.Count));
+            Console.WriteLine("Citations: " + project.People.Sum(p => p.Citations.Count));
+            Console.WriteLine("Sources: " + project.Sources.Count);
+            Console.WriteLine("Repositories: " + project.Repositories.Count);
+            Console.WriteLine("Artifacts: " + project.Artifacts.Count);
         }
 
         /// <summary>Downloads each media file into its file of the media folder; gives how many came (a file that cannot be had is told).</summary>

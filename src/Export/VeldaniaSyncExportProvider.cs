@@ -399,7 +399,7 @@ namespace FTM.Export
 						string sPath = media.FileName;
 						if (sPath.IndexOf("~\\").Equals(0))
 						{
-							sPath = _origMediaDirectory + sPath.Substring(1);
+							sPath = Path.Combine(_origMediaDirectory, sPath.Substring(2));
 						}
 
 						var removeArtifact = false;

@@ -86,6 +86,12 @@ namespace FTM.Export
 
             InitExport((DataManager)dataService, publishFolder, false);
             RunExport();
+
+            // the project made, written to the data file beside the publish folder
+            _objectsFile = Path.ChangeExtension(publishFolder, ExportFileExtension);
+            _xmlSerializer = _xmlSerializer ?? new XmlSerializer(typeof(Project));
+            using (var writer = File.Create(_objectsFile))
+                _xmlSerializer.Serialize(writer, Project);
             ProjectDataFile = _objectsFile;
             return _objectsFile;
         }

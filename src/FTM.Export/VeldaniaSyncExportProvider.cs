@@ -53,7 +53,7 @@ namespace FTM.Export
                 string fName = dbMediaFile.FileName;
                 if (fName.IndexOf("~\\").Equals(0))
                 {
-                    fName = dbManager.NextDB.MediaDirectory + fName.Substring(1);
+                    fName = Path.Combine(dbManager.NextDB.MediaDirectory, fName.Substring(2));
                 }
 
                 // Update project artifact

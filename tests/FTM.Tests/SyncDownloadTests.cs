@@ -19,7 +19,7 @@ namespace FTM.Tests
         /// Writes Data/download.json (three generations, a marriage, a note, a source with its repository cited from a birth,
         /// a web link and a picture) with the version given and its picture's address pointing at photo.jpg beside the tree.
         /// </summary>
-        private static string Download(TreeFile tree, int version = ATM3Settings.CurrentVersion)
+        internal static string Download(TreeFile tree, int version = ATM3Settings.CurrentVersion)
         {
             string photo = Path.Combine(tree.Folder, "photo.jpg");
             File.Copy(Path.Combine("Data", "photo.jpg"), photo);

@@ -68,6 +68,8 @@ namespace FTM.Sync.Data
     /// </summary>
     public enum FactTokenName
     {
+        /// <summary>A fact named only by its online id (one deleted).</summary>
+        None = 0,
         Name = 1,
         Birth = 2,
         Death = 3,

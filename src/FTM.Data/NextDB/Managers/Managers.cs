@@ -271,7 +271,13 @@ namespace FTM.Data.NextDB.Managers
     {
         public DbMediaFileManager(FtmDatabaseNext db) : base(db, Schema.MediaFile) { }
 
-        public IDbMediaFile CreateMediaFile() => Create(new object[Table.Columns.Length]);
+        /// <summary>A new media file, with a GUID of its own.</summary>
+        public IDbMediaFile CreateMediaFile()
+        {
+            var data = new object[Table.Columns.Length];
+            data[8] = Guid.NewGuid().ToString();
+            return Create(data);
+        }
 
         public int MediaCount => ObjectsCount;
 

@@ -345,7 +345,7 @@ namespace FTM.Export
                     continue;
 
                 string localFilePath = mediaFile.FileName;
-                if (localFilePath.IndexOf("~\\").Equals(0)) localFilePath = _origMediaDirectory + localFilePath.Substring(1);
+                if (localFilePath.IndexOf("~\\").Equals(0)) localFilePath = Path.Combine(_origMediaDirectory, localFilePath.Substring(2));
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(localFilePath))
