@@ -27,7 +27,8 @@ namespace FTM
             "                  [--no-private-notes] [--no-media] [--no-private-media] [--no-tasks] [--no-publications]\n" +
             "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]\n" +
             "       ftm sync-download <tree.ftm> <download.json>\n" +
-            "       ftm sync-export <tree.ftm> <project.xml>";
+            "       ftm sync-export <tree.ftm> <project.xml>\n" +
+            "       ftm source-image <tree.ftm> <pid> [<pid>...]";
 
         /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
         private static readonly string[] OtherProgramsFiles = { ".fbk", ".leg", ".fdb", ".tmg", ".pjc", ".paf", ".uds" };
@@ -50,6 +51,8 @@ namespace FTM
                     return SyncDownload(args[1], args[2]);
                 if (args.Length == 3 && args[0] == "sync-export")
                     return SyncExport(args[1], args[2]);
+                if (args.Length >= 3 && args[0] == "source-image")
+                    return SourceImage(args[1], args.Skip(2).ToList());
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
@@ -348,7 +351,8 @@ namespace FTM
                 IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
                 database.MediaDirectory = FileUtils.TreeMediaDirectory(treeFile);
                 var syncManager = new SyncManager(database);
-                provider = new VeldaniaSyncImportProvider(syncManager, Guid.NewGuid(), response, treeFile, new TreesDataReader()) { DatabaseFilename = treeFile };
+                provider = new VeldaniaSyncImportProvider(syncManager, Guid.NewGuid(), response, treeFile, new TreesDataReader(), new FTM.Services.LocatorService())
+                    { DatabaseFilename = treeFile };
                 provider.ImportHasBeenCompleted += imported =>
                 {
                     if (imported && provider.HomePersonId > 0)
@@ -400,6 +404,29 @@ namespace FTM
                 PrintProject(generator.Project);
                 foreach (FTM.Sync.Composite.MediaUploadInfo upload in generator.MediaToUpload?.Values ?? Enumerable.Empty<FTM.Sync.Composite.MediaUploadInfo>())
                     Console.WriteLine("Media to upload: " + upload.LocalFilePath);
+                return 0;
+            }
+            finally
+            {
+                storage.Close();
+            }
+        }
+
+        /// <summary>Prints the addresses of the images of the online records that citations cite (by their PIDs); empty for one not there.</summary>
+        public static int SourceImage(string treeFile, List<string> pids)
+        {
+            IFtmFileDatabase storage = OpenTree(treeFile);
+            try
+            {
+                var syncManager = new SyncManager(DbProviderFactory.Default.CreateDataProvider(storage, true));
+                if (syncManager.GetCurrentState() == null)
+                    throw new InvalidOperationException("The tree is not synced with an online tree: " + treeFile);
+                var provider = new VeldaniaSyncImportProvider(new FTM.Sync.Data.Project(), new FTM.Sync.Data.Project(), syncManager, true, new FTM.Services.LocatorService());
+                string[] addresses = pids.Count == 1
+                    ? new[] { provider.GetSourceImageUrl(pids[0]) }
+                    : provider.GetUrls(pids)?.Select(endpoint => endpoint.Location).ToArray() ?? new string[pids.Count];
+                for (int i = 0; i < pids.Count; i++)
+                    Console.WriteLine($"{pids[i]}: {addresses[i]}");
                 return 0;
             }
             finally
