@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using FTM.Data;
 using FTM.Data.DB;
 using FTM.Data.NextDB;
 using FTM.Export;
 using FTM.Import;
 using FTM.Shared;
+using FTM.Sync.Data;
 using FTM.Sync.Manager;
 using FTM.Sync.Shared.API3;
 using ICSharpCode.SharpZipLib.Zip;
@@ -28,6 +30,7 @@ namespace FTM
             "                  [--no-sticky-notes] [--version FILEVERSION] [--password PASSWORD] [--pack EXTENSION]\n" +
             "       ftm sync-download <tree.ftm> <download.json>\n" +
             "       ftm sync-export <tree.ftm> <project.xml>\n" +
+            "       ftm sync <tree.ftm> <changes.xml> <upload.xml>\n" +
             "       ftm source-image <tree.ftm> <pid> [<pid>...]";
 
         /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
@@ -51,6 +54,8 @@ namespace FTM
                     return SyncDownload(args[1], args[2]);
                 if (args.Length == 3 && args[0] == "sync-export")
                     return SyncExport(args[1], args[2]);
+                if (args.Length == 4 && args[0] == "sync")
+                    return Sync(args[1], args[2], args[3]);
                 if (args.Length >= 3 && args[0] == "source-image")
                     return SourceImage(args[1], args.Skip(2).ToList());
                 Console.Error.WriteLine(Usage);
@@ -361,7 +366,7 @@ namespace FTM
                 success = provider.InitImport(ImportMode.New, database, new DataManager(database), Path.ChangeExtension(treeFile, ".import.log"))
                           && provider.DoImport();
                 if (!success && syncManager.Error != null)
-                    Console.Error.WriteLine(syncManager.Error.Message);
+                    Console.Error.WriteLine(syncManager.Error);
                 if (success)
                     success = new MemoryToDisk().CopyDataFromMemoryToFile(storage, treeFile);
             }
@@ -408,6 +413,92 @@ namespace FTM
             }
             finally
             {
+                storage.Close();
+            }
+        }
+
+        /// <summary>
+        /// One sync of a synced tree: the online change set (the online tree, its changes marked) is merged into the tree,
+        /// and what the tree must send back is written to the upload project file.
+        /// </summary>
+        public static int Sync(string treeFile, string changesFile, string uploadFile)
+        {
+            var serializer = new XmlSerializer(typeof(Project));
+            Project changeSet;
+            try
+            {
+                using (FileStream reader = File.OpenRead(changesFile))
+                    changeSet = (Project)serializer.Deserialize(reader);
+            }
+            catch (InvalidOperationException e)
+            {
+                throw new InvalidDataException($"The change set cannot be read: {changesFile}: {e.Message} {e.InnerException?.Message}");
+            }
+            IFtmFileDatabase storage = OpenTree(treeFile);
+            VeldaniaSyncImportProvider provider = null;
+            try
+            {
+                IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
+                database.MediaDirectory = FileUtils.TreeMediaDirectory(treeFile);
+                var dataManager = new DataManager(database);
+                var syncManager = new SyncManager(database);
+                FtmSyncState state = syncManager.GetCurrentState()
+                    ?? throw new InvalidOperationException("The tree is not synced with an online tree: " + treeFile);
+                FileUtils.FtmProjectId = database.DbSettingsManager.ProjectId ?? string.Empty;
+
+                List<string> deletedOnline = new VeldaniaSyncDetectAMTDeletes(changeSet, syncManager, database).GetDeletesList();
+                var generator = new VeldaniaSyncExportGenerator { SyncManager = syncManager, ProjectFromAmt = changeSet, DeletedAmtList = deletedOnline };
+                var problems = new List<FileProblem>();
+                if (generator.InitExport(dataManager, Path.GetFullPath(uploadFile), false))
+                    generator.CheckMediaForExport(ref problems);
+                foreach (FileProblem problem in problems)
+                    Console.WriteLine($"Media problem: {problem.Path}: {problem.Exception.Message}");
+                Project upload = generator.GenerateProject(dataManager, syncManager);
+
+                List<string> deletedInTree = new VeldaniaSyncDetectAMTDeletes(upload, syncManager, database).GetDeletesList();
+                provider = new VeldaniaSyncImportProvider(changeSet, upload, syncManager, true, new FTM.Services.LocatorService())
+                    { DatabaseFilename = treeFile, DeletedFtmList = deletedInTree };
+                if (!provider.InitImport(ImportMode.Merge, database, dataManager, Path.ChangeExtension(treeFile, ".import.log")) || !provider.DoImport())
+                {
+                    if (syncManager.Error != null)
+                        Console.Error.WriteLine(syncManager.Error);
+                    return Finish(provider, false);
+                }
+                new VeldaniaSyncValidateIds(changeSet, syncManager, database).RunValidateIds();
+
+                // the tree is now synced with the online tree as the change set gave it
+                changeSet.AmtId = changeSet.AmtId ?? database.DbSettingsManager.ProjectId;
+                changeSet.Name = changeSet.Name ?? state.TreeName;
+                syncManager.ClearMappings();
+                syncManager.ImportMappingsBulk(changeSet);
+                syncManager.BulkClearIsTeplate();
+                database.SyncVersionManager.Version++;
+
+                foreach (Project written in DataWriterCreator.Written)
+                {
+                    upload.Artifacts.AddRange(written.Artifacts);
+                    upload.Repositories.AddRange(written.Repositories);
+                    upload.Sources.AddRange(written.Sources);
+                    upload.People.AddRange(written.People);
+                }
+                DataWriterCreator.Written.Clear();
+                using (FileStream writer = File.Create(uploadFile))
+                    serializer.Serialize(writer, upload);
+
+                provider.CloseLog();
+                Finish(provider, true);
+                Console.WriteLine("Media fetched: " + FetchMedia(provider.MediaToDownload?.Values, database.MediaDirectory));
+                foreach (string hash in deletedOnline ?? new List<string>())
+                    Console.WriteLine("Deleted online: " + hash);
+                foreach (string hash in deletedInTree ?? new List<string>())
+                    Console.WriteLine("Deleted in the tree: " + hash);
+                Console.WriteLine("To upload:");
+                PrintProject(upload);
+                return 0;
+            }
+            finally
+            {
+                provider?.CloseLog();
                 storage.Close();
             }
         }

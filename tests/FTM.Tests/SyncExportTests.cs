@@ -25,7 +25,8 @@ namespace FTM.Tests
                 return (Project)new XmlSerializer(typeof(Project)).Deserialize(reader);
         }
 
-        private static void Change(TreeFile tree, System.Action<IFtmDatabaseNext> change)
+        /// <summary>Makes a change in the tree through the data layer, as the program would.</summary>
+        internal static void Change(TreeFile tree, System.Action<IFtmDatabaseNext> change)
         {
             IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(tree.Tree);
             storage.Open();

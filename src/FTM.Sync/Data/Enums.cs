@@ -51,6 +51,8 @@ namespace FTM.Sync.Data
     /// <summary>The kind of record a note belongs to.</summary>
     public enum NoteOwnerType
     {
+        /// <summary>Of a note that does not say (a project's notes need no owner type to be written).</summary>
+        None = 0,
         Person = 1,
         Fact = 2,
         Source = 3,

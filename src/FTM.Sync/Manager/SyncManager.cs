@@ -10,7 +10,10 @@ using DfCitation = FTM.Data.DF.Sync.DataObjects.Citation;
 using DfCitationReference = FTM.Data.DF.Sync.DataObjects.CitationReference;
 using DfMediaTag = FTM.Data.DF.Sync.DataObjects.MediaTag;
 using DfNote = FTM.Data.DF.Sync.DataObjects.Note;
+using DfPerson = FTM.Data.DF.Sync.DataObjects.Person;
 using DfRelationship = FTM.Data.DF.Sync.DataObjects.Relationship;
+using DfRepository = FTM.Data.DF.Sync.DataObjects.Repository;
+using DfSource = FTM.Data.DF.Sync.DataObjects.Source;
 
 namespace FTM.Sync.Manager
 {
@@ -64,8 +67,8 @@ namespace FTM.Sync.Manager
         }
 
         /// <summary>
-        /// Writes the mappings of every object of a downloaded project that has both a tree id and an online id, and the
-        /// state of the online tree; the state counts once BulkClearIsTeplate says the download is done.
+        /// Writes the mappings of every object of a downloaded project that has both a tree id and an online id and is not
+        /// deleted, and the state of the online tree; the state counts once BulkClearIsTeplate says the download is done.
         /// </summary>
         public void ImportMappingsBulk(Project project)
         {
@@ -81,20 +84,20 @@ namespace FTM.Sync.Manager
             foreach (Person person in project.People.Where(p => !p.SkipMapping && p.Operation != OperationType.Delete))
             {
                 Map("Person", person.Id, person.AmtId, person.Id, person.Id);
-                foreach (Fact fact in person.Facts.Where(f => !f.SkipMapping))
+                foreach (Fact fact in person.Facts.Where(f => !f.SkipMapping && f.Operation != OperationType.Delete))
                     Map("Fact", fact.ClientId, fact.AmtId, fact.Id, person.Id);
-                foreach (Relationship relationship in person.Relationships)
+                foreach (Relationship relationship in person.Relationships.Where(r => r.Operation != OperationType.Delete))
                     Map("Relationship", relationship.ClientId, relationship.AmtId, relationship.Id, person.Id);
-                foreach (Citation citation in person.Citations.Where(c => !c.SkipMapping))
+                foreach (Citation citation in person.Citations.Where(c => !c.SkipMapping && c.Operation != OperationType.Delete))
                 {
                     Map("Citation", citation.ClientId, citation.AmtId, citation.ClientId?.Split('_')[0], person.Id);
-                    foreach (CitationReference reference in citation.References.Where(r => !r.SkipMapping))
+                    foreach (CitationReference reference in citation.References.Where(r => !r.SkipMapping && r.Operation != OperationType.Delete))
                     {
                         string[] parts = reference.ClientId?.Split('_');
                         Map("CitationReference", reference.ClientId, reference.AmtId, parts?[0], person.Id, parts?.Length == 3 ? parts[2] : null);
                     }
                 }
-                foreach (Weblink weblink in person.Weblinks)
+                foreach (Weblink weblink in person.Weblinks.Where(w => w.Operation != OperationType.Delete))
                     Map("Weblink", weblink.ClientId, weblink.AmtId, weblink.Id, person.Id);
                 foreach (ArtifactReference reference in person.Artifacts.Where(a => !a.SkipMapping))
                 {
@@ -106,7 +109,7 @@ namespace FTM.Sync.Manager
                     foreach (CitationReference link in reference.CitationReferences)
                         Map("MediaCitationReference", link.ClientId, reference.AmtId, reference.ClientId, person.Id, link.CitationId);
                 }
-                if (person.Note != null && !person.Note.SkipMapping)
+                if (person.Note != null && !person.Note.SkipMapping && person.Note.Operation != OperationType.Delete)
                     Map(NoteKind(NoteOwnerType.Person, false), person.Note.Id, person.Note.AmtId, person.Note.Id, person.Id);
                 if (!string.IsNullOrEmpty(person.FamilySearch?.FamilySearchId))
                     Map("FamilySearch", person.Id, person.FamilySearch.FamilySearchId, person.Id, person.Id);
@@ -125,7 +128,7 @@ namespace FTM.Sync.Manager
 
         public void ClearMappings() => _db.Execute("DELETE FROM sync_map");
 
-        /// <summary>Puts the tree ids the mappings know into the objects of a project that came from online.</summary>
+        /// <summary>Puts the tree ids the mappings know into the objects of a project that came from online (of a relationship, its people's too).</summary>
         public void ReverseMappings(Project project)
         {
             foreach (Repository repository in project.Repositories)
@@ -140,7 +143,15 @@ namespace FTM.Sync.Manager
                 foreach (Fact fact in person.Facts)
                     Reverse("Fact", fact.AmtId, (ftmId, recordId) => { fact.ClientId = ftmId; fact.Id = recordId; });
                 foreach (Relationship relationship in person.Relationships)
-                    Reverse("Relationship", relationship.AmtId, (ftmId, recordId) => { relationship.ClientId = ftmId; relationship.Id = recordId; });
+                    Reverse("Relationship", relationship.AmtId, (ftmId, recordId) =>
+                    {
+                        var composite = new RelationshipComposite();
+                        composite.ParseFtmRelationship(ftmId);
+                        relationship.ClientId = ftmId;
+                        relationship.Id = recordId;
+                        relationship.Source = composite.Source;
+                        relationship.Target = composite.Target;
+                    });
                 foreach (Citation citation in person.Citations)
                 {
                     Reverse("Citation", citation.AmtId, (ftmId, recordId) => citation.ClientId = ftmId);
@@ -239,6 +250,13 @@ namespace FTM.Sync.Manager
         public List<Artifact> GetArtifacts() =>
             Rows("Artifact", "1", 1).Select(row => new Artifact { ClientId = row[2] as string, Id = row[2] as string, AmtId = row[3] as string }).ToList();
 
+        /// <summary>The repositories, sources and people as last synced that the tree still has.</summary>
+        public List<DfRepository> GetRepositories() => Kept("Repository", "Repository").Select(row => new DfRepository { AmtId = (string)row[0], FtmId = Convert.ToInt64(row[1]) }).ToList();
+
+        public List<DfSource> GetSources() => Kept("Source", "MasterSource").Select(row => new DfSource { AmtId = (string)row[0], FtmId = Convert.ToInt64(row[1]) }).ToList();
+
+        public List<DfPerson> GetPeople() => Kept("Person", "Person").Select(row => new DfPerson { AmtId = (string)row[0], FtmId = Convert.ToInt64(row[1]) }).ToList();
+
         /// <summary>The people's links to the media item as last synced, with their person, fact and citation links.</summary>
         public IEnumerable<ArtifactReference> GetArtifactReferences(string artifactAmtId) => MediaReferences("AmtID", artifactAmtId);
 
@@ -279,13 +297,13 @@ namespace FTM.Sync.Manager
         /// <summary>The mappings of a citation record: one for each person it was synced for.</summary>
         public List<DfCitation> GetCitations(int citationId) => Citations("RecordID", citationId);
 
-        public List<DfCitation> GetCitationsByPerson(int personId) => Citations("OwnerID", personId);
+        public List<DfCitation> GetCitationsByPerson(long personId) => Citations("OwnerID", personId);
 
         /// <summary>The links of the citation record to facts.</summary>
         public List<DfCitationReference> GetCitationReferences(int citationId) => CitationReferences(Rows("CitationReference", "RecordID", citationId));
 
         /// <summary>The links of the citation record to the person's facts.</summary>
-        public List<DfCitationReference> GetCitationReferences(long citationId, int personId) =>
+        public List<DfCitationReference> GetCitationReferences(long citationId, long personId) =>
             GetCitationReferences((int)citationId).Where(r => r.PersonId == personId).ToList();
 
         public DfCitationReference GetCitationReference(string amtId) => CitationReferences(Rows("CitationReference", "AmtID", amtId)).FirstOrDefault();
@@ -347,13 +365,17 @@ namespace FTM.Sync.Manager
         private List<object[]> Rows(string kind, string column, object value) =>
             _db.Rows($"SELECT * FROM sync_map WHERE Kind = @p0 AND {column} = @p1 ORDER BY ID", kind, value);
 
+        /// <summary>AmtID and RecordID of the mappings of a kind whose record the table still has.</summary>
+        private List<object[]> Kept(string kind, string table) =>
+            _db.Rows($"SELECT AmtID, RecordID FROM sync_map WHERE Kind = @p0 AND RecordID IN (SELECT ID FROM {table}) ORDER BY ID", kind);
+
         private object[] Find(string kind, string column, string value) => string.IsNullOrEmpty(value) ? null : Rows(kind, column, value).FirstOrDefault();
 
         private string AmtId(string kind, string ftmId) => Find(kind, "FtmID", ftmId)?[3] as string;
 
         private string FtmId(string kind, string amtId) => Find(kind, "AmtID", amtId)?[2] as string;
 
-        private List<DfCitation> Citations(string column, int id) => Rows("Citation", column, id).Select(row => new DfCitation
+        private List<DfCitation> Citations(string column, long id) => Rows("Citation", column, id).Select(row => new DfCitation
         {
             FtmID = row[2] as string,
             AmtID = row[3] as string,

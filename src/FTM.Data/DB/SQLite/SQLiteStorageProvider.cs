@@ -38,7 +38,7 @@ namespace FTM.Data.DB.SQLite
                 tables = tables.Concat(Schema.Journal);
             foreach (TableInfo table in tables)
             {
-                Execute($"CREATE TABLE {table.TableName} (ID INTEGER PRIMARY KEY, {string.Join(", ", table.Columns.Skip(1))})");
+                Execute($"CREATE TABLE {table.TableName} (ID INTEGER PRIMARY KEY AUTOINCREMENT, {string.Join(", ", table.Columns.Skip(1))})");
             }
             if (journal)
                 Execute("CREATE INDEX IX_Journal_VERSION_TBLNAME_ID ON Journal (Version, TableName, RowID)");

@@ -30,6 +30,25 @@ namespace FTM.Data.DF.Sync.DataObjects
         public string FtmID { get; set; }
     }
 
+    /// <summary>A synced person, repository or source: its online id and its record's ID.</summary>
+    public class Person
+    {
+        public string AmtId { get; set; }
+        public long FtmId { get; set; }
+    }
+
+    public class Repository
+    {
+        public string AmtId { get; set; }
+        public long FtmId { get; set; }
+    }
+
+    public class Source
+    {
+        public string AmtId { get; set; }
+        public long FtmId { get; set; }
+    }
+
     /// <summary>A synced relationship: OwnerID is its record's ID.</summary>
     public class Relationship
     {

@@ -624,7 +624,7 @@ namespace FTM.Data.NextDB.Managers
 
         private string Text(string name) => Get(name) as string ?? string.Empty;
 
-        private void Set(string name, object value)
+        internal void Set(string name, object value)
         {
             _db.Execute("DELETE FROM Setting WHERE Name = @p0", name);
             _db.Execute("INSERT INTO Setting (Name, Value) VALUES (@p0, @p1)", name, value);
@@ -641,7 +641,11 @@ namespace FTM.Data.NextDB.Managers
             _db = db;
         }
 
-        public long Version => Convert.ToInt64(_db.Scalar("SELECT Value FROM Setting WHERE Name = 'SyncVersion'") ?? 0L);
+        public long Version
+        {
+            get => Convert.ToInt64(_db.Scalar("SELECT Value FROM Setting WHERE Name = 'SyncVersion'") ?? 0L);
+            set => _db.DbSettingsManager.Set("SyncVersion", value);
+        }
 
         /// <summary>The version written instead of Version while it is set (a sync import writes what came from online as old).</summary>
         public long? CustomVersion { get; set; }

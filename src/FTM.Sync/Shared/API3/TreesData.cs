@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using FTM.Sync.Data;
 using Sync.ATM3.JSON;
@@ -16,6 +17,9 @@ namespace FTM.Sync.Shared.API3
     {
         public static IProvideData Create(API3DownloadTreeResponse response) => new ProvidedData(response.Tree, response.Version);
 
+        /// <summary>The data of a project the program made (source: where it comes from, empty for the program itself).</summary>
+        public static IProvideData Create(Project project, string source) => new ProvidedData(project, project.Version);
+
         private class ProvidedData : IProvideData
         {
             public ProvidedData(Project project, int version)
@@ -26,6 +30,27 @@ namespace FTM.Sync.Shared.API3
 
             public Project Project { get; }
             public int Version { get; }
+        }
+    }
+
+    public interface ITreesDataWriter
+    {
+        void WriteData(IProvideData data);
+    }
+
+    public static class DataWriterCreator
+    {
+        /// <summary>
+        /// What was written for the online tree's database (FenberaDB) and not yet sent: the projects, in order. The
+        /// program sends them with the upload project.
+        /// </summary>
+        public static List<Project> Written { get; } = new List<Project>();
+
+        public static ITreesDataWriter Create(SchemaType schema) => new OnlineTreeWriter();
+
+        private class OnlineTreeWriter : ITreesDataWriter
+        {
+            public void WriteData(IProvideData data) => Written.Add(data.Project);
         }
     }
 
