@@ -31,7 +31,8 @@ namespace FTM
             "       ftm sync-download <tree.ftm> <download.json>\n" +
             "       ftm sync-export <tree.ftm> <project.xml>\n" +
             "       ftm sync <tree.ftm> <changes.xml> <upload.xml>\n" +
-            "       ftm source-image <tree.ftm> <pid> [<pid>...]";
+            "       ftm source-image <tree.ftm> <pid> [<pid>...]\n" +
+            "       ftm fs-import <tree.ftm> <project.xml>";
 
         /// <summary>The files of other programs, and of FTW before version 16, read through ImportHelper.</summary>
         private static readonly string[] OtherProgramsFiles = { ".fbk", ".leg", ".fdb", ".tmg", ".pjc", ".paf", ".uds" };
@@ -56,6 +57,8 @@ namespace FTM
                     return SyncExport(args[1], args[2]);
                 if (args.Length == 4 && args[0] == "sync")
                     return Sync(args[1], args[2], args[3]);
+                if (args.Length == 3 && args[0] == "fs-import")
+                    return FsImport(args[1], args[2]);
                 if (args.Length >= 3 && args[0] == "source-image")
                     return SourceImage(args[1], args.Skip(2).ToList());
                 Console.Error.WriteLine(Usage);
@@ -347,17 +350,44 @@ namespace FTM
             if (File.Exists(treeFile))
                 throw new IOException("The tree exists already: " + treeFile);
             var response = JsonConvert.DeserializeObject<global::Sync.ATM3.JSON.API3DownloadTreeResponse>(File.ReadAllText(downloadFile));
+            var provider = (VeldaniaSyncImportProvider)ImportSyncedTree(treeFile, syncManager =>
+                new VeldaniaSyncImportProvider(syncManager, Guid.NewGuid(), response, treeFile, new TreesDataReader(), new FTM.Services.LocatorService()), out bool success);
+            if (!success)
+                return Finish(provider, false);
+            int fetched = FetchMedia(provider.MediaToDownload?.Values, FileUtils.TreeMediaDirectory(treeFile));
+            Finish(provider, true);
+            Console.WriteLine("Hints: " + (provider.Hints?.Count ?? 0));
+            Console.WriteLine("Media fetched: " + fetched);
+            return 0;
+        }
+
+        /// <summary>Makes a new tree of a FamilySearch sync project, as a download does.</summary>
+        public static int FsImport(string treeFile, string projectFile)
+        {
+            if (File.Exists(treeFile))
+                throw new IOException("The tree exists already: " + treeFile);
+            Project project = ReadProject(projectFile, "The project");
+            ImportProvider provider = ImportSyncedTree(treeFile, syncManager => new FSSyncImportProvider(syncManager, Guid.NewGuid(), project, treeFile), out bool success);
+            return Finish(provider, success);
+        }
+
+        /// <summary>
+        /// Runs the sync provider made for the new tree's sync state into a new tree built in memory, and writes the tree
+        /// to the file with the provider's home person; a failed import leaves no tree.
+        /// </summary>
+        private static ImportProvider ImportSyncedTree(string treeFile, Func<SyncManager, ImportProvider> createProvider, out bool success)
+        {
             IFtmFileDatabase storage = DbProviderFactory.Default.CreateStorageProvider(":memory:");
             storage.Create(false, true, true, false, true);
-            bool success = false;
-            VeldaniaSyncImportProvider provider = null;
+            success = false;
+            ImportProvider provider = null;
             try
             {
                 IFtmDatabaseNext database = DbProviderFactory.Default.CreateDataProvider(storage, true);
                 database.MediaDirectory = FileUtils.TreeMediaDirectory(treeFile);
                 var syncManager = new SyncManager(database);
-                provider = new VeldaniaSyncImportProvider(syncManager, Guid.NewGuid(), response, treeFile, new TreesDataReader(), new FTM.Services.LocatorService())
-                    { DatabaseFilename = treeFile };
+                provider = createProvider(syncManager);
+                provider.DatabaseFilename = treeFile;
                 provider.ImportHasBeenCompleted += imported =>
                 {
                     if (imported && provider.HomePersonId > 0)
@@ -366,7 +396,7 @@ namespace FTM
                 success = provider.InitImport(ImportMode.New, database, new DataManager(database), Path.ChangeExtension(treeFile, ".import.log"))
                           && provider.DoImport();
                 if (!success && syncManager.Error != null)
-                    Console.Error.WriteLine(syncManager.Error);
+                    Console.Error.WriteLine(syncManager.Error.Message);
                 if (success)
                     success = new MemoryToDisk().CopyDataFromMemoryToFile(storage, treeFile);
             }
@@ -377,13 +407,21 @@ namespace FTM
                 if (!success)
                     File.Delete(treeFile);
             }
-            if (!success)
-                return Finish(provider, false);
-            int fetched = FetchMedia(provider.MediaToDownload?.Values, FileUtils.TreeMediaDirectory(treeFile));
-            Finish(provider, true);
-            Console.WriteLine("Hints: " + (provider.Hints?.Count ?? 0));
-            Console.WriteLine("Media fetched: " + fetched);
-            return 0;
+            return provider;
+        }
+
+        /// <summary>Reads a project file; one that cannot be read fails with what is wrong in it.</summary>
+        private static Project ReadProject(string projectFile, string what)
+        {
+            try
+            {
+                using (FileStream reader = File.OpenRead(projectFile))
+                    return (Project)new XmlSerializer(typeof(Project)).Deserialize(reader);
+            }
+            catch (InvalidOperationException e)
+            {
+                throw new InvalidDataException($"{what} cannot be read: {projectFile}: {e.Message} {e.InnerException?.Message}");
+            }
         }
 
         /// <summary>
@@ -423,17 +461,7 @@ namespace FTM
         /// </summary>
         public static int Sync(string treeFile, string changesFile, string uploadFile)
         {
-            var serializer = new XmlSerializer(typeof(Project));
-            Project changeSet;
-            try
-            {
-                using (FileStream reader = File.OpenRead(changesFile))
-                    changeSet = (Project)serializer.Deserialize(reader);
-            }
-            catch (InvalidOperationException e)
-            {
-                throw new InvalidDataException($"The change set cannot be read: {changesFile}: {e.Message} {e.InnerException?.Message}");
-            }
+            Project changeSet = ReadProject(changesFile, "The change set");
             IFtmFileDatabase storage = OpenTree(treeFile);
             VeldaniaSyncImportProvider provider = null;
             try
@@ -461,7 +489,7 @@ namespace FTM
                 if (!provider.InitImport(ImportMode.Merge, database, dataManager, Path.ChangeExtension(treeFile, ".import.log")) || !provider.DoImport())
                 {
                     if (syncManager.Error != null)
-                        Console.Error.WriteLine(syncManager.Error);
+                        Console.Error.WriteLine(syncManager.Error.Message);
                     return Finish(provider, false);
                 }
                 new VeldaniaSyncValidateIds(changeSet, syncManager, database).RunValidateIds();
@@ -483,7 +511,7 @@ namespace FTM
                 }
                 DataWriterCreator.Written.Clear();
                 using (FileStream writer = File.Create(uploadFile))
-                    serializer.Serialize(writer, upload);
+                    new XmlSerializer(typeof(Project)).Serialize(writer, upload);
 
                 provider.CloseLog();
                 Finish(provider, true);

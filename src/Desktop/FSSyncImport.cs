@@ -10,12 +10,14 @@ using FTM.Data.DB;
 using FTM.Data.DF.Utils;
 using FTM.Export;
 using FTM.Shared;
-using FTM.Shared.Utils;
+using static FTM.Shared.Utils;
 using FTM.Sync.Data;
 using FTM.Sync.Manager;
 using FTM.Sync.Shared;
 using TaldaTor.Shared;
 using TaldaTor.Shared.Interfaces;
+using MyFamily.Shared;
+using MyFamily.Shared.Interfaces;
 using SharedFTMSecure;
 using Citation = FTM.Sync.Data.Citation;
 using Date = TaldaTor.Shared.Date;
@@ -28,7 +30,7 @@ using PersonName = TaldaTor.Shared.PersonName;
 using Project = FTM.Sync.Data.Project;
 using Relationship = FTM.Sync.Data.Relationship;
 using Repository = FTM.Sync.Data.Repository;
-using Sex = TaldaTor.Shared.Interfaces.Sex;
+using Sex = MyFamily.Shared.Interfaces.Sex;
 using Source = FTM.Sync.Data.Source;
 using SyncCitation = FTM.Data.DF.Sync.DataObjects.Citation;
 using SyncRelationship = FTM.Data.DF.Sync.DataObjects.Relationship;
@@ -787,7 +789,7 @@ namespace FTM.Import
                                 }
 
                                 linkedDbSource.IncludeComment = true;
-                                linkedDbSource.PageNumber = pCite.Text;
+                                linkedDbSource.PageNumber = pCite.Page;
                                 
                                 string noteValue = pCite.Note?.Value;
                                 if (!string.IsNullOrEmpty(noteValue))
@@ -3068,7 +3070,7 @@ namespace FTM.Import
                             bool isPreferredParent = false;
                             int nature = (int)SyncTransforms.Default.GetFtmRelationshipNature(childRelationship.Nature);
                             int parentId;
-                            if (int.TryParse(childRelationship.Source, out parentId) && parentId > 0)
+                            if (int.TryParse(childRelationship.Role == Role.Child ? childRelationship.Source : childRelationship.Target, out parentId) && parentId > 0)
                             {
                                 if (rel.Person1ID == parentId && dbChildRelationship.Nature1 != nature)
                                 {
@@ -3477,6 +3479,8 @@ namespace FTM.Import
                         }
 
                         string label = GetFactTypeLabelFromCustomEventType(pFact.Type);
+                        if (factTypeLabel != pFact.Type)
+                            label = string.Format("{0} ({1})", label, hasSpouse ? "M" : "I");
                         var factType = DataService.FactTypes.Find(a => a.Label == label) ?? DataService.FactTypes.Create(factClass, label);
                         dbFactType = FtmDatabase.DbFactTypeManager.Get((int)factType.ID);
 

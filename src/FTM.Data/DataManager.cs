@@ -21,6 +21,8 @@ namespace FTM.Data
 
         public IFacts Facts => NextDB.DbFactManager;
 
+        public IFactTypes FactTypes => NextDB.DbFactTypeManager;
+
         public int HomePerson => NextDB.DbSettingsManager.HomePerson;
 
         public string FileName => NextDB.FileName;

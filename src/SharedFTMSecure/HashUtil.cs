@@ -8,6 +8,7 @@ namespace SharedFTMSecure
     {
         Raw,
         Unicode = Raw,
+        Default = Raw,
         Netstandard20,
     }
 
@@ -16,6 +17,7 @@ namespace SharedFTMSecure
         public enum HashType
         {
             MD5,
+            Default = MD5,
         }
 
         /// <summary>The SHA-256 hash of the text, as hex digits.</summary>

@@ -28,6 +28,11 @@ namespace FTM.Data.CommandDescription
         MergeSimilarRelsAndFacts = 0x20000,
         MergeSimilarReferencedItems = 0x40000,
         SuppressFactReferences = 0x80000,
+        // hints for the queries of a large import (a sync download)
+        IgnoreAncestorKeysInCustomKeys = 0x100000,
+        NoKeyCheck = 0x200000,
+        IndexOrderOLDCompatability = 0x400000,
+        VeryLargeResultHint = 0x800000,
     }
 
     /// <summary>Sets the behaviours for the code run on this thread until the scope is disposed.</summary>

@@ -52,6 +52,15 @@ namespace MyFamily.Shared.Interfaces
         /// <summary>The tree's file.</summary>
         string FileName { get; }
         IPeople People { get; }
+        IFactTypes FactTypes { get; }
+    }
+
+    /// <summary>The fact types of a tree.</summary>
+    public interface IFactTypes
+    {
+        IFactType Find(System.Func<IFactType, bool> match);
+        /// <summary>A new custom fact type of the class, shown by the label.</summary>
+        IFactType Create(TaldaTor.Shared.Interfaces.FactTypeInfo factClass, string label);
     }
 
     /// <summary>The people of a tree.</summary>

@@ -171,7 +171,7 @@ namespace FTM.Data.NextDB.Managers
         /// The owner's preferred fact of the type: with reuseExisting the one it has already (as a person
         /// named in a family before its own record has), else a new fact made the preferred one.
         /// </summary>
-        public IDbFact CreateFactPreferred(IDbDataObject owner, int factTypeId, bool reuseExisting)
+        public IDbFact CreateFactPreferred(IDbDataObject owner, int factTypeId, bool reuseExisting = false)
         {
             IDbFact fact = reuseExisting
                 ? Where("LinkID = @p0 AND LinkTableID = @p1 AND FactTypeID = @p2 AND Preferred = 1", LinkId(owner), LinkTableId(owner), factTypeId).FirstOrDefault()
@@ -200,7 +200,7 @@ namespace FTM.Data.NextDB.Managers
         }
     }
 
-    public class DbFactTypeManager : DbObjectManager<IDbFactType>
+    public class DbFactTypeManager : DbObjectManager<IDbFactType>, IFactTypes
     {
         public DbFactTypeManager(FtmDatabaseNext db) : base(db, Schema.FactType) { }
 
@@ -211,6 +211,17 @@ namespace FTM.Data.NextDB.Managers
         {
             int id = Math.Max(1000, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
             return Create(id, null, null, null, null, 0);
+        }
+
+        public IFactType Find(Func<IFactType, bool> match) => GetAll().Cast<IFactType>().FirstOrDefault(match);
+
+        public IFactType Create(FactTypeInfo factClass, string label)
+        {
+            IDbFactType type = CreateFactType();
+            type.Name = label;
+            type.FactClass = (int)factClass;
+            type.Save();
+            return (IFactType)type;
         }
     }
 
