@@ -81,6 +81,27 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void GedcomCopiedThroughTheLibraryExportImportsAsTheOriginal()
+        {
+            using (var tree = new TreeFile())
+            using (var original = new TreeFile())
+            {
+                string paf = Path.Combine(original.Folder, "family.paf"), copy = Path.Combine(tree.Folder, "copy.ged");
+                System.IO.File.Copy(Path.Combine("Data", "family.ged"), paf);
+                System.IO.File.Copy(Path.Combine("Data", "photo.jpg"), Path.Combine(tree.Folder, "photo.jpg"));
+                Assert.Equal(0, GedcomCopy.Program.Main(new[] { paf, copy }));
+
+                Assert.Equal(0, tree.Import(copy));
+                Assert.Equal(0, original.Import(paf));
+
+                Assert.DoesNotContain("error", System.IO.File.ReadAllText(tree.Log));
+                foreach (string sql in new[] { "SELECT LinkID, LinkTableID, FactTypeID, Text, Date FROM Fact ORDER BY LinkTableID, LinkID, FactTypeID",
+                    "SELECT Person1ID, Person2ID FROM Relationship", "SELECT PersonID, RelationshipID, Nature1, Nature2 FROM ChildRelationship" })
+                    Assert.Equal(original.Rows(sql), tree.Rows(sql));
+            }
+        }
+
+        [Fact]
         public void FileTheHelperCannotReadFailsTheImportAndLeavesNoTree()
         {
             using (var tree = new TreeFile())

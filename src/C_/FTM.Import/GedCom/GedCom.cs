@@ -90,7 +90,7 @@ namespace ImExGEDOld
 			int WriteBytes([In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex=1)] byte[] data, int bytes);
 		}
 		
-		[Guid("B15363D0-7181-4d94-ACDD-D9B14BA9CA3F"),
+		[ComImport, Guid("B15363D0-7181-4d94-ACDD-D9B14BA9CA3F"),
 		InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 		private interface IExportGedComInterOp
 		{
