@@ -438,11 +438,7 @@ namespace FTM
                 var syncManager = new SyncManager(database);
                 FileUtils.FtmProjectId = database.DbSettingsManager.ProjectId ?? string.Empty;
                 var generator = new FTM.Export.VeldaniaSyncExportGenerator { SyncManager = syncManager };
-                var problems = new System.Collections.Generic.List<FileProblem>();
-                if (generator.InitExport(dataManager, Path.GetFullPath(projectFile), false))
-                    generator.CheckMediaForExport(ref problems);
-                foreach (FileProblem problem in problems)
-                    Console.WriteLine($"Media problem: {problem.Path}: {problem.Exception.Message}");
+                CheckMedia(generator, dataManager, projectFile);
                 File.Copy(generator.GenerateDataFile(dataManager, syncManager), projectFile, true);
                 PrintProject(generator.Project);
                 foreach (FTM.Sync.Composite.MediaUploadInfo upload in generator.MediaToUpload?.Values ?? Enumerable.Empty<FTM.Sync.Composite.MediaUploadInfo>())
@@ -476,11 +472,7 @@ namespace FTM
 
                 List<string> deletedOnline = new VeldaniaSyncDetectAMTDeletes(changeSet, syncManager, database).GetDeletesList();
                 var generator = new VeldaniaSyncExportGenerator { SyncManager = syncManager, ProjectFromAmt = changeSet, DeletedAmtList = deletedOnline };
-                var problems = new List<FileProblem>();
-                if (generator.InitExport(dataManager, Path.GetFullPath(uploadFile), false))
-                    generator.CheckMediaForExport(ref problems);
-                foreach (FileProblem problem in problems)
-                    Console.WriteLine($"Media problem: {problem.Path}: {problem.Exception.Message}");
+                CheckMedia(generator, dataManager, uploadFile);
                 Project upload = generator.GenerateProject(dataManager, syncManager);
 
                 List<string> deletedInTree = new VeldaniaSyncDetectAMTDeletes(upload, syncManager, database).GetDeletesList();
@@ -552,6 +544,16 @@ namespace FTM
             {
                 storage.Close();
             }
+        }
+
+        /// <summary>Runs the export's media pre-check for the project file and prints each media file that cannot be uploaded.</summary>
+        private static void CheckMedia(VeldaniaSyncExportGenerator generator, DataManager dataManager, string projectFile)
+        {
+            var problems = new List<FileProblem>();
+            if (generator.InitExport(dataManager, Path.GetFullPath(projectFile), false))
+                generator.CheckMediaForExport(ref problems);
+            foreach (FileProblem problem in problems)
+                Console.WriteLine($"Media problem: {problem.Path}: {problem.Exception.Message}");
         }
 
         /// <summary>Prints how many objects of each kind a sync project holds.</summary>

@@ -77,7 +77,7 @@ static char *copy(const char *s, size_t n)
 /* ---- GEDCOM lines ---- */
 
 typedef struct Line Line;
-struct Line { char *xref, *tag, *value; Line **children; int count; };
+struct Line { char *xref, *tag, *value; Line **children; int count; int id; };
 
 static void add(Line *parent, Line *child)
 {
@@ -205,18 +205,13 @@ static Line *record(const char *xref)
     return NULL;
 }
 
-/* people, then sources, then repositories are numbered from 1 in the order of the file */
+/* the number import gave the person, source or repository (of several with the xref, the last numbered) */
 static int id(const char *xref)
 {
-    static const char *const kinds[] = {"INDI", "SOUR", "REPO"};
-    int count = 0, found = 0;
-    for (int k = 0; k < 3; k++)
-        for (int i = 0; i < file->count; i++)
-            if (!strcmp(file->children[i]->tag, kinds[k])) {
-                count++;
-                if (xref && file->children[i]->xref && !strcmp(file->children[i]->xref, xref))
-                    found = count;
-            }
+    int found = 0;
+    for (int i = 0; xref && i < file->count; i++)
+        if (file->children[i]->id > found && file->children[i]->xref && !strcmp(file->children[i]->xref, xref))
+            found = file->children[i]->id;
     return found;
 }
 
@@ -393,6 +388,13 @@ static int import(char *text, Sink *sink)
     file = read_gedcom(text);
     if (!file)
         return Fatal;
+    /* people, then sources, then repositories are numbered from 1 in the order of the file */
+    static const char *const kinds[] = {"INDI", "SOUR", "REPO"};
+    int count = 0;
+    for (int k = 0; k < 3; k++)
+        for (int i = 0; i < file->count; i++)
+            if (!strcmp(file->children[i]->tag, kinds[k]))
+                file->children[i]->id = ++count;
     Buf b = {0};
     int status = Success;
     const char *const data[] = {"REPO", "SOUR"};
