@@ -754,6 +754,7 @@ namespace FTM.Import
 
                                         citeSource.Save();
                                         repoId = citeSource.ID;
+                                        _masterSourceLookup.Add(pCite.SourceId, repoId);
                                     }
                                 }
                                 linkedDbSource.MasterSourceID = repoId;
@@ -1171,7 +1172,7 @@ namespace FTM.Import
                                                 {
                                                     foreach (IDbRelationship crel in relations)
                                                     {
-                                                        if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == dbPerson.ID || crel.Person2ID == 0)))
+                                                        if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == dbPerson.ID || crel.Person2ID == dbPerson.ID)))
                                                         {
                                                             relFirstPerson = crel;
                                                         }
@@ -1188,7 +1189,7 @@ namespace FTM.Import
                                                     {
                                                         foreach (IDbRelationship crel in relations)
                                                         {
-                                                            if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == dbPerson.ID || crel.Person2ID == 0)))
+                                                            if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == parent.ID || crel.Person2ID == parent.ID)))
                                                             {
                                                                 relSecondPerson = crel;
                                                             }
@@ -2650,6 +2651,8 @@ namespace FTM.Import
                         {
                             IDbPerson dbPerson1 = FtmDatabase.DbPersonManager.Get(person1Id);
                             IDbPerson dbPerson2 = FtmDatabase.DbPersonManager.Get(person2Id);
+                            if (dbPerson1 == null || dbPerson2 == null)
+                                continue;
                             IDbRelationship dbRelationship = null;
                             bool found = false;
                             foreach (IDbRelationship rel in dbPerson1.Relationships)

@@ -121,7 +121,7 @@ namespace FTM.Export
                 project.Artifacts.Add(t);
 
                 //Import into Person object according to the link objects
-                foreach (var dbLinkedObject in linkedObjs)
+                foreach (var dbLinkedObject in linkedObjs ?? new List<IDbMediaLink>())
                 {
                     if (dbLinkedObject.TableId == NextDbPersonMetaData.Table.LinkTableID)
                     {

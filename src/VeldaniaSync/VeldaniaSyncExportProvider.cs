@@ -306,6 +306,10 @@ namespace FTM.Export
                                     Person _currentSyncPersonFromAmt = null;
                                     Dictionary<Guid, ArtifactReference> _currentArtifactReferences = null;
                                     var p = WritePerson(_dataManager.NextDB, person, false, _currentPerson, _currentSyncPerson, _currentSyncPersonFromAmt, _currentArtifactReferences);
+                                    if (p != null)
+                                    {
+                                        people.Add(p);
+                                    }
                                 }
                             }
                         }

@@ -93,6 +93,21 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void CitationsOfASourceTheProjectLacksShareOneNewSource()
+        {
+            using (var tree = new TreeFile())
+            {
+                Project project = FamilyProject();
+                foreach (string id in new[] { "KWC-2", "KWC-3" })
+                    Get(project, id).Citations.Add(new Citation { AmtId = "c-" + id, Operation = OperationType.Create, SourceId = "s9", Page = "p. 1" });
+
+                Assert.Equal(0, FsImport(tree, project));
+
+                Assert.Equal(new[] { "2 s9", "2 s9" }, tree.Rows("SELECT m.ID || ' ' || m.Title FROM Source s JOIN MasterSource m ON m.ID = s.MasterSourceID WHERE s.PageNumber = 'p. 1'"));
+            }
+        }
+
+        [Fact]
         public void ProjectThatCannotBeReadOrATreeThatExistsMakesNoTree()
         {
             using (var tree = new TreeFile())

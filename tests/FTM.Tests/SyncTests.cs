@@ -93,6 +93,27 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void ChildrenOfACoupleDeletedOnlineGoToTheOneParentFamiliesTheParentsHave()
+        {
+            using (TreeFile tree = SyncedTree())
+            {
+                // John and Mary each stand second in a family of one parent
+                SyncExportTests.Change(tree, db =>
+                {
+                    db.DbRelationshipManager.CreateRelationship(null, db.DbPersonManager.Get(1));
+                    db.DbRelationshipManager.CreateRelationship(null, db.DbPersonManager.Get(2));
+                });
+                Project changeSet = OnlineTree(tree);
+                Get(changeSet, "p1").Relationships.Single(r => r.AmtId == "p1_p2_1").Operation = OperationType.Delete;
+
+                Sync(tree, changeSet, out _);
+
+                Assert.Equal(new[] { "2|4|5", "3|0|1", "4|0|2" }, tree.Rows("SELECT ID, Person1ID, Person2ID FROM Relationship ORDER BY ID"));
+                Assert.Equal(new[] { "3|3", "3|4" }, tree.Rows("SELECT PersonID, RelationshipID FROM ChildRelationship WHERE PersonID = 3 ORDER BY RelationshipID"));
+            }
+        }
+
+        [Fact]
         public void ChangeSetThatCannotBeReadLeavesTheTreeAsItWas()
         {
             using (TreeFile tree = SyncedTree())

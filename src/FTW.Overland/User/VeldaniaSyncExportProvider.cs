@@ -340,7 +340,7 @@ namespace FTM.Export
                 }
                 else if (ownerType == OwnerType.Source || ownerType == OwnerType.Fact)//new artifactref - we add a new citation reference to citation or a new factreference to fact
                 {
-                    if (!_syncManager.ExistsMediaReferenceMapping(syncObject.AmtId, ftmClientId, dbMediaLink.LinkedDataObject.ID, (int)ownerType))
+                    if (!_syncManager.ExistsMediaReferenceMapping(syncObject?.AmtId ?? _syncableMedia[dbMediaLink.MediaFileID], ftmClientId, dbMediaLink.LinkedDataObject.ID, (int)ownerType))
                         operation = OperationType.Insert;
                 }
                 return operation;

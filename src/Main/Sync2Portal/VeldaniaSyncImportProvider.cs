@@ -129,7 +129,7 @@ namespace FTM.Import
 
                                 IDbMediaFile dbMediaFile = FtmDatabase.DbMediaFileManager.Get(mediaId);
 
-                                if (FtmDatabase.DbMediaLinkManager.GetMediaLink(dbMediaFile.ID, dbPerson) == null)
+                                if (dbMediaFile != null && FtmDatabase.DbMediaLinkManager.GetMediaLink(dbMediaFile.ID, dbPerson) == null)
                                 {
                                     dbPerson.AddMediaFile(dbMediaFile);
                                 }

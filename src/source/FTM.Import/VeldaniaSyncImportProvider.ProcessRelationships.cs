@@ -427,6 +427,8 @@ namespace FTM.Import
                         {
                             dbSelf = FtmDatabase.DbPersonManager.Get(source);
                             dbSpouse = FtmDatabase.DbPersonManager.Get(target);
+                            if (dbSelf == null || dbSpouse == null)
+                                continue;
                             IDbRelationship nullRel = null;
                             bool foundRelationship = false;
                             foreach (IDbRelationship dbR in dbSelf.Relationships)

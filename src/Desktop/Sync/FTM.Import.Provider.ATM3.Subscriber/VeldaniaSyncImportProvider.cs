@@ -71,7 +71,7 @@ namespace FTM.Import
 																if (rel.Person1ID == 0 || rel.Person2ID == 0)
 																{
 																	// Spouse is first in relationship and person 2 is 0, or spouse is second in relationship and person1 is 0
-																	if (rel.Person1ID == dbPerson.ID || rel.Person2ID == 0)
+																	if ((rel.Person1ID == dbPerson.ID && rel.Person2ID == 0) || (rel.Person2ID == dbPerson.ID && rel.Person1ID == 0))
 																	{
 																		parent = rel;
 																	}
@@ -100,7 +100,7 @@ namespace FTM.Import
 																	if (rel.Person1ID == 0 || rel.Person2ID == 0)
 																	{
 																		// Spouse is first in relationship and person 2 is 0, or spouse is second in relationship and person1 is 0
-																		if (rel.Person1ID == dbPerson.ID || rel.Person2ID == 0)
+																		if ((rel.Person1ID == dbPerson2.ID && rel.Person2ID == 0) || (rel.Person2ID == dbPerson2.ID && rel.Person1ID == 0))
 																		{
 																			parent2 = rel;
 																		}

@@ -233,6 +233,17 @@ namespace FTM.Data.NextDB.Managers
         public IDbRelationship CreateRelationship(IDbPerson person1, IDbPerson person2) =>
             Create(null, LinkId(person1), LinkId(person2), (int)RelationshipNature.Meeting, 0, 0, 0, 0);
 
+        /// <summary>Removes the relationship with its facts, notes, media links and child links.</summary>
+        public new void RemoveObject(IDbRelationship relationship)
+        {
+            foreach (IDbFact fact in relationship.Facts)
+                Db.DbFactManager.RemoveObject(fact);
+            RemoveLinked(relationship);
+            foreach (IDbChildRelationship childRelationship in relationship.ChildRelationships)
+                Db.DbChildRelationshipManager.RemoveObject(childRelationship);
+            base.RemoveObject(relationship);
+        }
+
         /// <summary>The couple relationships the person is one of.</summary>
         public IList<IDbRelationship> GetRelationships(IDbPerson person) => Where("Person1ID = @p0 OR Person2ID = @p0", person.ID);
 

@@ -47,6 +47,7 @@ namespace FTM.Export
                         if (_changedPeopleIds.ContainsKey(itemId))
                         {
                             SyncLog.AddLogEntry($"!Changed people list generation problem - DataChangeEntry with ID-{itemId} has already been added. File name : [{_dataManager.NextDB.FileName}]");
+                            continue;
                         }
                         _changedPeopleIds.Add(itemId, personChange.Operation);
                         _listPersons.Add(itemId);

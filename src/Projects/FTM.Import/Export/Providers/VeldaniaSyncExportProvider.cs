@@ -57,6 +57,8 @@ namespace FTM.Export
                     }
                     catch (Exception)
                     {
+                        // a fact left out would be taken for deleted and deleted online
+                        throw;
                     }
                     if (sFact != null)
                     {
