@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using FTM.Data.DB;
 using MyFamily.Shared;
 using TaldaTor.Shared;
@@ -39,7 +40,7 @@ namespace FTM.Import
 
 				if (mapLine.Lines[i].Tag == "LATI")
 				{
-					float.TryParse(mapLine.Lines[i].Text.Substring(1), out lati);
+					float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out lati);
 					if (mapLine.Lines[i].Text[0] == 'S') 
 					{
 						lati *= -1;
@@ -47,7 +48,7 @@ namespace FTM.Import
 				}
 				else if (mapLine.Lines[i].Tag == "LONG")
 				{
-					float.TryParse(mapLine.Lines[i].Text.Substring(1), out longi);
+					float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out longi);
 					if (mapLine.Lines[i].Text[0] == 'W')
 					{
 						longi *= -1;

@@ -156,7 +156,10 @@ namespace FTM.Import
                     return true;
                 case "NOTE":
                     if (!_isCitation)
-                        _master.Comments = line.HasXRef && provider._noteTexts.TryGetValue(line.XRef, out string note) ? note : line.Text;
+                    {
+                        string noteText = line.HasXRef && provider._noteTexts.TryGetValue(line.XRef, out string note) ? note : line.Text;
+                        _master.Comments = string.IsNullOrEmpty(_master.Comments) ? noteText : _master.Comments + "\r\n" + noteText;
+                    }
                     else
                     {
                         _note = line.Text;

@@ -478,15 +478,15 @@ namespace FTM.Import
         /// </summary>
         /// <param name="factType">The fact type to look up.</param>
         /// <returns>True if found a matching custom fact type in the database, false otherwise.</returns>
-        public bool GetCustomFactType(ImportFactType factType)
+        public bool GetCustomFactType(ref ImportFactType factType)
         {
             // check for bad data
             if (factType == null || !FindCustomFactType(factType)) return false;
-            DoGetCustomFactType(factType);
+            DoGetCustomFactType(ref factType);
             return true;
         }
 
-        internal void DoGetCustomFactType(ImportFactType type) => type = new ImportFactType(FtmDatabase.DbFactTypeManager.Get(type.FactTypeId));
+        internal void DoGetCustomFactType(ref ImportFactType type) => type = new ImportFactType(FtmDatabase.DbFactTypeManager.Get(type.FactTypeId));
 
         #endregion
 

@@ -229,12 +229,14 @@ namespace FTM.Import
                     if (line.HasXRef)
                         return true;
 
-                    bPreferred = IsPreferred((int)FactTypeID.PersonNameAlias);
+                    // of a GEDCOM 5.5 file an alias is one more name (see GedcomName)
+                    bPreferred = IsPreferred(provider.IsGedcomVer55x ? (int)FactTypeID.PersonName : (int)FactTypeID.PersonNameAlias);
                     GedcomName gedNameAlias = new GedcomName(line, _provider, ind, bPreferred);
                     if (bPreferred)
                         ind.SetFactPreferred(gedNameAlias.NameFact);
 
                     gedNameAlias.NameFact.Private = line.HasPrivacy;
+                    gedNameAlias.NameFact.Save();
                     break;
 
                 // Notes.

@@ -377,6 +377,9 @@ namespace FTM.Import
 
         public GedcomLine FindSubTag(string tag)
         {
+            if (NumLines == 0)
+                return null;
+
             foreach (GedcomLine line in Lines)
             {
                 if (line.Tag == tag)

@@ -134,6 +134,7 @@ namespace FTM.Import
                     {
                         var nickname = provider.DbWrapper.CreatePreferredFact(person, (FactTypeID)factType.ID, line.Text);
                         nickname.Private = line.HasPrivacy;
+                        nickname.Save();
                     }
                     break;
                 case "SURN_PREFIX":
@@ -153,6 +154,7 @@ namespace FTM.Import
                     AKA = line.Text;
                     var profile = provider.DbWrapper.CreateFact(person, FactTypeID.PersonNameAlias, line.Text);
                     profile.Private = line.HasPrivacy;
+                    profile.Save();
                     break;
 
                 // Reference others

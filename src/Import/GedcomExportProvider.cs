@@ -1303,8 +1303,8 @@ namespace FTM.Export
                 if (pname.Latitude != null && pname.Longitude != null)
                 {
                     WriteLine(level + 1, @"MAP");
-                    WriteLine(level + 2, string.Format("LATI {0}{1:0.####}", pname.Latitude >= 0 ? "N" : "S", Math.Abs(pname.Latitude.Value / Math.PI * 180)));
-                    WriteLine(level + 2, string.Format("LONG {0}{1:0.####}", pname.Longitude >= 0 ? "E" : "W", Math.Abs(pname.Longitude.Value / Math.PI * 180)));
+                    WriteLine(level + 2, string.Format(CultureInfo.InvariantCulture, "LATI {0}{1:0.####}", pname.Latitude >= 0 ? "N" : "S", Math.Abs(pname.Latitude.Value / Math.PI * 180)));
+                    WriteLine(level + 2, string.Format(CultureInfo.InvariantCulture, "LONG {0}{1:0.####}", pname.Longitude >= 0 ? "E" : "W", Math.Abs(pname.Longitude.Value / Math.PI * 180)));
                 }
             }
         }

@@ -50,6 +50,30 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void CoordinatesAreReadAndWrittenWithADecimalPointInAnyCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var tree = new TreeFile())
+                {
+                    Assert.Equal(0, tree.Import(tree.Gedcom("a.ged", File("0 @I1@ INDI", "1 NAME Al /Ek/", "1 BIRT", "2 PLAC Berlin", "3 MAP", "4 LATI N52.5", "4 LONG E13.4"))));
+                    string output = Path.Combine(tree.Folder, "out.ged");
+
+                    Assert.Equal(0, tree.Export(output));
+
+                    Assert.Equal(new[] { "Berlin|0.9162979|0.2338741" }, tree.Rows("SELECT Name FROM Place"));
+                    Assert.Contains("4 LATI N52.5", Lines(output, Encoding.UTF8));
+                }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void GedzHoldsTheGedcomAndTheMediaAndImportsBack()
         {
             using (var tree = new TreeFile())

@@ -61,6 +61,19 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void AliasAndSourceNotesAddToWhatIsThereRatherThanReplaceIt()
+        {
+            using (var tree = new TreeFile())
+            {
+                Assert.Equal(0, tree.Import(tree.Gedcom("a.ged", File("0 @I1@ INDI", "1 NAME John /Smith/", "1 ALIA Jon /Smith/",
+                    "0 @S1@ SOUR", "1 TITL Parish book", "1 TEXT First text", "1 NOTE A note", "1 NOTE Second note"))));
+
+                Assert.Equal(new[] { "John /Smith/|1", "Jon /Smith/|0" }, tree.Rows("SELECT Text, Preferred FROM Fact WHERE FactTypeID = 1 ORDER BY ID"));
+                Assert.Equal(new[] { "First text\r\nA note\r\nSecond note" }, tree.Rows("SELECT Comments FROM MasterSource"));
+            }
+        }
+
+        [Fact]
         public void AnselAndUtf8FilesGiveTheSameNames()
         {
             using (var tree = new TreeFile())

@@ -59,6 +59,18 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void EventNamedAsABuiltInTypeTakesThatType()
+        {
+            using (var tree = new TreeFile())
+            {
+                Assert.Equal(0, tree.Import(tree.Gedcom("a.paf", File("0 @I1@ INDI", "1 NAME Al /Ek/", "1 EVEN Carpenter", "2 TYPE Occupation"))));
+
+                Assert.Equal(new[] { "Occupation|Carpenter" }, tree.Rows("SELECT t.Name, f.Text FROM Fact f JOIN FactType t ON t.ID = f.FactTypeID WHERE f.FactTypeID NOT IN (1, 48)"));
+                Assert.Empty(tree.Rows("SELECT ID FROM FactType WHERE ID > 1000"));
+            }
+        }
+
+        [Fact]
         public void CoupleEventsAndOneParentFamiliesMakeRelationshipsOfTheTreePeople()
         {
             using (var tree = new TreeFile())

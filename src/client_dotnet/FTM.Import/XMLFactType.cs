@@ -159,7 +159,7 @@ namespace FTM.Import
         {
             string tag = FTM.Shared.Utils.SafeSubstring(name, 0, 100);
             ImportFactType ft;
-            if (taggedInd.TryGetValue(tag, out ft))
+            if (taggedInd.TryGetValue(tag, out ft) || taggedInd.TryGetValue(tag.ToLower(), out ft))
                 return ft;
             if (customInd.TryGetValue(tag, out ft))
                 return ft;
@@ -175,12 +175,12 @@ namespace FTM.Import
             string tag = FTM.Shared.Utils.SafeSubstring(name, 0, 100);
             string orgTag = tag;
             ImportFactType ft;
-            if (taggedMrg.TryGetValue(tag, out ft))
+            if (taggedMrg.TryGetValue(tag, out ft) || taggedMrg.TryGetValue(tag.ToLower(), out ft))
                 return ft;
             if (customMrg.TryGetValue(tag, out ft))
                 return ft;
             ImportFactType baseFT;
-            if (taggedInd.TryGetValue(tag, out baseFT))
+            if (taggedInd.TryGetValue(tag, out baseFT) || taggedInd.TryGetValue(tag.ToLower(), out baseFT))
                 tag = baseFT.Name;
             else if (tag == "BtNb") // Special case for Family Origins only
                 tag = "Batch Number";

@@ -490,9 +490,9 @@ namespace FTM.Export
                             {
                                 // go ahead and proceed if this works other quit 
                                 try { ToZip(); }
-                                catch { }
+                                catch { fileCreated = false; }
 
-                                if (File.Exists(_outputZipTempFile))
+                                if (fileCreated && File.Exists(_outputZipTempFile))
                                     File.Move(_outputZipTempFile, _outputFile);
                             }
                             else

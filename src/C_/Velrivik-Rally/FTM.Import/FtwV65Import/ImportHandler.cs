@@ -87,7 +87,7 @@ namespace FTM.Import
                         success = _importProvider.DoImport(default(CancellationToken));
                     }
 
-                    if (transaction != null)
+                    if (transaction != null && success)
                     {
                         transaction.Commit();
                     }
