@@ -1172,7 +1172,7 @@ namespace FTM.Import
                                                 {
                                                     foreach (IDbRelationship crel in relations)
                                                     {
-                                                        if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == dbPerson.ID || crel.Person2ID == dbPerson.ID)))
+                                                        if (crel.ID != dbRelationship.ID && IsSingleParentRelationship(crel, dbPerson.ID))
                                                         {
                                                             relFirstPerson = crel;
                                                         }
@@ -1189,7 +1189,7 @@ namespace FTM.Import
                                                     {
                                                         foreach (IDbRelationship crel in relations)
                                                         {
-                                                            if (crel.ID != dbRelationship.ID && ((crel.Person1ID == 0 || crel.Person2ID == 0) && (crel.Person1ID == parent.ID || crel.Person2ID == parent.ID)))
+                                                            if (crel.ID != dbRelationship.ID && IsSingleParentRelationship(crel, parent.ID))
                                                             {
                                                                 relSecondPerson = crel;
                                                             }

@@ -102,6 +102,10 @@ namespace FTM.Import
             return master;
         }
 
+        /// <summary>Adds the text of a TEXT or NOTE line of the source record to its comments, on a line of its own.</summary>
+        private void AddComments(string text) =>
+            _master.Comments = string.IsNullOrEmpty(_master.Comments) ? text : _master.Comments + "\r\n" + text;
+
         internal override bool ProcessLine(GedcomLine line, GedcomImportProvider provider)
         {
             switch (line.Tag)
@@ -150,16 +154,13 @@ namespace FTM.Import
                     if (_isCitation)
                         _text = line.Text;
                     else
-                        _master.Comments = string.IsNullOrEmpty(_master.Comments) ? line.Text : _master.Comments + "\r\n" + line.Text;
+                        AddComments(line.Text);
                     return true;
                 case "DATE":
                     return true;
                 case "NOTE":
                     if (!_isCitation)
-                    {
-                        string noteText = line.HasXRef && provider._noteTexts.TryGetValue(line.XRef, out string note) ? note : line.Text;
-                        _master.Comments = string.IsNullOrEmpty(_master.Comments) ? noteText : _master.Comments + "\r\n" + noteText;
-                    }
+                        AddComments(line.HasXRef && provider._noteTexts.TryGetValue(line.XRef, out string note) ? note : line.Text);
                     else
                     {
                         _note = line.Text;
