@@ -12,7 +12,7 @@ using FTM.Sync.FileManagement.Hashing.Contracts;
 
 namespace FTM.Data.DB
 {
-    public class DbPerson : NextDbRecord, IDbPerson, MyFamily.Shared.Interfaces.IPerson
+    public class DbPerson : NextDbRecord, IDbPerson, IPerson
     {
         public DbPerson(FtmDatabaseNext db, object[] data) : base(db, data) { }
 
@@ -20,22 +20,22 @@ namespace FTM.Data.DB
         public override TableInfo RecordTable => Table;
 
         public Guid Guid => new Guid(GetString(1));
-        MyFamily.Shared.Interfaces.PersonID MyFamily.Shared.Interfaces.IPerson.ID => (MyFamily.Shared.Interfaces.PersonID)ID;
-        Sex MyFamily.Shared.Interfaces.IPerson.Sex => FTM.Shared.Utils.TranslateSex(Sex);
+        PersonID IPerson.ID => (PersonID)ID;
+        Sex IPerson.Sex => FTM.Shared.Utils.TranslateSex(Sex);
 
-        IEnumerable<IRelationship> MyFamily.Shared.Interfaces.IPerson.GetRelationships(bool includePrivate) =>
+        IEnumerable<IRelationship> IPerson.GetRelationships(bool includePrivate) =>
             Relationships.Where(r => includePrivate || !r.Private).Cast<IRelationship>();
 
-        IRelationship MyFamily.Shared.Interfaces.IPerson.GetPreferredRelationship() => (IRelationship)PreferredRelationship;
+        IRelationship IPerson.GetPreferredRelationship() => (IRelationship)PreferredRelationship;
 
-        IEnumerable<IRelationship> MyFamily.Shared.Interfaces.IPerson.GetParents() =>
+        IEnumerable<IRelationship> IPerson.GetParents() =>
             ChildRelationships.Select(c => c.Relationship).Where(r => r != null).Cast<IRelationship>();
 
-        IRelationship MyFamily.Shared.Interfaces.IPerson.GetPreferredParents() => (IRelationship)PreferredChildRelationship?.Relationship;
+        IRelationship IPerson.GetPreferredParents() => (IRelationship)PreferredChildRelationship?.Relationship;
         public bool Private { get => GetBool(2); set => Set(2, value); }
         public string Sex => Data[3]?.ToString();
         public string Name => Db.DbFactManager.Get(NameFactId)?.Text ?? "//";
-        public string BirthDate => Db.DbFactManager.Get(GetInt(6))?.Date;
+        public string BirthDate => Db.DbFactManager.Get(BirthFactId)?.Date;
         public int NameFactId => GetInt(4);
         public int SexFactId => GetInt(5);
         public int BirthFactId => GetInt(6);
@@ -74,7 +74,7 @@ namespace FTM.Data.DB
         public IDbChildRelationship PreferredChildRelationship
         {
             get => Db.DbChildRelationshipManager.Get(PreferredChildRelationshipId);
-            set => Set(10, value?.ID ?? 0);
+            set => PreferredChildRelationshipId = value?.ID ?? 0;
         }
 
         public void SetFactPreferred(IDbFact fact)
@@ -94,7 +94,7 @@ namespace FTM.Data.DB
 
         public void SetPreferredRelationship(IDbRelationship relationship, IDbFact marriageFact = null)
         {
-            Set(9, relationship?.ID ?? 0);
+            PreferredRelationshipId = relationship?.ID ?? 0;
             if (marriageFact != null)
                 Set(8, marriageFact.ID);
         }
@@ -223,7 +223,7 @@ namespace FTM.Data.DB
 
         public IDbChildRelationship CreateChildRelationship(IDbPerson child, bool isPrivate, int order, int? natureToPerson1, int? natureToPerson2)
         {
-            const int natural = (int)MyFamily.Shared.Interfaces.RelationshipNature.Natural;
+            const int natural = (int)RelationshipNature.Natural;
             return Db.DbChildRelationshipManager.Create(new object[]
                 { null, child.ID, ID, natureToPerson1 ?? natural, natureToPerson2 ?? natural, isPrivate ? 1 : 0, order });
         }

@@ -1,7 +1,7 @@
 namespace TaldaTor.Shared.Interfaces
 {
     /// <summary>
-    /// IDs of the built-in fact types. Custom fact types get IDs from 1000 on.
+    /// IDs of the built-in fact types. Custom fact types get IDs above 1000.
     /// Names that callers use for the same fact type share one value.
     /// </summary>
     public enum FactTypeID

@@ -117,7 +117,7 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>The people whose preferred name is the text ("John /Smith/").</summary>
         public IEnumerable<IDbPerson> GetPeopleNamed(string name) =>
             Db.DbFactManager.Where("LinkTableID = @p0 AND FactTypeID = @p1 AND Preferred = 1 AND Text = @p2", Schema.Person.LinkTableID, (int)FactTypeID.PersonName, name)
-                .Select(f => Get(((DbFact)f).LinkId));
+                .Select(f => Get(f.LinkId));
 
         /// <summary>The people whose preferred picture is cropped.</summary>
         public IEnumerable<int> GetPersonIdsWithCroppedProfiles() => Where("CropWidth IS NOT NULL").Select(p => p.ID);
@@ -161,7 +161,7 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>How many facts the people have.</summary>
         public int GetFactCountAssociatedWithPersons(List<int> personIds) =>
-            Where("LinkTableID = @p0", Schema.Person.LinkTableID).Count(f => personIds.Contains(((DbFact)f).LinkId));
+            Where("LinkTableID = @p0", Schema.Person.LinkTableID).Count(f => personIds.Contains(f.LinkId));
 
         /// <summary>A new fact of the person or relationship, at the place with placeId (0: none).</summary>
         public IDbFact CreateFact(IDbDataObject owner, int placeId, int factTypeId) =>
@@ -209,7 +209,7 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>A new custom fact type; custom types have IDs above 1000.</summary>
         public IDbFactType CreateFactType()
         {
-            int id = Math.Max(1000, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
+            int id = Math.Max((int)FactTypeID.Custom, Convert.ToInt32(Db.Scalar("SELECT MAX(ID) FROM FactType") ?? 0)) + 1;
             return Create(id, null, null, null, null, 0);
         }
 
@@ -263,7 +263,7 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>The children of the relationship, in their order.</summary>
         public IList<IDbChildRelationship> GetChildRelationships(IDbRelationship relationship) =>
-            Where("RelationshipID = @p0", relationship.ID).OrderBy(c => c.Data[6] == null ? 0 : Convert.ToInt32(c.Data[6])).ToList();
+            Where("RelationshipID = @p0", relationship.ID).OrderBy(c => c.Order).ToList();
 
         public void SetPreferredChildRelationshipIfAbsent(IDbPerson child, IDbChildRelationship childRelationship)
         {
@@ -357,7 +357,7 @@ namespace FTM.Data.NextDB.Managers
 
         /// <summary>The IDs of the media files linked to the record, in their order.</summary>
         public IList<long> MediaFilesIds(IDbDataObject owner, bool includePrivate) =>
-            Linked(owner).OrderBy(link => Convert.ToInt32(link.Data[4])).Select(link => Convert.ToInt64(link.Data[1]))
+            Linked(owner).OrderBy(link => Convert.ToInt32(link.Data[4])).Select(link => (long)link.MediaFileID)
                 .Where(id => includePrivate || Db.DbMediaFileManager.Get((int)id)?.IsPrivate == false).ToList();
     }
 

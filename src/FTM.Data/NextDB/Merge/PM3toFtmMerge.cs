@@ -154,7 +154,7 @@ namespace FTM.Data.NextDB.Merge
             int id = BuiltIn(type);
             if (id > 0)
                 return id;
-            IDbFactType factType = _db.DbFactTypeManager.GetAll().FirstOrDefault(t => t.ID > 1000 && t.Name == type);
+            IDbFactType factType = _db.DbFactTypeManager.GetAll().FirstOrDefault(t => t.ID > (int)FactTypeID.Custom && t.Name == type);
             if (factType == null)
             {
                 factType = _db.DbFactTypeManager.CreateFactType();
