@@ -213,7 +213,7 @@ namespace FTM
             var reader = new FTM.Import.Import.FTW.FTWStatReader(ftwFile);
             if (!File.Exists(ftwFile) || !reader.Parse())
             {
-                Console.Error.WriteLine(FTM.Shared.GlobalStrings.WrongFtwFormat);
+                Console.Error.WriteLine(GlobalStrings.WrongFtwFormat);
                 return 1;
             }
             Console.WriteLine("People: " + reader.Peoples);
@@ -437,7 +437,7 @@ namespace FTM
                 var dataManager = new DataManager(database);
                 var syncManager = new SyncManager(database);
                 FileUtils.FtmProjectId = database.DbSettingsManager.ProjectId ?? string.Empty;
-                var generator = new FTM.Export.VeldaniaSyncExportGenerator { SyncManager = syncManager };
+                var generator = new VeldaniaSyncExportGenerator { SyncManager = syncManager };
                 CheckMedia(generator, dataManager, projectFile);
                 File.Copy(generator.GenerateDataFile(dataManager, syncManager), projectFile, true);
                 PrintProject(generator.Project);
@@ -532,7 +532,7 @@ namespace FTM
                 var syncManager = new SyncManager(DbProviderFactory.Default.CreateDataProvider(storage, true));
                 if (syncManager.GetCurrentState() == null)
                     throw new InvalidOperationException("The tree is not synced with an online tree: " + treeFile);
-                var provider = new VeldaniaSyncImportProvider(new FTM.Sync.Data.Project(), new FTM.Sync.Data.Project(), syncManager, true, new FTM.Services.LocatorService());
+                var provider = new VeldaniaSyncImportProvider(new Project(), new Project(), syncManager, true, new FTM.Services.LocatorService());
                 string[] addresses = pids.Count == 1
                     ? new[] { provider.GetSourceImageUrl(pids[0]) }
                     : provider.GetUrls(pids)?.Select(endpoint => endpoint.Location).ToArray() ?? new string[pids.Count];
@@ -557,7 +557,7 @@ namespace FTM
         }
 
         /// <summary>Prints how many objects of each kind a sync project holds.</summary>
-        private static void PrintProject(FTM.Sync.Data.Project project)
+        private static void PrintProject(Project project)
         {
             Console.WriteLine("People: " + project.People.Count);
             Console.WriteLine("Facts: " + project.People.Sum(p => p.Facts.Count));
