@@ -30,8 +30,7 @@ namespace FTM.Import
                 foreach (IDbFactType factType in factTypes)
                 {
                     // Exclude defaults and other known bad fact types
-                    // 46 = Nickname, 49 = Address, 53 = Reference
-                    if ((factType.ID == 1) || (factType.ID == 48) || (factType.ID == 53) || ((factType.ID == 46) && this._importProvider.IsGedcomVer55x) || ((factType.ID == 49) && ((this._importProvider.ImportSource == ImportSource.FtmOhana) && (this._importProvider.ImportSource == ImportSource.AncestryDotComTrees))))
+                    if ((factType.ID == (int)FactTypeID.PersonName) || (factType.ID == (int)FactTypeID.Sex) || (factType.ID == (int)FactTypeID.ReferenceId) || ((factType.ID == (int)FactTypeID.Nickname) && this._importProvider.IsGedcomVer55x) || ((factType.ID == (int)FactTypeID.Address) && ((this._importProvider.ImportSource == ImportSource.FtmOhana) && (this._importProvider.ImportSource == ImportSource.AncestryDotComTrees))))
                     {
                         continue;
                     }
@@ -47,198 +46,198 @@ namespace FTM.Import
                     }
                     switch (factType.ID)
                     {
-                        case 2:
+                        case (int)FactTypeID.Birth:
                             taggedInd.Add("BIRTH", importFactType);
                             break;
-                        case 3:
+                        case (int)FactTypeID.Death:
                             taggedInd.Add("DEATH", importFactType);
                             break;
-                        case 4:
+                        case (int)FactTypeID.Marriage:
                             taggedMrg.Add("MARRIAGE", importFactType);
                             break;
-                        case 5:
+                        case (int)FactTypeID.Adoption:
                             taggedInd.Add("ADOPTION", importFactType);
                             break;
-                        case 6:
+                        case (int)FactTypeID.Annulment:
                             taggedMrg.Add("ANNULMENT", importFactType);
                             break;
-                        case 7:
+                        case (int)FactTypeID.Baptism:
                             taggedInd.Add("BAPTISM", importFactType);
                             break;
-                        case 8:
+                        case (int)FactTypeID.BaptismLDS:
                             taggedInd.Add("BAPTISM-LDS", importFactType);
                             break;
-                        case 9:
+                        case (int)FactTypeID.BarMitzvah:
                             taggedInd.Add("BAR_MITZVAH", importFactType);
                             break;
-                        case 11:
+                        case (int)FactTypeID.BatMitzvah:
                             taggedInd.Add("BAS_MITZVAH", importFactType);
                             taggedInd.Add("BAT_MITZVAH", importFactType);
                             break;
-                        case 12:
+                        case (int)FactTypeID.Blessing:
                             taggedInd.Add("BLESSING", importFactType);
                             break;
-                        case 13:
+                        case (int)FactTypeID.Burial:
                             taggedInd.Add("BURIAL", importFactType);
                             break;
-                        case 14:
+                        case (int)FactTypeID.Caste:
                             taggedInd.Add("CASTE", importFactType);
                             break;
-                        case 15:
+                        case (int)FactTypeID.Census:
                             taggedInd.Add("CENSUS", importFactType);
                             break;
-                        case 16:
+                        case (int)FactTypeID.Christening:
                             taggedInd.Add("CHRISTENING", importFactType);
                             break;
-                        case 18:
+                        case (int)FactTypeID.Confirmation:
                             taggedInd.Add("CONFIRMATION", importFactType);
                             break;
-                        case 19:
+                        case (int)FactTypeID.ConfirmationLDS:
                             taggedInd.Add("CONFIRMATION_L", importFactType);
                             taggedInd.Add("CONFIRMATION_LDS", importFactType);
                             break;
-                        case 20:
+                        case (int)FactTypeID.Cremation:
                             taggedInd.Add("CREMATION", importFactType);
                             break;
-                        case 21:
+                        case (int)FactTypeID.Degree:
                             taggedInd.Add("_DEGREE", importFactType);
                             break;
-                        case 22:
+                        case (int)FactTypeID.Divorce:
                             taggedMrg.Add("DIVORCE", importFactType);
                             break;
-                        case 23:
+                        case (int)FactTypeID.Education:
                             taggedInd.Add("EDUCATION", importFactType);
                             break;
-                        case 24:
+                        case (int)FactTypeID.Elected:
                             taggedInd.Add("_ELECTED", importFactType);
                             break;
-                        case 25:
+                        case (int)FactTypeID.Emigration:
                             taggedInd.Add("EMIGRATION", importFactType);
                             break;
-                        case 27:
+                        case (int)FactTypeID.EndowmentLDS:
                             taggedInd.Add("ENDOWMENT", importFactType);
                             break;
-                        case 28:
+                        case (int)FactTypeID.Engagement:
                             taggedMrg.Add("ENGAGEMENT", importFactType);
                             break;
-                        case 29:
+                        case (int)FactTypeID.Excommunication:
                             taggedInd.Add("excommunicated", importFactType);
                             taggedInd.Add("_EXCOMMUNICATED", importFactType);
                             break;
-                        case 30:
+                        case (int)FactTypeID.FirstCommunion:
                             taggedInd.Add("FIRST_COMMUNION", importFactType);
                             break;
-                        case 32:
+                        case (int)FactTypeID.Graduation:
                             taggedInd.Add("GRADUATION", importFactType);
                             break;
-                        case 33:
+                        case (int)FactTypeID.Immigration:
                             taggedInd.Add("IMMIGRATION", importFactType);
                             break;
-                        case 34:
+                        case (int)FactTypeID.MilitaryService:
                             taggedInd.Add("_MILITARY_SERVICE", importFactType);
                             break;
-                        case 35:
+                        case (int)FactTypeID.MissionLDS:
                             if (provider.ImportSource == ImportSource.PAF)
                             {
                                 taggedInd.Add("mission", importFactType);
                             }
                             taggedInd.Add("_MISSION_(LDS)", importFactType);
                             break;
-                        case 38:
+                        case (int)FactTypeID.Naturalization:
                             taggedInd.Add("NATURALIZATION", importFactType);
                             break;
-                        case 39:
+                        case (int)FactTypeID.Ordination:
                             taggedInd.Add("ORDINATION", importFactType);
                             break;
-                        case 40:
+                        case (int)FactTypeID.Probate:
                             taggedInd.Add("PROBATE", importFactType);
                             break;
-                        case 41:
+                        case (int)FactTypeID.Property:
                             taggedInd.Add("PROPERTY", importFactType);
                             break;
-                        case 42:
+                        case (int)FactTypeID.Retirement:
                             taggedInd.Add("RETIREMENT", importFactType);
                             break;
-                        case 43:
+                        case (int)FactTypeID.SealedToParentsLDS:
                             taggedInd.Add("SEALING_CHILD", importFactType);
                             break;
-                        case 44:
+                        case (int)FactTypeID.Separation:
                             taggedMrg.Add("_SEPARATED", importFactType);
                             break;
-                        case 47:
+                        case (int)FactTypeID.Title:
                             taggedInd.Add("TITLE", importFactType);
                             break;
-                        case 49:
+                        case (int)FactTypeID.Address:
                             taggedInd.Add("ADDRESS", importFactType);
                             break;
-                        case 50:
+                        case (int)FactTypeID.Email:
                             taggedInd.Add("_EMAIL", importFactType);
                             break;
-                        case 51:
+                        case (int)FactTypeID.Web:
                             taggedInd.Add("WEB", importFactType);
                             break;
-                        case 52:
+                        case (int)FactTypeID.Telephone:
                             taggedInd.Add("PHONE", importFactType);
                             break;
-                        case 53:
+                        case (int)FactTypeID.ReferenceId:
                             taggedInd.Add("REFERENCE", importFactType);
                             break;
-                        case 55:
+                        case (int)FactTypeID.Height:
                             taggedInd.Add("_HEIGHT", importFactType);
                             break;
-                        case 56:
+                        case (int)FactTypeID.Weight:
                             taggedInd.Add("_WEIGHT", importFactType);
                             break;
-                        case 58:
+                        case (int)FactTypeID.Medical:
                             taggedInd.Add("_MEDICAL", importFactType);
                             break;
-                        case 60:
+                        case (int)FactTypeID.Nationality:
                             taggedInd.Add("NATIONALITY", importFactType);
                             taggedInd.Add("CITN", importFactType);
                             break;
-                        case 61:
+                        case (int)FactTypeID.Occupation:
                             taggedInd.Add("OCCUPATION", importFactType);
                             break;
-                        case 62:
+                        case (int)FactTypeID.Religion:
                             taggedInd.Add("RELIGION", importFactType);
                             break;
-                        case 64:
+                        case (int)FactTypeID.FamilyReferenceId:
                             taggedMrg.Add("REFERENCE", importFactType);
                             break;
-                        case 66:
+                        case (int)FactTypeID.AdultChristening:
                             taggedInd.Add("ADULT_CHRISTENING", importFactType);
                             break;
-                        case 46:  // We also need to add nickname tags 
+                        case (int)FactTypeID.Nickname:  // We also need to add nickname tags 
                             taggedInd.Add("NICK", importFactType);
                             taggedInd.Add("NICKNAME", importFactType);
                             taggedInd.Add("AKA", importFactType);
                             break;
-                        case 67:
+                        case (int)FactTypeID.Residence:
                             taggedInd.Add("RESIDENCE", importFactType);
                             break;
-                        case 74:
+                        case (int)FactTypeID.SealedToSpouseLDS:
                             taggedMrg.Add("SEALING_SPOUSE", importFactType);
                             break;
-                        case 75:
+                        case (int)FactTypeID.MarriageLicense:
                             taggedMrg.Add("MARRIAGE_LICENSE", importFactType);
                             break;
-                        case 76:
+                        case (int)FactTypeID.MarriageContract:
                             taggedMrg.Add("MARRAIGE_CONTRACT", importFactType);
                             break;
-                        case 77:
+                        case (int)FactTypeID.MarriageBann:
                             taggedMrg.Add("MARRIAGE_BANN", importFactType);
                             break;
-                        case 78:
+                        case (int)FactTypeID.MarriageSettlement:
                             taggedMrg.Add("MARR_SETTLEMENT", importFactType);
                             break;
-                        case 81:
+                        case (int)FactTypeID.DivorceFiled:
                             taggedMrg.Add("DIVORCE_FILED", importFactType);
                             break;
-                        case 82:  // We also need to add SSN tags 
+                        case (int)FactTypeID.SocialSecurityNumber:  // We also need to add SSN tags 
                             taggedInd.Add("ssn", importFactType);
                             taggedInd.Add("SOC_SEC_NUMBER", importFactType);
                             break;
-                        case 65:
+                        case (int)FactTypeID.Namesake:
                             taggedInd.Add("_NAMESAKE", importFactType);
                             break;
                         default:

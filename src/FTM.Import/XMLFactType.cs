@@ -101,7 +101,7 @@ namespace FTM.Import
                 {
                     tag = this.FactTypeMap != null && this.FactTypeMap.ContainsKey((FactTypeID)factType.ID) ? this.FactTypeMap[(FactTypeID)factType.ID] : factType.Tag;
                     tag = tag.ToLower();
-                    if (factType.ID != 1 && factType.ID != 48 && factType.ID != 49)
+                    if (factType.ID != (int)FactTypeID.PersonName && factType.ID != (int)FactTypeID.Sex && factType.ID != (int)FactTypeID.Address)
                     {
                         ft = new ImportFactType(factType);
                         if (ft.IsForInd)
