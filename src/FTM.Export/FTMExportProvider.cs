@@ -560,11 +560,11 @@ namespace FTM.Export
                                 // only if it's a person fact
                                 if (currentPerson != null && fact.TableId == PERSON_TABLE_ID)
                                 {
-                                    if (fact.FactTypeId == 2
-                                        || fact.FactTypeId == 3
-                                        || fact.FactTypeId == 4
-                                        || fact.FactTypeId == 48
-                                        || fact.FactTypeId == 1)
+                                    if (fact.FactTypeId == (int)FactTypeID.Birth
+                                        || fact.FactTypeId == (int)FactTypeID.Death
+                                        || fact.FactTypeId == (int)FactTypeID.Marriage
+                                        || fact.FactTypeId == (int)FactTypeID.Sex
+                                        || fact.FactTypeId == (int)FactTypeID.PersonName)
                                     {
                                         if (fact.ID == currentPerson.BirthFactId
                                             || fact.ID == currentPerson.DeathFactId
@@ -991,7 +991,7 @@ namespace FTM.Export
                         livingPeopleIdsDictionary.Add(nextPerson.ID, nextPerson);
                         foreach (IDbRelationship relRelationship in nextPerson.Relationships)
                         {
-                            foreach (IDbFact factSpouse in relRelationship.GetFacts(4))
+                            foreach (IDbFact factSpouse in relRelationship.GetFacts((int)FactTypeID.Marriage))
                                 if (!spouseFactsDictionary.ContainsKey(factSpouse.ID))
                                     spouseFactsDictionary.Add(factSpouse.ID, factSpouse);
                         }
@@ -1043,8 +1043,8 @@ namespace FTM.Export
                 {
                     keepName = true;
 
-                    factParent = person.GetFactPreferred(1);
-                    if (person.GetFactPreferred(48) != null)
+                    factParent = person.GetFactPreferred((int)FactTypeID.PersonName);
+                    if (person.GetFactPreferred((int)FactTypeID.Sex) != null)
                     {
                         _factsCount++;
                         _factsToRetrieve.Add(new FactRetrieveKey(FactSourceType.Person, person.ID, 48));
@@ -1091,7 +1091,7 @@ namespace FTM.Export
                 {
                     if (insertSpouseRhip == 0)
                     {
-                        p.ClearFactPreferred(4);
+                        p.ClearFactPreferred((int)FactTypeID.Marriage);
                     }
                     p.PreferredRelationshipId = insertSpouseRhip;
                     update = true;
@@ -1110,15 +1110,15 @@ namespace FTM.Export
                     p.SetFactPreferred(factParent);
                     if (p.BirthFactId > 0)
                     {
-                        p.ClearFactPreferred(2);
+                        p.ClearFactPreferred((int)FactTypeID.Birth);
                     }
                     if (p.DeathFactId > 0)
                     {
-                        p.ClearFactPreferred(3);
+                        p.ClearFactPreferred((int)FactTypeID.Death);
                     }
                     if (p.MarriageFactId > 0)
                     {
-                        p.ClearFactPreferred(4);
+                        p.ClearFactPreferred((int)FactTypeID.Marriage);
                     }
                     update = true;
 
@@ -1130,7 +1130,7 @@ namespace FTM.Export
                     // determine if we need to clear spouse
                     if (spouseFactsDictionary.ContainsKey(person.MarriageFactId))
                     {
-                        p.ClearFactPreferred(4);
+                        p.ClearFactPreferred((int)FactTypeID.Marriage);
                         update = true;
                     }
                 }

@@ -685,9 +685,9 @@ namespace FTM.Export
 
             bool living = false;
 
-            IDbFact factPreferredName = person.GetFactPreferred(1);
-            IDbFact factPreferredSex = person.GetFactPreferred(48);
-            IList<IDbFact> factAkaList = person.GetFacts(46);
+            IDbFact factPreferredName = person.GetFactPreferred((int)FactTypeID.PersonName);
+            IDbFact factPreferredSex = person.GetFactPreferred((int)FactTypeID.Sex);
+            IList<IDbFact> factAkaList = person.GetFacts((int)FactTypeID.Nickname);
 
             if (!IncludeLivingPeople && person.IsLiving(true))
             {
@@ -778,13 +778,13 @@ namespace FTM.Export
                         if (!IncludePrivateFacts && fact.Private)
                             continue;
 
-                        if (fact.FactTypeId == 49)
+                        if (fact.FactTypeId == (int)FactTypeID.Address)
                             WriteLine(1, fact.FactType.Tag + " " + WrapAddressValue(1, fact.Text));
 
-                        else if (fact.FactTypeId == 46)
+                        else if (fact.FactTypeId == (int)FactTypeID.Nickname)
                             continue;   //skip, process them above
 
-                        else if (fact.FactTypeId == 48)
+                        else if (fact.FactTypeId == (int)FactTypeID.Sex)
                             continue;   // skip, process it above
 
                         else if (factMaps.TryGetValue((FactTypeID)fact.FactTypeId, out pFactID) && pFactID == fact.ID)
@@ -792,9 +792,9 @@ namespace FTM.Export
 
                         else if (fact.IsPreferred)
                         {
-                            if (fact.FactTypeId == 3)
+                            if (fact.FactTypeId == (int)FactTypeID.Death)
                                 birth = fact;
-                            else if (fact.FactTypeId == 57)
+                            else if (fact.FactTypeId == (int)FactTypeID.CauseOfDeath)
                                 cause = fact;
                             else
                                 WriteFact(1, fact);
@@ -809,7 +809,7 @@ namespace FTM.Export
 
                     if (FTM.Shared.Settings.Default.AutoRINPersonEnabled)
                     {
-                        if (!factsList.Any(f => f.FactTypeId == 53))
+                        if (!factsList.Any(f => f.FactTypeId == (int)FactTypeID.ReferenceId))
                         {
                             string refn = string.Format(RINFormatInfo.AutoRINPersonFormat, person.ID);
                             WriteLine(1, @"REFN " + refn);
@@ -840,7 +840,7 @@ namespace FTM.Export
                         if (_isCancelling)
                             break;
 
-                        if (fact.FactTypeId == 48)
+                        if (fact.FactTypeId == (int)FactTypeID.Sex)
                             continue;
 
                         WriteFact(1, fact);
@@ -1110,16 +1110,16 @@ namespace FTM.Export
         {
             FactTypeInfo factInfo = (FactTypeInfo)fact.FactType.FactClass;
             bool isCustom = (fact.FactTypeId > 1000
-                             || fact.FactTypeId == 86
-                             || fact.FactTypeId == 87
-                             || fact.FactTypeId == 51
-                             || fact.FactTypeId == 46
+                             || fact.FactTypeId == (int)FactTypeID.Arrival
+                             || fact.FactTypeId == (int)FactTypeID.Departure
+                             || fact.FactTypeId == (int)FactTypeID.Web
+                             || fact.FactTypeId == (int)FactTypeID.Nickname
             );
 
 
             if (
                    _gedTarget == GedcomTarget.FTW
-                && (fact.FactTypeId == 1 || fact.FactTypeId == 47 || fact.FactTypeId == 53 || fact.FactTypeId == 64 || fact.FactTypeId == 55 || fact.FactTypeId == 56)
+                && (fact.FactTypeId == (int)FactTypeID.PersonName || fact.FactTypeId == (int)FactTypeID.Title || fact.FactTypeId == (int)FactTypeID.ReferenceId || fact.FactTypeId == (int)FactTypeID.FamilyReferenceId || fact.FactTypeId == (int)FactTypeID.Height || fact.FactTypeId == (int)FactTypeID.Weight)
                )
                 WriteFactStandard(level, fact, factInfo, isCustom);
             else if (_gedTarget == GedcomTarget.GedStandard)
@@ -1158,7 +1158,7 @@ namespace FTM.Export
             {
                 WriteLine(level, string.Format(@"EVEN {0}", WrapTextValue(level, fact.Text, false)));
 
-                string tdesc = fact.FactTypeId == 46 ? @"aka" : fact.FactType.Name;
+                string tdesc = fact.FactTypeId == (int)FactTypeID.Nickname ? @"aka" : fact.FactType.Name;
                 WriteLine(level + 1, string.Format(@"TYPE {0}", tdesc));
             }
             else
@@ -1167,7 +1167,7 @@ namespace FTM.Export
 
                 if (string.IsNullOrEmpty(fact.Text) && fact.Date == null && fact.Place == null)
                 {
-                    if (fact.FactTypeId == 2 || fact.FactTypeId == 16 || fact.FactTypeId == 3)
+                    if (fact.FactTypeId == (int)FactTypeID.Birth || fact.FactTypeId == (int)FactTypeID.Christening || fact.FactTypeId == (int)FactTypeID.Death)
                         y = true;
                 }
 
@@ -1192,7 +1192,7 @@ namespace FTM.Export
                 WritePlaceCoords(level + 1, pn);
             }
 
-            if (_gedTarget == GedcomTarget.FTW && (fact.FactTypeId == 55 || fact.FactTypeId == 56)) { }
+            if (_gedTarget == GedcomTarget.FTW && (fact.FactTypeId == (int)FactTypeID.Height || fact.FactTypeId == (int)FactTypeID.Weight)) { }
             else
                 WriteFactAttachments(level + 1, fact);
 
@@ -1212,7 +1212,7 @@ namespace FTM.Export
             }
             else
             {
-                if (fact.FactTypeId == 46)
+                if (fact.FactTypeId == (int)FactTypeID.Nickname)
                 {
                     nameFact = true;
                     WriteLine(level, string.Format(@"{0} /{1}/", fact.FactType.Tag, WrapTextValue(level, fact.Text, false)));
@@ -1249,7 +1249,7 @@ namespace FTM.Export
                     WriteLine(level + 1, string.Format(@"PLAC {0}", place));
             }
 
-            if (fact.FactTypeId == 55 || fact.FactTypeId == 56) { }
+            if (fact.FactTypeId == (int)FactTypeID.Height || fact.FactTypeId == (int)FactTypeID.Weight) { }
             else
                 WriteFactAttachments(level + 1, fact);
         }
