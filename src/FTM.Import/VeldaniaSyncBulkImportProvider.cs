@@ -6,6 +6,7 @@ using FTM.Shared.Controls;
 using MyFamily.Shared;
 using MyFamily.Shared.Interfaces;
 using TaldaTor.Shared;
+using TaldaTor.Shared.Interfaces;
 
 namespace FTM.Import
 {
@@ -130,7 +131,7 @@ namespace FTM.Import
 
         private bool IsUnionFactType(FTM.Data.DB.IDbFactType factType)
         {
-            return (factType.FactClass & 0x0200) == 0x0200;
+            return (factType.FactClass & (int)FactTypeInfo.Merge) == (int)FactTypeInfo.Merge;
         }
 
         private int ConverStringToInt(string s, int defaultValue)

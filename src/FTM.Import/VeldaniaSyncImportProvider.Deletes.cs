@@ -362,7 +362,7 @@ namespace FTM.Import
                             {
                                 if (targetDbFact.Private == false)
                                 {
-                                    bool isUnion = (targetDbFact.FactType.FactClass & 512) == 512;
+                                    bool isUnion = IsUnionFactType(targetDbFact.FactType);
 
                                     IDbFact preferred = null;
 

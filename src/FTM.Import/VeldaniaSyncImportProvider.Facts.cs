@@ -209,7 +209,7 @@ namespace FTM.Import
 
 			if (isDuplicate == false)
 			{
-				if (factType.ID == 1)
+				if (factType.ID == (int)FactTypeID.PersonName)
 				{
 					PersonName tmpName = new PersonName(pFact.Given, pFact.Family, pFact.Suffix);
 					IPersonName pName = _nameAuth.ParseName(tmpName.Text);
@@ -221,9 +221,9 @@ namespace FTM.Import
 					}
 
 					if (pName != null)
-						fact.Text = ((factType.ID == 1) ? pName.Text : pName.ToString());
+						fact.Text = ((factType.ID == (int)FactTypeID.PersonName) ? pName.Text : pName.ToString());
 				}
-				else if (factType.ID == 48)
+				else if (factType.ID == (int)FactTypeID.Sex)
 				{
 					MyFamily.Shared.Interfaces.Sex sex = MyFamily.Shared.Interfaces.Sex.Unknown;
 					if (string.IsNullOrEmpty(fact.Text) == false)
@@ -347,10 +347,10 @@ namespace FTM.Import
 
 			bool process = true;
 			if ((pFact.Preferred == true) &&
-				(fact.FactTypeId == 1 || // Name
-				 fact.FactTypeId == 2 || // Birth
-				 fact.FactTypeId == 3 || // Death
-				 fact.FactTypeId == 48))  // Sex
+				(fact.FactTypeId == (int)FactTypeID.PersonName ||
+				 fact.FactTypeId == (int)FactTypeID.Birth ||
+				 fact.FactTypeId == (int)FactTypeID.Death ||
+				 fact.FactTypeId == (int)FactTypeID.Sex))
 			{
 				DateTime date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 				if (_isIncrementalSync == true)

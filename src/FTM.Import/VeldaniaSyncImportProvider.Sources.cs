@@ -272,7 +272,7 @@ namespace FTM.Import
 												if (fcFactId > 0)
 												{
 													fact = FtmDatabase.DbFactManager.Get(fcFactId);
-													if (fact != null && (fact.FactType.FactClass & 0x200) == 0x200)
+													if (fact != null && IsUnionFactType(fact.FactType))
 													{
 														isSpouseCitation = true;
 														break;
