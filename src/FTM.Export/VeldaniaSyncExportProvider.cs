@@ -1,488 +1,392 @@
-using FTM.Data;
-using FTM.Data.DB;
-using FTM.Sync.Shared;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Management;
+using System.Reflection;
+using System.Runtime;
+using FTM.Data;
+using FTM.Data.DB;
+using FTM.Shared;
+using MyFamily.Shared;
+using FTM.Sync.Composite;
 using FTM.Sync.Data;
 using FTM.Sync.Manager;
-using FTM.Data.NextDB.Objects;
+using FTM.Sync.Shared;
+using Newtonsoft.Json.Serialization;
 
 namespace FTM.Export
 {
     /// <summary>
-    /// Provides Veldania smart sync data exporting capability.
+    /// Provides export to Veldania specific XML format to support incremental update
+    /// and other features:
+    /// - media upload
+    /// - object mapping between FTM and Veldania databases for easier debugging
     /// </summary>
     public partial class VeldaniaSyncExportProvider : ExportProvider
     {
-        /// <summary>
-        /// Initialize Veldania smart sync project artifacts from database.
-        /// </summary>
-        /// <param name="dbManager">Database manager</param>
-        /// <param name="syncManager">Veldania sync manager</param>
-        /// <param name="mediaItemsDict">Media item IDs and media item AMT IDs</param>
-        /// <param name="token">Cancellation token</param>
-        /// <returns>Initialized Veldania smart sync project</returns>
-        public static Project InitializeProjectArtifactsForMedia(DataManager dbManager, SyncManager syncManager, Dictionary<int, string> mediaItemsDict, CancellationToken token)
+        #region Private fields
+
+        private Project _syncProject;                   /// <value>reference object to be exported</value>
+        private Project _projectFromAmt;
+        private ExtraData _extraData;
+        private SyncManager _syncManager;
+        
+        internal bool _isIncrementalSync;
+        internal bool _isFullIncrementalSync;
+        private bool _includeGUID;
+
+        private Dictionary<VeldaniaSyncExportProvider.MediaFileCacheKey, List<VeldaniaSyncExportProvider.MediaFileCacheItem>> _mediaFilesCache = new Dictionary<VeldaniaSyncExportProvider.MediaFileCacheKey, List<VeldaniaSyncExportProvider.MediaFileCacheItem>>();
+
+        private Dictionary<long, string> _syncableMedia;     /// <value>list of changeable media file ids with GUID as value (GUID can be empty)</value>
+        private List<long> _deletedMedia;                    /// <value>list of ids of media files that were deleted in  Veldania</value>
+
+        private List<int> _listPersons;
+        private List<int> _listMedia;
+        private List<int> _listMasterSources;
+        private List<int> _listRepositories;
+
+        private Dictionary<int, MediaUploadInfo> _mediaToUpload;
+
+        protected long _maxNonimageFilesize = 15728640;   // 15Mb max size file
+
+        private DateFormatInfo _dateFormat;
+
+        private ConcurrentBag<int> _peopleReferenced = new ConcurrentBag<int>();
+        private ConcurrentBag<long> _masterSourcesReferenced;
+        private ConcurrentBag<long> _reposReferenced;
+        private ConcurrentBag<string> _mediaReferenced;
+
+        private List<string> _deletedAmtList;
+
+        private Dictionary<long, DataOperation> _changedPeopleIds;
+        private Dictionary<long, DataOperation> _changedRepoIds;
+        private Dictionary<long, DataOperation> _changedMasterSourceIds;
+        private Dictionary<long, DataOperation> _changedMediaIds;
+
+        private int _origADCutoffYear;
+        private string _origFuzzinessText;
+        private CultureInfo _origCulture;
+
+        private IObjectPool<string> _stringPool = null;
+        private string GetStringFromPool(string s)
         {
-            // Return null if no media items to initialize
-            if (dbManager == null || mediaItemsDict == null || mediaItemsDict.Count == 0)
+            if (_stringPool == null) return s;
+            return _stringPool.GetObject(s);
+        }
+
+        internal string _objectsFile;
+        private NameAuthority _nameAuth;
+
+        private ConcurrentBag<int> _processedPeople;
+        #endregion
+
+        public Project Project  { get { return _syncProject; } }
+        public ExtraData ExtraData { get { return _extraData; } }
+        public Dictionary<int, MediaUploadInfo> MediaToUpload { get { return _mediaToUpload; } }
+        public SyncManager SyncManager
+        {
+            get { return _syncManager; }
+            set {
+                _isIncrementalSync = false;
+                _syncManager = value;
+                if (_syncManager != null && _syncManager.GetCurrentState() != null)
+                    _isIncrementalSync = true;
+            }
+        }
+        private long LastSyncVersion { get { return NextSyncVersion - 1; } }
+        private long CurrentSyncVersionStart { get { return NextSyncVersion + 1; } }
+
+        public Project ProjectFromAmt { get => _projectFromAmt; set => _projectFromAmt = value; }
+        public List<string> DeletedAmtList { get => _deletedAmtList; set => _deletedAmtList = value; }
+        public bool IsIncrementalSync
+        {
+            get { return _isIncrementalSync; }
+        }
+        /// <value>if true the export will be compared against the file downloaded from server
+        /// and will not use local sync state to detect if object is in-sync with server
+        /// only objects that are in-sync will not be sent</value>
+        public bool IsFullIncrementalSync
+        {
+            get => _isFullIncrementalSync;
+            set  {
+                _isFullIncrementalSync = value;
+                if (value)
+                    _isIncrementalSync = true;
+            }
+        }
+        /// <value>if true the GUIDs for each object will be included</value>
+        public bool IncludeGUID
+        {
+            get => _includeGUID;
+            set => _includeGUID = value;
+        }
+
+        protected override string ExportFileExtension {
+            get {return ".xml"; }
+        }
+
+        public IDbPerson NewHomePerson {
+            get;
+            set;
+        }
+
+        #region Construction
+
+        public VeldaniaSyncExportProvider()
+        {
+            InitCode();
+        }
+
+        ~VeldaniaSyncExportProvider()
+        {
+
+        }
+        #endregion
+
+        #region IExportProvider Members
+        private void InitCode()
+        {
+            _performsPreProcess = true;
+            _origCulture = DateFormatInfo.Default.Culture;
+            _origADCutoffYear = DateFormatInfo.Default.ADCutoffYear;
+            _origFuzzinessText = DateFormatInfo.Default.FuzzinessText;
+
+            _dateFormat = new DateFormatInfo(new CultureInfo(1033)); // EN-US
+
+            _dateFormat.DefaultFormat = DateFormatInfo.Default.DefaultFormat;
+            _dateFormat.ADCutoffYear = 0;
+            _dateFormat.FuzzinessText = _origFuzzinessText;
+            TaldaTor.Shared.Date.DefaultFormatter = _dateFormat;
+        }
+
+        protected override bool DoInitExport()
+        {
+            _syncProject = InitializeProject(_dataManager);
+            _extraData = new ExtraData();
+
+            return (_syncProject != null);
+        }
+
+        public static Project InitializeProject(DataManager dm)
+        {
+            try
+            {
+                Project project = new Project();
+                project.Id = dm.NextDB.DbSettingsManager.ProjectId;
+                project.Name = Path.GetFileNameWithoutExtension(dm.NextDB.FileName);
+
+                return project;
+            } catch (Exception)
+            {
                 return null;
-
-            var project = new Project();
-            project.Id = dbManager.NextDB.DbSettingsManager.ProjectId;
-            project.Name = Path.GetFileNameWithoutExtension(dbManager.NextDB.FileName);
-
-            var peoples = new Dictionary<string, Person>(); //PersonKey - DBPerson.ID, syncData
-
-            foreach (var kvp in mediaItemsDict)
-            {
-                if (token.IsCancellationRequested)
-                    return null;
-
-                var mediaID = kvp.Key;
-                var amtId = kvp.Value;
-                var strKey = mediaID.ToString();
-
-                //Get media item
-                var dbMediaFile = dbManager.NextDB.DbMediaFileManager.Get(mediaID);
-
-                //Get media file referenced by media item
-                string fName = dbMediaFile.FileName;
-                if (fName.IndexOf("~\\").Equals(0))
-                {
-                    fName = Path.Combine(dbManager.NextDB.MediaDirectory, fName.Substring(2));
-                }
-
-                // Update project artifact
-                var t = new Artifact();
-                t.AmtId = amtId;
-                t.Operation = OperationType.Create;
-
-                var linkedObjs = dbManager.NextDB.DbMediaLinkManager.GetMediaLinks(mediaID);
-                t.IsTreeOwned = linkedObjs == null || linkedObjs.Count == 0 || (linkedObjs.Count == 1 && linkedObjs[0].LinkedDataObject is IDbMasterSource);
-                if (!t.IsTreeOwned && linkedObjs != null && linkedObjs.Count == 1)
-                {
-                    var linkedSrc = linkedObjs[0].LinkedDataObject as IDbSource;
-
-                    if (linkedSrc != null && !linkedSrc.HasSourceLinks)
-                        t.IsTreeOwned = true;
-                }
-
-                //Clinet categoty
-                var tags = dbManager.NextDB.DbTagManager.GetTags(dbMediaFile);
-                if (tags != null && tags.Count > 0)
-                {
-                    if (t.ClientCategories == null)
-                        t.ClientCategories = new List<string>();
-                    foreach (var tag in tags)
-                    {
-                        if (token.IsCancellationRequested)
-                            return null;
-                        if (!t.ClientCategories.Contains(tag.Name))
-                            t.ClientCategories.Add(tag.Name);
-                    }
-                }
-
-                t.Name = string.IsNullOrEmpty(dbMediaFile.Caption) ? string.Empty : dbMediaFile.Caption;
-                t.Date = new Date { Value = dbMediaFile.FileDate };
-                t.Description = dbMediaFile.Description;
-                t.Id = strKey;
-                t.ClientId = t.Id;
-                t.IsPrivate = dbMediaFile.IsPrivate;
-
-                var mediaFileExtension = Path.GetExtension(dbMediaFile.FileName);
-                t.ClientFileName = Path.GetFileNameWithoutExtension(fName);
-                t.SubType = string.IsNullOrEmpty(mediaFileExtension) ? string.Empty : mediaFileExtension.Substring(1).ToLower();
-
-                if (token.IsCancellationRequested)
-                    return null;
-
-                // Add RTF note attached to media
-                if (dbMediaFile.Notes != null && dbMediaFile.Notes.Count > 0)
-                {
-                    var dbNote = dbMediaFile.Notes[0];
-                    var noteDm = new Note();
-                    noteDm.OwnerType = NoteOwnerType.Media;
-                    noteDm.IsResearchNote = false;
-                    noteDm.OwnerId = dbMediaFile.ID;
-                    noteDm.Operation = OperationType.Create;
-                    noteDm.Value = dbNote.Text;
-                    noteDm.Id = dbNote.ID.ToString();
-                    noteDm.AmtId = SyncTransforms.Default.GetNoteCompositeId(noteDm.OwnerType, noteDm.OwnerId, dbNote.ID);
-                    noteDm.IsPrivate = dbNote.Private;
-                    t.RtfNote = noteDm;
-                }
-
-                // Update media file extension
-                UpdateMediaExtenstion(ref t);
-                project.Artifacts.Add(t);
-
-                //Import into Person object according to the link objects
-                foreach (var dbLinkedObject in linkedObjs ?? new List<IDbMediaLink>())
-                {
-                    if (dbLinkedObject.TableId == NextDbPersonMetaData.Table.LinkTableID)
-                    {
-                        //Create person object
-                        var dbPerson = dbManager.NextDB.DbPersonManager.Get(dbLinkedObject.LinkId);
-                        if (dbPerson == null)
-                            continue;
-
-                        //Person object
-                        var syncPerson = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-                        if (syncPerson == null)
-                            continue;
-
-                        var mediaId = strKey;
-                        //Artifact object
-                        var posArtifact = GetArtifactReference(mediaId, amtId, ref syncPerson);
-
-                        if (posArtifact != null)
-                        {
-                            var dbPerson1IdStr = dbPerson.ID.ToString();
-
-                            //Person reference
-                            if (posArtifact.PersonReferences.FirstOrDefault(item => item.Id == dbPerson1IdStr) == null)
-                            {
-                                var pCiteRef = new PersonReference();
-                                pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                pCiteRef.Id = dbPerson1IdStr;
-                                posArtifact.AddPersonReference(pCiteRef);
-                            }
-                        }
-
-                        if (dbPerson.PreferredMediaFileId == dbLinkedObject.MediaFileID)
-                        {
-                            syncPerson.ImageId = mediaId;
-                        }
-                    }
-                    else if (dbLinkedObject.TableId == NextDbFactMetaData.Table.LinkTableID)
-                    {
-                        var dbFact = dbManager.NextDB.DbFactManager.Get(dbLinkedObject.LinkId);
-                        if (dbFact == null)
-                            continue;
-
-                        var dbFactOwn = dbManager.NextDB.DbFactManager.GetAssociatedObject(dbFact);
-                        if (dbFactOwn is IDbPerson)
-                        {
-                            var dbPerson = dbFactOwn as IDbPerson;
-                            var syncPerson = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-                            if (syncPerson == null)
-                                continue;
-
-                            //Media artifact
-                            var mediaId = strKey;
-                            //Artifact object
-                            var posArtifact = GetArtifactReference(mediaId, amtId, ref syncPerson);
-
-                            if (posArtifact == null)
-                                continue;
-
-                            var dbPerson1IdStr = dbPerson.ID.ToString();
-
-                            //Fact Reference
-                            var sFase = new FactReference();
-                            bool isPerson1 = false;
-                            sFase.ClientId = SyncTransforms.Default.GetFactCompositeId(dbFact.ID, isPerson1, dbPerson.ID);
-                            sFase.Id = sFase.ClientId;
-                            sFase.AmtId = syncManager.GetFactAmtId(sFase.Id);
-                            sFase.FactId = dbFact.ID.ToString();
-                            sFase.PersonId = dbPerson1IdStr;
-                            sFase.Token = SyncTransforms.Default.GetFactTokenName((TaldaTor.Shared.Interfaces.FactTypeID)(dbFact.FactTypeId));
-
-                            posArtifact.AddFactReference(sFase);
-
-                            //Person reference
-                            if (posArtifact.PersonReferences.FirstOrDefault(item => item.Id == dbPerson1IdStr) == null)
-                            {
-                                var pCiteRef = new PersonReference();
-                                pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                pCiteRef.Id = dbPerson1IdStr;
-                                posArtifact.AddPersonReference(pCiteRef);
-                            }
-                        }
-                        else if (dbFactOwn is IDbRelationship && dbFactOwn.ID > 0)
-                        {
-                            var dbRelat = dbFactOwn as IDbRelationship;
-
-                            //Person 1
-                            var dbPerson = dbManager.NextDB.DbPersonManager.Get(dbRelat.Person1ID);
-                            //Person 2
-                            var dbPerson2 = dbManager.NextDB.DbPersonManager.Get(dbRelat.Person2ID);
-                            if (dbPerson == null || dbPerson2 == null)
-                                continue;
-                            var dbPerson1IdStr = dbPerson.ID.ToString();
-                            var dbPerson2IdStr = dbPerson2.ID.ToString();
-
-                            //Add relationship to person object
-                            var syncPerson1 = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-                            var syncPerson2 = GetPersonFromDictionary(dbPerson2, syncManager, ref peoples);
-
-                            bool isPerson1 = true;
-                            if (syncPerson1 != null && syncPerson2 != null)
-                            {
-                                //Media artifact
-                                var mediaId = strKey;
-                                //Artifact object
-                                var posArtifact1 = GetArtifactReference(mediaId, amtId, ref syncPerson1);
-                                if (posArtifact1 != null)
-                                {
-                                    //Fact Reference
-                                    var sFase = new FactReference();
-                                    sFase.ClientId = SyncTransforms.Default.GetFactCompositeId(dbFact.ID, isPerson1, dbPerson.ID);
-                                    sFase.Id = sFase.ClientId;
-                                    sFase.AmtId = syncManager.GetFactAmtId(sFase.Id);
-                                    sFase.FactId = dbFact.ID.ToString();
-                                    sFase.PersonId = dbPerson1IdStr;
-
-                                    posArtifact1.AddFactReference(sFase);
-
-                                    //Person reference
-                                    if (posArtifact1.PersonReferences.FirstOrDefault(item => item.Id == dbPerson1IdStr) == null)
-                                    {
-                                        var pCiteRef = new PersonReference();
-                                        pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                        pCiteRef.Id = dbPerson1IdStr;
-                                        posArtifact1.AddPersonReference(pCiteRef);
-                                    }
-                                }
-
-                                //Media artifact
-                                var posArtifact2 = GetArtifactReference(mediaId, amtId, ref syncPerson2);
-                                if (posArtifact2 != null)
-                                {
-                                    //Fact Reference
-                                    var sFase = new FactReference();
-                                    sFase.ClientId = SyncTransforms.Default.GetFactCompositeId(dbFact.ID, isPerson1, dbPerson2.ID);
-                                    sFase.Id = sFase.ClientId;
-                                    sFase.AmtId = syncManager.GetFactAmtId(sFase.Id);
-                                    sFase.FactId = dbFact.ID.ToString();
-                                    sFase.PersonId = dbPerson2IdStr;
-
-                                    posArtifact2.AddFactReference(sFase);
-
-                                    //Person reference
-                                    if (posArtifact2.PersonReferences.FirstOrDefault(item => item.Id == dbPerson2IdStr) == null)
-                                    {
-                                        var pCiteRef = new PersonReference();
-                                        pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson2.ID);
-                                        pCiteRef.Id = dbPerson2IdStr;
-                                        posArtifact2.AddPersonReference(pCiteRef);
-                                    }
-                                }
-                            }
-                        }
-                    }
-                    else if (dbLinkedObject.TableId == NextDbSourceMetaData.Table.LinkTableID)
-                    {
-                        var dbCitation = dbManager.NextDB.DbCitationManager.Get(dbLinkedObject.LinkId);
-                        if (dbCitation == null)
-                            continue;
-
-                        var dbSourceLinks = dbManager.NextDB.DbCitationLinkManager.GetSourceLinks(dbCitation.ID);
-                        foreach (var dbSourceLink in dbSourceLinks)
-                        {
-                            if (dbSourceLink.TableId == NextDbFactMetaData.Table.LinkTableID)
-                            {
-                                var dbFact = dbManager.NextDB.DbFactManager.Get(dbSourceLink.LinkId);
-                                if (dbFact == null)
-                                    continue;
-
-                                var dbObject = dbManager.NextDB.DbFactManager.GetAssociatedObject(dbFact);
-                                if (dbObject is IDbPerson)
-                                {
-                                    var dbPerson = dbObject as IDbPerson;
-                                    var syncPerson = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-                                    if (syncPerson == null)
-                                        continue;
-
-                                    //Media artifact
-                                    var mediaId = strKey;
-                                    //Artifact object
-                                    var posArtifact = GetArtifactReference(mediaId, amtId, ref syncPerson);
-                                    if (posArtifact == null)
-                                        continue;
-
-                                    //Citation Reference
-                                    var sCite = new CitationReference();
-                                    //Add CitationRef object to artifact refernece
-                                    sCite.Id = SyncTransforms.Default.GetCitationCompositeId(dbCitation.ID, dbPerson.ID);
-                                    sCite.AmtId = syncManager.GetCitationAmtId(sCite.Id);
-
-                                    posArtifact.AddCitationReference(sCite);
-
-                                    //Person reference
-                                    if (posArtifact.PersonReferences.FirstOrDefault(item => item.Id == dbPerson.ID.ToString()) == null)
-                                    {
-                                        var pCiteRef = new PersonReference();
-                                        pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                        pCiteRef.Id = dbPerson.ID.ToString();
-                                        posArtifact.AddPersonReference(pCiteRef);
-                                    }
-                                }
-                            }
-                        }
-                    }
-                    else if (dbLinkedObject.TableId == NextDbRelationshipMetaData.Table.LinkTableID)
-                    {
-                        var dbRelat = dbManager.NextDB.DbRelationshipManager.Get(dbLinkedObject.LinkId);
-                        if (dbRelat == null)
-                            continue;
-
-                        var dbPerson = dbManager.NextDB.DbPersonManager.Get(dbRelat.Person1ID);
-                        if (dbPerson != null)
-                        {
-                            var syncPerson = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-
-                            if (syncPerson != null)
-                            {
-                                //Media artifact
-                                var mediaId = strKey;
-                                //Artifact object
-                                var posArtifact = GetArtifactReference(mediaId, amtId, ref syncPerson);
-
-                                //Person reference
-                                if (posArtifact != null && posArtifact.PersonReferences.FirstOrDefault(item => item.Id == dbPerson.ID.ToString()) == null)
-                                {
-                                    var pCiteRef = new PersonReference();
-                                    pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                    pCiteRef.Id = dbPerson.ID.ToString();
-                                    posArtifact.AddPersonReference(pCiteRef);
-                                }
-                            }
-                        }
-
-                        dbPerson = dbManager.NextDB.DbPersonManager.Get(dbRelat.Person2ID);
-                        if (dbPerson != null)
-                        {
-                            var syncPerson = GetPersonFromDictionary(dbPerson, syncManager, ref peoples);
-
-                            if (syncPerson != null)
-                            {
-                                //Media artifact
-                                var mediaId = strKey;
-                                //Artifact object
-                                var posArtifact = GetArtifactReference(mediaId, amtId, ref syncPerson);
-
-                                //Person reference
-                                if (posArtifact != null && posArtifact.PersonReferences.FirstOrDefault(item => item.Id == dbPerson.ID.ToString()) == null)
-                                {
-                                    var pCiteRef = new PersonReference();
-                                    pCiteRef.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                                    pCiteRef.Id = dbPerson.ID.ToString();
-                                    posArtifact.AddPersonReference(pCiteRef);
-                                }
-                            }
-                        }
-                    }
-                }
             }
-
-            project.People = peoples.Values.ToList();
-            return project;
         }
 
-        #region Media item don't need export, RTF Text
-        //Media extentions
-        private static readonly List<string> _supportedMediaExtensions =
-            new List<string>(new[] {"bmp", "tif", "tiff", "gif", "png", "jpg", "jpeg", "j2k",
-                "doc", "docx", "rtf", "txt", "pdf", "ftms", "wpd", "wps", "wks", "pps", "ppt", "xls", "xlsx", "psd", "ai", "psp", "raw",
-                "emf", "wmf", "eps", "mp3", "wav", "wma", "avi", "flv", "mp4", "mpg", "mov", "rm", "wmv",
-                "indd", "pages", "pct", "pict", "mac", "pnt", "mcw"});
+        protected override bool DoQuickExport()
+        {
+            return false;
+        }
+
+        protected override bool DoCheckMedia(ref List<FileProblem> mediaProblems)
+        {
+            try
+            {
+                return CheckMediaForExportProject(ref mediaProblems);
+            }
+            catch (Exception ex)
+            {
+                SyncLog.AddLogEntry(ex, "Error in VeldaniaSyncExportProvider (CheckMedia)");
+                throw ex;
+            }
+        }
+
+        protected override bool DoExport()
+        {
+            _stringPool = new ObjectPool<string>();
+
+            try
+            {
+                ExportProject();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                SyncLog.AddLogEntry(ex, "Error in VeldaniaSyncExportProvider");
+                throw ex;
+            }
+            finally
+            {
+                _stringPool.Release();
+                _stringPool = null;
+
+                GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
+                GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, false);
+            }
+        }
+
+        protected override void DoCleanup(bool success)
+        {
+            if (_dateFormat != null)
+            {
+                DateFormatInfo.Default.ADCutoffYear = _origADCutoffYear;
+                DateFormatInfo.Default.FuzzinessText = _origFuzzinessText;
+                DateFormatInfo.Default.Culture = _origCulture;
+                TaldaTor.Shared.Date.DefaultFormatter = DateFormatInfo.Default;
+                _dateFormat = null;
+            }
+
+        }
+
+        private void AddPersonToChangeList(int personId, DataOperation dataOperation = DataOperation.New)
+        {
+            if (_changedPeopleIds.ContainsKey(personId)) return;
+            if (_dataManager.NextDB.DbPersonManager.ContainsObject(personId))
+            {
+                _changedPeopleIds.Add(personId, dataOperation);
+                _listPersons.Add(personId);
+            }
+        }
 
         #endregion
+        #region Internal methods
 
-        #region Helper functions
-
-        /// <summary>
-        /// Get or create new Artifact reference
-        /// </summary>
-        /// <param name="mediaID">Attached media ID</param>
-        /// <param name="amtId">Attached media AMT ID</param>
-        /// <param name="person">Person contains Artifact reference</param>
-        /// <returns>Artifact reference</returns>
-        private static ArtifactReference GetArtifactReference(string mediaID, string amtId, ref Person person)
+        private void GatherInfo(long lastSyncVersion, long currentSyncVersion)
         {
-            //Get Artifact reference
-            if (person.Artifacts.FirstOrDefault(t => t.Id == mediaID) == null)
+            try
             {
-                var newArt = new ArtifactReference();
-                newArt.AmtId = amtId;
-                newArt.Id = mediaID.ToString();
+                _syncProject.Info.FtmVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                _syncProject.Info.OS = Environment.OSVersion.ToString();
+                object osCaption = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem")
+                    .Get()
+                    .OfType<ManagementObject>()
+                    .Select(x => x.GetPropertyValue("Caption"))
+                    .First();
+                _syncProject.Info.OS += "; " + (osCaption != null ? osCaption.ToString() : "Unknown");
 
-                person.Artifacts.Add(newArt);
+                Process process = Process.GetCurrentProcess();
+                _syncProject.Info.CurrentFtmProcessStartTime = process.StartTime.ToUniversalTime().ToString();
+                _syncProject.Info.CurrentFtmProcessTotalTime = (DateTime.UtcNow - process.StartTime.ToUniversalTime()).ToString(@"dd\.hh\:mm\:ss");
+            } catch
+            {
+                //ignored
             }
-
-            return person.Artifacts.FirstOrDefault(t => t.Id == mediaID);
+            _syncProject.Info.LastSyncEndUtc = lastSyncVersion.ToString();
+            _syncProject.Info.LastSyncEndLocal = lastSyncVersion.ToString();
+            _syncProject.Info.CurrentSyncStartUtc = currentSyncVersion.ToString();
+            _syncProject.Info.CurrentSyncStartLocal = currentSyncVersion.ToString();
         }
 
-        /// <summary>
-        /// Get or create new Person reference
-        /// </summary>
-        /// <param name="dbPerson">Database Person</param>
-        /// <param name="peoples">Person dictionary</param>
-        /// <returns>A Person corresponding to database Person</returns>
-        private static Person GetPersonFromDictionary(IDbPerson dbPerson, SyncManager syncManager, ref Dictionary<string, Person> peoples)
+        protected bool CheckMediaForExportProject(ref List<FileProblem> mediaProblems)
         {
-            var strKey = dbPerson.ID.ToString();
+            bool result = true;
+            if (mediaProblems != null) mediaProblems.Clear();
 
-            //Get Person object for person
-            if (!peoples.ContainsKey(strKey))
+            // gather general info
+            if (IsIncrementalSync)
             {
-                Person newPerson = new Person();
-                newPerson.Id = strKey;
-                newPerson.AmtId = syncManager.GetPersonAmtId(dbPerson.ID);
-                newPerson.Operation = OperationType.Update;
-                
-                newPerson.Artifacts = new List<ArtifactReference>();
-
-                peoples.Add(strKey, newPerson);
+                GatherInfo(LastSyncVersion, CurrentSyncVersionStart);
+            }
+            else
+            {
+                GatherInfo(NextSyncVersion, NextSyncVersion);
             }
 
-            return peoples[strKey];
+            // detect changed and deleted items in FTM2
+            if (IsIncrementalSync && !IsFullIncrementalSync)
+            {
+                var versionRows = _dataManager.NextDB.GetChanges(
+                    LastSyncVersion,
+                    CurrentSyncVersionStart);
+
+                // _listMedia and _changedMediaIds are going to be modified in this method
+                _listMedia = _dataManager.NextDB.DbMediaFileManager.GetAllIDs().ToList();
+                _changedMediaIds = new Dictionary<long, DataOperation>();
+                if (_listMedia.Count > 0)
+                {
+                    foreach (var mediaId in _listMedia)
+                    {
+                        _changedMediaIds.Add(mediaId, DataOperation.Modify);
+                    }
+                }
+
+                List<DataChangeEntry> mediaChanges = versionRows.Where(c => typeof(IDbMediaFile).IsAssignableFrom(c.ItemType)).ToList();
+                if (mediaChanges.Count > 0)
+                {
+                    foreach (var change in mediaChanges)
+                    {
+                        if (_changedMediaIds.ContainsKey(change.ItemID))
+                            _changedMediaIds[change.ItemID] = change.Operation;
+                        else
+                        {
+                            _changedMediaIds.Add(change.ItemID, change.Operation);
+                            _listMedia.Add(change.ItemID);
+                        }
+                    }
+                }
+            }
+            else
+            {
+                _listMedia = _dataManager.NextDB.DbMediaFileManager.GetAllIDs().ToList();
+                _changedMediaIds = new Dictionary<long, DataOperation>();
+                foreach (var mediaId in _listMedia) _changedMediaIds.Add(mediaId, DataOperation.New);
+            }
+
+            foreach (var id in _listMedia)
+            {
+                if (_isCancelling)
+                    break;
+
+                IDbMediaFile mediaFile = _dataManager.NextDB.DbMediaFileManager.Get(id);
+                if (mediaFile.IsPrivate || !String.IsNullOrEmpty(mediaFile.PID) || mediaFile.Guid == Guid.Empty)
+                    continue;
+
+                string localFilePath = mediaFile.FileName;
+                if (localFilePath.IndexOf("~\\").Equals(0)) localFilePath = Path.Combine(_origMediaDirectory, localFilePath.Substring(2));
+                try
+                {
+                    if (!string.IsNullOrWhiteSpace(localFilePath))
+                    {
+                        if (!File.Exists(localFilePath))
+                            throw new FileNotFoundException(string.Format("Not found", localFilePath));
+
+                        if (_isCancelling)
+                        {
+                            result = false;
+                            break;
+                        }
+
+                        FileInfo fileInfo = new FileInfo(localFilePath);
+                        if (!ImageUtils.IsImage(fileInfo) && fileInfo.Length > _maxNonimageFilesize)
+                            throw new IOException(string.Format("File is too big for loading", localFilePath));
+                        if (ImageUtils.IsVideo(fileInfo))
+                            throw new FileLoadException(string.Format("Video files are not supported by Ancestry", localFilePath));
+
+                        using (FileStream stream = File.Open(localFilePath, FileMode.Open, FileAccess.Read))
+                        {
+                            if (!stream.CanRead)
+                                throw new FileLoadException(string.Format("Access problem for", localFilePath));
+                            stream.Close();
+                            stream.Dispose();
+                        }
+
+                    }
+                    else
+                        throw new FileNotFoundException("Artifact ID LocalPath not found");
+                }
+                catch (Exception ex)
+                {
+                    result = false;
+                    SyncLog.AddLogEntry(ex, string.Format("Bulk Uploading problem - {0}", localFilePath));
+                    mediaProblems?.Add(new FileProblem(mediaFile, ex, localFilePath));
+                }
+            }
+
+            return result;
         }
         #endregion
-
-        private struct MediaFileCacheItem
-        {
-            public int ID;
-            public Guid Guid;
-            public DateTime CreateDate;
-            public DateTime UpdateDate;
-
-            public static MediaFileCacheItem Create(IDbMediaFile mediaFile)
-            {
-                return new MediaFileCacheItem
-                {
-                    ID = mediaFile.ID,
-                    Guid = mediaFile.Guid,
-                    CreateDate = mediaFile.CreateDate,
-                    UpdateDate = mediaFile.UpdateDate
-                };
-            }
-        }
-
-        private struct MediaFileCacheKey
-        {
-            public MediaFileCacheKey(int objectId, String tableName)
-                : this()
-            {
-                ObjectId = objectId;
-                TableName = tableName;
-            }
-            public Int32 ObjectId { get; private set; }
-            public String TableName { get; private set; }
-        }
-
-        private void ValidateOperation(Identity item)
-        {
-            //API will issue a server error if Create on client item without an assigned amtId.
-            if (item.Operation == OperationType.Create && !string.IsNullOrEmpty(item.AmtId))
-                item.Operation = OperationType.Update;
-            else if (item.Operation == OperationType.Update && string.IsNullOrEmpty(item.AmtId))
-                item.Operation = OperationType.Create;
-        }
     }
 }
