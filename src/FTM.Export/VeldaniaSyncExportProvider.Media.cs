@@ -265,7 +265,7 @@ namespace FTM.Export
 							if (mapping.FactId > 0)
 							{
 								IDbFact relFact = _dataManager.NextDB.DbFactManager.Get((int)mapping.FactId);
-								if (relFact != null && (relFact.FactType.FactClass & 512) == 512)
+								if (relFact != null && (relFact.FactType.FactClass & FactClassRelationship) == FactClassRelationship)
 								{
 									IDbRelationship dbRelationship = relFact.LinkedDataObject as IDbRelationship;
 									if (dbRelationship != null && dbRelationship.Person1ID != personId && dbRelationship.Person2ID != personId)
