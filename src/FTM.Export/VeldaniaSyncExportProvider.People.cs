@@ -538,7 +538,7 @@ namespace FTM.Export
 
             #region Family Search
 
-            IDbFact fsFact = person.GetFacts(92).FirstOrDefault();
+            IDbFact fsFact = person.GetFacts(KnownFactType.FamilySearchId).FirstOrDefault();
 
             if (fsFact != null)
             {

@@ -91,6 +91,19 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void WholeUploadSendsAPersonsFamilySearchLink()
+        {
+            using (var tree = new TreeFile())
+            {
+                Assert.Equal(0, tree.Import(Gedcom(tree, "0 @I1@ INDI", "1 NAME Al /Ek/", "1 _FSFTID LZ9-1")));
+
+                FamilySearch link = SyncExport(tree, out _).People.Single().FamilySearch;
+
+                Assert.Equal((OperationType.Create, "LZ9-1"), (link.Operation, link.FamilySearchId));
+            }
+        }
+
+        [Fact]
         public void MediaCheckNamesFilesMissingAndVideosAndPassesOverPrivateOnes()
         {
             using (var tree = new TreeFile())
