@@ -157,6 +157,7 @@ namespace FTM.Import
 					}
 					catch (EndOfStreamException)
 					{
+						filestream.Close();
 					}
 				}
 			}
@@ -1457,8 +1458,8 @@ namespace FTM.Import
 					using (FileStream outbitmap = new FileStream(filetemp, FileMode.CreateNew))
 					{
 						outbitmap.Write(imagedata, 0, imagedata.Length);
-						Bitmap image = new Bitmap(outbitmap);
-						image.Save(filepath, ImageFormat.Jpeg);
+						using (Bitmap image = new Bitmap(outbitmap))
+							image.Save(filepath, ImageFormat.Jpeg);
 						_lastMediaModifiedTime = DateTime.UtcNow;
 					}
 					try

@@ -28,7 +28,7 @@ namespace FTM.Import
                     {
                         verNum = Version.Parse(line.Text);
                     }
-                    catch (FormatException)
+                    catch (Exception)
                     {
                         verNum = new Version(0,0);
                     }

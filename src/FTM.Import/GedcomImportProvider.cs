@@ -686,7 +686,7 @@ namespace FTM.Import
         {
             if (s.Length < 36)
             {
-                LogError(LineNum, GedcomErrCode.InvalidUid);
+                LogError(lineNum, GedcomErrCode.InvalidUid);
                 return Guid.NewGuid();
             }
 
@@ -705,7 +705,7 @@ namespace FTM.Import
                     b = (byte)((c - 'a' + 10) << 4);
                 else
                 {
-                    LogError(LineNum, GedcomErrCode.InvalidUid);
+                    LogError(lineNum, GedcomErrCode.InvalidUid);
                     return Guid.NewGuid();
                 }
 
@@ -718,7 +718,7 @@ namespace FTM.Import
                     b += (byte)(c - 'a' + 10);
                 else
                 {
-                    LogError(LineNum, GedcomErrCode.InvalidUid);
+                    LogError(lineNum, GedcomErrCode.InvalidUid);
                     return Guid.NewGuid();
                 }
 
@@ -730,7 +730,7 @@ namespace FTM.Import
                     case 36:
                         if ((b15 != b0) || (b != b1))
                         {
-                            LogError(LineNum, GedcomErrCode.InvalidUid);
+                            LogError(lineNum, GedcomErrCode.InvalidUid);
                             return Guid.NewGuid();
                         }
                         break;

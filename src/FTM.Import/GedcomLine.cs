@@ -327,7 +327,7 @@ namespace FTM.Import
                         builder.Append(line._text);
                     }
                     else
-                        provider.LogError(_lineNum, GedcomErrCode.ConcWrong);
+                        provider.LogError(line._lineNum, GedcomErrCode.ConcWrong);
                     continue;
                 }
                 if (line._tag == "CONT" || line._tag == "CONTINUED")
@@ -335,7 +335,7 @@ namespace FTM.Import
                     if (line._level > _level)
                         builder.Append("\r" + line._text);
                     else
-                        provider.LogError(_lineNum, GedcomErrCode.ContWrong);
+                        provider.LogError(line._lineNum, GedcomErrCode.ContWrong);
                     continue;
                 }
 

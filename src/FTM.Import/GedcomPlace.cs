@@ -28,8 +28,8 @@ namespace FTM.Import
 				return;
 			}
 
-			float lati = 0;
-			float longi = 0;
+			float? lati = null;
+			float? longi = null;
 
 			for (int i = 0; i < mapLine.NumLines; i++)
 			{
@@ -40,7 +40,7 @@ namespace FTM.Import
 
 				if (mapLine.Lines[i].Tag == "LATI")
 				{
-					float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out lati);
+					lati = float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : (float?)null;
 					if (mapLine.Lines[i].Text[0] == 'S') 
 					{
 						lati *= -1;
@@ -48,7 +48,7 @@ namespace FTM.Import
 				}
 				else if (mapLine.Lines[i].Tag == "LONG")
 				{
-					float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out longi);
+					longi = float.TryParse(mapLine.Lines[i].Text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : (float?)null;
 					if (mapLine.Lines[i].Text[0] == 'W')
 					{
 						longi *= -1;

@@ -305,8 +305,9 @@ namespace FTM.Import
                 {
                     if ((_importSource == ImportSource.Gedcom) && fact.Place == null && !isPureRole && !string.IsNullOrEmpty(fact.Text))
                     {
-                        fact.Place = CreateOrGetPlace(fact, fact.Text, null);
+                        string text = fact.Text;
                         fact.Text = null;
+                        fact.Place = CreateOrGetPlace(fact, text, null);
                     }
 
                     if (!isPureRole && !string.IsNullOrEmpty(fact.Text))

@@ -114,11 +114,11 @@ namespace FTM.Import
                         }
                         switch (factType.ID)
                         {
-                            case 13: taggedInd.Add("Bur", ft); break;
-                            case 17: taggedInd.Add("Cir", ft); break;
-                            case 29: taggedInd.Add("Excom", ft); break;
-                            case 35: taggedInd.Add("Misn", ft); break;
-                            case 64: taggedMrg.Add("CsID", ft); break;
+                            case 13: taggedInd.Add("bur", ft); break;
+                            case 17: taggedInd.Add("cir", ft); break;
+                            case 29: taggedInd.Add("excom", ft); break;
+                            case 35: taggedInd.Add("misn", ft); break;
+                            case 64: taggedMrg.Add("csid", ft); break;
                         }
                     }
                 }

@@ -59,10 +59,10 @@ namespace FTM.Import
 		}
 		public override void Cleanup(bool importComplete)
 		{
-			if (_gbApi != null)
+			if (_gbWrapper != null)
 			{
 				_gbWrapper.Cleanup();
-				_gbApi.Cleanup();
+				_gbApi?.Cleanup();
 				_gbApi = null;
 				_gbWrapper = null;
 			}

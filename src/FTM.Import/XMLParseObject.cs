@@ -153,9 +153,9 @@ namespace FTM.Import
 
 						_importProvider.NotifyIncrementedMedia();
 					}
-					catch(System.IO.IOException) {}
+					catch(System.IO.IOException) { destFilename = null; }
 
-					this._mediaFile.FileName = "~" + BaseImportProvider.BackslashString + Path.GetFileName(destFilename);
+					this._mediaFile.FileName = destFilename == null ? filename : "~" + BaseImportProvider.BackslashString + Path.GetFileName(destFilename);
 				}
 			}
 			else

@@ -108,9 +108,9 @@ namespace FTM.Import {
             text = note.NoteText;
             break;
           case "ftmSourceInFootnote":  // In Text or Footnote
-            if (xChild.InnerText[0] == 'Y' || xChild.InnerText[0] == 'y') {
+            if (xChild.InnerText.StartsWith("Y", StringComparison.OrdinalIgnoreCase)) {
               inFootnote = true;
-            } else if (xChild.InnerText[0] == 'N' || xChild.InnerText[0] == 'n') {
+            } else if (xChild.InnerText.StartsWith("N", StringComparison.OrdinalIgnoreCase)) {
               inFootnote = false;
             }
             break;

@@ -146,7 +146,7 @@ namespace ImExGEDOld
 
 			public void Write (LogTypeInterOp type, String message)
 			{
-				if (type < m_worstType)
+				if (m_worstType == LogTypeInterOp.None || type < m_worstType)
 				{
 					if ((LogTypeInterOp.Failure == type) || (LogTypeInterOp.Fatal == type))
 					{
@@ -631,16 +631,17 @@ namespace ImExGEDOld
 			StatusInterOp status = StatusInterOp.Failure;
 			if (String.IsNullOrEmpty(config))
 			{
-				status = AA_GlobalInit(configPath, LogTypeInterOp.Failure, null, path, path.Capacity, false);
+				status = AA_GlobalInit(configPath, LogTypeInterOp.Failure, m_log, path, path.Capacity, false);
 			}
 			else
 			{
-				status = AA_GlobalInitOptStr(configPath, LogTypeInterOp.Failure, null, path, path.Capacity, false, config);
+				status = AA_GlobalInitOptStr(configPath, LogTypeInterOp.Failure, m_log, path, path.Capacity, false, config);
 			}
 			if (status != StatusInterOp.Success)
 			{
 				throw new GedComException (String.Format(FTM.Shared.GlobalStrings.UnableToInitializeGedcomImportExportLibrary, m_log.Message));
 			}
+			_libLoaded = true;
 		}
 
 		/// <summary>

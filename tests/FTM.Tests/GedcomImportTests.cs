@@ -117,6 +117,22 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void MediaDateHalfAMapAndAMisplacedConcAreReadAsTheFileHasThem()
+        {
+            using (var tree = new TreeFile())
+            {
+                string file = tree.Gedcom("o.ged", File("0 @I1@ INDI", "1 NAME Ann /Lee/", "1 CONC Lee", "1 DEAT", "2 PLAC Bergen",
+                    "3 MAP", "4 LATI N60.4", "0 @O1@ OBJE", "1 FILE photo.jpg", "1 DATE 1920"));
+
+                Assert.Equal(0, tree.Import(file));
+
+                Assert.Equal(new[] { "1920" }, tree.Rows("SELECT FileDate FROM MediaFile"));
+                Assert.Equal(new[] { "Bergen" }, tree.Rows("SELECT Name FROM Place"));
+                Assert.StartsWith("Line 7: ", System.IO.File.ReadAllLines(tree.Log).Single(l => l.StartsWith("Line ")));
+            }
+        }
+
+        [Fact]
         public void MarriageAloneLeavesTheRelationshipOngoing()
         {
             using (var tree = new TreeFile())
@@ -189,12 +205,15 @@ namespace FTM.Tests
         {
             using (var tree = new TreeFile())
             {
-                string file = tree.Gedcom("v.ged", "0 HEAD", "1 GEDC", "2 VERS 7.0", "0 @I1@ INDI", "1 NAME Ann /Lee/", "0 TRLR");
-                string error = TreeFile.Run(() => tree.Import(file), out int exitCode);
+                foreach (string version in new[] { "7.0", "5" })
+                {
+                    string file = tree.Gedcom(version + ".ged", "0 HEAD", "1 GEDC", "2 VERS " + version, "0 @I1@ INDI", "1 NAME Ann /Lee/", "0 TRLR");
+                    string error = TreeFile.Run(() => tree.Import(file), out int exitCode);
 
-                Assert.Equal(1, exitCode);
-                Assert.Contains(ImportStrings.GedcomErrorWrongVersion, error);
-                Assert.False(System.IO.File.Exists(tree.Tree));
+                    Assert.Equal(1, exitCode);
+                    Assert.Contains(ImportStrings.GedcomErrorWrongVersion, error);
+                    Assert.False(System.IO.File.Exists(tree.Tree));
+                }
             }
         }
     }

@@ -63,9 +63,9 @@ namespace FTM.Tests
         {
             using (var tree = new TreeFile())
             {
-                Assert.Equal(0, tree.Import(tree.Gedcom("a.paf", File("0 @I1@ INDI", "1 NAME Al /Ek/", "1 EVEN Carpenter", "2 TYPE Occupation"))));
+                Assert.Equal(0, tree.Import(tree.Gedcom("a.paf", File("0 @I1@ INDI", "1 NAME Al /Ek/", "1 EVEN Carpenter", "2 TYPE Occupation", "1 BUR", "2 DATE 1950"))));
 
-                Assert.Equal(new[] { "Occupation|Carpenter" }, tree.Rows("SELECT t.Name, f.Text FROM Fact f JOIN FactType t ON t.ID = f.FactTypeID WHERE f.FactTypeID NOT IN (1, 48)"));
+                Assert.Equal(new[] { "Occupation|Carpenter", "Burial|" }, tree.Rows("SELECT t.Name, f.Text FROM Fact f JOIN FactType t ON t.ID = f.FactTypeID WHERE f.FactTypeID NOT IN (1, 48)"));
                 Assert.Empty(tree.Rows("SELECT ID FROM FactType WHERE ID > 1000"));
             }
         }

@@ -156,6 +156,10 @@ namespace FTM.Import
 								}
 							}
 						} catch (Exception) {
+							if (parseTry == maxParseTries - 1) {
+								fact.Date = line.Text.Trim();
+								provider.LogError(line.LineNum, GedcomErrCode.InvalidDate.ToString(), String.Format(ImportStrings.ErrorInvalidDate, fact.FactType.Name, line.Text));
+							}
 						}
 						parseTry++;
 					}

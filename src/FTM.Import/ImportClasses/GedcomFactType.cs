@@ -31,7 +31,7 @@ namespace FTM.Import
                 case "TITL":
                     factType.Name = line.Text;
                     if (line.FindSubTag("ABBR") != null)
-                        factType.ShortName = line.Text;
+                        factType.ShortName = line.FindSubTag("ABBR").Text;
                     break;
                 case "ABBR":
                     factType._abbrev = line.Text;
@@ -75,7 +75,7 @@ namespace FTM.Import
                 case "TITL":
                     factType.Name = line.Text;
                     if (line.FindSubTag("ABBR") != null)
-                        factType.ShortName = line.Text;
+                        factType.ShortName = line.FindSubTag("ABBR").Text;
                     break;
                 case "ABBR":
                     factType._abbrev = line.Text;
