@@ -277,7 +277,7 @@ namespace FTM.Export
                                         citRef.Operation = OperationType.Delete;
                                         if (!string.IsNullOrEmpty(citRef.AmtId) &&
                                             !this.WasDeletedOnAmt(GetDeletedMediaReferenceHash(amtArtifactRef.AmtId, citRef.AmtId)) &&
-                                            !this.WasDeletedOnAmt(citRef.AmtId))//dont send delete for person's citation (for example for father)
+                                            !this.WasDeletedOnAmt(GetDeletedPersonCitationHash(citRef.AmtId)))//dont send delete for person's citation (for example for father)
                                             currentArtifactRef.AddCitationReference(citRef);
                                         wasReferenceAdded = true;
                                     }
@@ -303,7 +303,7 @@ namespace FTM.Export
                                         personRef.Operation = op;
                                         currentArtifactRef.PersonReferences.Add(personRef);
                                         if (op == OperationType.Delete && !string.IsNullOrEmpty(currentArtifactRef.Id) &&
-                                            !string.IsNullOrEmpty(_currentSyncPerson.ImageId) && currentArtifactRef.Id.Equals(_currentSyncPerson.Id)) //remove image id in case that last artifactreference is being removed - but only if current sync object is person
+                                            !string.IsNullOrEmpty(_currentSyncPerson.ImageId) && _currentSyncPerson.ImageId.Equals(currentArtifactRef.AmtId)) //remove image id in case that last artifactreference is being removed - but only if current sync object is person
                                         {
                                             _currentSyncPerson.ImageId = null;
                                         }

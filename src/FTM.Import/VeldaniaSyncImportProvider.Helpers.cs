@@ -153,17 +153,17 @@ namespace FTM.Import
                             }
                         }
 
-                        Interlocked.Increment(ref analyzedCitationMedia);
+                        int analyzed = Interlocked.Increment(ref analyzedCitationMedia);
 
                         if (showProgress)
                         {
-                            if ((analyzedCitationMedia % updateCountLimit == 0) || (analyzedCitationMedia == _mediaFileDownloadList.Count - 1))
+                            if ((analyzed % updateCountLimit == 0) || (analyzed == _mediaFileDownloadList.Count))
                             {
-                                NotifyProcessingTextChanged(String.Format(GlobalStrings.AnalyzeCitationMediaFormatting, analyzedCitationMedia, _mediaFileDownloadList.Count));
+                                NotifyProcessingTextChanged(String.Format(GlobalStrings.AnalyzeCitationMediaFormatting, analyzed, _mediaFileDownloadList.Count));
                             }
                         }
 
-                        NotifyRecordsProcessed(analyzedCitationMedia);
+                        NotifyRecordsProcessed(analyzed);
                     });
                 }
                 catch (OperationCanceledException)

@@ -683,7 +683,7 @@ namespace FTM.Import
                     {
                         extEnd = extStart;
                     }
-                    else if (url[extStart] == '.')
+                    else if (url[extStart] == '.' && (url.IndexOf('?') < 0 || extStart < url.IndexOf('?')))
                     {
                         break;
                     }

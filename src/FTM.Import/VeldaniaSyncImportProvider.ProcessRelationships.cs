@@ -508,9 +508,15 @@ namespace FTM.Import
 				                {
                                     nullRel = CreateRelationship(dbSelf, dbSpouse);
 					                if (dbSelf != null && dbSelf.PreferredRelationshipId == 0)
+					                {
 						                dbSelf.PreferredRelationshipId = nullRel.ID;
+						                dbSelf.Save();
+					                }
 					                if (dbSpouse != null && dbSpouse.PreferredRelationshipId == 0)
+					                {
 						                dbSpouse.PreferredRelationshipId = nullRel.ID;
+						                dbSpouse.Save();
+					                }
 				                }
 			                }
 			                rId = nullRel.ID;
@@ -892,6 +898,10 @@ namespace FTM.Import
 								                syncUpRelationship.Role = outOfSyncRelationship.Role;
 								                syncUpRelationship.ClientId = outOfSyncRelationship.ClientId;
 								                syncUpPerson.Relationships.Add(syncUpRelationship);
+								                if (syncUpMarriedPersonID)
+								                {
+								                    _projectToUpload.People.Add(syncUpPerson);
+								                }
 								                uploadRelationshipAdded = true;
 								            }
 								            nullRelationshipHaveSpouse = true;

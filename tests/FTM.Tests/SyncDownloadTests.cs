@@ -63,6 +63,20 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void PictureWithNoExtensionGivenTakesItFromItsAddressesPathNotItsQuery()
+        {
+            using (var tree = new TreeFile())
+            {
+                string download = Download(tree);
+                File.WriteAllText(download, File.ReadAllText(download).Replace("photo.jpg\"", "photo.jpg?v=1.2\"").Replace("\"fExt\": \"jpg\"", "\"fExt\": \"\""));
+
+                Assert.Equal(0, SyncDownload(tree, download));
+
+                Assert.Equal(new[] { @"~\John in 1920.jpg" }, tree.Rows("SELECT FileName FROM MediaFile"));
+            }
+        }
+
+        [Fact]
         public void DownloadIntoAnExistingTreeOrOfAnotherVersionFailsAndLeavesNoNewTree()
         {
             using (var tree = new TreeFile())
