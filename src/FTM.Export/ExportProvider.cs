@@ -781,9 +781,8 @@ namespace FTM.Export
             var saved = ImageUtils.SetWatermark(this._dataManager.NextDB.DbWatermarkManager.GetWatermarkOptionsById(watermarkId),
                                                 ImageUtils.ImageFromFile(originalFilePath));
 
-            var bitmap = ImageUtils.BitmapSourceToBitmap(saved);
-
-            return SaveBitmap(originalFilePath, bitmap);
+            using (var bitmap = ImageUtils.BitmapSourceToBitmap(saved))
+                return SaveBitmap(originalFilePath, bitmap);
         }
         #endregion
     }

@@ -208,7 +208,7 @@ namespace FTM.Export
             if (dataFile == null)
                 return null;
 
-            if (dataFile.IndexOf(".") == -1)
+            if (Path.GetExtension(dataFile).Length == 0)
             {
                 return dataFile + " Media" + Path.DirectorySeparatorChar;
             }

@@ -542,7 +542,7 @@ namespace FTM.Export
                                         {
                                             relatedPerson.SetFactPreferred(anotherFact);
                                         }
-                                        else
+                                        else if (relatedPerson.GetFactPreferred(fact.FactTypeId)?.ID == fact.ID)
                                         {
                                             relatedPerson.ClearFactPreferred(fact.FactTypeId);
                                         }

@@ -23,6 +23,7 @@ namespace FTM.Export
             Exception = ex;
             Path = path;
             MediaFile = media;
+            MediaID = media.ID;
         }
     }
 }

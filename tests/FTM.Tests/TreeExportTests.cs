@@ -95,6 +95,22 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void PrivateCoupleEventLeftOutKeepsTheCouplesPublicPreferredOne()
+        {
+            using (var tree = new TreeFile())
+            {
+                Assert.Equal(0, tree.Import(tree.Gedcom("a.ged", File("0 @I1@ INDI", "1 NAME Al /Ek/", "0 @I2@ INDI", "1 NAME Bea /Ek/",
+                    "0 @F1@ FAM", "1 HUSB @I1@", "1 WIFE @I2@", "1 MARR", "2 DATE 1920", "1 MARR", "2 DATE 1925", "2 RESN privacy"))));
+                string copyFile = Path.Combine(tree.Folder, "copy.ftm");
+
+                Assert.Equal(0, tree.Export(copyFile, "--no-private-facts"));
+
+                using (var copy = Open(copyFile))
+                    Assert.Equal(new[] { "1920", "1920" }, copy.Rows("SELECT f.Date FROM Person p JOIN Fact f ON f.ID = p.MarriageFactID"));
+            }
+        }
+
+        [Fact]
         public void SelectedPeopleCopyKeepsTheirFamiliesOnly()
         {
             using (var tree = FamilyTree())
