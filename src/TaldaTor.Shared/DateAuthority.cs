@@ -104,7 +104,7 @@ namespace TaldaTor.Shared
                 return new DateParseErrorInfo(DateParseErrorType.Unrecognized, text);
 
             var words = new List<string>(upper.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries));
-            if (words[0] == "INT")
+            if (words.Count > 0 && words[0] == "INT")
             {
                 int phrase = upper.IndexOf('(');
                 words = new List<string>((phrase < 0 ? upper : upper.Substring(0, phrase))
@@ -178,7 +178,7 @@ namespace TaldaTor.Shared
                         month = monthIndex;
                     else if (int.TryParse(word.TrimEnd('.'), NumberStyles.None, CultureInfo.InvariantCulture, out int number))
                     {
-                        if (word.Length <= 2 && day == null && year == null)
+                        if (word.TrimEnd('.').Length <= 2 && day == null && year == null)
                             day = number;
                         else if (year == null)
                             year = number;

@@ -180,6 +180,20 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void DayWithAPeriodIsReadAndADateOfCommasIsLoggedAsUnreadable()
+        {
+            using (var tree = new TreeFile())
+            {
+                string file = tree.Gedcom("p.ged", File("0 @I1@ INDI", "1 NAME Ann /Lee/", "1 BIRT", "2 DATE 12. JAN 1900", "1 DEAT", "2 DATE ,,"));
+
+                Assert.Equal(0, tree.Import(file));
+
+                Assert.Equal(new[] { "2|12 JAN 1900", "3|,," }, tree.Rows("SELECT FactTypeID, Date FROM Fact WHERE FactTypeID IN (2, 3)"));
+                Assert.StartsWith("Line 10: ", System.IO.File.ReadAllLines(tree.Log).Single(l => l.StartsWith("Line ")));
+            }
+        }
+
+        [Fact]
         public void DayBeforeMonthIsTakenWhenTheFileDatesNeedIt()
         {
             bool dayBeforeMonth = DateAuthority.DayBeforeMonth;

@@ -114,6 +114,25 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void CoupleThatOnlineDeletesLeaveWithNobodyGoesWithItsFacts()
+        {
+            using (TreeFile tree = SyncedTree())
+            {
+                Project changeSet = OnlineTree(tree);
+                foreach (string amtId in new[] { "p3", "p1", "p2" })
+                {
+                    changeSet.People.Remove(Get(changeSet, amtId));
+                    changeSet.People.Add(new Person { AmtId = amtId, Operation = OperationType.Delete });
+                }
+
+                Sync(tree, changeSet, out _);
+
+                Assert.Equal(new[] { "2" }, tree.Rows("SELECT ID FROM Relationship"));
+                Assert.Empty(tree.Rows("SELECT ID FROM Fact WHERE LinkTableID = 2 AND LinkID = 1"));
+            }
+        }
+
+        [Fact]
         public void ChangeSetThatCannotBeReadLeavesTheTreeAsItWas()
         {
             using (TreeFile tree = SyncedTree())

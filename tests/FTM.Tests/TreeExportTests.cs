@@ -172,6 +172,22 @@ namespace FTM.Tests
         }
 
         [Fact]
+        public void ZippedCopyKeepsTheEntryOfAMissingFileFromAnotherFileOfItsName()
+        {
+            using (var tree = FamilyTree())
+            {
+                tree.Execute("INSERT INTO MediaFile (FileName, Caption) SELECT FileName, Caption FROM MediaFile WHERE ID = 1; " +
+                             "UPDATE MediaFile SET FileName = '/nowhere/photo.jpg' WHERE ID = 1");
+                string zipFile = Path.Combine(tree.Folder, "copy.ftmb");
+
+                Assert.Equal(0, tree.Export(zipFile));
+
+                using (var zip = new ZipFile(zipFile))
+                    Assert.Equal(new[] { "copy Media/photo-1.jpg", "copy.ftm" }, zip.Cast<ZipEntry>().Select(e => e.Name).OrderBy(n => n).ToArray());
+            }
+        }
+
+        [Fact]
         public void ZippedCopyHoldsTheTreeAndItsMediaAndCanBePackedWithAPassword()
         {
             using (var tree = FamilyTree())

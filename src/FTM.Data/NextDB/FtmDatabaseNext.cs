@@ -195,7 +195,7 @@ namespace FTM.Data.NextDB
 
             public void Commit()
             {
-                if (_db != null && --_db._transactionDepth == 0)
+                if (_db != null && _db._transaction != null && --_db._transactionDepth == 0)
                 {
                     _db._transaction.Commit();
                     _db._transaction = null;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Data.SQLite;
 using System.IO;
 using FTM.Data.NextDB.Converters;
@@ -53,6 +54,7 @@ namespace FTM.Data.DB.SQLite
                     media.Add((reader.GetInt64(0), reader.IsDBNull(1) ? null : reader.GetString(1), reader.IsDBNull(2) ? (long?)null : reader.GetInt64(2)));
             }
 
+            var taken = new HashSet<string>(mediaFilesToZip?.Keys ?? Enumerable.Empty<string>());
             foreach (var (id, storedPath, watermarkId) in media)
             {
                 if (string.IsNullOrEmpty(storedPath))
@@ -60,7 +62,8 @@ namespace FTM.Data.DB.SQLite
                 string path = storedPath.StartsWith("~\\") ? Path.Combine(originalMediaDirectory, storedPath.Substring(2)) : storedPath;
                 if (mediaFilesToZip == null)
                     mediaFilesToZip = new Dictionary<string, (string, long?)>();
-                string entry = Utils.CreateUniqueZipEntryPath(mediaDirectoryName, path, null, mediaFilesToZip.Keys);
+                string entry = Utils.CreateUniqueZipEntryPath(mediaDirectoryName, path, null, taken);
+                taken.Add(entry);
                 if (File.Exists(path))
                     mediaFilesToZip.Add(entry, (path, watermarkId));
                 Execute("UPDATE MediaFile SET FileName = @p0 WHERE ID = @p1", "~\\" + entry.Substring(mediaDirectoryName.Length + 1), id);

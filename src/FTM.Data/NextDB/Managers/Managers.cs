@@ -250,7 +250,8 @@ namespace FTM.Data.NextDB.Managers
         /// <summary>Removes the relationships left with neither a partner nor a child.</summary>
         public void FixRelationShips()
         {
-            Db.Execute("DELETE FROM Relationship WHERE Person1ID = 0 AND Person2ID = 0 AND ID NOT IN (SELECT RelationshipID FROM ChildRelationship)");
+            foreach (IDbRelationship relationship in Where("Person1ID = 0 AND Person2ID = 0 AND ID NOT IN (SELECT RelationshipID FROM ChildRelationship)"))
+                RemoveObject(relationship);
         }
     }
 
