@@ -676,6 +676,7 @@ namespace FTM.Import
                 int extStart;
 
                 int extEnd = url.Length;
+                int query = url.IndexOf('?');
 
                 for (extStart = url.Length - 1; extStart >= 0; extStart--)
                 {
@@ -683,7 +684,7 @@ namespace FTM.Import
                     {
                         extEnd = extStart;
                     }
-                    else if (url[extStart] == '.' && (url.IndexOf('?') < 0 || extStart < url.IndexOf('?')))
+                    else if (url[extStart] == '.' && (query < 0 || extStart < query))
                     {
                         break;
                     }
